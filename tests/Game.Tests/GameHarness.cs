@@ -1,0 +1,57 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The game's tests share the engine's and the game's static state: one collection, never in parallel.
+[CollectionDefinition("Game", DisableParallelization = true)]
+public class GameCollection { }
+
+// Boots the game in this process through the engine stand-in, as the player does, with its saved data in a fresh folder.
+public static class GameHarness
+{
+    public static string DataHome { get; private set; }
+
+    public static void Boot(bool freshData = true)
+    {
+        if (freshData || DataHome == null)
+        {
+            DataHome = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(DataHome);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        }
+        Engine.Reset();
+        Engine.Boot(typeof(RashPrototype).Assembly);
+        Engine.Step();
+    }
+
+    public static void Frames(int count) { for (int i = 0; i < count && !Engine.QuitRequested; i++) Engine.Step(); }
+
+    public static void Press(KeyCode key, int frames = 1)
+    {
+        PlayerKeyboard.SetKey(key, true);
+        Frames(frames);
+        PlayerKeyboard.SetKey(key, false);
+        Frames(1);
+    }
+
+    public static string Screen => string.Join("\n", GUIFrame.LastRecord);
+
+    // Runs the player as a separate process with the game's own arguments and the given commands; returns its exit code and output.
+    public static (int code, string output) RunPlayer(string input, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll") }.Concat(args))
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
+        };
+        start.Environment["XDG_DATA_HOME"] = DataHome ?? Path.GetTempPath();
+        using var process = Process.Start(start);
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output);
+    }
+}
