@@ -1,11 +1,250 @@
 // A plain stand-in of the Unity engine's physics: bodies and colliders keep what is set on them; there is no solver.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace UnityEngine
 {
-    public class Collider : Component { }
-    public class BoxCollider : Collider { }
-    public class CapsuleCollider : Collider { }
-    public class MeshCollider : Collider { }
-    public class Rigidbody : Component { }
-    public class PhysicsMaterial : Object { }
-    public class ConfigurableJoint : Component { }
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum SimulationMode { FixedUpdate, Update, Script }
+    public enum PhysicsMaterialCombine { Average, Multiply, Minimum, Maximum }
+    public enum ConfigurableJointMotion { Locked, Limited, Free }
+    public enum RotationDriveMode { XYAndZ, Slerp }
+    public enum JointProjectionMode { None, PositionAndRotation }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; internal set; }
+        public Transform transform => collider ? collider.transform : null;
+    }
+
+    public class PhysicsMaterial : Object
+    {
+        public PhysicsMaterial() { }
+        public PhysicsMaterial(string name) { this.name = name; }
+        public float dynamicFriction { get; set; } = 0.6f;
+        public float staticFriction { get; set; } = 0.6f;
+        public float bounciness { get; set; }
+        public PhysicsMaterialCombine frictionCombine { get; set; }
+        public PhysicsMaterialCombine bounceCombine { get; set; }
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public PhysicsMaterial sharedMaterial { get; set; }
+        // The shape's box in the collider's own space, before the transform's scale.
+        internal virtual Bounds Local => default;
+        // World bounds are empty while the collider is disabled or its object inactive, as the engine has them.
+        public Bounds bounds => enabled && gameObject.activeInHierarchy ? WorldBounds(transform.position, transform.rotation) : default;
+        internal Bounds WorldBounds(Vector3 position, Quaternion rotation)
+        {
+            Bounds local = Local; Vector3 scale = transform.lossyScale;
+            return Physics.Box(position + rotation * Vector3.Scale(local.center, scale), Vector3.Scale(local.extents, scale), rotation);
+        }
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            if (!enabled || !gameObject.activeInHierarchy) return false;
+            return Physics.Hit(this, bounds, ray.origin, ray.direction.normalized, 0f, maxDistance, out hitInfo);
+        }
+    }
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        internal override Bounds Local => new Bounds(center, size);
+    }
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override Bounds Local => new Bounds(center, Vector3.one * (2f * radius));
+    }
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+        internal override Bounds Local
+        {
+            get { float r = radius, h = Math.Max(height * 0.5f, r); return new Bounds(center, new Vector3(direction == 0 ? h : r, direction == 1 ? h : r, direction == 2 ? h : r) * 2f); }
+        }
+    }
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        internal override Bounds Local => sharedMesh ? sharedMesh.bounds : default;
+    }
+
+    public class Rigidbody : Component
+    {
+        Vector3 linear, angular;
+        bool sleeping;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void MovePosition(Vector3 position) => this.position = position;
+        public void MoveRotation(Quaternion rot) => rotation = rot;
+        public Vector3 linearVelocity { get => linear; set { linear = value; sleeping = false; } }
+        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
+        public Vector3 angularVelocity { get => angular; set { angular = value; sleeping = false; } }
+        public float linearDamping { get; set; }
+        public float angularDamping { get; set; } = 0.05f;
+        public float mass { get; set; } = 1f;
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public RigidbodyConstraints constraints { get; set; }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        // Forces change the velocities at once, as one fixed step of the solver would; kinematic bodies ignore them.
+        Vector3 Change(Vector3 amount, ForceMode mode) => mode switch
+        {
+            ForceMode.Force => amount * (Time.fixedDeltaTime / mass),
+            ForceMode.Acceleration => amount * Time.fixedDeltaTime,
+            ForceMode.Impulse => amount / mass,
+            _ => amount
+        };
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) linearVelocity += Change(force, mode); }
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += Change(torque, mode); }
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) { AddForce(force, mode); AddTorque(Vector3.Cross(position - this.position, force), mode); }
+        public void Sleep() { linear = angular = Vector3.zero; sleeping = true; }
+        public void WakeUp() => sleeping = false;
+        public bool IsSleeping() => sleeping;
+    }
+
+    public struct JointDrive { public float positionSpring { get; set; } public float positionDamper { get; set; } public float maximumForce { get; set; } }
+    public struct SoftJointLimit { public float limit { get; set; } public float bounciness { get; set; } public float contactDistance { get; set; } }
+    public struct SoftJointLimitSpring { public float spring { get; set; } public float damper { get; set; } }
+    public class Joint : Component
+    {
+        public Rigidbody connectedBody { get; set; }
+        public Vector3 anchor { get; set; }
+        public Vector3 connectedAnchor { get; set; }
+        public bool autoConfigureConnectedAnchor { get; set; } = true;
+    }
+    public class ConfigurableJoint : Joint
+    {
+        public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularXMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularYMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularZMotion { get; set; } = ConfigurableJointMotion.Free;
+        public SoftJointLimit lowAngularXLimit { get; set; }
+        public SoftJointLimit highAngularXLimit { get; set; }
+        public SoftJointLimit angularYLimit { get; set; }
+        public SoftJointLimit angularZLimit { get; set; }
+        public SoftJointLimitSpring angularXLimitSpring { get; set; }
+        public SoftJointLimitSpring angularYZLimitSpring { get; set; }
+        public RotationDriveMode rotationDriveMode { get; set; }
+        public JointDrive slerpDrive { get; set; }
+        public JointProjectionMode projectionMode { get; set; }
+        public float projectionDistance { get; set; } = 0.1f;
+        public float projectionAngle { get; set; } = 180f;
+    }
+
+    // Queries are answered from the world bounds of the enabled colliders on active objects.
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 1 << 2, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = ~0;
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool autoSyncTransforms { get; set; }
+        public static SimulationMode simulationMode { get; set; }
+        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
+
+        public static void SyncTransforms() { }
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (ignore) { ignored.Add((collider1, collider2)); ignored.Add((collider2, collider1)); }
+            else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
+        }
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains((collider1, collider2));
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SphereCast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default; bool found = false;
+            foreach (var hit in Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction))
+                if (!found || hit.distance < hitInfo.distance) { hitInfo = hit; found = true; }
+            return found;
+        }
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Live(layerMask, queryTriggerInteraction).Where(c => { var b = c.bounds; return (Vector3.Max(b.min, Vector3.Min(position, b.max)) - position).sqrMagnitude <= radius * radius; }).ToArray();
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            Bounds box = Box(center, halfExtents, orientation);
+            return Live(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(box)).ToArray();
+        }
+        // A capsule touches a collider when its segment meets the collider's bounds grown by the radius.
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Live(layerMask, queryTriggerInteraction).Any(c => Slab(Grow(c.bounds, radius), start, end - start, out float enter, out float exit, out _) && exit >= 0f && enter <= 1f);
+        // The shortest move of the first collider's bounds out of the second's, along one axis.
+        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
+        {
+            Bounds a = colliderA.WorldBounds(positionA, rotationA), b = colliderB.WorldBounds(positionB, rotationB);
+            Vector3 overlap = Vector3.Min(a.max, b.max) - Vector3.Max(a.min, b.min), away = a.center - b.center;
+            direction = Vector3.zero; distance = 0f;
+            if (overlap.x <= 0f || overlap.y <= 0f || overlap.z <= 0f) return false;
+            if (overlap.x <= overlap.y && overlap.x <= overlap.z) { direction = new Vector3(away.x < 0f ? -1f : 1f, 0f, 0f); distance = overlap.x; }
+            else if (overlap.y <= overlap.z) { direction = new Vector3(0f, away.y < 0f ? -1f : 1f, 0f); distance = overlap.y; }
+            else { direction = new Vector3(0f, 0f, away.z < 0f ? -1f : 1f); distance = overlap.z; }
+            return true;
+        }
+
+        static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction query)
+            => Object.FindObjectsByType<Collider>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0
+                && (!c.isTrigger || query == QueryTriggerInteraction.Collide || (query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers)));
+        static IEnumerable<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
+        {
+            var d = direction.normalized;
+            foreach (var c in Live(layerMask, query)) if (Hit(c, c.bounds, origin, d, radius, maxDistance, out var hit)) yield return hit;
+        }
+        // A cast that starts inside the (grown) bounds does not hit them, as the engine's casts do not.
+        internal static bool Hit(Collider collider, Bounds bounds, Vector3 origin, Vector3 direction, float radius, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            if (!Slab(Grow(bounds, radius), origin, direction, out float enter, out _, out Vector3 normal) || enter < 0f || enter > maxDistance) return false;
+            hit = new RaycastHit { point = origin + direction * enter - normal * radius, normal = normal, distance = enter, collider = collider };
+            return true;
+        }
+        static Bounds Grow(Bounds b, float radius) => new Bounds(b.center, b.size + Vector3.one * (2f * radius));
+        // Ray against box by slabs: the line origin + t * direction is inside from t = enter to t = exit.
+        static bool Slab(Bounds b, Vector3 origin, Vector3 direction, out float enter, out float exit, out Vector3 normal)
+        {
+            Vector3 lo = b.min, hi = b.max;
+            float[] o = { origin.x, origin.y, origin.z }, d = { direction.x, direction.y, direction.z }, l = { lo.x, lo.y, lo.z }, h = { hi.x, hi.y, hi.z };
+            enter = float.NegativeInfinity; exit = float.PositiveInfinity; int axis = -1; bool within = true;
+            for (int i = 0; i < 3; i++)
+            {
+                if (d[i] == 0f) { within &= o[i] >= l[i] && o[i] <= h[i]; continue; }
+                float near = (l[i] - o[i]) / d[i], far = (h[i] - o[i]) / d[i];
+                if (near > far) (near, far) = (far, near);
+                if (near > enter) { enter = near; axis = i; }
+                exit = Math.Min(exit, far);
+            }
+            normal = axis < 0 ? Vector3.zero : new Vector3(axis == 0 ? -Math.Sign(d[0]) : 0f, axis == 1 ? -Math.Sign(d[1]) : 0f, axis == 2 ? -Math.Sign(d[2]) : 0f);
+            return within && enter <= exit;
+        }
+        internal static Bounds Box(Vector3 center, Vector3 extents, Quaternion rotation)
+        {
+            Vector3 x = rotation * new Vector3(extents.x, 0f, 0f), y = rotation * new Vector3(0f, extents.y, 0f), z = rotation * new Vector3(0f, 0f, extents.z);
+            return new Bounds(center, new Vector3(Math.Abs(x.x) + Math.Abs(y.x) + Math.Abs(z.x), Math.Abs(x.y) + Math.Abs(y.y) + Math.Abs(z.y), Math.Abs(x.z) + Math.Abs(y.z) + Math.Abs(z.z)) * 2f);
+        }
+    }
 }
