@@ -580,4 +580,17 @@ namespace UnityEngine
         public static Vector3 onUnitSphere { get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1E-6f); return v.normalized; } }
         public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
     }
+    public static class ColorUtility
+    {
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = Color.white;
+            string hex = htmlString != null && htmlString.StartsWith("#") ? htmlString.Substring(1) : null;
+            if (hex == null || !(hex.Length == 3 || hex.Length == 4 || hex.Length == 6 || hex.Length == 8) || !uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out _)) return false;
+            if (hex.Length <= 4) { var wide = new System.Text.StringBuilder(); foreach (char c in hex) wide.Append(c, 2); hex = wide.ToString(); }
+            byte At(int i) => System.Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            color = new Color32(At(0), At(1), At(2), hex.Length == 8 ? At(3) : (byte)255);
+            return true;
+        }
+    }
 }

@@ -84,12 +84,11 @@ namespace UnityEngine
             foreach (string part in n.Split('/'))
             {
                 Transform next = null;
-                foreach (Transform c in t.children) if (NameOf(c) == part) { next = c; break; }
+                foreach (Transform c in t.children) if (c.name == part) { next = c; break; }
                 if ((t = next) is null) return null;
             }
             return t;
         }
-        static string NameOf(Transform t) => typeof(Object).GetProperty("name")?.GetValue(t) as string;
         public IEnumerator GetEnumerator() { for (int i = 0; i < children.Count; i++) yield return children[i]; }
     }
 }
