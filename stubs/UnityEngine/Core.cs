@@ -506,7 +506,7 @@ namespace UnityEngine
             QuitRequested = false; ExitCode = 0; fixedAccumulator = 0f;
             Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.fixedTime = Time.fixedUnscaledTime = 0f;
             Time.frameCount = 0; Time.timeScale = 1f; Time.fixedDeltaTime = 0.02f;
-            PlayerPrefs.Reset(); Resources.Reset();
+            PlayerPrefs.Reset(); Resources.Reset(); PlayerKeyboard.Reset();
         }
 
         // Runs the game's RuntimeInitializeOnLoadMethod methods in the engine's order.
@@ -654,14 +654,28 @@ namespace UnityEngine
             if (c.stack.Count == 0) c.done = true;
         }
 
-        // Filled by the engine stand-in's rendering and physics parts (Rendering.cs: Mesh.Primitive).
+        // A primitive is a box-shaped mesh of the primitive's extents (quad and plane flat), with the engine's collider.
         internal static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            PrimitiveBuilder?.Invoke(go, type);
+            var size = type switch { PrimitiveType.Quad => new Vector3(1, 1, 0), PrimitiveType.Plane => new Vector3(10, 0, 10), PrimitiveType.Capsule or PrimitiveType.Cylinder => new Vector3(1, 2, 1), _ => Vector3.one };
+            var mesh = new Mesh { name = type.ToString() };
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = Vector3.Scale(size, new Vector3((i & 1) - .5f, ((i >> 1) & 1) - .5f, ((i >> 2) & 1) - .5f));
+            mesh.vertices = corners;
+            mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            mesh.RecalculateBounds(); mesh.RecalculateNormals();
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Plane: case PrimitiveType.Quad: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
+                default: go.AddComponent<BoxCollider>(); break;
+            }
             return go;
         }
-        internal static Action<GameObject, PrimitiveType> PrimitiveBuilder;
     }
 }
 

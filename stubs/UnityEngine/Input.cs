@@ -30,6 +30,7 @@ namespace UnityEngine
         static readonly List<KeyCode> pressed = new List<KeyCode>();
         // The player sets a key down or up; it takes effect at the next frame's start.
         public static void SetKey(KeyCode key, bool down) => pending.Add((key, down));
+        internal static void Reset() { held.Clear(); previous.Clear(); pending.Clear(); pressed.Clear(); }
         // Called by the frame loop at the start of each frame: applies the pending changes, computes the
         // pressed/released-this-frame edges and delivers the Input System's events.
         internal static void BeginFrame()

@@ -23,7 +23,7 @@ public static class GameHarness
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         }
         Engine.Reset();
-        Engine.Boot(typeof(RashPrototype).Assembly);
+        Engine.Boot(System.Reflection.Assembly.Load("Game"));
         Engine.Step();
     }
 
