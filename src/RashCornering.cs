@@ -24,7 +24,7 @@ public static class RashCornering
             if (candidate < best) { best = candidate; bestType = i; }
         }
         RashBikeCatalog.Stats stats = RashBikeCatalog.Build(bestType, 0);
-        RashCampaignRules.BikeTuning tuning = RashCampaignRules.Performance(Mathf.Max(1, id));
+        RashCampaignRules.Engine tuning = RashCampaignRules.Performance(Mathf.Max(1, id));
         // Cloned so the cached stats never share the tuning's array.
         stats.Engine = (int[])tuning.front.Clone();
         return performanceStats[index] = stats;

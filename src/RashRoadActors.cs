@@ -9,6 +9,8 @@ using UnityEngine;
 public sealed class RashRoadActors {
     public enum Kind { Pedestrian, SmallAnimal, LargeAnimal, FlagGirl }
     public const float JumpDuration = 0.9f;
+    // NativeModel of the roadside cameo (Donny), which has its own visual and voice.
+    public const int DonnyModel = -2;
     public const float MinimumImpactDistance = 6.096f, MaximumImpactDistance = 30.48f;
     public const float RampDuration = 1.6f, RampHeight = 4.8f;
 

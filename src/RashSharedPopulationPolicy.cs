@@ -13,7 +13,7 @@ public sealed class RashSharedPopulationPolicy
     public RashSharedPopulationPolicy(List<RashRoadObstacle> obstacles)
     {
         foreach (var o in obstacles)
-            if (o.Effect == RashObstacleEffect.Solid)
+            if (o.Effect == RashRoadObstacle.EffectKind.Solid)
             {
                 var key = Key(new Vector2(o.Lane, o.Distance));
                 List<RashRoadObstacle> cell;

@@ -5,6 +5,8 @@ public sealed class RashTraffic
 {
     public const float VehicleScale = 0.95f, VehicleWidth = 4.18f, VehicleLength = 8.36f,
         PlayerRadius = 0.45f;
+    // Crossing cars sweep across the road at this fixed speed (RashCrossTraffic), and their wheels turn at it.
+    public const float CruiseSpeed = 12f;
     public sealed class Car
     {
         public float Distance, PreviousDistance, Lane, Speed, PreCrashSpeed;

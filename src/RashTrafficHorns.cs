@@ -62,7 +62,7 @@ public sealed class RashTrafficHorns
         // For same-direction cars, nearness to any upright, unfinished rival within 5.5 lanes also
         // counts.
         if (sameDirection)
-            for (int index = 0; index < race.Rivals.Count; index++)
+            for (int index = 0; index < race.Rivals.Length; index++)
             {
                 RashRaceState.Rival rival = race.Rivals[index];
                 if (rival.Down == 0f && !rival.Finished && Mathf.Abs(rival.Lane - lane) < 5.5f)

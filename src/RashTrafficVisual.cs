@@ -6,7 +6,7 @@ public sealed class RashTrafficVisual:MonoBehaviour
  public static readonly Color[] Paints={new Color(.75f,.08f,.07f),new Color(.08f,.25f,.72f),new Color(.18f,.46f,.20f),new Color(.84f,.84f,.79f),new Color(.19f,.20f,.22f),new Color(.75f,.31f,.07f),new Color(.49f,.53f,.57f),new Color(.95f,.73f,.07f)};
  static readonly Color[] fleetColors={new Color(.88f,.86f,.81f),new Color(.035f,.27f,.13f),new Color(.94f,.65f,.055f),new Color(.66f,.05f,.035f),new Color(.045f,.22f,.58f),new Color(.028f,.032f,.038f),Color.white};
  SpriteRenderer image;Transform vehicle;public bool SideViewOnly;public float GroundDistance;public RashRoadster3D Roadster{get;private set;}public RashFleet3D Fleet{get;private set;}
- public void SetMotion(float speed,bool braking){if(Fleet)Fleet.SetMotion(speed,braking);else if(Roadster)Roadster.SetMotion(speed,braking);}
+ public void SetMotion(float speed,bool braking){if(Fleet)Fleet.SetMotion(speed,braking);if(Roadster)Roadster.SetMotion(speed,braking);}
  public Transform VehicleRoot=>vehicle;readonly Sprite[] front=new Sprite[4],rear=new Sprite[4];
  public int NativeType{get;private set;}=-1;public int CountryIndex{get;private set;}=-1;
  public bool ShowingFront{get;private set;}public float ViewAngle{get;private set;}public float VisibleWidth{get;private set;}
@@ -24,6 +24,8 @@ public sealed class RashTrafficVisual:MonoBehaviour
   LoadViews("RoadRash3/Vehicles/");
   if(!Fleet)Fleet=gameObject.AddComponent<RashFleet3D>();
   Fleet.Initialize(root,image,this,null);
+  // The shared 3D roadster stands in only where the fleet has no model; it waits disabled until then.
+  if(!Roadster){Roadster=gameObject.AddComponent<RashRoadster3D>();Roadster.Initialize(this,image);Roadster.enabled=false;}
  }
  public void SetNativeType(int type,int country,int paintIndex=0)
  {
@@ -63,7 +65,10 @@ public sealed class RashTrafficVisual:MonoBehaviour
  public void PrepareForCamera(Camera camera)
  {
   if(!image||!vehicle||!camera)return;
-  if(Fleet&&Fleet.Prepare(camera)){VisibleWidth=4.18f;GroundClearance=.025f;return;}
+  bool fleet=Fleet&&Fleet.Prepare(camera);
+  // Disabling the roadster shows the sprite again, so the fleet's hidden sprite is hidden anew.
+  if(Roadster&&Roadster.enabled==fleet){Roadster.enabled=!fleet;if(fleet)image.enabled=false;}
+  if(fleet||Roadster&&Roadster.Prepare(camera)){VisibleWidth=4.18f;GroundClearance=.025f;return;}
   Vector3 toCamera=camera.transform.position-vehicle.position;toCamera.y=0;Vector3 flat=toCamera.normalized;
   float forward=Vector3.Dot(vehicle.forward,flat);float side=Vector3.Dot(vehicle.right,flat);
   // Abs(forward) keeps the angle within ±90°. The sign of side only chooses the flip.

@@ -26,6 +26,9 @@ public static class RashVehicleContacts
     static readonly Dictionary<string, Mesh[]> hulls = new Dictionary<string, Mesh[]>();
     const float BikeFront = 3.7394311f;
     const float BikeRear = 0.66138023f;
+    // Added to a vehicle's half-size where the fallen rider's recovery spot is cleared: the rider's
+    // radius, the same 0.45 margin kept around buildings.
+    internal const float RepairClearance = RashTraffic.PlayerRadius;
     static readonly Vector2 bikeHalf = new Vector2(0.69174004f, 2.2004056f);
 
     /// <summary>
