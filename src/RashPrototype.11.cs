@@ -42,7 +42,7 @@ public partial class RashPrototype : ITourMenuState
 		var recovering = phase is RashRaceState.Recovery.Dazed or RashRaceState.Recovery.GettingUp;
 		// Keep the shadow on the rider's actual vertical support instead of
 		// moving it to a far-off hand.
-		var focusValid = recovering && animation.TryGetUpFocus(out var focus);
+		var focusValid = animation.TryGetUpFocus(out var focus) && recovering;
 		var cameraFocus = focusValid ? focus : pelvis + Vector3.up;
 		PlaceTrackRiderShadow(motion, cameraFocus, foot, recovering);
 	}
@@ -125,7 +125,7 @@ public partial class RashPrototype : ITourMenuState
 			foreach (var obstacle in roadCollisionWindow)
 			{
 				var gap = obstacle.Distance - travel;
-				if (obstacle.Active && !obstacle.Broken && obstacle.Effect == RashRoadEffect.Collision && gap > -2 && gap < Mathf.Max(40, speed * 2.1f) && Mathf.Abs(requested - obstacle.Lane) < obstacle.CollisionRadius + 1.35f)
+				if (obstacle.Active && !obstacle.Broken && obstacle.Effect == RashRoadObstacle.EffectKind.Solid && gap > -2 && gap < Mathf.Max(40, speed * 2.1f) && Mathf.Abs(requested - obstacle.Lane) < obstacle.CollisionRadius + 1.35f)
 					score -= 25;
 			}
 			if (score > bestScore) { bestScore = score; bestLane = requested; }
@@ -185,7 +185,7 @@ public partial class RashPrototype : ITourMenuState
 				var previous = RenderTexture.active; var viewport = RashDisplay.Viewport(screenFrame.width, screenFrame.height);
 				// Match the player's fixed-width viewport, but at the target's
 				// higher pixel density. Only its output pixels are upscaled.
-				var scale = new Vector2(viewport.width / screenFrame.width, -viewport.height / screenFrame.height), offset = new Vector2(viewport.x / screenFrame.width, 1 - viewport.y / screenFrame.height);
+				Vector2 scale = new Vector2(viewport.width / screenFrame.width, -viewport.height / screenFrame.height), offset = new Vector2(viewport.x / screenFrame.width, 1 - viewport.y / screenFrame.height);
 				// The negative y scale with an offset of 1 - y reverses the row order, and only
 				// the viewport rectangle is sampled.
 				Graphics.Blit(screenFrame, target, scale, offset);

@@ -474,6 +474,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         ResetRace();
         if (RashGraphicsSettings.PileupTest)
             StartCoroutine(RunStandalonePileup(RashGraphicsSettings.SurfaceTest));
+        else BeginOpening(PersistentPlayer ? PlayerPrefs.GetString(AutoCampaignKey, "") : "", manualSave);
     }
     static float Center(float z) => RashCourse.Center(z);
     static float Elevation(float z) => RashCourse.Elevation(z);
@@ -522,7 +523,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         if (treeMat) Destroy(treeMat);
         // Cleared before the course is rebuilt so no obstacle or actor from the old track
         // survives.
-        obstacles.Clear(); roadActors.Actors.Clear(); actorModels.Clear(); trafficModels.Clear(); crossTrafficModels.Clear();
+        obstacles.Clear(); collisionCount = -1; roadActors.Actors.Clear(); actorModels.Clear(); trafficModels.Clear(); crossTrafficModels.Clear();
         traffic.SetCountry(trackIndex); crossTraffic.Configure(); CreateCourseRoot(); CreateRoad(); CreateRaceMarkers(); CreateEnvironment(); CreateBrazilTestLandscape(); ApplySharedStagePopulation();
         // The existing race keeps its state and only takes the new course length.
         if (race == null) race = new RashRaceState(RashCourse.FinishDistance, inventory); else race.SetCourseLength(RashCourse.FinishDistance);

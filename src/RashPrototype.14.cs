@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Kickstand.Core;
 using Kickstand.Menus;
 
 public partial class RashPrototype : MonoBehaviour, ITourMenuState {
@@ -290,6 +289,77 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
         GameObject visual=new GameObject("Donny - left roadside cameo");
         visual.transform.SetParent(courseWorld,false); visual.transform.position=RoadPoint(go,lane); visual.AddComponent<SpriteRenderer>(); visual.AddComponent<RashDonnyVisual>().Initialize(a,this);
         actorModels.Add(visual);
+    }
+    /// <summary>
+    /// Brazil's cameos: one Donny every two miles from 0.35 mile, on alternating roadsides. A spot
+    /// near a junction, or near a river bridge on the original test route, moves on by 45.
+    /// </summary>
+    private void CreateBrazilDonnyCameos() {
+        for (int n=0; ; n++) {
+            float go=18+(.35f+n*2)*1609.344f;
+            while (go<RashCourse.FinishDistance && (RashCourse.NearIntersection(go,RashRoadGeometry.HalfJunction+24) || RashCourse.IsOriginalTest && RashOriginalBrazilCourse.NearBridge(go,40))) go+=45;
+            if (go>RashCourse.FinishDistance-180) return;
+            AddDonnyCameo(go,(n%2==0?-1:1)*(RashCourse.HalfWidth(go)+2.8f),"Brazil roadside cameo "+n);
+        }
+    }
+    /// <summary>
+    /// The Alpine course's cameos: one Donny half a mile into each of its 7-mile sections, on
+    /// alternating roadsides. Spots in or beside a tunnel or gallery, on a hairpin or near a
+    /// junction move on by 45.
+    /// </summary>
+    private void CreateGermanyCameos() {
+        for (int n=0; n<RashGermanyCourse.Segments.Length; n++) {
+            float go=18+(n*7+.5f)*RashGermanyCourse.Mile;
+            while (go<RashCourse.FinishDistance && (KickstandMapRuntime.Covered(go,40) || RashGermanyCourse.Covered(go,40) || RashCourse.NearIntersection(go,RashRoadGeometry.HalfJunction+24) ||
+                Array.Exists(RashGermanyCourse.Hairpins,h=>go>h.Start-40 && go<h.Start+h.Length+40))) go+=45;
+            if (go>RashCourse.FinishDistance-180) return;
+            AddDonnyCameo(go,(n%2==0?-1:1)*(RashCourse.HalfWidth(go)+2.8f),RashGermanyCourse.Segments[n].ToLowerInvariant()+" cameo");
+        }
+    }
+    /// <summary>
+    /// A Donny cameo as CreateDonnyCameo makes it: a pedestrian actor with model -2 and its own
+    /// visual, added to actorModels in step with the actors.
+    /// </summary>
+    private void AddDonnyCameo(float go,float lane,string name) {
+        RashRoadActors.Actor a=roadActors.Add(RashRoadActors.Kind.Pedestrian,go,lane,false);
+        a.NativeModel = -2;
+        a.WorldHeight = 3.416427f;
+        GameObject visual=new GameObject("Donny - "+name);
+        visual.transform.SetParent(courseWorld,false); visual.transform.position=RoadPoint(go,lane); visual.AddComponent<SpriteRenderer>(); visual.AddComponent<RashDonnyVisual>().Initialize(a,this);
+        actorModels.Add(visual);
+    }
+    /// <summary>
+    /// Builds the Isle of Man's world under the course root: the streamed population, roadside
+    /// detail, foliage, village, architecture and street furniture, then the start paddock. Once
+    /// every solid obstacle exists, islePeople buckets them, and the population's people and
+    /// animals, then the farm people, are added with their visuals in step with the actors.
+    /// A population actor with a species is an animal (a cow is large, others small); its kind
+    /// may also name a RashRoadActors.Kind. Distances carry the Isle's 18 m offset.
+    /// </summary>
+    private void CreateIslePopulation() {
+        T Builder<T>(string name) where T : Component { var o=new GameObject(name); o.transform.SetParent(courseWorld,false); return o.AddComponent<T>(); }
+        Builder<KickstandIslePopulation>("Isle population").Initialize(this);
+        Builder<KickstandIsleDetail>("Isle roadside detail").Initialize(this,obstacles);
+        Builder<KickstandIsleFoliage>("Isle foliage").Initialize(this);
+        Builder<KickstandIsleVillage>("Isle village").Initialize(this,obstacles);
+        Builder<KickstandIsleArchitecture>("Isle architecture").Initialize(this,obstacles);
+        Builder<KickstandIsleStreetFurniture>("Isle street furniture").Initialize(this,obstacles);
+        Builder<KickstandIsleWelcome>("Isle race start").Build(this,roadActors,actorModels,originalArt,obstacles);
+        islePeople=new KickstandIslePedestrians(obstacles,7919*(trackIndex+1)+level);
+        int animals=0;
+        foreach (var p in KickstandIslePopulation.Data.actors) {
+            float go=18+p.distance; if (go>RashCourse.FinishDistance-60) continue;
+            if (!Enum.TryParse(p.kind,true,out RashRoadActors.Kind kind) || kind==RashRoadActors.Kind.FlagGirl)
+                kind=string.IsNullOrEmpty(p.species) ? RashRoadActors.Kind.Pedestrian : p.species.StartsWith("Cow",StringComparison.OrdinalIgnoreCase) ? RashRoadActors.Kind.LargeAnimal : RashRoadActors.Kind.SmallAnimal;
+            RashRoadActors.Actor a=roadActors.Add(kind,go,p.lane,p.crosses);
+            a.NativeModel=p.model;
+            RashCourse.Model m=p.model>0 ? RashCourse.FindModel(p.model) : null;
+            if (m!=null) { a.NativeIdle=RashCourse.AssetRoot+"/Scenery/model_"+m.id; a.NativeHit=RashCourse.AssetRoot+"/Actors/hit_"+m.id; a.NativeHeight=m.height; }
+            a.WorldHeight=kind==RashRoadActors.Kind.Pedestrian || m==null ? 2.97f : Mathf.Max(.8f,m.height*.059375f);
+            if (kind==RashRoadActors.Kind.Pedestrian) islePeople.Assign(a); else RashIsleAnimals.Assign(a,islePeople,animals++);
+            actorModels.Add(originalArt.RegisterRoadActor(a,KickstandIslePopulation.ActorPosition(go,p.lane)));
+        }
+        islePeople.AddFarmPeople(roadActors,a=>actorModels.Add(originalArt.RegisterRoadActor(a,KickstandIslePopulation.ActorPosition(a.Distance,a.Lane))));
     }
     private void AddRoadActor(RashRoadActors.Kind kind,float distance,float lane,bool crosses) {
         RashRoadActors.Actor a=roadActors.Add(kind,distance,lane,crosses); actorModels.Add(originalArt.RegisterRoadActor(a,RoadPoint(distance,lane)));

@@ -280,7 +280,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
             sound.Play(125, 0.25f, 0f);
         bool select = RashMenuInput.Select(controls);
         bool back = RashMenuInput.Back(controls);
-        if (screen == GameScreen.Menu) {
+        if (screen == GameScreen.MainMenu) {
             // While the exit prompt is open it takes all menu input.
             if (exitPrompt.Visible) {
                 int direction = controls.Down(KeyCode.LeftArrow) || controls.Down(KeyCode.UpArrow) ? -1 :
@@ -340,7 +340,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
 
     void OpenShopColor(bool bike) {
         editingShopColor = true;
-        screen = GameScreen.Options; optionsMenu.Page = bike ? RashOptions.View.BikeColor : RashOptions.View.Color;
+        screen = GameScreen.Options; optionsMenu.Page = bike ? RashOptions.View.BikeColor : RashOptions.View.RiderColor;
         optionsMenu.Message = shopMenu.Purchased ? "Bike purchased. Keep Original or pick a paint color." : "";
     }
 

@@ -5,7 +5,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
     void ProcessOptionsInput(int h, int v, bool select, bool back) {
         var action = optionsMenu.Input(playerProfile, inventory, h, v, select, back);
         // Leaving the profile page ends shop colour editing and goes back to the bike shop.
-        if (editingShopColor && optionsMenu.Page != RashOptions.View.Profile) {
+        if (editingShopColor && optionsMenu.Page is not (RashOptions.View.BikeColor or RashOptions.View.RiderColor)) {
             editingShopColor = false;
             screen = GameScreen.BikeShop;
         }
@@ -31,7 +31,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
             case "previewDialogue": developerDialoguePreview = true; screen = GameScreen.Results; break;
             case "previewCutscene":
                 developerFilmPreview = true;
-                finishScene.Begin((RashFinishScene.Outcome)optionsMenu.FilmCategory, optionsMenu.FilmVariant, loop:true);
+                finishScene.Begin((RashFinishScene.Outcome)optionsMenu.FilmCategory, optionsMenu.FilmVariant, preview:true);
                 screen = GameScreen.FinishScene;
                 break;
             case "devBrazilTest": QueueCourseLoad(StartBrazilSceneryTest); break;
@@ -254,6 +254,36 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
         }
     }
     /// <summary>
+    /// The pause menu's DEV TOOLS opens the developer page over the paused race. The flag makes
+    /// "exit" and "applyDevLevel" return to that race.
+    /// </summary>
+    void OpenDevTools() {
+        devOptionsFromRace = true;
+        optionsMenu.Open();
+        optionsMenu.Page = RashOptions.View.Developer;
+        screen = GameScreen.Options;
+    }
+    /// <summary>
+    /// With automatic police off, the units retire on their next step unless a manual pursuit holds
+    /// them.
+    /// </summary>
+    void ToggleDevPolice() {
+        RashDevTools.AutoPolice = !RashDevTools.AutoPolice;
+        optionsMenu.Message = "AUTO POLICE: " + (RashDevTools.AutoPolice ? "ON" : "OFF");
+    }
+    /// <summary>
+    /// Places a parked police unit 24 m ahead in the rider's lane for inspection: type 15 is the
+    /// motorcycle officer, 16 the SUV, 17 the sedan and 18 the helicopter. A ground unit refused by
+    /// the spawn safety rules is not placed.
+    /// </summary>
+    void SpawnDevPolice(int nativeType) {
+        float distance = travel + 24f;
+        bool placed;
+        if (nativeType == 15) { police.DevSpawn(distance, lateral); placed = police.Active; UpdatePoliceVisuals(); }
+        else { policeVehicles.DevSpawn(nativeType, distance, lateral); placed = policeVehicles.Active; UpdatePoliceVehicleVisuals(); }
+        optionsMenu.Message = placed ? RashOptions.PoliceChoices[nativeType - 15] + " SPAWNED" : "NO SAFE SPAWN HERE";
+    }
+    /// <summary>
     /// Returns 0 at rest, rising smoothly to 1 at speed 2 and above.
     /// </summary>
     public static float SteeringRoll(float speed) { return Mathf.SmoothStep(0, 1, Mathf.Clamp01(speed / 2)); }
@@ -294,5 +324,6 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
         // Disposing the span ends the Gameplay measurement for the whole frame update.
         using (var span = RashPerformanceAudit.Measure(
             RashPerformanceAudit.Area.Gameplay)) UpdateAuditedCore();
+        TickRacePerformance();
     }
 }

@@ -72,7 +72,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
                         if (startingSpeed > 1f && obstacle.Intersects(startingDistance, lateral, travel, lateral))
                         {
                             if (obstacle.Breakable) obstacle.Break(startingSpeed, obstacle.Lane - lateral);
-                            else if (obstacle.Effect == RashObstacleEffect.Crash) CrashFinish(startingSpeed, travel);
+                            else if (obstacle.Effect == RashRoadObstacle.EffectKind.Solid) CrashFinish(startingSpeed, travel);
                         }
                     }
                 // Road actors are ignored during a hop, so a hop launched by one actor can't chain
@@ -82,7 +82,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
                         if (startingSpeed > 1f && playerJump == 0f && roadActors.Hit(actor, startingDistance, lateral, travel, lateral, startingSpeed))
                         {
                             if (actor.Immovable) CrashFinish(startingSpeed, travel);
-                            else LaunchPlayerHop(false);
+                            else LaunchPlayerHop(false, RashRoadActors.JumpDuration);
                             if (sound) sound.Person(actor);
                         }
                 StepRoadSigns(dtStep);
@@ -138,7 +138,10 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
 
             speed = 0f;
             originalArt.SetBikeCelebration(rider, false, 0f);
-            screen = GameScreen.Results;
+            // The outcome film chosen when the race ended plays first; AdvanceFinishScene opens
+            // the results when it completes.
+            finishScene.Begin(finishOutcome);
+            screen = GameScreen.FinishScene;
             if (screenFade) screenFade.FromBlack(0.4f);
         }
     }
@@ -237,7 +240,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         // Pedestrians are only targets when the HUD exists, which matches ResolveAttack.
         if (originalArt.HasHud)
             foreach (RashRoadActors.Actor actor in roadActors.Actors)
-                if (actor.Type == RashRoadActors.ActorType.Pedestrian && actor.Down == 0 && Mathf.Abs(actor.Lane - lateral) < 3.4f && Mathf.Abs(actor.Distance - travel) < score)
+                if (actor.Type == RashRoadActors.Kind.Pedestrian && actor.Down == 0 && Mathf.Abs(actor.Lane - lateral) < 3.4f && Mathf.Abs(actor.Distance - travel) < score)
                 { score = Mathf.Abs(actor.Distance - travel); left = actor.Lane < lateral; }
         ConsiderPoliceAim(policeVehicles, ref score, ref left);
         foreach (RashPoliceVehicles police in supportingPolice) ConsiderPoliceAim(police, ref score, ref left);
@@ -297,7 +300,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         if (resolvedAttack == RashStrike.Weapon && race.PlayerWeapon == RashWeapon.OilCan)
         {
             oilCans.Throw(-1, travel, lateral, speed, attackLeft);
-            if (sound) sound.Oil(false);
+            if (sound) sound.Oil(false, 1f);
             UpdateOilVisuals();
             return;
         }
@@ -333,7 +336,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         if (originalArt.HasHud)
             foreach (RashRoadActors.Actor actor in roadActors.Actors)
             {
-                if (actor.Type != RashRoadActors.ActorType.Pedestrian || actor.Down > 0f) continue;
+                if (actor.Type != RashRoadActors.Kind.Pedestrian || actor.Down > 0f) continue;
                 float actorDistance = Mathf.Abs(actor.Distance - travel), actorLane = Mathf.Abs(actor.Lane - lateral);
                 bool actorAimed = attackLeft ? actor.Lane - lateral <= .5f : actor.Lane - lateral >= -.5f;
                 float actorScore = actorDistance + actorLane * 2f;
@@ -437,7 +440,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
             if (!TrackCrashPhysics) roll = rival.Down > 0 || rival.Stun > 0 ? 0 : rival.Reaction > 0 ? Mathf.Sin(elapsed * 28 + i) * 20 + hit * 12 :
                 Mathf.Clamp((rival.TargetLane - rival.Lane) * -4f, -10f, 10f);
             if (rival.KickSlideTime > 0 && rival.Down==0 && !TrackCrashPhysics) roll = RashRaceState.KickSlideRoll(rival);
-            bool rivalFalling = rival.Down > 0 && rival.RecoveryState!=RashRaceState.RecoveryMode.None;
+            bool rivalFalling = rival.Down > 0 && rival.RecoveryState!=RashRaceState.Recovery.Riding;
             // Height takes the higher of ramp jump and crest, so the two never add.
             opponents[i].position = (rivalFalling ? RoadPoint(rival.FootPosition.y, rival.FootPosition.x) : RoadPoint(d, rival.Lane)) +
                 Vector3.up * Mathf.Max(RashRoadActors.JumpHeight(rivalJump[i], rivalRamp[i]), rivalCrests[i].Height);
@@ -451,7 +454,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
             originalArt.SetBikeLean(opponents[i], rival.Down > 0 || rival.Reaction > 0 ? 0 :
                 RashCourse.IsSwitchback ? Mathf.Clamp(curveLean + (rival.TargetLane - rival.Lane) * .18f, -.95f, .95f) :
                 Mathf.Clamp((rival.TargetLane - rival.Lane) * .18f, -.65f, .65f));
-            originalArt.SetBikeWheelie(opponents[i], rival.Down > 0 || race.State == RashRaceState.Phase.Waiting ? 0f : rival.WheelieAmount);
+            originalArt.SetBikeWheelie(opponents[i], rival.Down > 0 || race.State == RashRaceState.Phase.Countdown ? 0f : rival.WheelieAmount);
             bool rivalStrike = rival.Down == 0 && (rival.AttackWindup > 0 || originalArt.WeaponSwinging(opponents[i]));
             originalArt.SetBikeWeapon(opponents[i], rivalStrike ? rival.Weapon : RashWeapon.None);
             rivalRecoveryVisuals[i].PresentRival(rival);
@@ -514,7 +517,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         if (rival.Falls > policeFallsSeen && sound)
         {
             sound.PlayAt(RashAudio.Effect.PoliceCrash1 + rival.Falls % 3, rival.Distance, rival.Lane);
-            sound.RiderVoice(false,voicedDistance:new Vector2(rival.Lane, rival.Distance));
+            sound.RiderVoice(false,origin:new Vector2(rival.Lane, rival.Distance));
         }
         // The count is synced even without sound, so later falls never replay missed crashes.
         policeFallsSeen = rival.Falls;

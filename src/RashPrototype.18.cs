@@ -9,7 +9,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
 	{
 		foreach (var obstacle in CollisionWindow(oldTravel))
 		{
-			if (obstacle.Effect != RashRoadObstacle.EffectKind.None)
+			if (obstacle.Effect != RashRoadObstacle.EffectKind.Solid)
 			{
 				// Short-circuit order matters: Touch runs only once the sweep already intersects.
 				// Player is index -1, rivals 0..n-1, police n.

@@ -82,6 +82,72 @@ if(simulationSpeedNotice>0)GUI.Label(new Rect(12,200,560,36),"SIMULATION: "+Rash
 }
 finally{GUI.EndGroup();}
 }
+/// <summary>
+/// Windscreen splats from the gnat swarms, drawn like the rock chips. A mark's position is a
+/// fraction of the view and its size a fraction of the view height. The sheet holds square splat
+/// variants side by side.
+/// </summary>
+void DrawBugMarks(float width,float height)
+{
+if(markCount<=0||!bugMarksSheet||!RashRemaster.Enabled||devFreeCamera||controls.SetupActive||
+((screen!=GameScreen.Racing&&screen!=GameScreen.FinishRollout)||Event.current.type!=EventType.Repaint))return;
+int variants=Mathf.Max(1,bugMarksSheet.width/Mathf.Max(1,bugMarksSheet.height));
+for(int i=0;i<Mathf.Min(markCount,bugMarks.Length);i++){var mark=bugMarks[i];float side=height*mark.size;
+GUI.DrawTextureWithTexCoords(new Rect(mark.position.x*width-side/2f,mark.position.y*height-side/2f,side,side),bugMarksSheet,new Rect((float)(mark.variant%variants)/variants,0f,1f/variants,1f));}
+}
+/// <summary>
+/// PERFORMANCE INFO (F10 or the developer page). The frame time is smoothed on repaints; engine
+/// frame timings are sampled twice a second and read as unavailable when none are reported.
+/// </summary>
+void DrawDevOverlay(float width,float height)
+{
+if(!RashDevTools.PerformanceInfo)return;
+if(Event.current.type==EventType.Repaint){
+devSmoothedFrame=devSmoothedFrame<=0?Time.unscaledDeltaTime:Mathf.Lerp(devSmoothedFrame,Time.unscaledDeltaTime,.1f);
+if(Time.unscaledTime>=devTimingAt){devTimingAt=Time.unscaledTime+.5f;FrameTimingManager.CaptureFrameTimings();
+if(FrameTimingManager.GetLatestTimings(1,devTimings)>0){var t=devTimings[0];devCpu=t.cpuFrameTime;devGpu=t.gpuFrameTime;devBusy=t.cpuMainThreadFrameTime;devWait=t.cpuMainThreadPresentWaitTime;}
+else devCpu=devGpu=devBusy=devWait=0;}
+}
+if(devText==null)devText=new GUIStyle(GUI.skin.label){fontSize=14,fontStyle=FontStyle.Bold,normal={textColor=Color.white}};
+string timing=devCpu>0?string.Format("CPU {0:0.0} MS  MAIN {1:0.0}  WAIT {2:0.0}  GPU {3}",devCpu,devBusy,devWait,devGpu>0?devGpu.ToString("0.0")+" MS":"N/A"):"FRAME TIMING: N/A";
+string text=string.Format("FPS {0:0}  FRAME {1:0.0} MS\n{2}\nSIMULATION {3}  3D VEHICLES {4}  3D SCENERY {5}\nF10 TO HIDE",devSmoothedFrame>0?1f/devSmoothedFrame:0,devSmoothedFrame*1000f,timing,RashDevTools.SimulationLabel,RashRoadster3D.Enabled?"ON":"OFF",RashBrazilScenery3D.Enabled?"ON":"OFF");
+Panel(new Rect(width-430,8,422,86),new Color(0,0,0,.6f));
+GUI.Label(new Rect(width-422,12,410,78),text,devText);
+}
+/// <summary>
+/// On the Isle of Man the hint names the place the rider is passing, from the route's location
+/// landmarks, and the miles left.
+/// </summary>
+void DrawIsleOfManHint()
+{
+if(!KickstandIsleOfMan.IsActive||screen!=GameScreen.Racing)return;
+GUI.Box(new Rect(12f,80f,540f,30f),"ISLE OF MAN  |  "+KickstandIsleOfMan.Location(travel)+"  |  "+Mathf.Max(0f,(RashCourse.FinishDistance-travel)/1609.344f).ToString("0.00")+" MI TO GO",new GUIStyle(GUI.skin.box){fontSize=15,alignment=TextAnchor.MiddleLeft,normal={textColor=new Color(1f,.9f,.65f)}});
+}
+/// <summary>
+/// Shown for 2.5 s after a camera change. C sets showChaseDistance, and the notice then names the
+/// close or far chase distance; otherwise it names the follow mode.
+/// </summary>
+void DrawCameraModeNotice()
+{
+if(cameraModeNotice<=0)return;
+if(Event.current.type==EventType.Repaint)cameraModeNotice=Mathf.Max(0,cameraModeNotice-Time.unscaledDeltaTime);
+string text=showChaseDistance?"CHASE CAMERA: "+(closeChaseCamera?"CLOSE":"FAR")+(roadCamera&&rider?" ("+Vector3.Distance(roadCamera.transform.position,rider.position).ToString("0.0")+" M)":""):"CHASE CAMERA: "+(StabilizedCamera?"STABILIZED":"CLASSIC");
+GUI.Label(new Rect(12,240,560,36),text,new GUIStyle(GUI.skin.label){fontSize=20,fontStyle=FontStyle.Bold,normal={textColor=Color.yellow}});
+}
+/// <summary>
+/// The "FELL OFF BRIDGE" game over: the view darkens from 0.8 s to 2.4 s into the fall while the
+/// banner fades in.
+/// </summary>
+void DrawFatalBridgeFall(float width,float height)
+{
+if(!fatalBridgeFall)return;
+float dark=Mathf.SmoothStep(0,1,Mathf.InverseLerp(.8f,2.4f,fatalBridgeAge));
+Panel(new Rect(0,0,width,height),new Color(0,0,0,.85f*dark));
+// A dark red band, opaque in the middle and clear at its edges, made once and freed by ClearFatalBridgeFall.
+if(!fatalBridgeBanner){fatalBridgeBanner=new Texture2D(1,16){wrapMode=TextureWrapMode.Clamp};for(int y=0;y<16;y++)fatalBridgeBanner.SetPixel(0,y,new Color(.45f,.02f,.02f,Mathf.Sin(Mathf.PI*(y+.5f)/16f)));fatalBridgeBanner.Apply();}
+var old=GUI.color;GUI.color=new Color(old.r,old.g,old.b,old.a*dark);GUI.DrawTexture(new Rect(0,height*.4f,width,height*.14f),fatalBridgeBanner);GUI.color=old;
+RetroText(new Rect(0,height*.4f,width,height*.14f),"FELL OFF BRIDGE",40,new Color(1f,.85f,.6f,dark));
+}
 void DrawInterface(float sw,float sh)
 {
 if(!ShowRaceHud)return;
@@ -150,8 +216,8 @@ if(menuGraphics==null)menuGraphics=new RashMenuGraphics();
 menuGraphics.SetPrompts(controls.Prompts);
 Texture2D menu;
 if(screen==GameScreen.Opening)menu=menuGraphics.Opening(OpeningHasContinue,openingIndex,openingMessage,titleIntro?titleIntro.CurrentFrame:null,!titleIntro||titleIntro.MenuReady);
-else if(screen==GameScreen.Menu&&exitPrompt.Visible)menu=menuGraphics.ExitConfirmation(exitPrompt.Yes);
-else if(screen==GameScreen.Menu)menu=menuGraphics.Main(tracks[trackIndex],level,cash,menuIndex,menuItems,-1f,playerProfile.name,true,campaign.WorldTourComplete);
+else if(screen==GameScreen.MainMenu&&exitPrompt.Visible)menu=menuGraphics.ExitConfirmation(exitPrompt.Yes);
+else if(screen==GameScreen.MainMenu)menu=menuGraphics.Main(tracks[trackIndex],level,cash,menuIndex,menuItems,-1f,playerProfile.name,true,campaign.WorldTourComplete);
 else if(screen==GameScreen.TrackSelect)menu=menuGraphics.Track(tracks,trackIndex,level,campaign,-1f);
 else if(screen==GameScreen.BikeShop)menu=menuGraphics.Shop(garage,shopMenu,playerProfile.name);
 else if(screen==GameScreen.Results)menu=menuGraphics.Results(race,tracks[raceTrackIndex],elapsed,campaign.AdviserGrudge,level,garage.LastReceipt);
@@ -212,6 +278,23 @@ if(ownsFrameRate){QualitySettings.vSyncCount=previousVSyncCount;Application.targ
 if(lowRes!=null){lowRes.Release();Destroy(lowRes);}
 if(rearView!=null){rearView.Release();Destroy(rearView);}
 if(rightRearView!=null){rightRearView.Release();Destroy(rightRearView);}
+}
+/// <summary>
+/// Ends a bridge fall and its presentation: the rider's drop pose and the banner texture.
+/// </summary>
+void ClearFatalBridgeFall()
+{
+fatalBridgeFall=false;fatalBridgeAge=0;fatalBridgeSide=0;
+if(recoveryVisual)recoveryVisual.SetBridgeFall(0,0);
+if(fatalBridgeBanner){Destroy(fatalBridgeBanner);fatalBridgeBanner=null;}
+}
+/// <summary>
+/// Gives back the time scale and fixed step that UpdateDevSimulationClock took over.
+/// </summary>
+void ReleaseDevSimulationClock()
+{
+if(!devClockCaptured)return;
+Time.timeScale=devClockOriginalScale;Time.fixedDeltaTime=devClockFixedStep;devClockCaptured=false;
 }
 void ResetBackgroundHelicopter()
 {

@@ -49,6 +49,43 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
     private readonly List<RashRoadObstacle> collisionNearby = new List<RashRoadObstacle>();
     private readonly HashSet<int> collisionCells = new HashSet<int>();
     private int collisionCount = -1;
+    /// <summary>
+    /// Obstacles near the rider, from a hash of 32 m cells along the course. Each obstacle sits in
+    /// every cell its reach (collision radius plus the .45 rider margin) touches. The hash is
+    /// rebuilt when the obstacle count changes; a course rebuild resets collisionCount. The window
+    /// runs from 40 m behind distance to max(40, speed * 2.1) m ahead of it, plus the step to
+    /// travel, and is reused while it spans the same cells.
+    /// </summary>
+    private List<RashRoadObstacle> CollisionWindow(float distance) {
+        const float Cell = 32f;
+        int CellOf(float d) => Mathf.FloorToInt(d / Cell);
+        if (collisionCount != obstacles.Count) {
+            collisionBuckets.Clear(); collisionCells.Clear();
+            foreach (var obstacle in obstacles) {
+                float reach = obstacle.CollisionRadius + .45f;
+                for (int c = CellOf(obstacle.Distance - reach); c <= CellOf(obstacle.Distance + reach); c++) {
+                    if (!collisionBuckets.TryGetValue(c, out var bucket)) collisionBuckets[c] = bucket = new List<RashRoadObstacle>();
+                    bucket.Add(obstacle);
+                }
+            }
+            collisionCount = obstacles.Count;
+        }
+        int first = CellOf(Mathf.Min(distance, travel) - 40f), last = CellOf(Mathf.Max(distance, travel) + Mathf.Max(40f, speed * 2.1f));
+        if (collisionCells.Count == last - first + 1 && collisionCells.Contains(first) && collisionCells.Contains(last)) return collisionNearby;
+        collisionCells.Clear(); collisionNearby.Clear();
+        for (int c = first; c <= last; c++) {
+            collisionCells.Add(c);
+            if (!collisionBuckets.TryGetValue(c, out var bucket)) continue;
+            // An obstacle spanning several cells is taken only from the first of them in the window.
+            foreach (var obstacle in bucket)
+                if (c == Mathf.Max(first, CellOf(obstacle.Distance - obstacle.CollisionRadius - .45f))) collisionNearby.Add(obstacle);
+        }
+        return collisionNearby;
+    }
+    /// <summary>
+    /// True while QueueCourseLoad's staged loader runs; RashScreenFade draws nothing then.
+    /// </summary>
+    public bool CourseLoading => courseLoading;
     private readonly FrameTiming[] devTimings = new FrameTiming[1];
     private readonly RashRaceState.Rival vehicleHud = new RashRaceState.Rival();
     private float travel = 18f;
