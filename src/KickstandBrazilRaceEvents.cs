@@ -175,7 +175,7 @@ public sealed class KickstandBrazilRaceEvents : MonoBehaviour
         }
         flag.vertices = fv; flag.uv = fu; flag.SetTriangles(ft, 0); flag.RecalculateBounds();
         meshes.Add(flag);
-        Material m = new Material(Resources.Load<Shader>("Remaster/KickstandBrand/EventFlag")) { mainTexture = RashMenuFlags.Get(0) };
+        Material m = new Material(Resources.Load<Shader>("Remaster/KickstandBrand/EventFlag")) { mainTexture = RashMenuFlags.Get(0, false) };
         materials.Add(m);
         GameObject o = new GameObject("Brazil country cloth", typeof(MeshFilter), typeof(MeshRenderer)) { layer = 26 };
         o.transform.SetParent(transform, false);

@@ -67,7 +67,7 @@ public sealed class KickstandIslePedestrians
     farms = JsonUtility.FromJson<Farms>(farm.text).farms;
     Resources.UnloadAsset(farm);
     foreach (var obstacle in obstacles)
-      if (obstacle.Effect == RashGrid.Effect.None)
+      if (obstacle.Effect == RashRoadObstacle.EffectKind.Solid)
       {
         var key = Key(obstacle.Distance, obstacle.Lane);
         List<RashRoadObstacle> list;

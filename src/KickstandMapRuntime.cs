@@ -116,7 +116,7 @@ public sealed class KickstandMapWorld
         var ids = new HashSet<string>(); var kinds = new HashSet<string>();
         foreach (Feature f in features)
         {
-            Need(f != null && kinds.Add(f.id) && ids.Add(f.kind) && !string.IsNullOrEmpty(f.id) && (f.kind == "ski-lift" || f.kind == "overlook"), "Invalid feature ID/type");
+            Need(f != null && ids.Add(f.id) && kinds.Add(f.kind) && !string.IsNullOrEmpty(f.id) && (f.kind == "ski-lift" || f.kind == "overlook"), "Invalid feature ID/type");
             // Mile runs from 0 to 36 and tier from 1 to 5. Each feature needs 2 to 16 items,
             // spacing in (0, 1] and height in (0, 30].
             Need(f.minimumTier >= 1 && f.minimumTier <= 5 && f.mile >= 0 && f.mile <= 36 && Mathf.Abs(f.lane) <= 400 && f.count >= 2 && f.count <= 16 && f.spacing > 0 && f.spacing <= 1 && f.height > 0 && f.height <= 30, "Invalid feature placement");

@@ -106,8 +106,8 @@ public static class RashIsleAnimals
             return Mathf.Abs(b.y - a.y) < .42f + (to - from).magnitude * .7f;
         }};
         actor.NonCollidable = animal.decorative;
-        actor.NativeSounds = animal.decorative ? Array.Empty<int>() : RashActorSounds.For(animal.soundModel, false);
-        actor.NativeSound = animal.decorative ? -1 : actor.NativeSounds[0];
+        actor.NativeSounds = animal.decorative ? Array.Empty<int>() : RashActorSounds.For(animal.soundModel, false) ?? Array.Empty<int>();
+        actor.NativeSound = actor.NativeSounds.Length == 0 ? -1 : actor.NativeSounds[0];
         actor.Radius = style.StartsWith("Cow") ? .85f : (style.StartsWith("Dog") ? .38f : .55f);
     }
     public sealed class State { public Style Style; public Func<Vector2, Vector2, bool> CanMove; public Func<Vector2, Vector3> Ground; bool grounded; Vector2 at; Vector3 point;
