@@ -119,7 +119,7 @@ public sealed class RashPlayerRecovery : MonoBehaviour
         if (explosion && phase != RashRaceState.Recovery.Exploding)
             explosion.Show(Vector3.zero, 0, false, true);
 
-        bool down = phase != RashRaceState.Recovery.Active;
+        bool down = phase != RashRaceState.Recovery.Riding;
         bool visible = body.gameObject.activeInHierarchy;
         // During Pickup the rider's art already holds the bike, so the separate wreck is hidden.
         bike.enabled = down && visible && phase != RashRaceState.Recovery.Pickup;
@@ -279,7 +279,7 @@ public sealed class RashPlayerRecovery : MonoBehaviour
         // The body only faces the camera while down. While riding, its rotation is left to other
         // code.
         if ((state != null ? state.PlayerRecovery : rivalState.RecoveryState) !=
-            RashRaceState.Recovery.Active)
+            RashRaceState.Recovery.Riding)
             body.transform.rotation = Quaternion.Euler(0, camera.transform.eulerAngles.y, 0);
         foreach (var spark in sparks)
             spark.transform.rotation = camera.transform.rotation;

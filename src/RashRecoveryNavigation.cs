@@ -131,6 +131,23 @@ public static partial class RashRecoveryNavigation
         }
         return p;
     }
+    /// <summary>
+    /// Slab test in the box's local frame: true when the segment a→b passes through the box's
+    /// interior. Touching or sliding along a face is no hit, matching Contains.
+    /// </summary>
+    public static bool Intersects(Vector2 a, Vector2 b, Box box)
+    {
+        Vector2 p = box.Local(a), d = box.Local(b) - p;
+        float enter = 0f, exit = 1f;
+        for (int axis = 0; axis < 2; axis++)
+        {
+            if (Mathf.Abs(d[axis]) < 0.000001f) { if (Mathf.Abs(p[axis]) >= box.half[axis]) return false; continue; }
+            float near = (-box.half[axis] - p[axis]) / d[axis], far = (box.half[axis] - p[axis]) / d[axis];
+            enter = Mathf.Max(enter, Mathf.Min(near, far));
+            exit = Mathf.Min(exit, Mathf.Max(near, far));
+        }
+        return enter < exit;
+    }
     public static bool SegmentClear(Vector2 a, Vector2 b, List<Box> boxes)
     {
         foreach (Box box in boxes) if (Intersects(a, b, box)) return false;

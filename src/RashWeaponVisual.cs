@@ -27,8 +27,8 @@ public sealed class RashWeaponVisual : MonoBehaviour
     {
         weapon = value;
         // The lines are built once, on the first armed weapon. Later calls reuse them, and setting
-        // Unarmed alone never creates them.
-        if (!line && value != RashWeapon.Unarmed)
+        // None alone never creates them.
+        if (!line && value != RashWeapon.None)
         {
             riderAnimation = GetComponent<RashRiderAnimation>();
             material = new Material(Shader.Find("Sprites/Default"));
@@ -38,7 +38,7 @@ public sealed class RashWeaponVisual : MonoBehaviour
             line = CreateLine("Held weapon", .075f, 10);
             outline.startColor = outline.endColor = Color.black;
         }
-        if (value == RashWeapon.Unarmed) Swinging = false;
+        if (value == RashWeapon.None) Swinging = false;
         Draw();
     }
 
@@ -73,8 +73,8 @@ public sealed class RashWeaponVisual : MonoBehaviour
     private void Draw()
     {
         if (!line) return;
-        line.enabled = outline.enabled = weapon != RashWeapon.Unarmed && Swinging && !UsesNativeWeapon;
-        if (!Swinging || weapon == RashWeapon.Unarmed) return;
+        line.enabled = outline.enabled = weapon != RashWeapon.None && Swinging && !UsesNativeWeapon;
+        if (!Swinging || weapon == RashWeapon.None) return;
         float facing = left ? -1f : 1f;
         float angle = 50f;
         if (Swinging)

@@ -94,6 +94,15 @@ public sealed class RiderAssets
         internal readonly float[] TireRadii = new float[2];
     }
 
+    /// <summary>
+    /// The ragdoll's bones in rig order: arms at 3 (left) and 9 (right), legs at 6 (left) and 12
+    /// (right), each with its lower segment at +1 and its hand or boot at +2.
+    /// </summary>
+    internal enum Part
+    {
+        Pelvis, Chest, Head, UpperArmLeft, ForearmLeft, HandLeft, ThighLeft, KneeLeft, BootLeft,
+        UpperArmRight, ForearmRight, HandRight, ThighRight, KneeRight, BootRight
+    }
     internal const string Directory = "PurchasedRider/";
     internal readonly RiderAssets.Manifest Data;
     internal readonly RiderRagdoll.Rig Skeleton;

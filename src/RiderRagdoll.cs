@@ -96,6 +96,169 @@ internal sealed class RiderRagdoll
     private readonly MaterialPropertyBlock trackLighting = new MaterialPropertyBlock();
     private readonly List<Vector3>[] bootSoles;
     private readonly Vector3 neckPivot;
+
+    /// <summary>
+    /// Turns the view's rider into a ragdoll in the view's crash pose. A prepared rig is taken from
+    /// pool and handed back by Destroy; without one the rig is built here. Chain flights (long,
+    /// fast throws) get continuous collision. fallingPose, in world space, carries on an earlier
+    /// fall instead of starting from the bike.
+    /// </summary>
+    internal RiderRagdoll(RiderAssets assets, RiderView view, Vector3 velocity, Vector3 shoulderImpulse,
+        Vector3 angularVelocity, Collider[] vehicleContact, float scale, bool chain, Pose[] fallingPose = null,
+        RiderCrashPool pool = null)
+    {
+        using RashPerformanceAudit.Scope audit = RashPerformanceAudit.Measure(RashPerformanceAudit.Area.RagdollSetup);
+        this.pool = pool;
+        prepared = pool?.Take();
+        root = prepared != null ? prepared.Root : new GameObject("Crash rider");
+        // The rig stands where the view stands, so its local space is the view's bike space.
+        root.transform.SetPositionAndRotation(view.Root.position, view.Root.rotation);
+        root.transform.localScale = Vector3.one * scale;
+        Bone[] bones = assets.Skeleton.bones;
+        int count = bones.Length;
+        meshes = new List<Mesh>();
+        bodies = new Rigidbody[count];
+        colliders = new Collider[count];
+        seated = new Pose[count];
+        directions = new Vector3[count];
+        lengths = new float[count];
+        recoveryTangents = assets.RecoveryTangents;
+        neckPivot = view.CrashPoint((int)RiderAssets.Part.Head, assets.Skeleton.neckPivot);
+        float rigMass = 0f;
+        foreach (Bone bone in bones) rigMass += bone.mass;
+        for (int i = 0; i < count; i++)
+        {
+            Bone bone = bones[i];
+            // Each body has its origin at its bone's head and its local y along the bone.
+            Vector3 head = view.CrashPoint(i, bone.head), tail = view.CrashPoint(i, bone.tail);
+            Vector3 rest = (bone.tail - bone.head).normalized;
+            Vector3 across = Vector3.Cross(rest, Mathf.Abs(rest.x) < 0.9f ? Vector3.right : Vector3.forward).normalized;
+            lengths[i] = Vector3.Distance(head, tail);
+            directions[i] = lengths[i] > 1e-5f ? (tail - head) / lengths[i] : Vector3.up;
+            Vector3 facing = Vector3.ProjectOnPlane(view.CrashPoint(i, bone.head + across * 0.05f) - head, directions[i]);
+            seated[i] = new Pose(head, Quaternion.LookRotation(facing, directions[i]));
+            Rigidbody body = prepared != null ? prepared.Bodies[i] : new GameObject(bone.name).AddComponent<Rigidbody>();
+            CapsuleCollider capsule = prepared != null ? prepared.Capsules[i] : body.gameObject.AddComponent<CapsuleCollider>();
+            body.transform.SetParent(root.transform, false);
+            body.transform.SetLocalPositionAndRotation(seated[i].position, seated[i].rotation);
+            // The rider's mass is shared out in the rig's proportions. A reused rig is reset from
+            // the last crash's kinematic, settled state.
+            body.mass = rigMass > 0f ? RiderMassKg * bone.mass / rigMass : 1f;
+            body.isKinematic = false;
+            body.linearDamping = 0f;
+            body.angularDamping = 0.05f;
+            body.interpolation = RigidbodyInterpolation.Interpolate;
+            body.collisionDetectionMode = chain ? CollisionDetectionMode.ContinuousDynamic : CollisionDetectionMode.Continuous;
+            capsule.direction = 1;
+            capsule.radius = bone.radius;
+            capsule.height = lengths[i] + 2f * bone.radius;
+            capsule.center = new Vector3(0f, lengths[i] * 0.5f, 0f);
+            capsule.enabled = true;
+            bodies[i] = body;
+            colliders[i] = capsule;
+        }
+        for (int i = 0; i < count; i++)
+            if (bones[i].parent >= 0) Connect(i, bones[i], Vector3.Angle(directions[bones[i].parent], directions[i]));
+
+        // The skinned meshes start from the view's crash vertices, bound to the seated bodies.
+        Matrix4x4[] bind = new Matrix4x4[count];
+        Transform[] skeleton = new Transform[count];
+        for (int i = 0; i < count; i++)
+        {
+            bind[i] = Matrix4x4.TRS(seated[i].position, seated[i].rotation, Vector3.one).inverse;
+            skeleton[i] = bodies[i].transform;
+        }
+        for (int m = 0; m < assets.Models.Count; m++)
+        {
+            RiderAssets.Geometry geometry = assets.Models[m];
+            if (geometry.Weights == null) continue;
+            SkinnedMeshRenderer skin = prepared?.Skins[m];
+            if (!skin)
+            {
+                GameObject part = new GameObject(geometry.Info.name);
+                part.transform.SetParent(root.transform, false);
+                skin = part.AddComponent<SkinnedMeshRenderer>();
+                skin.sharedMesh = UnityEngine.Object.Instantiate(geometry.Mesh);
+                meshes.Add(skin.sharedMesh);
+            }
+            Mesh mesh = skin.sharedMesh;
+            Vector3[] points = view.CrashVertices(m);
+            mesh.vertices = points;
+            mesh.boneWeights = geometry.Weights;
+            mesh.bindposes = bind;
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            skin.bones = skeleton;
+            skin.rootBone = bodies[(int)RiderAssets.Part.Pelvis].transform;
+            skin.sharedMaterials = view.RiderMaterials(m);
+            view.CopyPaint(m, skin);
+            skin.enabled = true;
+            trackRenderers.Add(skin);
+            if (geometry.Info.name != "UDC rider mesh") continue;
+            recoveryTangents.Apply(mesh, points);
+            bodySkin = skin;
+            bodyWeights = geometry.Weights;
+        }
+
+        Vector3[] seatedPoints = bodySkin.sharedMesh.vertices;
+        bootSoles = new List<Vector3>[count];
+        foreach (int boot in new[] { (int)RiderAssets.Part.BootLeft, (int)RiderAssets.Part.BootRight })
+        {
+            // Boot vertices in the boot body's own frame, as RiderMount keeps its soles.
+            bootSoles[boot] = new List<Vector3>();
+            Quaternion inverse = Quaternion.Inverse(seated[boot].rotation);
+            for (int v = 0; v < seatedPoints.Length; v++)
+                if (bodyWeights[v].boneIndex0 == boot && bodyWeights[v].weight0 > 0.95f)
+                    bootSoles[boot].Add(inverse * (seatedPoints[v] - seated[boot].position));
+        }
+        // The back frame runs up from the lower back to between the shoulder blades.
+        Vector3 behind = Vector3.back * 0.1f;
+        backAnchors = new[]
+        {
+            BackVertex(seatedPoints, seated[(int)RiderAssets.Part.UpperArmLeft].position + behind),
+            BackVertex(seatedPoints, seated[(int)RiderAssets.Part.UpperArmRight].position + behind),
+            BackVertex(seatedPoints, seated[(int)RiderAssets.Part.Pelvis].position + behind)
+        };
+        restedBack = BackPose(seatedPoints);
+        if (RashCombat.UsesBeltHolder(view.CarriedWeapon))
+        {
+            // The belt club stays on the rider, stowed as the view wears it and carried by the
+            // pelvis.
+            GameObject prop = new GameObject("Carried belt club");
+            prop.transform.SetParent(root.transform, false);
+            RiderBeltClub club = new RiderBeltClub(assets, prop.transform);
+            club.Equip(view.CarriedWeapon);
+            view.PlaceStowedClub(club);
+            trackRenderers.AddRange(prop.GetComponentsInChildren<Renderer>());
+            carriedProp = prop.transform;
+            carriedBone = (int)RiderAssets.Part.Pelvis;
+            RestoreCarriedProp();
+        }
+
+        if (fallingPose != null)
+            for (int i = 0; i < count; i++) bodies[i].transform.SetPositionAndRotation(fallingPose[i].position, fallingPose[i].rotation);
+        if (vehicleContact != null) ClearVehicle(colliders, vehicleContact, 0.5f * scale);
+        root.SetActive(true);
+        foreach (Rigidbody body in bodies)
+        {
+            body.linearVelocity = velocity;
+            body.angularVelocity = angularVelocity;
+        }
+        // The shoulder push lands across the top of the chest, so it turns the body as it throws it.
+        Vector3 shoulders = (bodies[(int)RiderAssets.Part.UpperArmLeft].position + bodies[(int)RiderAssets.Part.UpperArmRight].position) * 0.5f;
+        bodies[(int)RiderAssets.Part.Chest].AddForceAtPosition(shoulderImpulse, shoulders, ForceMode.VelocityChange);
+    }
+
+    /// <summary>
+    /// How far the boot's lowest sole point lies along roadNormal from the boot's joint, with the
+    /// boot turned to bootRotation. Zero without sole points.
+    /// </summary>
+    internal float SoleOffset(int bootBone, Quaternion bootRotation, Vector3 roadNormal)
+    {
+        float lowest = float.PositiveInfinity;
+        foreach (Vector3 point in bootSoles[bootBone]) lowest = Mathf.Min(lowest, Vector3.Dot(roadNormal, bootRotation * point));
+        return lowest < float.PositiveInfinity ? lowest : 0f;
+    }
     /// <summary>
     /// Rigidbody position. PosedPelvis below reads the transform instead, which reflects poses set
     /// directly.

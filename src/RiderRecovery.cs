@@ -275,7 +275,7 @@ internal sealed class RiderRecovery
     internal void SampleTrackFoot(RashRaceState.Recovery recovery, float time, float distance, Vector3 origin, Quaternion heading, float scale, Color shade, bool manualFacing = false, float riseSampleInterval = 0f)
     {
         using var profile = RashPerformanceAudit.Measure(recovery == RashRaceState.Recovery.Running
-            ? RashPerformanceAudit.Area.RunningAnimation : RashPerformanceAudit.Area.RecoveryAnimation);
+            ? RashPerformanceAudit.Area.RecoveryJog : RashPerformanceAudit.Area.RecoveryOnFoot);
         switch (recovery)
         {
             case RashRaceState.Recovery.Dazed when trackGetUp != null:

@@ -62,6 +62,192 @@ internal sealed class RiderView
     readonly MaterialPropertyBlock suspension;
     readonly MaterialPropertyBlock paint;
 
+    /// <summary>
+    /// Builds the rider from the shared models, seated on bike model bikeModel. mounted fits the
+    /// body to the saddle through a RiderMount; preview marks the player's own race bike, the only
+    /// one with a real headlamp beam; fleet draws bikes 0-15 with their 3D fleet bike in place of
+    /// the legacy chassis; playerSuit marks the player's own views (attack suit, damaged bike).
+    /// </summary>
+    internal RiderView(RiderAssets assets, string name, bool mounted, bool preview, int bikeModel,
+        bool fleet, bool playerSuit = false)
+    {
+        this.assets = assets;
+        this.playerSuit = playerSuit;
+        BikeModel = bikeModel;
+        Root = new GameObject(name).transform;
+        var visual = assets.Visual(bikeModel);
+        fit = visual.Fit;
+        if (fleet && bikeModel >= 0)
+        {
+            Fleet = new GameObject(name + " fleet bike").AddComponent<FleetBike>();
+            Fleet.Init(assets, bikeModel, Root, playerSuit);
+        }
+        var body = assets.SeatedBody(bikeModel);
+        if (mounted)
+            mount = new RiderMount(assets.Skeleton, body, fit);
+        paint = new MaterialPropertyBlock();
+        suspension = new MaterialPropertyBlock();
+        tireRadii = (float[])visual.TireRadii.Clone();
+        tireProfiles = visual.TireProfiles;
+        wheelSpeed = new float[2];
+        grounded = new bool[2];
+        steerPivot = fit.steeringPivot;
+        steerAxis = fit.steeringAxis;
+        // The moving groups of the legacy chassis. Each sits where its parts turn, so parts under
+        // it are offset back by that point and keep their bike-space mesh coordinates.
+        steeringAssembly = Group("Steering assembly", Root, Vector3.zero);
+        frontSlider = Group("Front slider", steeringAssembly, Vector3.zero);
+        swingarm = Group("Swingarm", Root, rearPivot);
+        wheels = new[] { Group("Front wheel", frontSlider, fit.wheels[0]),
+                         Group("Rear wheel", swingarm, fit.wheels[1] - rearPivot) };
+        parts = new List<Part>();
+        animated = new List<Part>();
+        riderShell = new List<Renderer>();
+        lampParts = new List<Renderer>();
+        frontSuspensionMeshes = new List<Renderer>();
+        stowedWeapons = new Dictionary<RashWeapon, List<Part>>();
+        indexedParts = new Part[assets.Models.Count];
+        for (int m = 0; m < assets.Models.Count; m++)
+        {
+            var geometry = assets.Models[m];
+            var info = geometry.Info;
+            bool weaponInHand = info.name == "Test weapon 0";
+            bool rider = info.animated || weaponInHand || !string.IsNullOrEmpty(info.stowedWeapon);
+            // The fleet bike replaces every part of the legacy chassis, chain included.
+            if (!rider && Fleet)
+                continue;
+            if (info.name == "UDC rider mesh")
+                geometry = body;
+            Transform parent = Root;
+            Vector3 origin = Vector3.zero;
+            if (!rider)
+            {
+                if (info.wheel == "Front" || info.wheel == "Rear")
+                {
+                    int wheel = info.wheel == "Front" ? 0 : 1;
+                    parent = wheels[wheel]; origin = fit.wheels[wheel];
+                }
+                else if (info.mount == "Countershaft")
+                {
+                    countershaft ??= Group("Countershaft", Root, fit.countershaft);
+                    parent = countershaft; origin = fit.countershaft;
+                }
+                else if (info.mount == "Swingarm" || MovesWithSwingarm(info.name))
+                {
+                    parent = swingarm; origin = rearPivot;
+                }
+                else if (info.mount == "FrontSlider")
+                    parent = frontSlider;
+                else if (info.mount == "Steering" || MovesWithFrontAxle(info.name))
+                    parent = steeringAssembly;
+            }
+            var node = new GameObject(info.name, typeof(MeshFilter), typeof(MeshRenderer));
+            node.transform.SetParent(parent, false);
+            node.transform.localPosition = -origin;
+            var part = new Part { Geometry = geometry, Renderer = node.GetComponent<MeshRenderer>(), IsBike = !rider };
+            if (info.animated)
+            {
+                // Animated parts get their own mesh copy, written every sample.
+                part.Mesh = Object.Instantiate(geometry.Mesh);
+                part.Mesh.MarkDynamic();
+                part.Points = (Vector3[])geometry.Rest.Clone();
+                animated.Add(part);
+                if (!weaponInHand)
+                    riderShell.Add(part.Renderer);
+            }
+            else if (!string.IsNullOrEmpty(info.stowedWeapon))
+            {
+                // Stowed weapons load their mesh when first shown, and sit where the mount moved
+                // the seat.
+                part.Renderer.enabled = false;
+                node.transform.localPosition = StowedSeatOffset;
+                if (System.Enum.TryParse(info.stowedWeapon, true, out RashWeapon weapon))
+                {
+                    if (!stowedWeapons.TryGetValue(weapon, out var list))
+                        stowedWeapons.Add(weapon, list = new List<Part>());
+                    list.Add(part);
+                }
+            }
+            else if (info.mount == "DriveChain" && info.chainLinks != null && info.chainLinks.Length > 0)
+            {
+                driveChain = new RiderDriveChain(geometry, fit);
+                part.Mesh = driveChain.Mesh;
+            }
+            else
+                part.Mesh = geometry.Mesh;
+            node.GetComponent<MeshFilter>().sharedMesh = part.Mesh;
+            if (info.name == "UDC rider mesh")
+                bodyPart = part;
+            // The held weapon's own mesh is never drawn; the belt club stands in for it.
+            if (weaponInHand)
+                (animatedWeapon = part.Renderer).enabled = false;
+            if (part.IsBike && geometry.HasLamp)
+                lampParts.Add(part.Renderer);
+            if (part.IsBike && MovesWithFrontAxle(info.name))
+                frontSuspensionMeshes.Add(part.Renderer);
+            if (part.IsBike && (info.name == "Second bike - cleaned Meshy chassis" ||
+                                info.name.EndsWith(" Body", System.StringComparison.Ordinal)))
+                rearBody = part.Renderer;
+            indexedParts[m] = part;
+            parts.Add(part);
+        }
+        // The skinned mounted body serves the rest clip at time 0; its bones are set by the mount.
+        if (mount != null && assets.MountedRestClip != null)
+        {
+            var skin = new GameObject("Mounted rider skin");
+            skin.transform.SetParent(Root, false);
+            mountedSkin = skin.AddComponent<SkinnedMeshRenderer>();
+            mountedSkin.sharedMesh = body.Mesh;
+            ridingBones = new Transform[assets.Skeleton.bones.Length];
+            for (int b = 0; b < ridingBones.Length; b++)
+                ridingBones[b] = Group(assets.Skeleton.bones[b].name, skin.transform, Vector3.zero);
+            mountedSkin.bones = ridingBones;
+            mountedSkin.rootBone = skin.transform;
+            mountedSkin.enabled = false;
+        }
+        if (assets.HeadlampLens && !Fleet)
+        {
+            var lens = new GameObject("Headlamp lens", typeof(MeshFilter), typeof(MeshRenderer));
+            lens.transform.SetParent(Root, false);
+            lens.GetComponent<MeshFilter>().sharedMesh = assets.HeadlampLens;
+            var glass = lens.GetComponent<MeshRenderer>();
+            glass.sharedMaterial = assets.HeadlampGlass;
+            lampParts.Add(glass);
+        }
+        // The tail glow is a quad facing back over the tail lamp, sized to it.
+        var tail = new GameObject("Tail glow", typeof(MeshFilter), typeof(MeshRenderer));
+        tail.transform.SetParent(Root, false);
+        tail.transform.SetLocalPositionAndRotation(visual.TailPosition, Quaternion.identity);
+        tail.transform.localScale = new Vector3(visual.TailSize.x, visual.TailSize.y, 1f);
+        tail.GetComponent<MeshFilter>().sharedMesh = Resources.GetBuiltinResource<Mesh>("Quad.fbx");
+        tailGlow = tail.GetComponent<MeshRenderer>();
+        tailGlow.sharedMaterial = assets.TailGlow;
+        tailGlow.enabled = false;
+        if (preview)
+        {
+            var lamp = new GameObject("Headlamp beam");
+            lamp.transform.SetParent(Root, false);
+            lamp.transform.SetLocalPositionAndRotation(visual.HeadlampPosition, Quaternion.Euler(6f, 0f, 0f));
+            beam = lamp.AddComponent<Light>();
+            beam.type = LightType.Spot;
+            beam.spotAngle = 55f;
+            beam.range = RiderAssets.WorldUnitsPerMetre * 30f;
+            beam.shadows = LightShadows.None;
+            beam.enabled = false;
+        }
+        if (bikeModel == RiderAssets.PatrolBike)
+            patrolLights = new PatrolBikeLights(Root, assets.PatrolClip, assets.PatrolLens);
+        riderVisible = true;
+    }
+
+    static Transform Group(string name, Transform parent, Vector3 position)
+    {
+        var group = new GameObject(name).transform;
+        group.SetParent(parent, false);
+        group.localPosition = position;
+        return group;
+    }
+
     internal void RideControls(float steer, float front, float rear)
     {
         if (!Fleet)
