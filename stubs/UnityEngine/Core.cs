@@ -448,7 +448,15 @@ namespace UnityEngine
         public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
         public static Object[] LoadAll(string path, Type type) => Candidates(Path.Combine(Root, path), "*", type).ToArray();
         public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest { loaded = Load<T>(path) };
-        public static T GetBuiltinResource<T>(string path) where T : Object => (T)(Object)Font.LoadTtf(path);
+        // The engine's built-in assets that the game asks for: its font, and its primitive meshes by file name ("Quad.fbx").
+        public static T GetBuiltinResource<T>(string path) where T : Object
+        {
+            if (typeof(T) != typeof(Mesh)) return (T)(Object)Font.LoadTtf(path);
+            var primitive = GameObject.CreatePrimitive(Enum.Parse<PrimitiveType>(Path.GetFileNameWithoutExtension(path)));
+            var mesh = primitive.GetComponent<MeshFilter>().sharedMesh;
+            primitive.DestroyNow();
+            return (T)(Object)mesh;
+        }
         public static void UnloadAsset(Object assetToUnload) { foreach (var k in cache.Where(p => ReferenceEquals(p.Value, assetToUnload)).Select(p => p.Key).ToList()) cache.Remove(k); }
         public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
