@@ -255,6 +255,7 @@ public sealed class RashAudio : MonoBehaviour
         intro = Source("Original music intro", 0.6f);
         loop = Source("Original music loop", 0.6f);
         loop.loop = true;
+        introGain = intro.gameObject.AddComponent<RashMusicGain>(); loopGain = loop.gameObject.AddComponent<RashMusicGain>();
         RashAudioSettings.Load();
         skid = Source("Original tire skid", 0.3f);
         skid.loop = true;

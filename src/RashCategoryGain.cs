@@ -11,6 +11,8 @@ public sealed class RashCategoryGain : MonoBehaviour
     /// </summary>
     private static readonly Dictionary<(string, int, int), float> gains = new Dictionary<(string, int, int), float>();
     private static Level[] levels;
+    // The groups as RashAudioSettings.Gain reads them.
+    public const int Music = 0, Effects = 1, Engines = 2;
     public int Group = 1;
     private AudioSource source;
     private float current = 1;

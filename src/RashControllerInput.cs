@@ -56,7 +56,7 @@ public sealed class RashControllerInput
         if (!westPressed && !eastPressed) return default((int, RashStrike));
         // Vertical above 0.5 is high and below -0.5 is low. West gives -1, east 1, and west wins
         // if both are pressed.
-        RashStrike attack = vertical > 0.5f ? RashStrike.High : (vertical < -0.5f ? RashStrike.Low : RashStrike.Mid);
+        RashStrike attack = vertical > 0.5f ? RashStrike.Backhand : (vertical < -0.5f ? RashStrike.Kick : RashStrike.Punch);
         return (westPressed ? -1 : 1, attack);
     }
     public bool KickPressed { get { return ModernLayout && kick; } }

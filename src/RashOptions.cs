@@ -35,7 +35,7 @@ public sealed class RashOptions
     /// </summary>
     public static readonly string[] Items = {
         "SET NAME", "SET SOUND", "CONTROLLER SET UP", "STATS", "CHEATS", "NEW GAME",
-        "VIBRATION", "DEVELOPER", "GRAPHICS", "BACK"
+        "VIBRATION", "DEVELOPER", "GRAPHICS", "SAVE GAME", "LOAD GAME", "BACK"
     };
     public static readonly string[] Colors = {
         "ORIGINAL", "RED", "BLUE", "YELLOW", "PURPLE", "WHITE", "BLACK",
@@ -59,7 +59,8 @@ public sealed class RashOptions
         "AI COMBAT: "+(RashRaceState.AiCombatIntensity<=0f?"OFF":
             RashRaceState.AiCombatIntensity<1f?"LOW":
             RashRaceState.AiCombatIntensity>1f?"HIGH":"NORMAL"),
-        "RETURN TO CAMPAIGN", "SPAWN POLICE", "BACK"
+        "RETURN TO CAMPAIGN", "SPAWN POLICE", "BRAZIL SCENERY TEST", "CURVE RADIUS LAB", "SWITCHBACK TEST",
+        "POST-RACE DIALOGUE", "CUTSCENES", "BACK"
     };
     public string[] WeatherChoices => new string[]{
         "GERMANY: "+KickstandAlpineWeather.Label,
@@ -105,7 +106,7 @@ public sealed class RashOptions
         if (Page == View.Developer)
         {
             if (back) { Page = View.Root; return null; }
-            // Horizontal input switches between two columns of six: indices below 6 jump forward
+            // Horizontal input switches between the first two columns of six: indices below 6 jump forward
             // 6, clamped to the last entry, and the rest jump back 6 (5 -> 11, 11 -> 5). Vertical
             // input wraps through the list and is ignored whenever h is nonzero.
             DevCursor = h != 0 ? (DevCursor < 6 ? Math.Min(DevCursor + 6, DeveloperChoices.Length - 1) : DevCursor - 6) : ((DevCursor + v + DeveloperChoices.Length) % DeveloperChoices.Length);
@@ -124,7 +125,12 @@ public sealed class RashOptions
     case 8: RashRaceState.AiCombatIntensity=RashRaceState.AiCombatIntensity>=1.5f?0f:RashRaceState.AiCombatIntensity+.5f;break;
                     case 9: return "devBrazilReturn";
                     case 10: PoliceCursor=0;Page=View.PoliceSpawn; break;
-                    case 11: Page = View.Root; break;
+                    case 11: return "devBrazilTest";
+                    case 12: return "devCurveLab";
+                    case 13: return "devSwitchbackTest";
+                    case 14: Page = View.PostRace; break;
+                    case 15: Page = View.CutScenes; break;
+                    case 16: Page = View.Root; break;
                 }
             return null;
         }
@@ -280,7 +286,7 @@ public sealed class RashOptions
             return null;
         }
         if (back) return "exit";
-        // Any horizontal press jumps half the list, which is +5 either way on ten items (2 -> 7).
+        // Any horizontal press jumps half the list, which is +6 either way on twelve items (2 -> 8).
         Cursor = (Cursor + v + (h != 0 ? Items.Length / 2 : 0) + Items.Length) % Items.Length;
         if (!select) return null;
         Message = "";
@@ -295,7 +301,9 @@ public sealed class RashOptions
             case 6: profile.vibrationDisabled = !profile.vibrationDisabled; Message = "VIBRATION: " + (profile.vibrationDisabled ? "OFF" : "ON"); return "profile"; /* vibration */
             case 7: Page = View.Developer; break;
             case 8: Page = View.Graphics; break;
-            case 9: return "exit";
+            case 9: return "save";
+            case 10: Page = View.Load; LoadYes = false; break;
+            case 11: return "exit";
         }
         return null;
     }

@@ -62,7 +62,7 @@ public sealed class RashRivalEngineVoices : MonoBehaviour
         for (int i = 0; i < VoiceLimit; i++)
         {
             var g = new GameObject("Nearby rival engine " + i); g.transform.SetParent(transform, false);
-            g.AddComponent<RashCategoryGain>().Group = RashMixer.Engines;
+            g.AddComponent<RashCategoryGain>().Group = RashCategoryGain.Engines;
             var source = g.AddComponent<AudioSource>(); source.clip = clip; source.loop = true; source.playOnAwake = false;
             // The sources are 2D, so pan, Doppler and distance filtering are all computed here by
             // hand.
@@ -143,7 +143,7 @@ public sealed class RashRivalEngineVoices : MonoBehaviour
                         voice.source.clip = loop;
                     }
                 }
-                var typed = race.State == RashRaceState.Mode.Countdown
+                var typed = race.State == RashRaceState.Phase.Countdown
                     ? CountdownRpm(Time.unscaledTime, rider)
                     : EngineRpm(riders[rider].Speed, RashCurveLab.Active ? top : RashCampaignRules.Top(riders[rider].NativePerformanceClass, false));
                 wantedPitch = (bank
