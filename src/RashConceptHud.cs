@@ -15,7 +15,8 @@ public static class RashConceptHud
         if (frame) return;
         frame = Resources.Load<Texture2D>("Remaster/KickstandHud/frame");
         Texture2D sharp = Resources.Load<Texture2D>("Remaster/WreckHud/font");
-        if (!frame || !sharp) return;
+        // Without the glyph sheet frame is cleared too, so Draw skips the HUD instead of baking with no materials.
+        if (!frame || !sharp) { frame = null; return; }
 
         // Half-resolution, mipmapped copy of the glyph sheet so small glyphs do not shimmer.
         softFont = new RenderTexture(sharp.width / 2, sharp.height / 2, 0, RenderTextureFormat.ARGB32);
