@@ -21,7 +21,7 @@ public partial class RashPrototype
     {
         // This is normalised motion. A road speed of 3.5 or a wheelie of 0.35 counts as fully
         // moving, and during the intro the bike always reads as stopped.
-        float speed = race.State == RashRaceState.Phase.Intro ? 0f : Mathf.Max(roadSpeed / 3.5f,
+        float speed = race.State == RashRaceState.Phase.Countdown ? 0f : Mathf.Max(roadSpeed / 3.5f,
             wheelie / 0.35f);
         // ground is 1 at a standstill and 0 once moving or in the air. A road speed of 1.75 gives
         // 0.5.
@@ -40,7 +40,7 @@ public partial class RashPrototype
         // nose; braking does the reverse.
         float pitch = view.RidePitch(roadSpeed, wheelie,
             actor == rider ? trackBrake : trackPack[actor].BrakeLamp,
-            paused || race.State == RashRaceState.Phase.Intro
+            paused || race.State == RashRaceState.Phase.Countdown
                 ? 0f : Time.deltaTime);
         if (actor == rider)
         {
@@ -594,7 +594,7 @@ public partial class RashPrototype
         {
             // An off-screen rider is still drawn while recovering if his bike
             // or his falling body is in view.
-            visible = state != null && state.RecoveryState != RashRaceState.Recovery.None &&
+            visible = state != null && state.RecoveryState != RashRaceState.Recovery.Riding &&
                       (TrackBikeInView(RoadPoint(state.BikePosition.y, state.BikePosition.x)) ||
                        (pack != null && pack.Fall.Dynamic &&
                         TrackBikeInView(pack.Rig.Position)));
@@ -644,7 +644,7 @@ public partial class RashPrototype
             pack.FallenBike.forceRenderingOff = visible | submerged;
         }
         bool recovering = visible && state != null &&
-                          state.RecoveryState != RashRaceState.Recovery.None;
+                          state.RecoveryState != RashRaceState.Recovery.Riding;
         if (pack.Rig != null)
         {
             pack.Rig.ShowTrackPose(recovering);
@@ -741,7 +741,7 @@ public partial class RashPrototype
             Vector2 grade = state != null ? new Vector2(state.Lane, state.Distance)
                 : TrackCourseCoordinates(actor.position, new Vector2(lateral, travel));
             Quaternion leanHeading = actor.rotation;
-            if (state != null && race.State != RashRaceState.Phase.Intro)
+            if (state != null && race.State != RashRaceState.Phase.Countdown)
             {
                 Vector3 authored = leanHeading.eulerAngles;
                 leanHeading = pack.Steering.Step(grade, authored.y,
@@ -769,7 +769,7 @@ public partial class RashPrototype
         }
         // During the intro the brake lamp is lit fully; police lights run only within 48 units of
         // the camera.
-        pack.View.Lamps(!recovering, race.State == RashRaceState.Phase.Intro ? 1f : pack.BrakeLamp,
+        pack.View.Lamps(!recovering, race.State == RashRaceState.Phase.Countdown ? 1f : pack.BrakeLamp,
             bikeModel == 15 &&
                 (actor.position - roadCamera.transform.position).sqrMagnitude < 48f * 48f);
     }

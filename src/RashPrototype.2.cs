@@ -42,7 +42,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         engineVoice.UpdateSputter(rolling ? race.BikeHealth : 100, rolling, boost || controls.Throttle > .1f, Time.unscaledTime);
         // Intro revving uses unscaled time. Otherwise the sound follows scaled time, so it slows
         // with the game clock.
-        if (racing && race.State == RashRaceState.Phase.Intro) engineVoice.Rev(controls.Throttle, Time.unscaledDeltaTime);
+        if (racing && race.State == RashRaceState.Phase.Countdown) engineVoice.Rev(controls.Throttle, Time.unscaledDeltaTime);
         else engineVoice.Motion(speed, garage.Stats, boost, rolling, Time.deltaTime);
         UpdateRivalEnginePresentation(); UpdateTrafficEnginePresentation();
     }

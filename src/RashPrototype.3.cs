@@ -141,7 +141,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         string[] items=shopMenu.Page==0?ShopHome:shopMenu.Page==1?new string[6]:shopMenu.Page==3?new string[3]:new string[5];
         if(shopMenu.Page==0)
         {
-            for(int i=0;i<items.Length;i++)if(ModernButton(new Rect(65,140+i*82,620,66),items[i],shopMenu.Cursor==i)){shopMenu.Cursor=i;ProcessShopInput(0,0,true);}
+            for(int i=0;i<items.Length;i++)if(ModernButton(new Rect(65,140+i*82,620,66),items[i],shopMenu.Cursor==i)){shopMenu.Cursor=i;ProcessShopInput(0,0,true,false);}
         }
         else for(int i=0;i<items.Length;i++)
         {
@@ -154,7 +154,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
             if(!back&&shopMenu.Page!=3&&(shopMenu.Page==1?row.index==garage.OwnedBike:(garage.Upgrades&(1<<i))!=0))label+="  / OWNED";
             // A click first moves the cursor to that row, then sends the same confirm input the
             // keyboard uses.
-            if(ModernButton(new Rect(65,135+i*75,650,60),label,shopMenu.Cursor==i)){shopMenu.Cursor=i;ProcessShopInput(0,0,true);}
+            if(ModernButton(new Rect(65,135+i*75,650,60),label,shopMenu.Cursor==i)){shopMenu.Cursor=i;ProcessShopInput(0,0,true,false);}
         }
         if(shopMenu.Page==1)
         {
@@ -169,15 +169,15 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
             // cursor doubles as the upgrade index.
             ModernText(new Rect(345,235,590,90),"CONFIRM PURCHASE\n"+(shopMenu.Page==1?RashBikeCatalog.Get(shopMenu.SelectedBike).name:RashShop.UpgradeNames[shopMenu.Cursor]),28);
             // Yes is set before the input runs so the handler sees the clicked answer.
-            if(ModernButton(new Rect(350,365,245,65),"BUY",shopMenu.Yes)){shopMenu.Yes=true;ProcessShopInput(0,0,true);}
-            if(ModernButton(new Rect(625,365,290,65),"CANCEL",!shopMenu.Yes)){shopMenu.Yes=false;ProcessShopInput(0,0,true);}
+            if(ModernButton(new Rect(350,365,245,65),"BUY",shopMenu.Yes)){shopMenu.Yes=true;ProcessShopInput(0,0,true,false);}
+            if(ModernButton(new Rect(625,365,290,65),"CANCEL",!shopMenu.Yes)){shopMenu.Yes=false;ProcessShopInput(0,0,true,false);}
         }
     }
 
     void DrawModernOptions()
     {
         var page=optionsMenu.Page;
-        if(page==RashOptions.View.Main)
+        if(page==RashOptions.View.Root)
         {
             for(int i=0;i<RashOptions.Items.Length;i++)
             {
@@ -185,7 +185,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                 int col=i/5,row=i%5;
                 // Item 6 shows the live vibration state instead of its fixed label.
                 string label=i==6?"VIBRATION: "+(playerProfile.vibrationDisabled?"OFF":"ON"):RashOptions.Items[i];
-                if(ModernButton(new Rect(65+col*590,138+row*75,560,62),label,optionsMenu.Cursor==i)){optionsMenu.Cursor=i;ProcessOptionsInput(0,0,true);}
+                if(ModernButton(new Rect(65+col*590,138+row*75,560,62),label,optionsMenu.Cursor==i)){optionsMenu.Cursor=i;ProcessOptionsInput(0,0,true,false);}
             }
         }
         else if(page==RashOptions.View.RiderColor||page==RashOptions.View.BikeColor)
@@ -213,12 +213,12 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                 // The developer list is paged in eights. With DevCursor 19, rows 16 to 23 are
                 // shown, clipped to the list length.
                 body="";string[] devItems=optionsMenu.DeveloperChoices;int devStart=optionsMenu.DevCursor/8*8;
-                for(int i=devStart;i<Mathf.Min(devStart+8,devItems.Length);i++){int devIndex=i;if(ModernButton(new Rect(100,155+(i-devStart)*48,1050,42),devItems[i],optionsMenu.DevCursor==i)){optionsMenu.DevCursor=devIndex;ProcessOptionsInput(0,0,true);}}
+                for(int i=devStart;i<Mathf.Min(devStart+8,devItems.Length);i++){int devIndex=i;if(ModernButton(new Rect(100,155+(i-devStart)*48,1050,42),devItems[i],optionsMenu.DevCursor==i)){optionsMenu.DevCursor=devIndex;ProcessOptionsInput(0,0,true,false);}}
             }
             else if(page==RashOptions.View.Graphics)
             {
                 body="";var items=RashGraphicsSettings.Items;
-                for(int i=0;i<items.Length;i++){int index=i;if(ModernButton(new Rect(100,150+i*53,1050,46),items[i],optionsMenu.GraphicsCursor==i)){optionsMenu.GraphicsCursor=index;ProcessOptionsInput(0,0,true);}}
+                for(int i=0;i<items.Length;i++){int index=i;if(ModernButton(new Rect(100,150+i*53,1050,46),items[i],optionsMenu.GraphicsCursor==i)){optionsMenu.GraphicsCursor=index;ProcessOptionsInput(0,0,true,false);}}
                 ModernText(new Rect(100,533,1050,44),"Display size applies in the game build. Unity uses its Game view size. World quality is separate.",22);
             }
             else if(page==RashOptions.View.Sound)
@@ -231,8 +231,8 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                     if(ModernButton(new Rect(100,165+i*88,770,70),RashAudioSettings.Label(i),optionsMenu.SoundCursor==i))optionsMenu.SoundCursor=i;
                     // The minus and plus buttons target their own row, then step that value by one
                     // through horizontal input. They never draw as selected.
-                    if(ModernButton(new Rect(890,165+i*88,90,70),"-",false)){optionsMenu.SoundCursor=row;ProcessOptionsInput(-1,0,false);}
-                    if(ModernButton(new Rect(1000,165+i*88,90,70),"+",false)){optionsMenu.SoundCursor=row;ProcessOptionsInput(1,0,false);}
+                    if(ModernButton(new Rect(890,165+i*88,90,70),"-",false)){optionsMenu.SoundCursor=row;ProcessOptionsInput(-1,0,false,false);}
+                    if(ModernButton(new Rect(1000,165+i*88,90,70),"+",false)){optionsMenu.SoundCursor=row;ProcessOptionsInput(1,0,false,false);}
                 }
             }
             else if(page==RashOptions.View.Stats)
@@ -242,11 +242,11 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
             }
             else if(page==RashOptions.View.Weather)
             {
-                body="";for(int i=0;i<optionsMenu.WeatherChoices.Length;i++){int row=i;if(ModernButton(new Rect(100,165+i*88,1050,70),optionsMenu.WeatherChoices[i],optionsMenu.WeatherCursor==i)){optionsMenu.WeatherCursor=row;ProcessOptionsInput(0,0,true);}}
+                body="";for(int i=0;i<optionsMenu.WeatherChoices.Length;i++){int row=i;if(ModernButton(new Rect(100,165+i*88,1050,70),optionsMenu.WeatherChoices[i],optionsMenu.WeatherCursor==i)){optionsMenu.WeatherCursor=row;ProcessOptionsInput(0,0,true,false);}}
             }
             else if(page==RashOptions.View.Cheats)
             {
-                var labels=optionsMenu.CheatChoices;for(int i=0;i<labels.Length;i++)if(ModernButton(new Rect(100,155+i*78,1050,64),labels[i],optionsMenu.CheatCursor==i)){optionsMenu.CheatCursor=i;ProcessOptionsInput(0,0,true);}
+                var labels=optionsMenu.CheatChoices;for(int i=0;i<labels.Length;i++)if(ModernButton(new Rect(100,155+i*78,1050,64),labels[i],optionsMenu.CheatCursor==i)){optionsMenu.CheatCursor=i;ProcessOptionsInput(0,0,true,false);}
                 body="";
             }
             else if(page==RashOptions.View.Level)body+=tracks[optionsMenu.Country]+" / LEVEL "+optionsMenu.Level+"\n\nLeft / right country, up / down level. Confirm to choose.";
@@ -254,8 +254,8 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
             else if(page==RashOptions.View.Load||page==RashOptions.View.NewGame)
             {
                 body+=page==RashOptions.View.NewGame?"START A FRESH GAME?\nCurrent progress will be replaced.":"RESTORE YOUR SAVED GAME?";
-                if(ModernButton(new Rect(110,430,450,65),"YES",optionsMenu.LoadYes)){optionsMenu.LoadYes=true;ProcessOptionsInput(0,0,true);}
-                if(ModernButton(new Rect(620,430,450,65),"NO",!optionsMenu.LoadYes)){optionsMenu.LoadYes=false;ProcessOptionsInput(0,0,true);}
+                if(ModernButton(new Rect(110,430,450,65),"YES",optionsMenu.LoadYes)){optionsMenu.LoadYes=true;ProcessOptionsInput(0,0,true,false);}
+                if(ModernButton(new Rect(620,430,450,65),"NO",!optionsMenu.LoadYes)){optionsMenu.LoadYes=false;ProcessOptionsInput(0,0,true,false);}
             }
             ModernText(new Rect(105,155,1050,255),body,28);
         }
@@ -336,7 +336,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                     actor.NativeSound=actor.NativeSounds.Length>0?actor.NativeSounds[0]:-1;actor.NonCollidable=style.decorative;actor.Radius=id.StartsWith("Alpine")?.7f:id.StartsWith("Cow")?.85f:id.StartsWith("Dog")?.38f:.55f;actor.WalkSpan=0f;
                 }
             }
-            if(actor.Type==RashRoadActors.Kind.Person)
+            if(actor.Type==RashRoadActors.Kind.Pedestrian)
             {
                 if(alpine&&actor.Pedestrian==null)
                 {

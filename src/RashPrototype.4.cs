@@ -308,6 +308,131 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         RestoreRenderBenchmark();
     }
 
+    // The race HUD and mirrors show everywhere except in the free camera, where H brings them
+    // back.
+    bool ShowRaceHud => !devFreeCamera || devCameraHud;
+
+    // Inspection holds the race still (paused, with its HUD hidden) while the road camera flies
+    // free. Leaving gives back the pause state and the chase camera.
+    void SetDevFreeCamera(bool on)
+    {
+        if (devFreeCamera == on)
+        {
+            return;
+        }
+        devFreeCamera = on;
+        if (on)
+        {
+            devReturnPaused = paused;
+            paused = true;
+            Vector3 angles = roadCamera.transform.eulerAngles;
+            devCameraAngles = new Vector2(Mathf.DeltaAngle(0f, angles.x), angles.y);
+            devCameraHud = false;
+            haptics.Stop();
+            if (sound)
+            {
+                sound.StopActions();
+            }
+            return;
+        }
+        paused = devReturnPaused;
+        chaseHeadingReady = false;
+        UpdateChaseCamera();
+    }
+
+    // From the options this returns to the race that opened them, as their exit does.
+    void EnterDevInspection()
+    {
+        if (!worldReady || (screen != GameScreen.Racing && !devOptionsFromRace))
+        {
+            optionsMenu.Message = "START A RACE BEFORE INSPECTING";
+            return;
+        }
+        if (screen != GameScreen.Racing)
+        {
+            screen = GameScreen.Racing;
+            paused = true;
+            devOptionsFromRace = false;
+        }
+        SetDevFreeCamera(true);
+    }
+
+    // Returns true while the free camera owns the frame. F9, Escape or Back leave it; H toggles
+    // the HUD. The arrows or stick turn the view at 90 degrees a second, accelerate and brake fly
+    // forward and back along it, E and Q rise and sink, and Shift makes the flight four times
+    // faster.
+    bool UpdateDevFreeCamera()
+    {
+        if (!devFreeCamera)
+        {
+            return false;
+        }
+        if (controls.Down(KeyCode.F9) || controls.Down(KeyCode.Escape) || controls.BackPressed)
+        {
+            SetDevFreeCamera(false);
+            return true;
+        }
+        if (controls.Down(KeyCode.H))
+        {
+            devCameraHud = !devCameraHud;
+        }
+        float dt = Time.unscaledDeltaTime;
+        Vector2 look = controls.Movement;
+        // Pitch stops short of straight up or down.
+        devCameraAngles.x = Mathf.Clamp(devCameraAngles.x - look.y * 90f * dt, -85f, 85f);
+        devCameraAngles.y += look.x * 90f * dt;
+        Quaternion view = Quaternion.Euler(devCameraAngles.x, devCameraAngles.y, 0f);
+        float pace = (controls.Held(KeyCode.LeftShift) || controls.Held(KeyCode.RightShift) ? 48f : 12f) * dt;
+        Vector3 flight = view * Vector3.forward * (controls.Throttle - controls.Brake) +
+            Vector3.up * ((controls.Held(KeyCode.E) ? 1f : 0f) - (controls.Held(KeyCode.Q) ? 1f : 0f));
+        roadCamera.transform.SetPositionAndRotation(roadCamera.transform.position + flight * pace, view);
+        return true;
+    }
+
+    // F11 switches between the stabilised chase camera and the plain follow camera. The notice
+    // names the mode (showChaseDistance false), where C's notice names the distance.
+    void ToggleChaseCamera()
+    {
+        StabilizedCamera = !StabilizedCamera;
+        stabilizedFollow.Reset();
+        chaseHeadingReady = false;
+        showChaseDistance = false;
+        cameraModeNotice = 2.5f;
+        UpdateChaseCamera();
+    }
+
+    // Scales game time and the physics step by the dev simulation multiplier, from the engine
+    // settings captured the first time. ReleaseDevSimulationClock undoes it by writing
+    // devClockOriginalScale and devClockFixedStep back and clearing devClockCaptured.
+    void UpdateDevSimulationClock()
+    {
+        if (!devClockCaptured)
+        {
+            devClockOriginalScale = Time.timeScale;
+            devClockFixedStep = Time.fixedDeltaTime;
+            devClockCaptured = true;
+        }
+        Time.timeScale = devClockOriginalScale * RashDevTools.SimulationMultiplier;
+        Time.fixedDeltaTime = devClockFixedStep * RashDevTools.SimulationMultiplier;
+    }
+
+    // F6 steps through the simulation speeds; the notice shows the new one for 2.5 s.
+    void ToggleSimulationSpeed()
+    {
+        RashDevTools.CycleSimulationSpeed();
+        simulationSpeedNotice = 2.5f;
+    }
+
+    // Inspection lasts only while its race is on screen: leaving the race screen ends it and
+    // gives back the pause state.
+    void TickDevTools()
+    {
+        if (devFreeCamera && screen != GameScreen.Racing)
+        {
+            SetDevFreeCamera(false);
+        }
+    }
+
     void CreateBrazilFunRamps()
     {
         if (!RashCourse.IsOriginalTest)
@@ -418,6 +543,70 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                     });
                 }
             }
+        }
+    }
+
+    // The grand bridge crosses a canyon whose rim lies 3 m inside each end of the bridge (the cut
+    // RashBrazilTestWorld makes), and its deck is 18.86875 m wide. A grounded rider who reaches
+    // the canyon beside the deck, having missed the bridge's end, falls, and the race ends there.
+    // The camera is held where it was, and the last point on solid ground is where the fall
+    // starts.
+    bool CheckGrandBridgeFall(float prevTravel, float prevLateral)
+    {
+        RashOriginalBrazilCourse.Bridge grand = RashOriginalBrazilCourse.GrandBridge;
+        if (!RashCourse.IsOriginalTest || fatalBridgeFall || race.State != RashRaceState.Phase.Running ||
+            race.PlayerDown > 0f || PlayerAirborne || grand.distance >= RashCourse.FinishDistance ||
+            Mathf.Abs(travel - grand.distance) >= grand.length * .5f - 3f ||
+            Mathf.Abs(lateral) <= 18.86875f * .5f)
+        {
+            return false;
+        }
+        fatalBridgeFall = true;
+        fatalBridgeAge = 0f;
+        fatalBridgeSide = Mathf.Sign(lateral);
+        fatalBridgeZ = prevTravel;
+        fatalBridgeLane = prevLateral;
+        fatalBridgeCamera = roadCamera.transform.position;
+        race.FatalBridgeFall(fatalBridgeSide);
+        speed = 0f;
+        playerJump = 0f;
+        pendingAttack = null;
+        if (weaponPreparing)
+        {
+            CancelWeaponReady();
+        }
+        originalArt.StopBikeAnimation(rider);
+        haptics.Pulse(0.95f, 0.85f, 0.32f);
+        if (sound)
+        {
+            sound.StopActions();
+        }
+        Debug.Log(string.Format("RASH_BRIDGE_FALL: distance {0:F1}, lane {1:F1}", travel, lateral));
+        return true;
+    }
+
+    // The rider and the wreck drop into the canyon together (2.6 m/s up at first, then 14 m/s²
+    // down, as RashPlayerRecovery drops the bike) under the camera held at the rim. After 4.5 s the
+    // flag drops and the race, already over, goes through the ordinary game-over path to its
+    // results.
+    void StepFatalBridgeFall()
+    {
+        float dt = Mathf.Min(Time.deltaTime, 0.06f);
+        fatalBridgeAge += dt;
+        race.StepTerminalFall(dt);
+        float fall = Mathf.Min(fatalBridgeAge, 3.7f);
+        recoveryVisual.SetBridgeFall(fatalBridgeAge, fatalBridgeSide);
+        rider.position = RoadPoint(fatalBridgeZ + Mathf.Min(fall, 1.5f) * 5f,
+            fatalBridgeLane + fatalBridgeSide * fall * 3.8f) + Vector3.up * (2.6f * fall - 7f * fall * fall);
+        originalArt.SetBikeDown(rider, true, race.PlayerDown);
+        recoveryVisual.Present(race);
+        StepTraffic(dt, travel, lateral);
+        UpdateOpponentVisuals();
+        roadCamera.transform.position = fatalBridgeCamera;
+        roadCamera.transform.LookAt(rider.position);
+        if (fatalBridgeAge >= 4.5f)
+        {
+            fatalBridgeFall = false;
         }
     }
 
@@ -636,8 +825,8 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         ResetRace();
         devOptionsFromRace = false;
         // The developer flag decides whether the player returns to the options screen or the
-        // attract screen.
-        screen = developer ? GameScreen.Options : GameScreen.Attract;
+        // main menu.
+        screen = developer ? GameScreen.Options : GameScreen.MainMenu;
         optionsMenu.Page = RashOptions.View.Developer;
         optionsMenu.Message = "TEST CLOSED / CAMPAIGN RESTORED";
     }
@@ -788,6 +977,64 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                 ((float)swarmRandom.NextDouble() * 2 - 1) * Mathf.Sqrt(1 - z * z),
                 .75f + (float)swarmRandom.NextDouble() * 1.7f,
                 z * 8);
+        }
+    }
+
+    // A swarm shows from 150 m ahead until the rider is 30 m past it, when the next is scheduled.
+    // Its gnats hang around SwarmCenter across SwarmWidth, flapping 24 times a second. The swarm's
+    // 16 m are four 4 m slices: where the rider's path crosses the start of a slice inside the
+    // swarm, that slice splats the screen, up to MaxBugHits marks a race. Marks age until the race
+    // is reset.
+    void StepBugSwarm(float dt, float prevTravel, float prevLateral)
+    {
+        for (int i = 0; i < markCount; i++)
+        {
+            bugMarks[i].age += dt;
+        }
+        float ahead = swarmDistance - travel;
+        if (!BugRegion || !RashRemaster.Enabled || race.State != RashRaceState.Phase.Running ||
+            swarmDistance >= RashCourse.FinishDistance || ahead > 150f || ahead < -30f)
+        {
+            if (swarmRoot) swarmRoot.SetActive(false);
+            if (BugRegion && ahead < -30f) ScheduleSwarm(travel, false);
+            return;
+        }
+        LoadGnats();
+        if (!swarmRoot) return;
+        swarmRoot.SetActive(true);
+        swarmTime += dt;
+        float center = SwarmCenter;
+        Sprite wings = gnatFrames[(int)(swarmTime * 24f) % 2];
+        for (int i = 0; i < gnats.Length; i++)
+        {
+            // Each gnat circles its own spot, on a phase set by its index.
+            Vector3 offset = gnatOffsets[i];
+            float phase = swarmTime * 2.3f + i;
+            gnats[i].sprite = wings;
+            gnats[i].transform.SetPositionAndRotation(
+                RoadPoint(swarmDistance + offset.z + Mathf.Sin(phase * .7f) * .6f,
+                    center + offset.x * SwarmWidth * .5f + Mathf.Sin(phase) * .25f) +
+                Vector3.up * (offset.y + Mathf.Sin(phase * 1.3f) * .15f),
+                roadCamera.transform.rotation);
+        }
+        while (nextBugSlice < 4 && travel >= swarmDistance - 8f + nextBugSlice * 4f)
+        {
+            float slice = swarmDistance - 8f + nextBugSlice++ * 4f;
+            float laneAt = Mathf.Lerp(prevLateral, lateral, Mathf.InverseLerp(prevTravel, travel, slice));
+            if (markCount >= MaxBugHits || race.PlayerDown > 0f ||
+                Mathf.Abs(laneAt - center) > SwarmWidth * .5f)
+            {
+                continue;
+            }
+            // Marks land in the upper two thirds of the screen, each with one of up to four
+            // splats from the sheet.
+            bugMarks[markCount++] = new BugMark
+            {
+                position = new Vector2(.1f + .8f * (float)swarmRandom.NextDouble(), .12f + .5f * (float)swarmRandom.NextDouble()),
+                size = .05f + .04f * (float)swarmRandom.NextDouble(),
+                variant = swarmRandom.Next(4)
+            };
+            if (sound) sound.PlayBugSplat();
         }
     }
 }

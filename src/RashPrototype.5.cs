@@ -53,6 +53,15 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         // The canvas is rebuilt now, so the screen shows before the end of the frame.
         Canvas.ForceUpdateCanvases();
     }
+    // courseLoading is set at once, so a caller can wait on it from the same frame. The loading
+    // screen covers the load, which LoadCourseWithProgress runs in stages and ends by clearing
+    // courseLoading.
+    void QueueCourseLoad(Action load)
+    {
+        courseLoading = true;
+        ShowLoadingScreen();
+        StartCoroutine(LoadCourseWithProgress(load));
+    }
     void SetLoadingStage(float progress, string stage)
     {
         loadingProgress = Mathf.Clamp01(progress);
@@ -413,6 +422,34 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         if (police.Active) RiderWall(police.Rider, -1, previousPoliceLane, previousPoliceDistance, CopAirHeight);
     }
 
+    // A riderless bike coasting after a crash stops at the first wall in its path, as a ridden
+    // one does. Each coasting bike is swept from where it was last frame; coastingLast forgets it
+    // once it stops.
+    void StepCoastingContacts()
+    {
+        float dt = Mathf.Min(Time.deltaTime, 0.06f);
+        void Coast(RashCoastingBike coast, Vector2 at, Action<Vector2> place)
+        {
+            if (!coast.Active)
+            {
+                coastingLast.Remove(coast);
+                return;
+            }
+            if (coastingLast.TryGetValue(coast, out Vector2 last) &&
+                SweepBuildings(last, at, 0f, out Vector2 safe, out float impact, dt))
+            {
+                coast.Stop();
+                place(safe);
+                at = safe;
+            }
+            coastingLast[coast] = at;
+        }
+        Coast(race.PlayerCoast, race.BikePosition, race.ResolveCoastingBike);
+        foreach (RashRaceState.Rival rival in race.Rivals)
+            Coast(rival.Coast, rival.BikePosition, point => rival.BikePosition = point);
+        if (police.Active) Coast(police.Rider.Coast, police.Rider.BikePosition, point => police.Rider.BikePosition = point);
+    }
+
     void RecoveryBounds(Vector2 min, Vector2 max, float distance)
     {
         recoveryBoxes.Clear();
@@ -424,7 +461,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         foreach (RashTraffic.Car car in HighwayCars)
             if (Mathf.Abs(car.Distance - distance) <= 75f)
             {
-                Vector2 half = car.NativeType == 16 || car.NativeType == 17 ? RashVehicleContacts.VehicleHalf(car.NativeType) + Vector2.one * 0.55f : carHalf;
+                Vector2 half = car.NativeType == 16 || car.NativeType == 17 ? RashVehicleContacts.VehicleHalf(car.NativeType, false) + Vector2.one * 0.55f : carHalf;
                 AddBox(car.Lane, car.Distance, half, car.BodyYaw);
             }
         foreach (RashCrossTraffic.Car car in crossTraffic.Cars)
@@ -433,12 +470,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         void AddBox(float lane, float at, Vector2 half, float yaw)
         {
             half += Vector2.one * RashVehicleContacts.RepairClearance;
-            float heading = RashCourse.Heading(at), radians = heading * Mathf.Deg2Rad;
-            Vector2 center = RashRoadGeometry.RidingSurface(at, lane), forward = new Vector2(Mathf.Sin(radians), Mathf.Cos(radians)), right = new Vector2(forward.y, -forward.x);
-            // The query region is a square of this half-size around the centre. With heading 0 it
-            // equals half.y.
-            float diagonal = Mathf.Abs(forward.x * half.x) + Mathf.Abs(forward.y * half.y);
-            recoveryBoxes.Add(new RashRecoveryNavigation.Box(center - Vector2.one * diagonal, center + Vector2.one * diagonal, center, forward.x * half.x + right.x * half.y, forward.y * half.x + right.y * half.y));
+            AddRecoveryBox(lane, at, half, distance, min, max, yaw);
         }
     }
 

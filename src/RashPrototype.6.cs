@@ -333,7 +333,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                 Vector2 bestOrigin = Vector2.zero;
                 for (int candidate = 0; candidate < roadActors.Actors.Count; candidate++) {
                     var actor = roadActors.Actors[candidate];
-                    if (actor.Type != RashRoadActors.Kind.Tourist || actor.NativeModel < 0 || actor.Pedestrian != null ||
+                    if (actor.Type != RashRoadActors.Kind.Pedestrian || actor.NativeModel < 0 || actor.Pedestrian != null ||
                         !OrdinaryTouristSlot(actor.NativeModel)) continue;
                     float distance = Mathf.Abs(actor.Distance - target);
                     if (distance >= bestDistance || !policy.TryOrigin(actor.Distance, actor.Lane, out var origin)) continue;
@@ -392,6 +392,52 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         AddContextFarmPeople(policy);
         UpdateActorVisuals();
     }
+    // On the campaign countries past the Alps (track 3 on), roadside people still without motion
+    // walk in the styles of the campaign library tagged with their country's region, in turn.
+    // People away from the start and finish may move to a clear roadside spot.
+    private void ApplyCampaignSpritePopulation(RashSharedPopulationPolicy policy) {
+        if (trackIndex < 3) return;
+        var styles = Array.FindAll(RashPedestrianClips.CampaignStyles, style => CampaignRegion(style));
+        if (styles.Length == 0) return;
+        int next = 0;
+        for (int i = 0; i < roadActors.Actors.Count; i++) {
+            var actor = roadActors.Actors[i];
+            if (actor.Type != RashRoadActors.Kind.Pedestrian || actor.NativeModel < 0 || actor.Pedestrian != null) continue;
+            Vector2 origin = new Vector2(actor.Lane, actor.Distance);
+            bool keepSpot = actor.Distance < 220f || actor.Distance > RashCourse.FinishDistance - 220f;
+            if (!keepSpot && policy.TryOrigin(actor.Distance, actor.Lane, out Vector2 roadside)) origin = roadside;
+            AssignBrazilPerson(actor, styles[next++ % styles.Length].id, origin, policy, keepSpot);
+            if (actorModels[i]) actorModels[i].GetComponent<RashRoadActorVisual>()?.AcquireSharedClips();
+        }
+    }
+
+    private bool CampaignRegion(RashPedestrianClips.Style style) =>
+        string.Equals(style.region, RashCountryCatalog.Get(trackIndex).key, StringComparison.OrdinalIgnoreCase);
+
+    // Farm hands stand at the roadside by every fourth building of the course, on its side of the
+    // road, in the farm styles of the country's own library. The Isle of Man places its own from
+    // its farm list.
+    private void AddContextFarmPeople(RashSharedPopulationPolicy policy) {
+        if (KickstandIsleOfMan.IsActive) return;
+        var styles = Array.FindAll(trackIndex == 0 ? RashPedestrianClips.BrazilStyles :
+            trackIndex == 2 ? RashPedestrianClips.AlpineStyles : RashPedestrianClips.CampaignStyles,
+            style => style.farm && (trackIndex == 0 || trackIndex == 2 || CampaignRegion(style)));
+        if (styles.Length == 0) return;
+        int building = 0, added = 0;
+        foreach (var placement in RashCourse.Data.placements) {
+            if (RashCourse.FindModel(placement.model)?.category != "building" || building++ % 4 != 0) continue;
+            float distance = RashCourse.Distance(placement.nativeDistance);
+            if (distance < 220f || distance > RashCourse.FinishDistance - 220f ||
+                !policy.TryOrigin(distance, placement.side * (RashCourse.HalfWidth(distance) + 1.3f), out Vector2 origin)) continue;
+            var actor = roadActors.Add(RashRoadActors.Kind.Pedestrian, origin.y, origin.x, false);
+            actor.NativeModel = -3;
+            actor.NativeIdle = "Population/pedestrian_0_idle"; actor.NativeHit = "Population/pedestrian_0_hit";
+            AssignBrazilPerson(actor, styles[added++ % styles.Length].id, origin, policy, false);
+            // actorModels is appended in step with roadActors so the indices stay aligned.
+            actorModels.Add(originalArt.RegisterRoadActor(actor, actor.Pedestrian.Point(actor)));
+        }
+    }
+
     private static bool OrdinaryTouristSlot(int model) =>
         model == 48 || model == 49 || model == 50 || model == 51 || model == 52 ||
         model == 76 || model == 77 || model == 85 || model == 89 || model == 93 || model == 319;

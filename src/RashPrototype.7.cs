@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using RashNative;
 using UnityEngine;
 
 public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuState {
@@ -365,6 +364,82 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 		optionsMenu.Message = "SWITCHBACK TEST: BRAKE BEFORE HAIRPINS";
 	}
 
+	// The Alpine test: map 3 is Alpine Assault, map 2 the Germany2 baseline, raced at the
+	// options' test tier. The campaign state is kept aside as for the other test courses.
+	private void StartGermanyTest() {
+		KickstandIsleOfMan.Active = false;
+		RashCurveLab.Active = false;
+		if (!brazilTestLevel) {
+			brazilReturnCountry = trackIndex;
+			brazilReturnLevel = level;
+			brazilReturnProfile = playerProfile;
+			brazilReturnWeapon = inventory.HeldWeapon;
+			brazilReturnUses = inventory.RemainingUses;
+			brazilReturnRemaster = RashRemaster.Enabled;
+			brazilReturnScenery = RashBrazilScenery3D.Enabled;
+			testReturnAutoPolice = RashDevTools.AutoPolice;
+			playerProfile = JsonUtility.FromJson<RashPlayerProfile>(JsonUtility.ToJson(playerProfile));
+		}
+		if (devFreeCamera) SetDevFreeCamera(false);
+		brazilTestLevel = true;
+		RashBrazilTestWorld.Active = false;
+		RashRemaster.Enabled = RashBrazilScenery3D.Enabled = true;
+		KickstandGermany2Map.SelectAlpine(optionsMenu.GermanyDevMap == 3);
+		RashSwitchbackCourse.Active = RashGermanyCourse.Active = true;
+		RashGermanyCourse.Variant = 2;
+		trackIndex = 2;
+		level = RashGermanyCourse.Tier = Mathf.Clamp(optionsMenu.GermanyTestTier, 1, 5);
+		RashCourse.Select(trackIndex, level);
+		RebuildCourseWorld();
+		ApplyTrackTheme();
+		StartRace();
+		devOptionsFromRace = false;
+		UpdateChaseCamera();
+		optionsMenu.Message = "ALPINE TEST: TIER " + level;
+	}
+
+	// The Alpine hint names the stretch of the route (one per 7-mile tier) with the mile and the
+	// height above sea level.
+	private void DrawGermanyHint() {
+		if (screen != GameScreen.Racing) return;
+		float along = Mathf.Max(0f, travel - 18f);
+		string[] stretches = RashGermanyCourse.Segments;
+		string text = stretches[Mathf.Clamp(Mathf.FloorToInt(along / (7f * RashGermanyCourse.Mile)), 0, stretches.Length - 1)]
+			+ "  |  MILE " + (along / RashGermanyCourse.Mile).ToString("0.0") + " OF " + ((RashCourse.FinishDistance - 18f) / RashGermanyCourse.Mile).ToString("0")
+			+ "\n" + RashGermanyCourse.ElevationFeet(along).ToString("0") + " FT  |  TIER " + RashGermanyCourse.Tier;
+		GUIStyle hint = new GUIStyle(GUI.skin.box) {
+			fontSize = 15, alignment = TextAnchor.MiddleLeft,
+			normal = { textColor = new Color(1f, .9f, .65f) }
+		};
+		GUI.Box(new Rect(12f, 80f, 540f, 48f), text, hint);
+	}
+
+	// The Alpine rails (hairpin outsides, open gallery sides, the map's barriers) hold the rider
+	// at their limit. The speed into the rail is lost, a fifth of it comes off the road speed, and
+	// the rail scrapes 6 m/s off every second it is touched. A knock harder than 2 m/s rumbles and
+	// sounds, at most every 0.4 s.
+	private void ResolveGermanyRailContact(float dt, float previousLateral) {
+		germanyRailFeedback = Mathf.Max(0f, germanyRailFeedback - dt);
+		int side = RashGermanyRoad.RailSide(travel, lateral);
+		if (side == 0) return;
+		float into = (lateral - previousLateral) * side / Mathf.Max(0.001f, dt);
+		lateral = side * RashGermanyRoad.RailLimit(travel);
+		speed = Mathf.Max(0f, speed - Mathf.Max(0f, into) * .2f - 6f * dt);
+		if (into > 2f && germanyRailFeedback <= 0f) {
+			germanyRailFeedback = .4f;
+			haptics.Pulse(0.35f, 0.5f, 0.12f);
+			if (sound) sound.SignImpact(side * .6f, Mathf.Clamp01(into / 12f));
+		}
+	}
+
+	// Rivals riding past an Alpine rail are set back on its limit.
+	private void ClampGermanyRivals() {
+		foreach (RashRaceState.Rival rival in race.Rivals) {
+			int side = RashGermanyRoad.RailSide(rival.Distance, rival.Lane);
+			if (side != 0 && rival.Down == 0f) rival.Lane = side * RashGermanyRoad.RailLimit(rival.Distance);
+		}
+	}
+
 	private void DrawSwitchbackHint() {
 		if (RashCurveLab.Active) { DrawCurveLabHint(); return; }
 		if (RashCourse.IsGermanyTest) { DrawGermanyHint(); return; }
@@ -412,6 +487,20 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 		float local = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(20f, 60f, distance));
 		float far = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(25f, 100f, distance));
 		return Mathf.Lerp(height, smoothed, local) - .35f + far * 5f * Mathf.PerlinNoise(point.x*.012f, point.y*.012f);
+	}
+
+	// The Alpine world goes first: it sets RashGermanyWorld.Current, which the road, the tunnels
+	// and the roadside population read. The road adds its ice to the obstacles already placed.
+	private void CreateGermanyLandscape() {
+		GameObject world = new GameObject("Alpine terrain and forest");
+		world.transform.SetParent(courseWorld, false);
+		world.AddComponent<RashGermanyWorld>().Build();
+		GameObject road = new GameObject("Alpine road slab");
+		road.transform.SetParent(courseWorld, false);
+		road.AddComponent<RashGermanyRoad>().Build(obstacles);
+		GameObject tunnels = new GameObject("Alpine tunnels and avalanche galleries");
+		tunnels.transform.SetParent(courseWorld, false);
+		tunnels.AddComponent<RashTunnelWorld>().Build();
 	}
 
 	private void CreateSwitchbackLandscape() {

@@ -372,9 +372,9 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         {
             int captured = row; float y = 290 + row * 103;
             if (TourButton(620f, y, 875f, 84f, RashAudioSettings.Label(row), (pause ? pauseOptionsIndex : optionsMenu.SoundCursor) == row, true))
-                ActivatePauseOption(captured);
-            if (TourButton(1510f, y, 145f, 84f, "−", false, true)) AdjustPauseSound(-1);
-            if (TourButton(1670f, y, 145f, 84f, "+", false, true)) AdjustPauseSound(1);
+                SelectSoundRow(pause, captured);
+            if (TourButton(1510f, y, 145f, 84f, "−", false, true)) AdjustSoundRow(-1, pause, captured);
+            if (TourButton(1670f, y, 145f, 84f, "+", false, true)) AdjustSoundRow(1, pause, captured);
         }
         // BACK exists only in the pause version and uses index 4, after the four channels.
         if (pause && TourButton(620f, 708f, 875f, 84f, "BACK", pauseOptionsIndex == 4, true)) ActivatePauseOption(4);

@@ -185,8 +185,8 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
 			}
 			if (trackPickup == null) {
 				trackPickupRig ??= new(trackRiderAssets, trackView, Vector3.zero, Vector3.zero,
-					Vector3.zero, null, TrackPreviewScale, preview: false,
-					showAccessories: null, urination: null);
+					Vector3.zero, null, TrackPreviewScale, false,
+					null, null);
 				trackPickup = new(trackPickupRig, trackRiderAssets, trackView, !trackPlayerFall.Dynamic);
 			}
 			Vector2 recoveryPosition = race.BikePosition;
@@ -218,8 +218,8 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
 			trackPlayerFall.Reset();
 			trackView.ShowRider(true);
 			PlaceGroundedTrackBike(trackView, rider, new Vector2(lateral, travel), speed,
-				wheelieFraction: wheelieAmount, airborne: PlayerAirborne,
-				jumpTravel: playerJumpAudio.Travel, null, race.State == RashRaceState.Phase.Finished);
+				wheelie: wheelieAmount, airborne: PlayerAirborne,
+				impactTravel: playerJumpAudio.Travel, null, race.State == RashRaceState.Phase.Finished);
 			trackView.Spin(paring && parking.Backing ? -parking.ActualReverseSpeed : speed, Time.deltaTime,
 				!PlayerAirborne && wheelieAmount < .055f, !PlayerAirborne && playerWheelie.RearLiftAngle < 1,
 				trackBrake, true);

@@ -2,8 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Kickstand.Menus;
-using Kickstand.Options;
-using Kickstand.ScreenTransitions;
 
 public partial class RashPrototype : MonoBehaviour, ITourMenuState
 {
@@ -26,8 +24,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         // The first flag marks the menu screens that poll as menus. The second is true whenever
         // racing input isn't live: off the race screen, paused, or with the pause controls shown.
         controls.Poll(
-            screen == GameScreen.Setup ||
-                screen == GameScreen.Options ||
+            screen == GameScreen.Options ||
                 screen == GameScreen.Opening,
             screen != GameScreen.Racing || paused || pauseControls);
         TickDevTools();
@@ -631,8 +628,8 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
                               travel);
         StepCopVoices(dt);
         if (sound) {
-            sound.Race(race, ShouldSmoke());
-            sound.Police(police, race);
+            sound.Race(race, ShouldSmoke(), paused);
+            sound.Police(police, race, paused);
             RashPoliceVehicles aircraft = AudiblePoliceVehicle;
             // A position is given only when the audible vehicle is this race's own police
             // helicopter.
@@ -693,7 +690,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
             // A finish in the top three wins and any other place loses. A game over is an arrest
             // when busted and a crash otherwise. A level clear scene replaces the outcome once per
             // level.
-            finishOutcome = race.State == RashRaceState.Phase.Finished ? (race.Place <= 3 ? RashFinishScene.Outcome.Win : RashFinishScene.Outcome.Lose) : (race.GameOverReason == "BUSTED" ? RashFinishScene.Outcome.Arrest : RashFinishScene.Outcome.Crash);
+            finishOutcome = race.State == RashRaceState.Phase.Finished ? (race.Place <= 3 ? RashFinishScene.Outcome.Win : RashFinishScene.Outcome.Lose) : (race.GameOverReason == "BUSTED" ? RashFinishScene.Outcome.Arrest : RashFinishScene.Outcome.Wreck);
             if (race.State == RashRaceState.Phase.Finished && campaign.Complete(level) &&
                     !campaign.ClearSceneShown(level)) {
                 finishOutcome = RashFinishScene.Outcome.LevelClear;
