@@ -408,7 +408,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         // overriding the 0.65 s set after a hit.
         if (weaponEventSeen == race.WeaponEventVersion) return;
         weaponEventSeen = race.WeaponEventVersion;
-        if (sound && race.PlayerWeapon != RashWeapon.None) sound.Play(RashAudio.Effect.Pickup);
+        if (sound && race.PlayerWeapon != RashWeapon.None) sound.Play(SfxId.Pickup);
         lastAttack = "";
         attackFeedbackTime = 0f;
         UpdatePlayerWeaponVisual();
@@ -516,7 +516,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         // Crash sounds cycle through three consecutive effects starting at PoliceCrash1.
         if (rival.Falls > policeFallsSeen && sound)
         {
-            sound.PlayAt(RashAudio.Effect.PoliceCrash1 + rival.Falls % 3, rival.Distance, rival.Lane);
+            sound.PlayAt(SfxId.PoliceCrash1 + rival.Falls % 3, rival.Distance, rival.Lane);
             sound.RiderVoice(false,origin:new Vector2(rival.Lane, rival.Distance));
         }
         // The count is synced even without sound, so later falls never replay missed crashes.
