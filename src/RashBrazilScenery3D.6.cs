@@ -122,9 +122,9 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
                 if(id>=271&&id<=278)
                 {
                     // Hedge and shrub cut-outs are geometric leaf sheets, as in the reference sketches.
-                    float w=Width(s);
+                    float W=Width(s);
                     for(int n=id==273?4:3,i=0;i<n;i++)
-                        LeafCloud(b,new Vector3((i-(n-1)*.5f)*w*.22f,.3f,0),new Vector3(w*.25f,.32f,.24f),green,low);
+                        LeafCloud(b,new Vector3((i-(n-1)*.5f)*W*.22f,.3f,0),new Vector3(W*.25f,.32f,.24f),green,low);
                     return;
                 }
                 HdTree(b,id,low);return;

@@ -25,7 +25,7 @@ public sealed class RashOriginalArt : MonoBehaviour
     private readonly List<RashBikeView> bikeViews = new List<RashBikeView>();
     private readonly Dictionary<string, Texture2D> textures = new Dictionary<string, Texture2D>();
     private readonly List<CameraSky> skies = new List<CameraSky>();
-    private Camera worldCamera;
+    private Camera worldCamera, mirrorLeft, mirrorRight;
     private GameObject backdrop;
     private Material horizonMaterial;
     private Material cloudsMaterial;
@@ -48,6 +48,8 @@ public sealed class RashOriginalArt : MonoBehaviour
         new Dictionary<Transform, SpriteRenderer>();
     private readonly Dictionary<Transform, RashWeaponVisual> bikeWeapons =
         new Dictionary<Transform, RashWeaponVisual>();
+    private readonly Dictionary<Transform, RashBikeShadow> bikeShadows =
+        new Dictionary<Transform, RashBikeShadow>();
     private RashRiderAnimation riderAnimation;
     private readonly List<RashFlagAnimation> flags = new List<RashFlagAnimation>();
     private float launchWheelie;
@@ -122,6 +124,9 @@ public sealed class RashOriginalArt : MonoBehaviour
             pixels.SetAppearance(RashRiderAppearance.ForRival(System.Array.IndexOf(RashCombat.Names, root.name)));
         bikeWeapons[root] = sprite.AddComponent<RashWeaponVisual>();
         bikeWeapons[root].SizeScale = 1f;
+        // The ground blob stays off until the race places it with BikeShadow(root).SetGround.
+        bikeShadows[root] = sprite.AddComponent<RashBikeShadow>();
+        bikeShadows[root].Initialize(bikeImages[root]);
         if (!mirrorRiderMaterial)
         {
             // Created once and reused by every bike; released in OnDestroy.
@@ -130,6 +135,8 @@ public sealed class RashOriginalArt : MonoBehaviour
         }
         RashBikeView view = sprite.AddComponent<RashBikeView>();
         view.Initialize(root, mirrorRiderMaterial);
+        // Bikes made after SetMirrorCameras, such as waiting police, get the mirrors here.
+        if (mirrorLeft) view.SetMirrors(mirrorLeft, mirrorRight);
         bikeViews.Add(view);
         sprite.AddComponent<RashLaunchExhaust>().Initialize(root);
         sprite.AddComponent<RashProdSparks>().Initialize(anim);
@@ -340,6 +347,7 @@ public sealed class RashOriginalArt : MonoBehaviour
 
     public void SetMirrorCameras(Camera left, Camera right)
     {
+        mirrorLeft = left; mirrorRight = right;
         foreach (RashBikeView view in bikeViews)
             view.SetMirrors(left, right);
         RegisterSky(left, 28);
@@ -627,6 +635,11 @@ public sealed class RashOriginalArt : MonoBehaviour
             visual.SetWeapon(weapon);
             visual.PlaySwing(left);
         }
+    }
+
+    public RashBikeShadow BikeShadow(Transform root)
+    {
+        return bikeShadows.TryGetValue(root, out RashBikeShadow shadow) ? shadow : null;
     }
 
     public bool WeaponSwinging(Transform root)
