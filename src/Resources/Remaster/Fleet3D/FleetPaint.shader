@@ -1,0 +1,1 @@
+Shader "Remaster/Fleet3D/FleetPaint"
