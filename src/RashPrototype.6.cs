@@ -516,7 +516,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                     throw new InvalidOperationException("Could not create showroom render texture");
                 showroomReady = false; showroomNextFrame = 0f;
             }
-            if (index != showroomIndex || showroomMaster != master) SelectShowroomBike(index, !master);
+            if (index != showroomIndex || showroomMaster != master) SelectShowroomBike(index, master);
             // The main menu always snaps back to the default angle and zoom.
             if (master && (showroomManual || showroomZoom != 1f || showroomPitch != 13f)) {
                 showroomPitch = 13f; showroomZoom = 1f; showroomManual = false; showroomNextFrame = 0f;
