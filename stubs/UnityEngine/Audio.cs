@@ -5,9 +5,6 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
 
     public sealed class AudioClip : Object
     {
@@ -18,7 +15,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
         public bool LoadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
@@ -106,7 +102,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get => pitchValue; set { Sync(); pitchValue = value; } }
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float panStereo { get; set; }
@@ -114,8 +109,6 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public AudioRolloffMode rolloffMode { get; set; }
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool ignoreListenerPause { get; set; }
         public float time { get { Sync(); return (float)position; } set { Sync(); position = current ? Math.Clamp(value, 0, current.length) : 0; } }
         public int timeSamples { get => current ? (int)(time * current.frequency) : 0; set => time = current ? value / (float)current.frequency : 0; }
@@ -136,7 +129,6 @@ namespace UnityEngine
         }
 
         public void Play() => PlayScheduled(AudioSettings.dspTime);
-        public void PlayDelayed(float delay) => PlayScheduled(AudioSettings.dspTime + delay);
         // Playing again restarts from the start, or from where time was set while stopped.
         public void PlayScheduled(double time)
         {
@@ -145,8 +137,6 @@ namespace UnityEngine
             playing = true; paused = false;
             start = synced = time; stopAt = double.MaxValue;
         }
-        public void SetScheduledStartTime(double time) { Sync(); start = synced = time; }
-        public void SetScheduledEndTime(double time) { Sync(); stopAt = time; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip && isActiveAndEnabled) oneShotsEnd = Math.Max(oneShotsEnd, AudioSettings.dspTime + clip.length / Math.Abs(pitchValue)); }
         public void Stop() { playing = paused = false; position = 0; oneShotsEnd = 0; }
@@ -163,15 +153,11 @@ namespace UnityEngine
     public static class AudioSettings
     {
         public static double dspTime => Time.realtimeSinceStartupAsDouble;
-        public static int outputSampleRate => 48000;
-        public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Stereo;
-        public static void GetDSPBufferSize(out int bufferLength, out int numBuffers) { bufferLength = 1024; numBuffers = 4; }
     }
 
     public class AudioLowPassFilter : Behaviour { public float cutoffFrequency { get; set; } = 5000f; }
 }
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : UnityEngine.Object { }
     public class AudioMixerGroup : UnityEngine.Object { }
 }

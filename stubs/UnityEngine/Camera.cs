@@ -55,25 +55,11 @@ namespace UnityEngine
         public void ResetProjectionMatrix() => projectionSet = null;
         // View space looks down -Z, as in the engine; the transform's scale is ignored.
         public Matrix4x4 worldToCameraMatrix { get => viewSet ?? Matrix4x4.Scale(new Vector3(1, 1, -1)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse; set => viewSet = value; }
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             var v = worldToCameraMatrix.MultiplyPoint3x4(position); var c = projectionMatrix.MultiplyPoint(v);
             return new Vector3(c.x * .5f + .5f, c.y * .5f + .5f, -v.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position) { var v = WorldToViewportPoint(position); var r = pixelRect; return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z); }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            var q = projectionMatrix.inverse.MultiplyPoint(new Vector3(2 * position.x - 1, 2 * position.y - 1, -1));
-            var v = orthographic ? new Vector3(q.x, q.y, -position.z) : q * (position.z / -q.z);
-            return cameraToWorldMatrix.MultiplyPoint3x4(v);
-        }
-        // From the near plane through the screen point.
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            var r = pixelRect; float x = (pos.x - r.x) / r.width, y = (pos.y - r.y) / r.height; var a = ViewportToWorldPoint(new Vector3(x, y, nearClipPlane));
-            return new Ray(a, ViewportToWorldPoint(new Vector3(x, y, farClipPlane)) - a);
         }
 
         // Copies every setting of the other camera, and its position, rotation and layer, as the engine does.

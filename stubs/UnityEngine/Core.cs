@@ -15,7 +15,6 @@ namespace UnityEngine
     public enum LogType { Error, Assert, Warning, Log, Exception }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
-    public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, OSXPlayer = 1 }
 
     public class Object
     {
@@ -26,7 +25,6 @@ namespace UnityEngine
         internal virtual string NameValue { get => objectName; set => objectName = value ?? ""; }
         public string name { get => NameValue; set => NameValue = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => instanceId;
         public override int GetHashCode() => instanceId;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -40,7 +38,6 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t) { if (Alive(obj)) Engine.QueueDestroy(obj, Time.time + t); }
         public static void DestroyImmediate(Object obj) { if (Alive(obj)) obj.DestroyNow(); }
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
-        public static void DontDestroyOnLoad(Object target) { }
         public static T Instantiate<T>(T original) where T : Object
         {
             var copy = (T)original.Clone();
@@ -74,8 +71,8 @@ namespace UnityEngine
         {
             this.name = name;
             Engine.Objects.Add(this);
-            bool rect = components.Any(t => t.Name == "RectTransform");
-            transform = rect ? (Transform)Activator.CreateInstance(components.First(t => t.Name == "RectTransform"), true) : new Transform();
+            var rect = components.FirstOrDefault(t => t == typeof(RectTransform));
+            transform = rect != null ? new RectTransform() : new Transform();
             Attach(transform);
             foreach (var type in components) if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
@@ -83,7 +80,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool isStatic { get; set; }
         public bool activeSelf => selfActive;
         public bool activeInHierarchy => selfActive && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public UnityEngine.SceneManagement.Scene scene => default;
@@ -91,8 +87,7 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (value == selfActive) return;
-            var before = Behaviours();
-            var wasActive = before.Where(b => b.isActiveAndEnabled).ToList();
+            var wasActive = Behaviours().Where(b => b.isActiveAndEnabled).ToList();
             selfActive = value;
             if (value) foreach (var b in Behaviours()) Engine.Activate(b);
             else foreach (var b in wasActive) { Engine.Send(b, "OnDisable"); Engine.StopCoroutines(b); }
@@ -216,12 +211,9 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, started;
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.Coroutines) if (c.owner == this && c.Holds(routine)) c.stopped = true; }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class TextAsset : Object
@@ -232,7 +224,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { data = bytes; }
         public string text => System.Text.Encoding.UTF8.GetString(data).TrimStart('\uFEFF');
         public byte[] bytes => data;
-        public long dataSize => data.Length;
         public Unity.Collections.NativeArray<T> GetData<T>() where T : struct => new Unity.Collections.NativeArray<T>(System.Runtime.InteropServices.MemoryMarshal.Cast<byte, T>(data).ToArray(), Unity.Collections.Allocator.None);
     }
 
@@ -244,35 +235,12 @@ namespace UnityEngine
         internal bool stopped, done;
         internal object waiting;
         internal float resumeAt;
-        internal bool realtime;
         internal bool Holds(IEnumerator e) => stack.Contains(e);
     }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float until;
-        public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
-    }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> predicate; public WaitUntil(Func<bool> predicate) { this.predicate = predicate; } public override bool keepWaiting => !predicate(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> predicate; public WaitWhile(Func<bool> predicate) { this.predicate = predicate; } public override bool keepWaiting => predicate(); }
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-        public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-    }
-    public class ResourceRequest : AsyncOperation { internal Object loaded; public Object asset => loaded; }
+    public class AsyncOperation : YieldInstruction { }
+    public class ResourceRequest : AsyncOperation { }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
@@ -294,28 +262,20 @@ namespace UnityEngine
     public class ContextMenu : Attribute { public ContextMenu(string itemName) { } }
     [AttributeUsage(AttributeTargets.Field)]
     public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)]
-    public class DisallowMultipleComponent : Attribute { }
 
     public static class Time
     {
         public const float FrameStep = 1f / 60f;
         public static float time { get; internal set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float realtimeSinceStartup => unscaledTime;
         public static double realtimeSinceStartupAsDouble => unscaledTime;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime { get; internal set; }
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static int captureFramerate { get; set; }
-        public static bool inFixedTimeStep { get; internal set; }
     }
 
     public static class Application
@@ -326,50 +286,35 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static bool isPlaying => true;
         public static bool isBatchMode => false;
-        public static bool isFocused => true;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
         public static string unityVersion => "6000.0";
-        public static string productName => "Rash";
-        public static string companyName => "Kickstand";
-        public static string version => "1.0";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string persistentDataPath
         {
             get
             {
-                var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), companyName, productName);
+                var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Kickstand", "Rash");
                 Directory.CreateDirectory(path);
                 return path;
             }
         }
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode) { Engine.QuitRequested = true; Engine.ExitCode = exitCode; }
-        public static void OpenURL(string url) { }
     }
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
         public static void Log(object message) => Application.Log(message?.ToString() ?? "Null", LogType.Log);
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Application.Log(message?.ToString() ?? "Null", LogType.Warning);
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Application.Log(message?.ToString() ?? "Null", LogType.Error);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Application.Log(exception.ToString(), LogType.Exception);
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Assert(bool condition) { if (!condition) Application.Log("Assertion failed", LogType.Assert); }
-        public static void Assert(bool condition, object message) { if (!condition) Application.Log("Assertion failed: " + message, LogType.Assert); }
         public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
     }
 
     public static class PlayerPrefs
@@ -391,8 +336,6 @@ namespace UnityEngine
         }
         internal static void Reset() => values = null;
         public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
         public static void SetInt(string key, int value) => Values[key] = value;
         public static void SetFloat(string key, float value) => Values[key] = value;
         public static void SetString(string key, string value) => Values[key] = value ?? "";
@@ -447,7 +390,7 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
         public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
         public static Object[] LoadAll(string path, Type type) => Candidates(Path.Combine(Root, path), "*", type).ToArray();
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest { loaded = Load<T>(path) };
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object { Load<T>(path); return new ResourceRequest(); }
         // The engine's built-in assets that the game asks for: its font, and its primitive meshes by file name ("Quad.fbx").
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
@@ -458,7 +401,6 @@ namespace UnityEngine
             return (T)(Object)mesh;
         }
         public static void UnloadAsset(Object assetToUnload) { foreach (var k in cache.Where(p => ReferenceEquals(p.Value, assetToUnload)).Select(p => p.Key).ToList()) cache.Remove(k); }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 
     public static class JsonUtility
@@ -488,7 +430,6 @@ namespace UnityEngine
         };
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
         public static object FromJson(string json, Type type) => string.IsNullOrEmpty(json) ? null : Newtonsoft.Json.JsonConvert.DeserializeObject(json, type, settings);
-        public static void FromJsonOverwrite(string json, object target) => Newtonsoft.Json.JsonConvert.PopulateObject(json, target, settings);
         public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : Newtonsoft.Json.JsonConvert.SerializeObject(obj, prettyPrint ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None, settings);
     }
@@ -512,7 +453,7 @@ namespace UnityEngine
             foreach (var go in Objects.ToArray()) if (go) go.DestroyNow();
             Objects.Clear(); Behaviours.Clear(); Coroutines.Clear(); pendingDestroys.Clear();
             QuitRequested = false; ExitCode = 0; fixedAccumulator = 0f;
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.fixedTime = Time.fixedUnscaledTime = 0f;
+            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0; Time.timeScale = 1f; Time.fixedDeltaTime = 0.02f;
             PlayerPrefs.Reset(); Resources.Reset(); PlayerKeyboard.Reset();
         }
@@ -539,15 +480,12 @@ namespace UnityEngine
             foreach (var b in Live()) if (!b.started) { b.started = true; Send(b, "Start"); }
             fixedAccumulator += Time.deltaTime;
             var frameTime = Time.time; var frameDelta = Time.deltaTime;
-            Time.inFixedTimeStep = true;
             while (Time.fixedDeltaTime > 0f && fixedAccumulator >= Time.fixedDeltaTime)
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime; Time.fixedUnscaledTime = Time.unscaledTime;
                 Time.deltaTime = Time.fixedDeltaTime;
                 foreach (var b in Live()) Send(b, "FixedUpdate");
             }
-            Time.inFixedTimeStep = false;
             Time.deltaTime = frameDelta; Time.time = frameTime;
             foreach (var b in Live()) Send(b, "Update");
             RunCoroutines(false);
@@ -655,7 +593,7 @@ namespace UnityEngine
                 var y = top.Current;
                 c.waiting = y;
                 if (y is WaitForSeconds w) { c.resumeAt = Time.time + w.seconds; return; }
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction && false)) { c.stack.Push(nested); continue; }
+                if (y is IEnumerator nested) { c.stack.Push(nested); continue; }
                 if (y is AsyncOperation) continue;
                 return;
             }
@@ -693,7 +631,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name => "Main";
         public string path => "Assets/Scenes/Main.unity";
-        public bool isLoaded => true;
         public GameObject[] GetRootGameObjects() => Engine.Objects.Where(o => o && o.transform.parent == null).ToArray();
     }
     public static class SceneManager

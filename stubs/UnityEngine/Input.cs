@@ -20,7 +20,6 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => PlayerKeyboard.held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => PlayerKeyboard.held.Contains(key) && !PlayerKeyboard.previous.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !PlayerKeyboard.held.Contains(key) && PlayerKeyboard.previous.Contains(key);
     }
     // Contract with the player and the frame loop: the one keyboard's state.
     public static class PlayerKeyboard
@@ -177,7 +176,6 @@ namespace UnityEngine.InputSystem.Controls
         public override float ReadValueFromEvent(InputEventPtr inputEvent) => inputEvent.keys != null && inputEvent.deviceId == device.deviceId ? Any(keys, inputEvent.keys) : 0f;
         public bool isPressed => ReadValue() >= .5f;
         public bool wasPressedThisFrame => isPressed && ReadValueFromPreviousFrame() < .5f;
-        public bool wasReleasedThisFrame => !isPressed && ReadValueFromPreviousFrame() >= .5f;
     }
     public class KeyControl : ButtonControl { }
     public class Vector2Control : InputControl<Vector2> { }

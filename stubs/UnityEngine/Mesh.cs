@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
     public struct BoneWeight { public float weight0, weight1, weight2, weight3; public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; }
-    public struct CombineInstance { public Mesh mesh; public int subMeshIndex; public Matrix4x4 transform; public Vector4 lightmapScaleOffset, realtimeLightmapScaleOffset; }
+    public struct CombineInstance { public Mesh mesh; public int subMeshIndex; public Matrix4x4 transform; }
 
     public class Mesh : Object
     {
@@ -266,7 +266,6 @@ namespace UnityEngine
             public NativeArray<T> GetVertexData<T>(int stream = 0) where T : struct => w.streams[stream].Reinterpret<T>(1);
             public NativeArray<T> GetIndexData<T>() where T : struct => w.index.Reinterpret<T>(1);
             public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default) => w.subs[index] = desc;
-            public SubMeshDescriptor GetSubMesh(int index) => w.subs[index];
             internal void Dispose() { foreach (var s in w.streams) s.Dispose(); w.streams = new NativeArray<byte>[0]; if (w.hasIndex) w.index.Dispose(); w.hasIndex = false; }
             internal void ApplyTo(Mesh m, MeshUpdateFlags flags)
             {

@@ -19,9 +19,7 @@ namespace UnityEngine
         public TextureSheetAnimationModule textureSheetAnimation { get; } = new TextureSheetAnimationModule();
         public bool isPlaying => playing;
         public bool isPaused => paused;
-        public bool isStopped => !playing && !paused;
         public bool isEmitting => playing && emitting;
-        public int particleCount => particles.Count;
         public void Play(bool withChildren = true) { playing = emitting = true; paused = false; }
         public void Pause(bool withChildren = true) { playing = false; paused = true; }
         // The system stays alive while particles are left, unless they are cleared.
@@ -63,7 +61,6 @@ namespace UnityEngine
                 });
             }
         }
-        public int GetParticles(Particle[] particles) { int n = System.Math.Min(particles.Length, this.particles.Count); this.particles.CopyTo(0, particles, 0, n); return n; }
         // Replaces the live particles with the first size entries of the array (all of them when size is negative).
         public void SetParticles(Particle[] particles, int size = -1)
         {

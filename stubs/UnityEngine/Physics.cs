@@ -8,9 +8,7 @@ namespace UnityEngine
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum SimulationMode { FixedUpdate, Update, Script }
     public enum PhysicsMaterialCombine { Average, Multiply, Minimum, Maximum }
     public enum ConfigurableJointMotion { Locked, Limited, Free }
     public enum RotationDriveMode { XYAndZ, Slerp }
@@ -32,7 +30,6 @@ namespace UnityEngine
         public float dynamicFriction { get; set; } = 0.6f;
         public float staticFriction { get; set; } = 0.6f;
         public float bounciness { get; set; }
-        public PhysicsMaterialCombine frictionCombine { get; set; }
         public PhysicsMaterialCombine bounceCombine { get; set; }
     }
 
@@ -90,20 +87,17 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         Vector3 linear, angular;
-        bool sleeping;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MovePosition(Vector3 position) => this.position = position;
         public void MoveRotation(Quaternion rot) => rotation = rot;
-        public Vector3 linearVelocity { get => linear; set { linear = value; sleeping = false; } }
+        public Vector3 linearVelocity { get => linear; set => linear = value; }
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 angularVelocity { get => angular; set { angular = value; sleeping = false; } }
+        public Vector3 angularVelocity { get => angular; set => angular = value; }
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         // Forces change the velocities at once, as one fixed step of the solver would; kinematic bodies ignore them.
@@ -117,14 +111,10 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) linearVelocity += Change(force, mode); }
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += Change(torque, mode); }
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) { AddForce(force, mode); AddTorque(Vector3.Cross(position - this.position, force), mode); }
-        public void Sleep() { linear = angular = Vector3.zero; sleeping = true; }
-        public void WakeUp() => sleeping = false;
-        public bool IsSleeping() => sleeping;
     }
 
     public struct JointDrive { public float positionSpring { get; set; } public float positionDamper { get; set; } public float maximumForce { get; set; } }
-    public struct SoftJointLimit { public float limit { get; set; } public float bounciness { get; set; } public float contactDistance { get; set; } }
-    public struct SoftJointLimitSpring { public float spring { get; set; } public float damper { get; set; } }
+    public struct SoftJointLimit { public float limit { get; set; } public float bounciness { get; set; } }
     public class Joint : Component
     {
         public Rigidbody connectedBody { get; set; }
@@ -144,8 +134,6 @@ namespace UnityEngine
         public SoftJointLimit highAngularXLimit { get; set; }
         public SoftJointLimit angularYLimit { get; set; }
         public SoftJointLimit angularZLimit { get; set; }
-        public SoftJointLimitSpring angularXLimitSpring { get; set; }
-        public SoftJointLimitSpring angularYZLimitSpring { get; set; }
         public RotationDriveMode rotationDriveMode { get; set; }
         public JointDrive slerpDrive { get; set; }
         public JointProjectionMode projectionMode { get; set; }
@@ -159,17 +147,7 @@ namespace UnityEngine
         public const int IgnoreRaycastLayer = 1 << 2, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = ~0;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
-        public static SimulationMode simulationMode { get; set; }
-        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
 
-        public static void SyncTransforms() { }
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (ignore) { ignored.Add((collider1, collider2)); ignored.Add((collider2, collider1)); }
-            else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
-        }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains((collider1, collider2));
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
@@ -183,8 +161,6 @@ namespace UnityEngine
                 if (!found || hit.distance < hitInfo.distance) { hitInfo = hit; found = true; }
             return found;
         }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Live(layerMask, queryTriggerInteraction).Where(c => { var b = c.bounds; return (Vector3.Max(b.min, Vector3.Min(position, b.max)) - position).sqrMagnitude <= radius * radius; }).ToArray();
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {

@@ -19,7 +19,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => lp; set { lp = value; Changed(); } }
         public Quaternion localRotation { get => lr; set { lr = Quaternion.Normalize(value); Changed(); } }
         public Vector3 localScale { get => ls; set { ls = value; Changed(); } }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 position { get => par is null ? lp : par.TransformPoint(lp); set => localPosition = par is null ? value : par.InverseTransformPoint(value); }
         public Quaternion rotation { get => par is null ? lr : par.rotation * lr; set => localRotation = par is null ? value : Quaternion.Inverse(par.rotation) * value; }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -32,7 +31,6 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { lp = localPosition; this.localRotation = localRotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
 
         static float Inv(float s) => s == 0 ? 0 : 1 / s;
         public Vector3 TransformPoint(Vector3 p) { p = lp + lr * Vector3.Scale(ls, p); return par is null ? p : par.TransformPoint(p); }
@@ -41,14 +39,12 @@ namespace UnityEngine
         public Vector3 TransformVector(Vector3 v) { v = lr * Vector3.Scale(ls, v); return par is null ? v : par.TransformVector(v); }
         public Vector3 InverseTransformVector(Vector3 v) { if (par is not null) v = par.InverseTransformVector(v); return Vector3.Scale(new Vector3(Inv(ls.x), Inv(ls.y), Inv(ls.z)), Quaternion.Inverse(lr) * v); }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void Translate(Vector3 translation, Space relativeTo = Space.Self) => position += relativeTo == Space.World ? translation : TransformDirection(translation);
         public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) { Quaternion q = Quaternion.Euler(eulers); if (relativeTo == Space.Self) localRotation = lr * q; else rotation = q * rotation; }
         public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) { Quaternion q = Quaternion.AngleAxis(angle, axis); if (relativeTo == Space.Self) localRotation = lr * q; else rotation = q * rotation; }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle) { Quaternion q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -71,12 +67,9 @@ namespace UnityEngine
             }
             Changed();
         }
-        public void DetachChildren() { for (int i = children.Count - 1; i >= 0; i--) children[i].SetParent(null, true); }
         public bool IsChildOf(Transform p) { for (Transform t = this; t is not null; t = t.par) if (ReferenceEquals(t, p)) return true; return false; }
-        public int GetSiblingIndex() => par is null ? 0 : par.children.IndexOf(this);
         public void SetSiblingIndex(int index) { if (par is null) return; par.children.Remove(this); par.children.Insert(Mathf.Clamp(index, 0, par.children.Count), this); }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         // Direct children by name; a path with '/' descends one level per part.
         public Transform Find(string n)
         {
