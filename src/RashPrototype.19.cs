@@ -26,7 +26,7 @@ policeCover.BeginCourse(GetComponent<RashHdPresentation>());
 // race.PlayerDistance is read each time the delegate runs. A failed TryPlace yields null rather
 // than a position.
 police.ConcealedPatrolPlacement=(requested,side)=>policeCover.TryPlace(requested,side,race.PlayerDistance,out UnityEngine.Vector2 placed)?placed:(UnityEngine.Vector2?)null;
-police.ConfigureEncounters(new float[0],0);police.SetStageLevel(level);police.Reset();
+police.ConfigureEncounters(new float[0],0);police.ConfigureCoursePatrol(trackIndex,RashCourse.FinishDistance);police.SetStageLevel(level);police.Reset();
 police.Rider.Name=RashCampaignRules.Get(level).police.name;policeFallsSeen=0;
 policeVehicles.Reset(trackIndex,level,RashCourse.UnitsPerNative,RashCourse.Data.nativeStart);ResetSupportingPolice();
 oilCans.Reset();UpdateOilVisuals();
