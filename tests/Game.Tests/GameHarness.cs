@@ -16,13 +16,14 @@ public static class GameHarness
 
     public static void Boot(bool freshData = true)
     {
+        // Reset first: the last run's objects may save its prefs as they are destroyed, and must do so in its own folder.
+        Engine.Reset();
         if (freshData || DataHome == null)
         {
             DataHome = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataHome);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         }
-        Engine.Reset();
         Engine.Boot(System.Reflection.Assembly.Load("Game"));
         Engine.Step();
     }
@@ -38,6 +39,21 @@ public static class GameHarness
     }
 
     public static string Screen => string.Join("\n", GUIFrame.LastRecord);
+
+    // Presses keys one after another as the player's commands name them, e.g. "DownArrow Return".
+    public static void Keys(string keys) { foreach (string key in keys.Split(' ', StringSplitOptions.RemoveEmptyEntries)) Press(Enum.Parse<KeyCode>(key)); }
+
+    // Boots (on the saved data kept, when asked), skips the title intro and picks NEW GAME or CONTINUE (the default when offered).
+    public static void Start(bool freshData = true) { Boot(freshData); Frames(5); Keys("Return Return"); Frames(2); }
+
+    // Leaves an automatic campaign save with this cash and name for the next Start(false).
+    public static void SaveCampaign(int cash, string name)
+    {
+        Boot();
+        PlayerPrefs.SetString("RASH_CAMPAIGN_V1", RashSaveGame.Encode(new RashSaveGame.Snapshot
+            { garage = new RashGarage.SaveData { cash = cash }, player = new RashPlayerProfile { name = name }, weaponUsesTracked = true }));
+        PlayerPrefs.Save();
+    }
 
     // Runs the player as a separate process with the game's own arguments and the given commands; returns its exit code and output.
     public static (int code, string output) RunPlayer(string input, params string[] args)
