@@ -429,7 +429,12 @@ namespace UnityEngine
             FloatParseHandling = Newtonsoft.Json.FloatParseHandling.Double,
         };
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type) => string.IsNullOrEmpty(json) ? null : Newtonsoft.Json.JsonConvert.DeserializeObject(json, type, settings);
+        public static object FromJson(string json, Type type)
+        {
+            if (string.IsNullOrEmpty(json)) return null;
+            try { return Newtonsoft.Json.JsonConvert.DeserializeObject(json, type, settings); }
+            catch (Newtonsoft.Json.JsonException e) { throw new ArgumentException(e.Message, e); }
+        }
         public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : Newtonsoft.Json.JsonConvert.SerializeObject(obj, prettyPrint ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None, settings);
     }

@@ -28,6 +28,15 @@ public class MenuJobTests
     }
 
     [Fact]
+    public void AMalformedPlayerProfileGivesTheDefaultsAndTheMenuStillOpens()
+    {
+        Boot(); PlayerPrefs.SetString("RASH_PLAYER_V1", "{\"name\":"); PlayerPrefs.Save();
+        Start(false);
+        Assert.Contains("START RACE", Shown);
+        Assert.Contains("PLAYER A", Shown);
+    }
+
+    [Fact]
     public void EscapeOnTheMainMenuAsksToExitNoStaysAndYesQuits()
     {
         Start();
@@ -65,6 +74,8 @@ public class MenuJobTests
         Start(false);
         Keys("RightArrow Return Return DownArrow DownArrow Return");
         Assert.Contains("Cash after purchase $-750", Shown);
+        Assert.Contains("SHURIKEN 400  (Owned)", Shown);
+        Assert.DoesNotContain("FERRUCI 850  (Owned)", Shown);
         Keys("Return");
         Assert.Contains("NOT ENOUGH CASH", Shown);
         Keys("UpArrow Return Return");
