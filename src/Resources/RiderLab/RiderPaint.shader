@@ -1,0 +1,1 @@
+Shader "RiderLab/RiderPaint" { Properties { _CrashWear ("Crash wear", Float) = 0 } }
