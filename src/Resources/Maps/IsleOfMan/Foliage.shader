@@ -1,0 +1,1 @@
+Shader "Maps/IsleOfMan/Foliage"
