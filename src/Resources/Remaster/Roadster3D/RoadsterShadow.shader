@@ -1,0 +1,1 @@
+Shader "Remaster/Roadster3D/RoadsterShadow"
