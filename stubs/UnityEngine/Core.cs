@@ -490,6 +490,7 @@ namespace UnityEngine
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
                 foreach (var b in Live()) Send(b, "FixedUpdate");
+                Guard(() => Physics.Step(Time.fixedDeltaTime));
             }
             Time.deltaTime = frameDelta; Time.time = frameTime;
             foreach (var b in Live()) Send(b, "Update");

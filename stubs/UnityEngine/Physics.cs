@@ -1,4 +1,4 @@
-// A plain stand-in of the Unity engine's physics: bodies and colliders keep what is set on them; there is no solver.
+// A plain stand-in of the Unity engine's physics: colliders are their world bounds (a non-convex mesh is its triangles); a fixed step moves free bodies and rests them on what does not move; no joints, no body-body contacts.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -82,6 +82,24 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
         internal override Bounds Local => sharedMesh ? sharedMesh.bounds : default;
+        // A non-convex mesh is a surface: rays hit its nearest triangle, from either side, the normal facing the ray.
+        internal bool Surface(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
+        {
+            hit = default; bool found = false;
+            if (!sharedMesh) return false;
+            Matrix4x4 world = transform.localToWorldMatrix; Vector3[] v = sharedMesh.vertices; int[] t = sharedMesh.triangles;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+            {
+                Vector3 a = world.MultiplyPoint3x4(v[t[i]]), e1 = world.MultiplyPoint3x4(v[t[i + 1]]) - a, e2 = world.MultiplyPoint3x4(v[t[i + 2]]) - a;
+                Vector3 p = Vector3.Cross(direction, e2), s = origin - a, q = Vector3.Cross(s, e1);
+                float det = Vector3.Dot(e1, p); if (Math.Abs(det) < 1e-9f) continue;
+                float u = Vector3.Dot(s, p) / det, w = Vector3.Dot(direction, q) / det, d = Vector3.Dot(e2, q) / det;
+                if (u < 0f || w < 0f || u + w > 1f || d < 0f || d > maxDistance || (found && d >= hit.distance)) continue;
+                Vector3 n = Vector3.Cross(e1, e2).normalized;
+                hit = new RaycastHit { point = origin + direction * d, normal = Vector3.Dot(n, direction) > 0f ? -n : n, distance = d, collider = this }; found = true;
+            }
+            return found;
+        }
     }
 
     public class Rigidbody : Component
@@ -97,6 +115,7 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public float mass { get; set; } = 1f;
+        public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
@@ -111,6 +130,42 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) linearVelocity += Change(force, mode); }
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += Change(torque, mode); }
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) { AddForce(force, mode); AddTorque(Vector3.Cross(position - this.position, force), mode); }
+
+        // One fixed step: gravity, damping, then the transform moves with the velocities, turning about the centre of the body's shape.
+        internal void Step(float dt, Collider[] statics)
+        {
+            if (useGravity) linear += Physics.gravity * dt;
+            linear *= Math.Max(0f, 1f - linearDamping * dt); angular *= Math.Max(0f, 1f - angularDamping * dt);
+            Collider[] shapes = GetComponents<Collider>().Where(c => c.enabled && !c.isTrigger).ToArray();
+            Vector3 pivot = shapes.Length > 0 ? shapes[0].bounds.center : position;
+            float turn = angular.magnitude * dt;
+            Quaternion spin = turn > 0f ? Quaternion.AngleAxis(turn * Mathf.Rad2Deg, angular.normalized) : Quaternion.identity;
+            transform.SetPositionAndRotation(pivot + spin * (position - pivot) + linear * dt, spin * rotation);
+            foreach (var shape in shapes) foreach (var other in statics) Rest(shape, other);
+        }
+        // Out of a surface along its normal; the speed into it is dropped (no bounce) and friction, from that push, slows the rest and the spin.
+        void Rest(Collider shape, Collider other)
+        {
+            Bounds box = shape.bounds; Vector3 normal; float depth;
+            if (other is MeshCollider { convex: false } mesh)
+            {
+                if (!box.Intersects(new Bounds(other.bounds.center, other.bounds.size + Vector3.one * 2f))
+                    || !mesh.Surface(box.center + Vector3.up * (box.extents.y + 1f), Vector3.down, 2f * box.extents.y + 2f, out var hit)) return;
+                normal = hit.normal;
+                depth = Vector3.Dot(normal, hit.point - box.center) + Vector3.Dot(box.extents, new Vector3(Math.Abs(normal.x), Math.Abs(normal.y), Math.Abs(normal.z)));
+            }
+            else if (!Physics.ComputePenetration(shape, shape.transform.position, shape.transform.rotation, other, other.transform.position, other.transform.rotation, out normal, out depth)) return;
+            if (depth <= 0f) return;
+            position += normal * depth;
+            float into = -Vector3.Dot(linear, normal);
+            if (into <= 0f) return;
+            Vector3 slide = linear + normal * into;
+            float Friction(bool still) => (Material(shape, still) + Material(other, still)) * 0.5f;
+            float brake = Friction(false) * into;
+            linear = slide.magnitude <= Friction(true) * into ? Vector3.zero : slide - slide.normalized * brake;
+            angular = Vector3.MoveTowards(angular, Vector3.zero, brake / Math.Max(0.05f, Math.Min(box.extents.x, Math.Min(box.extents.y, box.extents.z))));
+        }
+        static float Material(Collider c, bool still) => c.sharedMaterial is PhysicsMaterial m ? (still ? m.staticFriction : m.dynamicFriction) : 0.6f;
     }
 
     public struct JointDrive { public float positionSpring { get; set; } public float positionDamper { get; set; } public float maximumForce { get; set; } }
@@ -147,7 +202,14 @@ namespace UnityEngine
         public const int IgnoreRaycastLayer = 1 << 2, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = ~0;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-
+        // Run by the frame loop right after FixedUpdate: every free body on an active object moves and rests on the colliders of no free body.
+        internal static void Step(float dt)
+        {
+            var bodies = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Where(b => !b.isKinematic).ToArray();
+            if (bodies.Length == 0 || dt <= 0f) return;
+            var statics = Live(AllLayers, QueryTriggerInteraction.Ignore).Where(c => c.GetComponentInParent<Rigidbody>() is not { isKinematic: false }).ToArray();
+            foreach (var body in bodies) body.Step(dt, statics);
+        }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
@@ -195,6 +257,7 @@ namespace UnityEngine
         internal static bool Hit(Collider collider, Bounds bounds, Vector3 origin, Vector3 direction, float radius, float maxDistance, out RaycastHit hit)
         {
             hit = default;
+            if (radius == 0f && collider is MeshCollider { convex: false } mesh) return mesh.Surface(origin, direction, maxDistance, out hit);
             if (!Slab(Grow(bounds, radius), origin, direction, out float enter, out _, out Vector3 normal) || enter < 0f || enter > maxDistance) return false;
             hit = new RaycastHit { point = origin + direction * enter - normal * radius, normal = normal, distance = enter, collider = collider };
             return true;
