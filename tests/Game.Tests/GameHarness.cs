@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -45,6 +46,13 @@ public static class GameHarness
 
     // Boots (on the saved data kept, when asked), skips the title intro and picks NEW GAME or CONTINUE (the default when offered).
     public static void Start(bool freshData = true) { Boot(freshData); Frames(5); Keys("Return Return"); Frames(2); }
+
+    // The game's own object, and its state by field name, for what the screen can't show (the race HUD draws textures, not text).
+    public static RashPrototype Game => UnityEngine.Object.FindFirstObjectByType<RashPrototype>();
+    public static T Field<T>(string name) => (T)typeof(RashPrototype).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Game);
+
+    // A new game's first race (Brazil, level 1), past the loading screen and into the countdown.
+    public static RashRaceState StartRace(bool freshData = true) { Start(freshData); Keys("Return"); Frames(60); return Field<RashRaceState>("race"); }
 
     // Leaves an automatic campaign save with this cash and name for the next Start(false).
     public static void SaveCampaign(int cash, string name)
