@@ -1,0 +1,1 @@
+Shader "Rash/HD Ground"

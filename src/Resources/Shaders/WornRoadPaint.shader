@@ -1,0 +1,1 @@
+Shader "Rash/Worn Road Paint"
