@@ -87,7 +87,7 @@ public sealed class RashGarage
         if (!UnlimitedMoney) state.cash = Mathf.Clamp(Cash + delta, 0, MaxCash);
         // Delta is the change actually applied after clamping, so it can be smaller than the prize
         // or charge, and it is zero with unlimited money.
-        LastReceipt = new Receipt { Label = finished ? "PRIZE" : reason == "BUSTED" ? "FINE" : "REPAIRS", Delta = state.cash - before, Cash = Cash };
+        LastReceipt = new Receipt { Label = finished ? "PRIZE" : reason == "BUSTED" ? "FINE" : "REPAIRS", Delta = Cash - before, Cash = Cash };
         Changed(); return LastReceipt;
     }
 }
