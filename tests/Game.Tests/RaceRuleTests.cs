@@ -44,6 +44,27 @@ public class RaceRuleTests
     }
 
     [Fact]
+    public void AContinuedCampaignWithItsLevelCompletePlaysTheClearFilmOnceThenGoesOnAtTheNextLevel()
+    {
+        int[] qualified = new int[35];
+        for (int country = 0; country < 7; country++) qualified[country] = 3;
+        Boot();
+        PlayerPrefs.SetString("RASH_CAMPAIGN_V1", RashSaveGame.Encode(new RashSaveGame.Snapshot { garage = new RashGarage.SaveData(),
+            player = new RashPlayerProfile { name = "RIDER" }, qualifications = qualified, weaponUsesTracked = true }));
+        PlayerPrefs.Save();
+        Start(false);
+        Assert.Equal("LevelClearScene", Field<object>("screen").ToString());
+        Assert.Equal(RashFinishScene.Outcome.LevelClear, Field<RashFinishScene>("finishScene").Category);
+        Keys("Return");
+        Assert.Contains("LEVEL 2", GameHarness.Screen);
+        Assert.True(RashSaveGame.Decode(PlayerPrefs.GetString("RASH_CAMPAIGN_V1"), out var saved));
+        Assert.Equal((2, 1), (saved.level, saved.completedScenes));
+        Start(false);
+        Assert.Equal("MainMenu", Field<object>("screen").ToString());
+        Assert.Contains("LEVEL 2", GameHarness.Screen);
+    }
+
+    [Fact]
     public void TheResultsPayThePrizeOrChargeTheFineOrRepairsOnceARaceWithinTheCashLimits()
     {
         var garage = new RashGarage(false, new RashGarage.SaveData { cash = 1000 });
