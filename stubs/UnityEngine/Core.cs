@@ -367,7 +367,8 @@ namespace UnityEngine
                 _ => new TextAsset(File.ReadAllBytes(file)),
             };
             if (asset == null) return null;
-            asset.name = Path.GetFileNameWithoutExtension(file);
+            // A shader keeps the name that its file declares, as the engine's does.
+            if (asset is not Shader) asset.name = Path.GetFileNameWithoutExtension(file);
             cache[key] = asset;
             return asset;
         }
