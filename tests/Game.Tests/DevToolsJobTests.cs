@@ -109,7 +109,19 @@ public class DevToolsJobTests
     }
 
     [Fact]
-    public void TheTrackTestSessionShowsItsPanelAndF3F4ShiftCChangeRiderOutfitAndClub()
+    public void ThePileupReplayOpensTheTrackTestSessionWithItsPanelAndF4ChangesTheOutfit()
+    {
+        Boot();
+        var (code, output) = RunPlayer("wait 300\nF4\nF4\nscreen\n", "-kickstand-pileup");
+        Assert.Equal(0, code);
+        Assert.Contains("Race preview outfit: Olive sand", output);
+        Assert.Contains("| ISLE OF MAN  |  DOUGLAS", output);
+        Assert.Contains("| Test setup", output);
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void F3AndF4ActOnlyInATrackSessionShiftCArmsTheClubAndThePanelsStartRaceBuysItsBike()
     {
         SaveCampaign(5000, "RIDER");
         StartRace(false);
@@ -224,5 +236,39 @@ public class DevToolsJobTests
         Assert.False(Field<bool>("brazilTestLevel"));
         Assert.Same(campaign, Field<RashPlayerProfile>("playerProfile"));
         Assert.True(RashDevTools.AutoPolice);
+    }
+
+    [Fact]
+    public void TheCurveLabLoadsItsRoadWithoutPoliceAndReturnToCampaignRestoresBrazil()
+    {
+        Start();
+        Keys("DownArrow RightArrow Return RightArrow DownArrow Return RightArrow DownArrow DownArrow DownArrow DownArrow DownArrow DownArrow Return"); Frames(30);
+        Assert.True(RashCurveLab.Active && RashCourse.IsSwitchback);
+        Assert.Equal(2, RashCourse.CountryIndex);
+        Assert.False(RashDevTools.AutoPolice);
+        Assert.Contains("CURVE RADIUS LAB | 0.00 / 2.71 km", Shown);
+        OpenDevTools();
+        Keys("UpArrow UpArrow UpArrow Return"); Frames(30);
+        Assert.Equal(0, RashCourse.CountryIndex);
+        Assert.False(RashCurveLab.Active || RashSwitchbackCourse.Active);
+        Assert.True(RashDevTools.AutoPolice);
+    }
+
+    [Fact]
+    public void TheDialogueAndCutscenePreviewsPlayAndReturnToTheirPagesLeavingTheCampaignAlone()
+    {
+        Start();
+        string campaign = PlayerPrefs.GetString("RASH_CAMPAIGN_V1");
+        Keys("DownArrow RightArrow Return RightArrow DownArrow Return UpArrow UpArrow UpArrow Return Return");
+        Assert.Equal("Results", ScreenName);
+        Assert.Contains("DIALOGUE PREVIEW\nADVISER\n", Shown);
+        Keys("Return");
+        Assert.Contains("POST-RACE DIALOGUE", Shown);
+        Keys("Escape DownArrow Return DownArrow Return");
+        Assert.Equal("FinishScene", ScreenName);
+        Keys("Return Return Return");
+        Assert.Equal("Options", ScreenName);
+        Assert.Contains("CUTSCENES\nPLAYER A\nLEVEL 1\nSHURIKEN 400\n−\nLose", Shown);
+        Assert.Equal(campaign, PlayerPrefs.GetString("RASH_CAMPAIGN_V1"));
     }
 }
