@@ -1,0 +1,1 @@
+Shader "Remaster/BrazilTest/Cloud"
