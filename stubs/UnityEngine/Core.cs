@@ -372,12 +372,15 @@ namespace UnityEngine
             cache[key] = asset;
             return asset;
         }
-        static IEnumerable<Object> Candidates(string directory, string pattern, Type type)
+        // The shipped files don't change while the game runs: each folder is listed once.
+        static readonly Dictionary<string, string[]> listings = new Dictionary<string, string[]>();
+        static string[] Files(string directory) => listings.TryGetValue(directory, out var files) ? files : listings[directory] =
+            Directory.Exists(directory) ? Directory.GetFiles(directory).Where(f => !f.EndsWith(".meta")).OrderBy(f => f, StringComparer.Ordinal).ToArray() : new string[0];
+        static IEnumerable<Object> Candidates(string directory, string name, Type type)
         {
-            if (!Directory.Exists(directory)) yield break;
-            foreach (var file in Directory.GetFiles(directory, pattern).OrderBy(f => f, StringComparer.Ordinal))
+            foreach (var file in Files(directory))
             {
-                if (file.EndsWith(".meta")) continue;
+                if (name != null && Path.GetFileNameWithoutExtension(file) != name) continue;
                 var asset = LoadFile(file, type);
                 if (asset != null && type.IsInstanceOfType(asset)) yield return asset;
             }
@@ -385,12 +388,12 @@ namespace UnityEngine
         public static Object Load(string path, Type type)
         {
             string full = Path.Combine(Root, path.Replace('\\', '/'));
-            return Candidates(Path.GetDirectoryName(full), Path.GetFileName(full) + ".*", type).FirstOrDefault();
+            return Candidates(Path.GetDirectoryName(full), Path.GetFileName(full), type).FirstOrDefault();
         }
         public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
         public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
-        public static Object[] LoadAll(string path, Type type) => Candidates(Path.Combine(Root, path), "*", type).ToArray();
+        public static Object[] LoadAll(string path, Type type) => Candidates(Path.Combine(Root, path), null, type).ToArray();
         public static ResourceRequest LoadAsync<T>(string path) where T : Object { Load<T>(path); return new ResourceRequest(); }
         // The engine's built-in assets that the game asks for: its font, and its primitive meshes by file name ("Quad.fbx").
         public static T GetBuiltinResource<T>(string path) where T : Object
