@@ -112,7 +112,7 @@ public class RaceActionJobTests
         var sign = obstacles.First(o => o.Breakable && o.Distance > 300);
         RideInto(sign.Distance, sign.Lane);
         Assert.True(sign.Broken);
-        var walker = Field<RashRoadActors>("roadActors").Actors.First(a => a.Type == RashRoadActors.Kind.Pedestrian && a.Distance > 300 && !a.Crosses);
+        var walker = Field<RashRoadActors>("roadActors").Actors.First(a => a.Type == RashRoadActors.Kind.Pedestrian && a.Enabled && !a.Crosses && a.Distance > 300);
         RideInto(walker.Distance, walker.Lane);
         Assert.True(walker.Down > 0);
         var crossing = Field<RashCrossTraffic>("crossTraffic").Cars[0];

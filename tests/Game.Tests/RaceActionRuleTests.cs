@@ -46,11 +46,10 @@ public class RaceActionRuleTests
     }
 
     [Fact]
-    public void APunchInTheLastTwelfthOfAnArmedWindupTakesTheWeaponAndAnUnarmedRivalTakesThePlayersSoToo()
+    public void APunchOrBackhandLandingLateInAnArmedWindupTakesTheWeaponAndAnUnarmedRivalTakesThePlayersTheSameWay()
     {
         Boot();
-        var held = new RashInventory();
-        var race = Race(held);
+        var race = Race();
         var r = race.Rivals[1];
         Assert.Equal(RashWeapon.Club, r.Weapon);
         r.AttackWindup = .13f;
