@@ -333,20 +333,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 		KickstandIsleOfMan.Active = false;
 		RashGermanyCourse.Active = false;
 		RashCurveLab.Active = curveLab;
-		// Return state is captured only on the first entry, so switching between test courses
-		// never overwrites it with test values. The JSON round trip gives the test its own profile
-		// copy.
-		if (!brazilTestLevel) {
-			brazilReturnCountry = trackIndex;
-			brazilReturnLevel = level;
-			brazilReturnProfile = playerProfile;
-			brazilReturnWeapon = inventory.HeldWeapon;
-			brazilReturnUses = inventory.RemainingUses;
-			brazilReturnRemaster = RashRemaster.Enabled;
-			brazilReturnScenery = RashBrazilScenery3D.Enabled;
-			testReturnAutoPolice = RashDevTools.AutoPolice;
-			playerProfile = JsonUtility.FromJson<RashPlayerProfile>(JsonUtility.ToJson(playerProfile));
-		}
+		CaptureTestReturn();
 		if (devFreeCamera) SetDevFreeCamera(false);
 		brazilTestLevel = true;
 		RashSwitchbackCourse.Active = true;
@@ -364,11 +351,10 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 		optionsMenu.Message = "SWITCHBACK TEST: BRAKE BEFORE HAIRPINS";
 	}
 
-	// The Alpine test: map 3 is Alpine Assault, map 2 the Germany2 baseline, raced at the
-	// options' test tier. The campaign state is kept aside as for the other test courses.
-	private void StartGermanyTest() {
-		KickstandIsleOfMan.Active = false;
-		RashCurveLab.Active = false;
+	// Return state is captured only on the first entry, so switching between test courses
+	// never overwrites it with test values. The JSON round trip gives the test its own profile
+	// copy.
+	private void CaptureTestReturn() {
 		if (!brazilTestLevel) {
 			brazilReturnCountry = trackIndex;
 			brazilReturnLevel = level;
@@ -380,6 +366,14 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 			testReturnAutoPolice = RashDevTools.AutoPolice;
 			playerProfile = JsonUtility.FromJson<RashPlayerProfile>(JsonUtility.ToJson(playerProfile));
 		}
+	}
+
+	// The Alpine test: map 3 is Alpine Assault, map 2 the Germany2 baseline, raced at the
+	// options' test tier. The campaign state is kept aside as for the other test courses.
+	private void StartGermanyTest() {
+		KickstandIsleOfMan.Active = false;
+		RashCurveLab.Active = false;
+		CaptureTestReturn();
 		if (devFreeCamera) SetDevFreeCamera(false);
 		brazilTestLevel = true;
 		RashBrazilTestWorld.Active = false;
