@@ -115,7 +115,6 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public float mass { get; set; } = 1f;
-        public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
@@ -134,7 +133,7 @@ namespace UnityEngine
         // One fixed step: gravity, damping, then the transform moves with the velocities, turning about the centre of the body's shape.
         internal void Step(float dt, Collider[] statics)
         {
-            if (useGravity) linear += Physics.gravity * dt;
+            linear += Physics.gravity * dt;
             linear *= Math.Max(0f, 1f - linearDamping * dt); angular *= Math.Max(0f, 1f - angularDamping * dt);
             Collider[] shapes = GetComponents<Collider>().Where(c => c.enabled && !c.isTrigger).ToArray();
             Vector3 pivot = shapes.Length > 0 ? shapes[0].bounds.center : position;
