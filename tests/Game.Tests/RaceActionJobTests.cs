@@ -63,6 +63,12 @@ public class RaceActionJobTests
         Assert.Equal((RashWeapon.Club, RashWeapon.None, "STOLE BILLY CLUB FROM SLIM"), (race.PlayerWeapon, slim.Weapon, race.WeaponEvent));
         Assert.True(slim.Down > 0);
         Assert.Equal(1, race.Knockdowns);
+        // The held club's swing sweeps round the attacked side and lands on a calm rival riding alongside.
+        var calm = race.Rivals[11];
+        int landed = race.LifetimeStats.hitsLanded;
+        Strike(race, calm, 1.2f, new[] { KeyCode.D });
+        Assert.Equal(("BILLY CLUB HIT!", landed + 1), (Feedback, race.LifetimeStats.hitsLanded));
+        Assert.Equal(100 - RashCombat.NativeWeaponDamage(1), calm.Balance, 3);
         var luc = race.Rivals[12];
         Strike(race, luc, -1.2f, new[] { KeyCode.D }, calm: false);
         Assert.Equal("BILLY CLUB HIT!", Feedback);
