@@ -138,7 +138,7 @@ public sealed class KickstandBrazilRaceEvents : MonoBehaviour
     {
         GameObject o = new GameObject(caption, typeof(TextMesh)) { layer = 26 };
         o.transform.SetParent(transform, false);
-        o.transform.position = RashCourse.Point(d) + Vector3.up * 8.45f;
+        o.transform.position = RashCourse.Point(d) + Vector3.up * 8.45f - Quaternion.Euler(0, RashCourse.Heading(d), 0) * Vector3.forward * .27f;
         o.transform.rotation = Quaternion.Euler(0, RashCourse.Heading(d), 0);
         TextMesh t = o.GetComponent<TextMesh>();
         t.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
