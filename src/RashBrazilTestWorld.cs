@@ -674,7 +674,10 @@ public sealed class RashBrazilTestWorld : MonoBehaviour
                     if (step < 12 && side < 0)
                     {
                         int a = step * 2;
-                        triangles.AddRange(new[] { a, a + 2, a + 1, a + 1, a + 2, a + 3 });
+                        // Winding is mirrored with the placement side so the strip faces up.
+                        if (placement.side > 0)
+                            triangles.AddRange(new[] { a, a + 1, a + 2, a + 1, a + 3, a + 2 });
+                        else triangles.AddRange(new[] { a, a + 2, a + 1, a + 1, a + 2, a + 3 });
                     }
                 }
             }
