@@ -231,16 +231,17 @@ public sealed class RashHdPresentation : MonoBehaviour
 		return role;
 	}
 	/// <summary>
-	/// Both blocks are re-read from the renderer on every call. The working block therefore starts
+	/// The working block is re-read from the renderer on every call, and the saved block only on
+	/// the first call of a pass. The working block therefore starts
 	/// with properties the renderer already carries, such as _TireBand and _WheelActive, which are
 	/// read further down. Saved is the block Restore writes back.
 	/// </summary>
 	RenderBlocks BlocksFor(SpriteRenderer image)
 	{
 		if (!blockCache.TryGetValue(image, out var value)) { value = new RenderBlocks(); blockCache[image] = value; }
-		value.saved.Clear(); value.working.Clear();
-		image.GetPropertyBlock(value.saved); image.GetPropertyBlock(value.working);
-		blocks[image] = value.saved;
+		value.working.Clear();
+		image.GetPropertyBlock(value.working);
+		if (!blocks.ContainsKey(image)) { value.saved.Clear(); image.GetPropertyBlock(value.saved); blocks[image] = value.saved; }
 		return value;
 	}
 	/// <summary>
@@ -967,7 +968,8 @@ public sealed class RashHdPresentation : MonoBehaviour
 				if (!shaders.ContainsKey(material)) shaders[material] = material.shader;
 				material.shader = Shader.Find("Rash/HD Ground");
 				material.SetVector("_TileRect", new Vector4(0f, 0f, 1f, 1f));
-				material.SetColor("_TerrainTint", GetComponent<RashPrototype>().TerrainTint);
+				var prototype = GetComponent<RashPrototype>();
+				if (prototype) material.SetColor("_TerrainTint", prototype.TerrainTint);
 				// The green channel is boosted to 1.32 for country 0 and to 1.15 for country 1.
 				material.SetVector("_CountryTint", new Vector4(1f,
 					RashCourse.CountryIndex == 0 ? 1.32f
