@@ -146,7 +146,7 @@ public sealed class RashLaunchExhaust : MonoBehaviour
         if (!bike) return;
         StepDamage(dt, speed, damaged && riding, model, scale, outlets);
         if (dt <= 0f) return;
-        outletCount = outlets?.Length ?? 2;
+        outletCount = Mathf.Min(2, outlets?.Length ?? 2);
         life = Mathf.Max(0, life - dt);
         for (int i = 0; i < 2; i++) origins[i] += drift * dt;
         drift = Vector3.Lerp(drift, bike.forward * speed * .83f, 1 - Mathf.Exp(-dt * 9));
