@@ -100,7 +100,7 @@ public sealed class RashOffroadSpray : MonoBehaviour {
                 (particle.dust ? 1f + progress * 2.4f : 1f);
             Color color = particle.color;
             // Full opacity until 45% of the life has passed, then a smooth fade to zero.
-            color.a *= 1f - Mathf.SmoothStep(.45f, 1f, progress);
+            color.a *= 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.45f, 1f, progress));
             particle.image.color = color;
         }
     }
