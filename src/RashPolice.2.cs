@@ -221,8 +221,9 @@ public sealed class RashPoliceVehicles {
         random = random ?? (() => UnityEngine.Random.value);
         // Each event is kept independently with probability chance. random can be injected for
         // repeatable runs.
-        foreach (Event e in Configuration.events)
-            if (random() < Configuration.chance) selected.Add(e);
+        if (Configuration != null)
+            foreach (Event e in Configuration.events)
+                if (random() < Configuration.chance) selected.Add(e);
         next = SpawnCount = SkippedBusy = divePhase = 0; Active = Chasing = Departing = Helicopter = false; Age = diveTimer = departureAge = ArrestProgress = Height = 0f;
         Car.Speed = Car.Lane = Car.PreviousDistance = Car.Distance = 0f; Car.Respawned = Car.Wrecked = Car.EngineDamaged = false;
         ResetDamage();
