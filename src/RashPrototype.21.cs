@@ -143,7 +143,7 @@ public sealed class RashAuditRun : MonoBehaviour
             // Invariant culture keeps '.' as the decimal point in the CSV.
             double sum = 0; foreach (double f in frames) sum += f; frames.Sort(); int c = frames.Count; Func<double,string> S = x => x.ToString("F4", System.Globalization.CultureInfo.InvariantCulture);
             // After sorting, index (int)(c*.95) is p95 (c=300 gives 285) and c-1 is the max.
-            rows.Add(string.Join(",", "mile " + mile + (sc==3?" no mirrors":""), Application.isEditor?1:0, camera.targetTexture.width, camera.targetTexture.height, c, S(sum / c), S(frames[(int)(c*.95)]), S(frames[c-1]), S(gpu / Math.Max(1,n)), S(main / Math.Max(1,n)), S(render / Math.Max(1,n)), S(wait / Math.Max(1,n)), RashBrazilScenery3D.ResidentModelCount) + RashPerformanceAudit.Drain(c));
+            rows.Add(string.Join(",", "mile " + mile.ToString(System.Globalization.CultureInfo.InvariantCulture) + (sc==3?" no mirrors":""), Application.isEditor?1:0, camera.targetTexture.width, camera.targetTexture.height, c, S(sum / c), S(frames[(int)(c*.95)]), S(frames[c-1]), S(gpu / Math.Max(1,n)), S(main / Math.Max(1,n)), S(render / Math.Max(1,n)), S(wait / Math.Max(1,n)), RashBrazilScenery3D.ResidentModelCount) + RashPerformanceAudit.Drain(c));
         }
         File.WriteAllLines(Path.Combine(folder, "audit.csv"), rows);
         File.WriteAllText(Path.Combine(folder, "environment.txt"), Application.unityVersion + "\n" + SystemInfo.graphicsDeviceName + "\n" + SystemInfo.graphicsDeviceType + "\nFrozen simulation; complete main presentation, mirrors and actors retained. Inclusive timers overlap. Zero GPU timing means unavailable.\n");

@@ -137,7 +137,10 @@ public class CountryJobTests
     {
         Boot();
         string folder = Path.Combine(DataHome, "audit");
+        // On a machine whose locale writes a decimal comma, the audit's cells stay whole.
+        Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
         var (code, output) = RunPlayer("wait 20000\n", "-kickstand-perf-audit", "-audit-output", folder);
+        Environment.SetEnvironmentVariable("LC_ALL", null);
         Assert.Contains("KICKSTAND_AUDIT_PASS: " + folder, output);
         Assert.DoesNotContain("AUDIT ERROR", output);
         Assert.Equal(0, code);
