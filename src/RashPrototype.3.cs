@@ -281,7 +281,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
             ModernText(new Rect(515,160,660,60),modernComment.name,35,ModernGold);
             ModernText(new Rect(515,235,660,220),string.Join(" ",modernComment.lines),28);
         }
-        ModernText(new Rect(515,470,650,70),string.Format("PLACE {0} / 16      TIME {1:00}:{2:00.0}",race.Place,elapsed/60f,elapsed%60f),27);
+        ModernText(new Rect(515,470,650,70),string.Format("PLACE {0} / 16      TIME {1:00}:{2:00.0}",race.Place,Mathf.FloorToInt(elapsed/60f),elapsed%60f),27);
         if(garage.LastReceipt!=null)ModernText(new Rect(515,540,650,45),garage.LastReceipt.Label+"  $"+garage.LastReceipt.Delta,22,ModernGold);
         // CONTINUE behaves exactly like pressing Return on this screen.
         if(ModernButton(new Rect(55,610,400,50),"CONTINUE"))HandleResultsKey(KeyCode.Return);
