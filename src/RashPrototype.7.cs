@@ -625,7 +625,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 		TourFill(450, 310, 1020, 425, TourPanel);
 		TourFill(450, 310, 1020, 5, new Color(.88f, .08f, .14f));
 		TourText(514, 354, 890, 92, title, 52, true);
-		TourText(514, 457, 890, 92, detail, CrashGroundRows);
+		TourText(514, 457, 890, 92, detail, 33);
 		if (TourButton(514, 595, 420, 85, "YES", yes)) accept();
 		if (TourButton(975, 595, 420, 85, "NO", !yes)) cancel();
 	}
