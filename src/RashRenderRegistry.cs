@@ -122,7 +122,8 @@ public static class RashRenderRegistry
         for (int x = -radius; x <= radius; x++)
         for (int z = -radius; z <= radius; z++)
             if (cells.TryGetValue(center + new Vector2Int(x, z), out List<SpriteRenderer> items))
-                candidates.AddRange(items);
+                foreach (SpriteRenderer image in items)
+                    if (image) candidates.Add(image);
         LastCandidateCount = candidates.Count;
         return candidates;
     }
