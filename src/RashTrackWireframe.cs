@@ -27,6 +27,7 @@ public sealed class RashTrackWireframe : MonoBehaviour
         // The replacement is set once, not on every cull.
         if (inspecting != view)
         {
+            if (inspecting) inspecting.ResetReplacementShader();
             // An empty tag replaces every object's shader.
             view.SetReplacementShader(edges, string.Empty);
             inspecting = view;
