@@ -766,7 +766,9 @@ internal sealed class RiderView
             ? indexedParts[index] == bodyPart
                 ? MountedPoints
                 : indexedParts[index].Mesh.vertices
-            : MountedRest;
+            : indexedParts[index] == bodyPart && mount != null
+                ? MountedRest
+                : indexedParts[index].Geometry.Rest;
     internal Material[] RiderMaterials(int index) =>
         indexedParts[index].Renderer.sharedMaterials;
     internal void CopyPaint(int index, Renderer destination)
