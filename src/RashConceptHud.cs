@@ -226,7 +226,7 @@ public static class RashConceptHud
         {
             Vector2 p=new Vector2((x-31.5f)/31,(y-31.5f)/31);float d=p.magnitude;
             // Dim metal hub with a bright bezel ring and an upper-left glare.
-            float sphere=Mathf.Clamp01(1-d*d),bezel=Mathf.SmoothStep(.68f,.87f,d)*(1-Mathf.SmoothStep(.9f,1,d));
+            float sphere=Mathf.Clamp01(1-d*d),bezel=Mathf.SmoothStep(0,1,Mathf.InverseLerp(.68f,.87f,d))*(1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(.9f,1,d)));
             float glare=Mathf.Exp(-((p.x+.25f)*(p.x+.25f)+(p.y-.28f)*(p.y-.28f))*16);
             Color dim=new Color(.055f+.07f*sphere,.055f+.065f*sphere,.050f+.060f*sphere);
             dim+=new Color(.18f,.16f,.13f)*bezel+new Color(.11f,.105f,.09f)*glare;dim.a=Mathf.Clamp01((1-d)*12);

@@ -184,7 +184,7 @@ public sealed class RashLaunchExhaust : MonoBehaviour
             puff.transform.rotation = Quaternion.Euler(0, camera.transform.eulerAngles.y, 0);
             puff.transform.localScale = Vector3.one * (.78f + age * 1.25f);
             // Fully opaque until age 0.25, then fades smoothly to zero.
-            puff.color = new Color(.88f, .90f, .91f, (1 - Mathf.SmoothStep(.25f, 1, age)) * .90f);
+            puff.color = new Color(.88f, .90f, .91f, (1 - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.25f, 1f, age))) * .90f);
         }
     }
     void OnDestroy()

@@ -119,7 +119,7 @@ public sealed class RashSceneShade : MonoBehaviour
                         // Squared normalised ellipse distance. Shade is full up to 0.25 (half the
                         // axes) and falls to none at 1.
                         float radius = along * along + across * across;
-                        float amount = 1f - Mathf.SmoothStep(.25f, 1f, radius);
+                        float amount = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.25f, 1f, radius));
                         // Overlaps take the strongest shadow rather than a sum. Maximum darkening
                         // is 16%, or 32% with the track light on.
                         obscurance = Mathf.Max(obscurance, amount * (TrackLight ? .32f : .16f));

@@ -101,8 +101,8 @@ public sealed class RashVehicleImpactSmoke : MonoBehaviour
             puff.image.transform.localScale = Vector3.one * (puff.black ? 1.1f + amount * 2f : .65f + amount * 1.3f);
             // Alpha fades out smoothly between 12 percent of life and its end.
             puff.image.color = puff.black
-                ? new Color(.065f, .06f, .055f, .95f * (1 - Mathf.SmoothStep(.12f, 1, amount)))
-                : new Color(.71f, .73f, .75f, .64f * (1 - Mathf.SmoothStep(.12f, 1, amount)));
+                ? new Color(.065f, .06f, .055f, .95f * (1 - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.12f, 1f, amount))))
+                : new Color(.71f, .73f, .75f, .64f * (1 - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.12f, 1f, amount))));
         }
     }
 
