@@ -79,7 +79,7 @@ public static class KickstandAlpineTrees
             int branches = 9 - tier / 2;
             for (int branch = 0; branch < branches; branch++)
             {
-                float angle = seed * .73f + tier * 2.4f + branch * 6.283185f / branches;
+                float angle = seed * .73f + tier * 2.4f + branch * Mathf.PI * 2 / branches;
                 float ripple = Mathf.Sin(angle * 3.7f + branch);
                 Vector3 direction = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle));
                 Vector3 across = new Vector3(-direction.z, 0, direction.x);

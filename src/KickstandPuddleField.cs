@@ -24,7 +24,7 @@ public sealed class KickstandPuddleField : MonoBehaviour
         {
             // Heading change over 110 m, in radians per metre. A 20° bend gives about .0032 and is
             // kept, while 30° gives about .0048 and is skipped.
-            float pitch = Mathf.Abs(Mathf.DeltaAngle(RashCourse.Heading(d - 55), RashCourse.Heading(d + 55))) * .017453292f / 110;
+            float pitch = Mathf.Abs(Mathf.DeltaAngle(RashCourse.Heading(d - 55), RashCourse.Heading(d + 55))) * Mathf.Deg2Rad / 110;
             if (pitch > .004f) continue;
             // Lane stays within 65% of the half width.
             float lane = ((float)random.NextDouble() * 2 - 1) * RashCourse.HalfWidth(d) * .65f;

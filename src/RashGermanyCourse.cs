@@ -105,7 +105,7 @@ public static class RashGermanyCourse
             // Curvature times the sample span gives the heading change. It is converted to degrees
             // and stored in 0.09° steps. The carry keeps rounding error from accumulating, so the
             // total heading is preserved.
-            float raw=Curve(s)*(length/(finish-start))*57.29578f/.09f+carry;
+            float raw=Curve(s)*(length/(finish-start))*Mathf.Rad2Deg/.09f+carry;
             c.rawTurn[i]=c.turn[i]=Mathf.RoundToInt(raw);carry=raw-c.turn[i];
             // Central difference over 2 m.
             c.height[i]=Mathf.RoundToInt((Elevation(s+1)-Elevation(s-1))/.004f);
