@@ -38,8 +38,8 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
                     // trapezoid average doesn't count distance past the stop. For example, at 1
                     // unit/s the bike stops after 1/45 s and moves 0.5 × 1 × 0.0222 ≈ 0.011. At 30
                     // units/s with a 1/30 s step it ends at 28.5 and moves 29.25/30 = 0.975.
-                    float distanceInStep = Mathf.Min(dtStep, startingSpeed / 45f);
-                    travel += (startingSpeed + speed) * 0.5f * distanceInStep;
+                    float movingTime = Mathf.Min(dtStep, startingSpeed / 45f);
+                    travel += (startingSpeed + speed) * 0.5f * movingTime;
                 }
                 else
                 {
@@ -291,7 +291,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         if (race.PlayerDown > 0f) return;
         // The weapon is captured before resolving, so the inventory charges the weapon actually
         // swung.
-        RashWeapon pose = resolvedAttack == RashStrike.Weapon ? race.PlayerWeapon : RashWeapon.None;
+        RashWeapon swungWeapon = resolvedAttack == RashStrike.Weapon ? race.PlayerWeapon : RashWeapon.None;
         // The weapon use is charged in finally, so the oil-can early return and misses still
         // consume it. A player who is down at impact returns before this point and keeps the
         // weapon.
@@ -349,11 +349,11 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
          if (policeTarget != null) target = -4;
         if (target == -4)
         {
-            if (policeTarget.HitWeapon(resolvedAttack, pose))
+            if (policeTarget.HitWeapon(resolvedAttack, swungWeapon))
             {
                 hits++; playerProfile.stats.hitsLanded++;
                 haptics.Pulse(.15f, .28f, .08f);
-                if (sound) sound.Hit(pose, 0.8f, (policeTarget.Car.Lane - lateral) / 8f);
+                if (sound) sound.Hit(swungWeapon, 0.8f, (policeTarget.Car.Lane - lateral) / 8f);
                 lastAttack += policeTarget.Health <= 0 ? " VEHICLE DISABLED!" : " VEHICLE HIT!";
             }
             else { misses++; lastAttack += " NO DAMAGE"; }
@@ -398,7 +398,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         finally
         {
             if (resolvedAttack == RashStrike.Weapon)
-                inventory.Use(pose);
+                inventory.Use(swungWeapon);
         }
     }
 

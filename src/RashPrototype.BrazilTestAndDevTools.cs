@@ -125,7 +125,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                         roadCamera.transform.position =
                             RoadPoint(travel3D, lateral) - track * 10f + Vector3.up * 5.4f;
                         roadCamera.transform.LookAt(RoadPoint(travel3D + 25f, lateral) +
-                                                    Vector3.up * SplatSmear);
+                                                    Vector3.up * 1.6f);
                     }
                     // Timings are captured before the yield and read after the frame completes.
                     FrameTimingManager.CaptureFrameTimings();
@@ -222,7 +222,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
             height = roadCamera.targetTexture ? roadCamera.targetTexture.height : Screen.height,
             mapLevel = level,
             riderLevel = devRaceLevelOverride > 0 ? devRaceLevelOverride : level,
-            mile = (travel - 18f) / 1609.344f,
+            mile = (travel - RashRaceState.StartDistance) / RashRaceState.UnitsPerMile,
             simulationMultiplier = RashDevTools.SimulationMultiplier,
             editor = Application.isEditor,
             originalVsync = benchVsync,
@@ -947,7 +947,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         int side = first && trackIndex == 3 ? 1 : (swarmRandom.Next(2) == 0 ? -1 : 1);
         swarmLane = side *
             (trackIndex == 6 ? RashCourse.HalfWidth(swarmDistance) - .6f : 2.4f);
-        if (trackIndex == 3) ScheduleBird(swarmDistance - BackgroundFlightDuration);
+        if (trackIndex == 3) ScheduleBird(swarmDistance - 15f);
     }
 
     void LoadGnats()

@@ -125,42 +125,42 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         // Patrol count scales with course length. Example: FinishDistance 20000 gives ceil(19982 /
         // 9656.064) = 3, so 3 to 9 patrols, because the int Random.Range excludes its upper bound.
         // The clamp caps this at 5 to 15.
-        int day = Mathf.Clamp(Mathf.CeilToInt((RashCourse.FinishDistance - 18f) / 9656.064f), 1, 5);
-        int lifetimeDeclarations = UnityEngine.Random.Range(day, day * 3 + 1),
-            policeTerritories = 0, supportTerritories = 0;
-        float phase = (RashCourse.FinishDistance - 18f) / lifetimeDeclarations;
-        for (int slot = 0; slot < lifetimeDeclarations; slot++)
+        int patrolBase = Mathf.Clamp(Mathf.CeilToInt((RashCourse.FinishDistance - RashRaceState.StartDistance) / 9656.064f), 1, 5);
+        int patrolCount = UnityEngine.Random.Range(patrolBase, patrolBase * 3 + 1),
+            policeSlots = 0, supportSlots = 0;
+        float spacing = (RashCourse.FinishDistance - RashRaceState.StartDistance) / patrolCount;
+        for (int slot = 0; slot < patrolCount; slot++)
         {
-            float phased = 18f + (slot + UnityEngine.Random.Range(0.28f, 0.72f)) * phase;
+            float candidate = RashRaceState.StartDistance + (slot + UnityEngine.Random.Range(0.28f, 0.72f)) * spacing;
             // A rejected spot moves 17 units further on, up to 40 times. It can drift past its own
-            // phase. If every attempt fails, the slot simply gets no patrol.
+            // slot's span. If every attempt fails, the slot simply gets no patrol.
             for (int attempt = 0; attempt < 40; attempt++)
             {
                 // True means the spot is usable. It must be spawn-safe, clear of the start and the
                 // last 300 units, away from intersections and bridges, and on a nearly straight
                 // stretch.
-                bool occupied = RashPoliceSpawnSafety.Allowed(phased) &&
-                    phased > 250f && phased < RashCourse.FinishDistance - 300f &&
-                    !RashCourse.NearIntersection(phased, 160f) &&
-                    (!RashCourse.IsOriginalTest || !RashOriginalBrazilCourse.NearBridge(phased, 160f)) &&
-                    Mathf.Abs(RashCourse.Curvature(phased)) < 0.0007f;
+                bool usable = RashPoliceSpawnSafety.Allowed(candidate) &&
+                    candidate > 250f && candidate < RashCourse.FinishDistance - 300f &&
+                    !RashCourse.NearIntersection(candidate, 160f) &&
+                    (!RashCourse.IsOriginalTest || !RashOriginalBrazilCourse.NearBridge(candidate, 160f)) &&
+                    Mathf.Abs(RashCourse.Curvature(candidate)) < 0.0007f;
                 float spawn = (RashCountryCatalog.Get(trackIndex).leftTraffic ? -1 : 1) * 10.734375f;
                 foreach (RashRoadObstacle blocked in obstacles)
-                    if (Mathf.Abs(blocked.Distance - phased) < 22f && Mathf.Abs(blocked.Lane - spawn) < 6f) occupied = false;
-                if (occupied)
+                    if (Mathf.Abs(blocked.Distance - candidate) < 22f && Mathf.Abs(blocked.Lane - spawn) < 6f) usable = false;
+                if (usable)
                 {
                     // The upper bound is exclusive, so type is 0, 1 or 2. Type 0 is the waiting
                     // police bike. Types 1 and 2 are support vehicles spawned with codes 16 and
                     // 17. Each kind numbers its own slots, so waitingBikes and supportingPolice
                     // must hold as many entries as patrols of that kind.
                     int type = UnityEngine.Random.Range(0, 3);
-                    int slotIndex = type == 0 ? policeTerritories++ : supportTerritories++;
-                    waitingPatrols.Add(new WaitingPatrol { distance = phased, lane = spawn, type = type, slot = slotIndex });
+                    int slotIndex = type == 0 ? policeSlots++ : supportSlots++;
+                    waitingPatrols.Add(new WaitingPatrol { distance = candidate, lane = spawn, type = type, slot = slotIndex });
                     if (type != 0)
-                        supportingPolice[slotIndex].DevSpawn(type == 1 ? 16 : 17, phased, spawn);
+                        supportingPolice[slotIndex].DevSpawn(type == 1 ? 16 : 17, candidate, spawn);
                     break;
                 }
-                phased += 17f;
+                candidate += 17f;
             }
         }
     }
@@ -209,16 +209,16 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         foreach (WaitingPatrol patrol in waitingPatrols)
         {
             if (patrol.type != 0) continue;
-            int oldIndex = patrol.slot;
+            int slot = patrol.slot;
             // Waiting bikes are created lazily, only when auto police is on. They are hidden once
             // launched or unsafe.
             bool ready = RashDevTools.AutoPolice && !patrol.launched && RashPoliceSpawnSafety.Allowed(patrol.distance);
-            if (!waitingBikes[oldIndex] && ready)
+            if (!waitingBikes[slot] && ready)
             {
-                waitingBikes[oldIndex] = MakeBike("Brazil police", new Color(0.15f, 0.2f, 0.7f));
-                waitingBikes[oldIndex].GetComponentInChildren<RashRiderAnimation>().OverrideIdle("police_idle");
+                waitingBikes[slot] = MakeBike("Brazil police", new Color(0.15f, 0.2f, 0.7f));
+                waitingBikes[slot].GetComponentInChildren<RashRiderAnimation>().OverrideIdle("police_idle");
             }
-            Transform bike = waitingBikes[oldIndex];
+            Transform bike = waitingBikes[slot];
             if (bike)
             {
                 bike.gameObject.SetActive(ready);
@@ -279,7 +279,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
     static RashJumpAudio[] CreateJumpAudio()
     {
         // The length matches the 14 rivals created in Start.
-        var jumps = new RashJumpAudio[14];
+        var jumps = new RashJumpAudio[RashRaceState.RivalCount];
         for (int i = 0; i < jumps.Length; i++) jumps[i] = new RashJumpAudio();
         return jumps;
     }
@@ -392,7 +392,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         tireSmoke.Initialize(28);
         // Must exist before the rival loop, which reads race.Rivals.
         race = new RashRaceState(RashCourse.FinishDistance, inventory);
-        for (int i = 0; i < 14; i++)
+        for (int i = 0; i < RashRaceState.RivalCount; i++)
         {
             Transform ai = MakeBike(race.Rivals[i].Name, Color.HSVToRGB((i * 0.17f + 0.16f) % 1f, 0.67f, 0.88f));
             opponents.Add(ai);
@@ -510,12 +510,12 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
             // Destroy is deferred to the end of the frame, so the old course is hidden
             // immediately.
             courseWorld.gameObject.SetActive(false);
-            HashSet<Material> m = new HashSet<Material>();
+            HashSet<Material> materials = new HashSet<Material>();
             foreach (MeshRenderer renderer in courseWorld.GetComponentsInChildren<MeshRenderer>(true))
-                foreach (Material material in renderer.sharedMaterials) if (material) m.Add(material);
+                foreach (Material material in renderer.sharedMaterials) if (material) materials.Add(material);
             // Materials owned by shared scenery classes outlive a rebuild; only the rest are
             // destroyed.
-            foreach (Material m_ in m) if (!RashTrafficSignals.OwnsMaterial(m_) && !RashRouteWarning.OwnsMaterial(m_) && !RashFleet3D.OwnsMaterial(m_) && !RashRoadster3D.OwnsMaterial(m_) && !RashBrazilScenery3D.OwnsMaterial(m_) && !RashWorldRampDetail.OwnsMaterial(m_) && !RashAlpineRampDetail.OwnsMaterial(m_)) Destroy(m_);
+            foreach (Material material in materials) if (!RashTrafficSignals.OwnsMaterial(material) && !RashRouteWarning.OwnsMaterial(material) && !RashFleet3D.OwnsMaterial(material) && !RashRoadster3D.OwnsMaterial(material) && !RashBrazilScenery3D.OwnsMaterial(material) && !RashWorldRampDetail.OwnsMaterial(material) && !RashAlpineRampDetail.OwnsMaterial(material)) Destroy(material);
             Destroy(courseWorld.gameObject);
         }
         foreach (Mesh mesh in courseMeshes) if (mesh) Destroy(mesh);

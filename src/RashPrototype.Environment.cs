@@ -70,8 +70,8 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
         Material clean = Material(Color.white), soot = Material(new Color(.035f,.035f,.035f));
         // Level 5 on the island has only a start line, with no finish line.
         float[] markerDistances = KickstandIsleOfMan.IsActive && level == 5
-            ? new[] { 18f }
-            : new[] { 18f, RashCourse.FinishDistance };
+            ? new[] { RashRaceState.StartDistance }
+            : new[] { RashRaceState.StartDistance, RashCourse.FinishDistance };
         foreach (float d in markerDistances) {
             for (int row=0; row<2; row++) for (int i=0; i<12; i++) {
                 float width=RashCourse.HalfWidth(d)*2f;
@@ -125,19 +125,19 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
             return alpineGridPeople++ % 3 != 0;
         }
         foreach (RashCourse.Placement p in RashCourse.Data.placements) {
-            RashCourse.Model m=RashCourse.FindModel(p.model); float go=RashCourse.Distance(p.nativeDistance);
+            RashCourse.Model m=RashCourse.FindModel(p.model); float distance=RashCourse.Distance(p.nativeDistance);
             if (KickstandMapRuntime.Master
-                && go>KickstandMapRuntime.VisibleEnd) continue;
+                && distance>KickstandMapRuntime.VisibleEnd) continue;
             if (RashCourse.IsGermanyTest && RashGermanyCourse.Variant==2 &&
-                KickstandMapRuntime.Covered(go,25)) continue;
+                KickstandMapRuntime.Covered(distance,25)) continue;
             float lane=p.side*p.lateral*.030212402f;
             bool stagedMan = trackIndex == 2
                 && KickstandGermany2Map.AlpineRequested
                 && (m.id == 326 || m.id == 348);
             if (m.kind>=0 || (m.id==78 && trackIndex==0) || stagedMan) {
                 // Only staged men and kind-0 actors are thinned.
-                if ((stagedMan || m.kind == 0) && ThinGridPerson(go, lane)) continue;
-                RashRoadActors.Actor actor = roadActors.Add(m.id==78 || stagedMan ? RashRoadActors.Kind.Pedestrian : (RashRoadActors.Kind)m.kind,go,lane,false);
+                if ((stagedMan || m.kind == 0) && ThinGridPerson(distance, lane)) continue;
+                RashRoadActors.Actor actor = roadActors.Add(m.id==78 || stagedMan ? RashRoadActors.Kind.Pedestrian : (RashRoadActors.Kind)m.kind,distance,lane,false);
                 actor.NativeModel=m.id;
                 actor.Immovable = m.id == 60;
                 if (m.id == 60) { actor.WorldHeight = m.height * .059375f * 1.25f; actor.Radius *= 1.25f; }
@@ -161,7 +161,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
                     if (!m.hitMatched && (nativeModel == null || !nativeModel.hitVerified))
                         actor.NativeHit = RashCourse.AssetRoot + "/Actors/unmapped_" + m.id;
                 }
-                actor.NativeFlip = actor.StartFlip = p.flip; actorModels.Add(originalArt.RegisterRoadActor(actor,RoadPoint(go,lane))); continue;
+                actor.NativeFlip = actor.StartFlip = p.flip; actorModels.Add(originalArt.RegisterRoadActor(actor,RoadPoint(distance,lane))); continue;
             }
             // Native pixels map to world units at 0.059375, so 200 pixels become 11.875.
             float height=m.height*.059375f*p.scale;
@@ -173,34 +173,34 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
             float width=height*m.width/m.height; float clearance=7.734375f+Mathf.Max(m.pivotX,m.width-m.pivotX)*height*p.editorScale/m.height+1.2f; if(Mathf.Abs(lane)<clearance)lane=(lane<0?-1:1)*clearance;
             bool ramp = m.category == "ramp" || (m.id >= 152 && m.id <= 156);
             bool alpineRamp = KickstandGermany2Map.AlpineRequested && ramp;
-            if (alpineRamp) go = RashAlpineRampDetail.SafeDistance(go);
+            if (alpineRamp) distance = RashAlpineRampDetail.SafeDistance(distance);
             // Ramps take a fixed size and sit at ±8.384375 on the shoulder, replacing the
             // clearance lane.
             if (ramp) { height = 1.2f; width = 2.4f; lane = (lane < 0 ? -1 : 1) * 8.384375f; }
-            Vector3 p0 = RoadPoint(go,lane);
+            Vector3 p0 = RoadPoint(distance,lane);
             // Blocked props are dropped before anything is created, so they get no obstacle
             // either.
             if (RashCoveredScenerySafety.Blocks(m.id,p0,Mathf.Max(2,width*p.editorScale))) continue;
-            GameObject go2=CourseBlock("Native country prop "+m.id,PrimitiveType.Cube,p0+Vector3.up*height*.5f,new Vector3(Mathf.Max(.15f,width),height,.3f),fallbackMaterial);
-            GameObject art=alpineRamp && KickstandGermany2Map.AlpineRequested ? RashAlpineRampDetail.Create(courseWorld,p0,go)
-                : originalArt.RegisterCourseProp(go2,m,height,p0,p.flip);
-            if (alpineRamp && KickstandGermany2Map.AlpineRequested) go2.SetActive(false);
-            if (art) { RashCourseProp cs=art.AddComponent<RashCourseProp>(); cs.Model=m.id; cs.NativeDistance=p.nativeDistance; cs.Distance=go; cs.Lane=lane; cs.EditorScale=p.editorScale; cs.YawOffset=p.yawOffset; var scenery3D=art.GetComponent<RashBrazilScenery3D>(); if(scenery3D) scenery3D.PlacementScale=p.editorScale; var sprite=art.GetComponent<SpriteRenderer>(); if(sprite) sprite.transform.localScale*=p.editorScale; }
+            GameObject block=CourseBlock("Native country prop "+m.id,PrimitiveType.Cube,p0+Vector3.up*height*.5f,new Vector3(Mathf.Max(.15f,width),height,.3f),fallbackMaterial);
+            GameObject art=alpineRamp && KickstandGermany2Map.AlpineRequested ? RashAlpineRampDetail.Create(courseWorld,p0,distance)
+                : originalArt.RegisterCourseProp(block,m,height,p0,p.flip);
+            if (alpineRamp && KickstandGermany2Map.AlpineRequested) block.SetActive(false);
+            if (art) { RashCourseProp cs=art.AddComponent<RashCourseProp>(); cs.Model=m.id; cs.NativeDistance=p.nativeDistance; cs.Distance=distance; cs.Lane=lane; cs.EditorScale=p.editorScale; cs.YawOffset=p.yawOffset; var scenery3D=art.GetComponent<RashBrazilScenery3D>(); if(scenery3D) scenery3D.PlacementScale=p.editorScale; var sprite=art.GetComponent<SpriteRenderer>(); if(sprite) sprite.transform.localScale*=p.editorScale; }
             // Width is scaled only after the fallback block was built from the unscaled width. The
             // block gets its scale on the next line, so moving this earlier would scale it twice.
             width*=p.editorScale;
-            go2.transform.localScale*=p.editorScale; bool sign=m.category=="sign" || m.id==326 || m.id==327; bool bikeTraffic=m.id==117 || m.id==118;
+            block.transform.localScale*=p.editorScale; bool sign=m.category=="sign" || m.id==326 || m.id==327; bool bikeTraffic=m.id==117 || m.id==118;
             // Bike traffic gets a radius of 0.55 and signs 0.35. Everything else uses 0.25 of the
             // width, or 0.45 for ramps, clamped to 0.35–3. A 2.4-wide ramp gets 1.08.
-            RashRoadObstacle ob=new RashRoadObstacle{Distance=go,Lane=lane,Radius=bikeTraffic?.55f:sign?.35f:Mathf.Clamp(width*(ramp?.45f:.25f),.35f,3f),NativeModel=m.id,Name=bikeTraffic?"ROADSIDE PYLON":m.id==326||m.id==327?"SNOWMAN":m.category.ToUpperInvariant(),Breakable=sign||bikeTraffic,NativeType=ramp?10:m.nativeProp,Effect=ramp?RashRoadObstacle.EffectKind.Ramp:RashRoadObstacle.NativeEffect(m.nativeProp)};
+            RashRoadObstacle ob=new RashRoadObstacle{Distance=distance,Lane=lane,Radius=bikeTraffic?.55f:sign?.35f:Mathf.Clamp(width*(ramp?.45f:.25f),.35f,3f),NativeModel=m.id,Name=bikeTraffic?"ROADSIDE PYLON":m.id==326||m.id==327?"SNOWMAN":m.category.ToUpperInvariant(),Breakable=sign||bikeTraffic,NativeType=ramp?10:m.nativeProp,Effect=ramp?RashRoadObstacle.EffectKind.Ramp:RashRoadObstacle.NativeEffect(m.nativeProp)};
             obstacles.Add(ob);
             if (ramp && art) {
                 ob.RampVisual=art.AddComponent<RashRampVisual>();
                 ob.RampVisual.Initialize();
             }
-            if (sign) { if(art) art.AddComponent<RashRoadSignVisual>().Initialize(ob,p0,true); go2.AddComponent<RashRoadSignVisual>().Initialize(ob,p0,false); }
+            if (sign) { if(art) art.AddComponent<RashRoadSignVisual>().Initialize(ob,p0,true); block.AddComponent<RashRoadSignVisual>().Initialize(ob,p0,false); }
         }
-        bool giveDepartment=false;
+        bool extraAnimalsAdded=false;
         foreach (var pe in RashCourse.Data.roadActors??new RashCourse.Prop[0]) {
             float go=RashCourse.Distance(pe.nativeDistance);
             if (KickstandMapRuntime.Master
@@ -219,7 +219,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
             // Only the first type-28 animal on track 3 gets three extra copies. They are offset by
             // distance 1.5, 0 and 1.5 and by lane 1.2, 2.4 and 3.6, and share its art, heights and
             // sounds.
-            if (trackIndex==3 && pe.type==28 && !giveDepartment) { giveDepartment=true; for (int extra=1;extra<4;extra++) { var al=roadActors.Add(RashRoadActors.Kind.SmallAnimal,go+extra%2*1.5f,lane+extra*1.2f,false); al.NativeRoadType=28; al.NativeIdle=a.NativeIdle; al.NativeHit=a.NativeHit; al.NativeHeight=a.NativeHeight; al.WorldHeight=a.WorldHeight; al.NativeSounds=a.NativeSounds; al.NativeSound=a.NativeSound; actorModels.Add(originalArt.RegisterRoadActor(al,RoadPoint(al.Distance,al.Lane)));} }
+            if (trackIndex==3 && pe.type==28 && !extraAnimalsAdded) { extraAnimalsAdded=true; for (int extra=1;extra<4;extra++) { var al=roadActors.Add(RashRoadActors.Kind.SmallAnimal,go+extra%2*1.5f,lane+extra*1.2f,false); al.NativeRoadType=28; al.NativeIdle=a.NativeIdle; al.NativeHit=a.NativeHit; al.NativeHeight=a.NativeHeight; al.WorldHeight=a.WorldHeight; al.NativeSounds=a.NativeSounds; al.NativeSound=a.NativeSound; actorModels.Add(originalArt.RegisterRoadActor(al,RoadPoint(al.Distance,al.Lane)));} }
         }
         if (trackIndex==0 || trackIndex==1) {
             // The bull stands mid-road at 42% of the finish distance, sized 1.25x like model 60.
@@ -227,18 +227,18 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
             bull.NativeModel=60; bull.Immovable=true; bull.OptionalBull=true; bull.Radius=1.125f; bull.NativeIdle=RashCourse.AssetRoot+"/Actors/bull_idle"; bull.NativeHit=RashCourse.AssetRoot+"/Actors/bull_hit"; Texture2D bullTex=Resources.Load<Texture2D>("RoadRash3/"+bull.NativeIdle); bull.NativeHeight=bullTex.height; bull.WorldHeight=bullTex.height*.059375f*1.25f; bull.NativeSounds=new[]{29,30}; bull.NativeSound=29; actorModels.Add(originalArt.RegisterRoadActor(bull,RoadPoint(bull.Distance,0)));
         }
         foreach (var pe in RashCourse.Data.roadProps) {
-            // Here z holds the lateral offset, not a distance.
-            float go=RashCourse.Distance(pe.nativeDistance); float z=pe.lateral*.030212402f;
+            // Here lane holds the lateral offset, not a distance.
+            float go=RashCourse.Distance(pe.nativeDistance); float lane=pe.lateral*.030212402f;
             if (KickstandMapRuntime.Master
                 && go>KickstandMapRuntime.VisibleEnd) continue;
             if (RashCourse.IsGermanyTest && RashGermanyCourse.Variant==2 &&
                 KickstandMapRuntime.Covered(go,25)) continue;
-            Vector3 pos=RoadPoint(go,z); GameObject go2=CourseBlock("Original road debris",PrimitiveType.Cube,pos+Vector3.up*.2f,new Vector3(.5f,.4f,.5f),fallbackMaterial);
+            Vector3 pos=RoadPoint(go,lane); GameObject go2=CourseBlock("Original road debris",PrimitiveType.Cube,pos+Vector3.up*.2f,new Vector3(.5f,.4f,.5f),fallbackMaterial);
             GameObject art=originalArt.RegisterProp(go2,RashCourse.AssetRoot+"/Scenery/prop_"+pe.type,.6f,pos);
             // On the Germany test track the art for types 11–13 is hidden, but the obstacle stays.
             if (trackIndex==2 && RashCourse.IsGermanyTest && pe.type>=11&&pe.type<=13 && art) art.SetActive(false);
-            if (trackIndex==0 && art) art.AddComponent<RashBrazilRoadDebris>().Initialize(pe.type,go,z);
-            obstacles.Add(new RashRoadObstacle{Distance=go,Lane=z,Radius=pe.type<=3?1.1f:.65f,Name="ROAD DEBRIS",NativeType=pe.type,Effect=RashRoadObstacle.NativeEffect(pe.type)});
+            if (trackIndex==0 && art) art.AddComponent<RashBrazilRoadDebris>().Initialize(pe.type,go,lane);
+            obstacles.Add(new RashRoadObstacle{Distance=go,Lane=lane,Radius=pe.type<=3?1.1f:.65f,Name="ROAD DEBRIS",NativeType=pe.type,Effect=RashRoadObstacle.NativeEffect(pe.type)});
         }
     }
     private void CreateSceneryDetails(Material fallbackMaterial) {
@@ -251,7 +251,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
         int variation=0;
         // variation advances even on skipped slots, so the building/tree parity stays tied to
         // position.
-        for (float z=LandscapeHalfWidth; z<RashCourse.FinishDistance-120; z+=240, variation++) {
+        for (float z=170f; z<RashCourse.FinishDistance-120; z+=240, variation++) {
             if (RashCourse.NearIntersection(z,45)) continue;
             foreach (int side in new[]{-1,1}) for (int copy=0; copy<2; copy++) {
                 List<RashCourse.Model> pool=copy==0 && variation%2==0 && buildings.Count>0?buildings:trees; if(pool.Count==0)continue;
@@ -296,7 +296,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
     /// </summary>
     private void CreateBrazilDonnyCameos() {
         for (int n=0; ; n++) {
-            float go=18+(.35f+n*2)*1609.344f;
+            float go=RashRaceState.StartDistance+(.35f+n*2)*RashRaceState.UnitsPerMile;
             while (go<RashCourse.FinishDistance && (RashCourse.NearIntersection(go,RashRoadGeometry.HalfJunction+24) || RashCourse.IsOriginalTest && RashOriginalBrazilCourse.NearBridge(go,40))) go+=45;
             if (go>RashCourse.FinishDistance-180) return;
             AddDonnyCameo(go,(n%2==0?-1:1)*(RashCourse.HalfWidth(go)+2.8f),"Brazil roadside cameo "+n);
@@ -348,7 +348,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
         islePeople=new KickstandIslePedestrians(obstacles,7919*(trackIndex+1)+level);
         int animals=0;
         foreach (var p in KickstandIslePopulation.Data.actors) {
-            float go=18+p.distance; if (go>RashCourse.FinishDistance-60) continue;
+            float go=RashRaceState.StartDistance+p.distance; if (go>RashCourse.FinishDistance-60) continue;
             if (!Enum.TryParse(p.kind,true,out RashRoadActors.Kind kind) || kind==RashRoadActors.Kind.FlagGirl)
                 kind=string.IsNullOrEmpty(p.species) ? RashRoadActors.Kind.Pedestrian : p.species.StartsWith("Cow",StringComparison.OrdinalIgnoreCase) ? RashRoadActors.Kind.LargeAnimal : RashRoadActors.Kind.SmallAnimal;
             RashRoadActors.Actor a=roadActors.Add(kind,go,p.lane,p.crosses);

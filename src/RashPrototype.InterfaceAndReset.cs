@@ -33,7 +33,7 @@ oilCans.Reset();UpdateOilVisuals();
 haptics.Stop();hapticBumps=0;hapticFalls=0;
 // Travel starts at 18, and the HUD subtracts 18, so distance shows 0 at the start. raceId uses the
 // "N" format: 32 hex digits with no hyphens.
-speed=0;travel=18;lateral=0;hits=0;misses=0;raceId=Guid.NewGuid().ToString("N");
+speed=0;travel=RashRaceState.StartDistance;lateral=0;hits=0;misses=0;raceId=Guid.NewGuid().ToString("N");
 nitro.Reset(garage.Stats.Nitro);playerHornCooldown=0;controllerLights.Reset();exitPrompt.Close();
 // A positive dev level override takes precedence over the campaign level. CurveLabBike stays null
 // unless the curve lab is active.
@@ -121,7 +121,7 @@ GUI.Label(new Rect(width-422,12,410,78),text,devText);
 void DrawIsleOfManHint()
 {
 if(!KickstandIsleOfMan.IsActive||screen!=GameScreen.Racing)return;
-GUI.Box(new Rect(12f,80f,540f,30f),"ISLE OF MAN  |  "+KickstandIsleOfMan.Location(travel)+"  |  "+Mathf.Max(0f,(RashCourse.FinishDistance-travel)/1609.344f).ToString("0.00")+" MI TO GO",new GUIStyle(GUI.skin.box){fontSize=15,alignment=TextAnchor.MiddleLeft,normal={textColor=new Color(1f,.9f,.65f)}});
+GUI.Box(new Rect(12f,80f,540f,30f),"ISLE OF MAN  |  "+KickstandIsleOfMan.Location(travel)+"  |  "+Mathf.Max(0f,(RashCourse.FinishDistance-travel)/RashRaceState.UnitsPerMile).ToString("0.00")+" MI TO GO",new GUIStyle(GUI.skin.box){fontSize=15,alignment=TextAnchor.MiddleLeft,normal={textColor=new Color(1f,.9f,.65f)}});
 }
 /// <summary>
 /// Shown for 2.5 s after a camera change. C sets showChaseDistance, and the notice then names the
@@ -178,13 +178,13 @@ target=PoliceVehicleHudTarget(target);
 if(originalArt.HasHud){
 // (travel-18)/1609.344 gives miles, so travel 1627.344 reads as 1.0. Nitro charges are -1 when the
 // bike has no nitro. The speed cap rises 12.5% while nitro burns.
-originalArt.DrawHud(sw,sh,speed,elapsed,race.Place,race.PlayerHealth,race.BikeHealth,(travel-18f)/1609.344f,target,garage.Stats.Nitro>0?nitro.Charges:-1,nitro.Remaining>0,playerProfile.name,garage.Stats.MaxSpeed*(nitro.Remaining>0?1.125f:1));
+originalArt.DrawHud(sw,sh,speed,elapsed,race.Place,race.PlayerHealth,race.BikeHealth,(travel-RashRaceState.StartDistance)/RashRaceState.UnitsPerMile,target,garage.Stats.Nitro>0?nitro.Charges:-1,nitro.Remaining>0,playerProfile.name,garage.Stats.MaxSpeed*(nitro.Remaining>0?1.125f:1));
 }else{
 Panel(new Rect(0,panelTop,sw,sh-panelTop),new Color(0.02f,0.13f,0.14f,0.97f));
 Panel(new Rect(sw*0.27f,panelTop+5,sw*0.46f,sh-panelTop-14),new Color(0.04f,0.22f,0.23f,1));
 Panel(new Rect(sw*0.395f,panelTop+16,sw*0.21f,sh*0.16f),new Color(0.01f,0.03f,0.03f,1));
 // Speed 40 displays as "084".
-RetroText(new Rect(sw*0.405f,panelTop+20,sw*0.19f,sh*0.065f),string.Format("{0:000}",Mathf.RoundToInt(speed*2.1f)),GnatCount,Color.green);
+RetroText(new Rect(sw*0.405f,panelTop+20,sw*0.19f,sh*0.065f),string.Format("{0:000}",Mathf.RoundToInt(speed*2.1f)),42,Color.green);
 RetroText(new Rect(sw*0.41f,panelTop+sh*0.105f,sw*0.18f,sh*0.04f),"MPH",18,Color.white);
 RetroText(new Rect(sw*0.015f,panelTop+10,sw*0.30f,sh*0.09f),playerProfile.name,25,Color.white);
 RetroText(new Rect(sw*0.70f,panelTop+10,sw*0.28f,sh*0.09f),target==null?"--":target.Name,24,Color.white);
@@ -373,7 +373,7 @@ trafficEngineVoices.Observe(car,car.NativeType,false,RashCourse.Point(car.Distan
 foreach(var car in crossTraffic.Cars){if(!car.Active)continue;
 // Cross traffic moves across lanes at 12 per second in its direction. Wrecked cars report zero
 // speed.
-trafficEngineVoices.Observe(car,car.NativeType,false,RashCourse.Point(car.Distance,car.Lane)+Vector3.up*0.6f,(RashCourse.Point(car.Distance,car.Lane+1)-RashCourse.Point(car.Distance,car.Lane)).normalized*(car.Wrecked?0:car.Direction*12)*scale,car.Wrecked?0:12);
+trafficEngineVoices.Observe(car,car.NativeType,false,RashCourse.Point(car.Distance,car.Lane)+Vector3.up*0.6f,(RashCourse.Point(car.Distance,car.Lane+1)-RashCourse.Point(car.Distance,car.Lane)).normalized*(car.Wrecked?0:car.Direction*RashTraffic.CruiseSpeed)*scale,car.Wrecked?0:RashTraffic.CruiseSpeed);
 }
 ObservePoliceEngine(policeVehicles,scale);
 foreach(var unit in supportingPolice)ObservePoliceEngine(unit,scale);

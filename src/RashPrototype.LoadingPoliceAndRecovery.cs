@@ -495,9 +495,9 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         // spot wins.
         if (KickstandIsleOfMan.IsActive && Mathf.Abs(result.x) > RashCourse.HalfWidth(result.y) - 0.7f)
             for (float distance = 3f; distance <= 33f; distance += 3f)
-                foreach (float uDistance in new[] { -1f, 1f })
+                foreach (float direction in new[] { -1f, 1f })
                 {
-                    Vector2 sidewalk = new Vector2(point.x, Mathf.Clamp(point.y + uDistance * distance, 18f, RashCourse.FinishDistance));
+                    Vector2 sidewalk = new Vector2(point.x, Mathf.Clamp(point.y + direction * distance, 18f, RashCourse.FinishDistance));
                     if (RashRecoveryNavigation.Free(RashRecoveryNavigation.World(sidewalk), recoveryBoxes)) return sidewalk;
                 }
         return result;
@@ -565,7 +565,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
             string countryKey = germanyDebug ? "Germany2" : RashCountryCatalog.Get(trackIndex).key;
             string trackKey = germanyDebug ? KickstandGermany2Map.ActiveDocument?.mapId ?? "unknown" : countryKey;
             racePerformance.Step(inRace, !paused && !devFreeCamera && !benchmarkRunning,
-                (travel - 18f) / 1609.344f, level, countryKey, trackKey);
+                (travel - RashRaceState.StartDistance) / RashRaceState.UnitsPerMile, level, countryKey, trackKey);
         }
     }
 

@@ -22,7 +22,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         for (int i=0;i<(int)(radius*2);i++) { float dx=(i-radius)/radius,h=Mathf.Sqrt(Mathf.Max(0,1-dx*dx))*8; Color seam=c; seam.a=.14f; ClassicFill(roadX[option]-radius+i,roadY[option]+h-1.5f,1,3,seam); ClassicFill(roadX[option]-radius+i,roadY[option]+h,1,.6f,c); }
     }
     private void ClassicMainArt() { KickstandBackdrop(true); }
-    private void ClassicCard(string title) { KickstandBackdrop(false); ClassicPanel(12,48,296,168,false); ClassicBorder(12,48,296,168,KickRed); ClassicCenter(title,60,true,8f); ClassicFill(24,76,272,.5f,ClassicBlue); }
+    private void ClassicCard(string title) { KickstandBackdrop(false); ClassicPanel(12,48,296,168,false); ClassicBorder(12,48,296,168,KickRed); ClassicCenter(title,60,true,8f); ClassicFill(24,76,272,.5f,ClassicTan); }
     private void StartCurveLab() { StartSwitchbackTest(true); optionsMenu.Message = "CURVE RADIUS LAB / SAME BIKE PHYSICS"; }
     /// <summary>
     /// Lab distance is measured from travel minus 18, in both the km readout and the approach
@@ -139,7 +139,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         ClassicFill(68f,28,3.6f,.5f,new Color(.57f,.57f,.5f)); ClassicFill(68f,49,3.6f,.5f,new Color(.57f,.57f,.5f));
         ClassicFill(67.5f,145,5.2f,6,new Color(.27f,.29f,.28f)); ClassicFill(66,151,8,1.4f,new Color(.44f,.45f,.42f));
         ClassicWavingFlag();
-        ClassicFill(22,133,SplatSmear,25,new Color(.23f,.24f,.22f)); ClassicFill(43,133,SplatSmear,25,new Color(.23f,.24f,.22f));
+        ClassicFill(22,133,1.6f,25,new Color(.23f,.24f,.22f)); ClassicFill(43,133,1.6f,25,new Color(.23f,.24f,.22f));
         ClassicFill(9,91,46,47,new Color(.15f,.17f,.18f)); ClassicFill(10,92,44,45,new Color(.83f,.83f,.74f)); ClassicBorder(10,92,44,45,new Color(.45f,.45f,.4f));
         TrackLabel("LEVEL",new Rect(12,94,40,11),8f,Color.black); ClassicLevelNumber(15,108,34,26,true);
         ClassicFill(47,153,36,1.2f,new Color(0,0,0,.3f)); ClassicFill(46,154,38,.6f,new Color(0,0,0,.15f)); ClassicFill(99,139,14,.8f,new Color(0,0,0,.2f));

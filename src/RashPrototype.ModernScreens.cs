@@ -213,12 +213,12 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                 // The developer list is paged in eights. With DevCursor 19, rows 16 to 23 are
                 // shown, clipped to the list length.
                 body="";string[] devItems=optionsMenu.DeveloperChoices;int devStart=optionsMenu.DevCursor/8*8;
-                for(int i=devStart;i<Mathf.Min(devStart+8,devItems.Length);i++){int devIndex=i;if(ModernButton(new Rect(100,155+(i-devStart)*48,1050,42),devItems[i],optionsMenu.DevCursor==i)){optionsMenu.DevCursor=devIndex;ProcessOptionsInput(0,0,true,false);}}
+                for(int i=devStart;i<Mathf.Min(devStart+8,devItems.Length);i++){if(ModernButton(new Rect(100,155+(i-devStart)*48,1050,42),devItems[i],optionsMenu.DevCursor==i)){optionsMenu.DevCursor=i;ProcessOptionsInput(0,0,true,false);}}
             }
             else if(page==RashOptions.View.Graphics)
             {
                 body="";var items=RashGraphicsSettings.Items;
-                for(int i=0;i<items.Length;i++){int index=i;if(ModernButton(new Rect(100,150+i*53,1050,46),items[i],optionsMenu.GraphicsCursor==i)){optionsMenu.GraphicsCursor=index;ProcessOptionsInput(0,0,true,false);}}
+                for(int i=0;i<items.Length;i++){if(ModernButton(new Rect(100,150+i*53,1050,46),items[i],optionsMenu.GraphicsCursor==i)){optionsMenu.GraphicsCursor=i;ProcessOptionsInput(0,0,true,false);}}
                 ModernText(new Rect(100,533,1050,44),"Display size applies in the game build. Unity uses its Game view size. World quality is separate.",22);
             }
             else if(page==RashOptions.View.Sound)
@@ -242,7 +242,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
             }
             else if(page==RashOptions.View.Weather)
             {
-                body="";for(int i=0;i<optionsMenu.WeatherChoices.Length;i++){int row=i;if(ModernButton(new Rect(100,165+i*88,1050,70),optionsMenu.WeatherChoices[i],optionsMenu.WeatherCursor==i)){optionsMenu.WeatherCursor=row;ProcessOptionsInput(0,0,true,false);}}
+                body="";for(int i=0;i<optionsMenu.WeatherChoices.Length;i++){if(ModernButton(new Rect(100,165+i*88,1050,70),optionsMenu.WeatherChoices[i],optionsMenu.WeatherCursor==i)){optionsMenu.WeatherCursor=i;ProcessOptionsInput(0,0,true,false);}}
             }
             else if(page==RashOptions.View.Cheats)
             {

@@ -57,22 +57,22 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
 			{
 				// Set by any rider, not only the player. The first hit wins (player, then police,
 				// then rivals), and impactSpeed and impactLane follow whoever hit.
-				bool playerHit = race.PlayerDown == 0 && (!PlayerAirborne || obstacle.AirStrike(PlayerAirHeight)) && speed > 1 &&
+				bool struck = race.PlayerDown == 0 && (!PlayerAirborne || obstacle.AirStrike(PlayerAirHeight)) && speed > 1 &&
 					obstacle.Intersects(oldTravel, oldLane, travel, lateral);
 				float impactSpeed = speed, impactLane = lateral;
 				// The bump plays only for the player's own hit, before pylon, police or rival hits
 				// can set the flag.
-				if (playerHit) playerJumpAudio.Bump(0.012f);
+				if (struck) playerJumpAudio.Bump(0.012f);
 				if (obstacle.Pylon)
 				{
 					// Pylons also break under a slow rider (above 0.1) or one recovering on foot.
 					bool crashingBarrier = race.PlayerDown == 0 && !PlayerAirborne && speed > 0.1f;
 					bool recoveringBarrier = race.PlayerRecovery == RashRaceState.Recovery.Running;
 					if ((crashingBarrier || recoveringBarrier) &&
-						obstacle.Intersects(oldTravel, oldLane, travel, lateral)) playerHit = true;
+						obstacle.Intersects(oldTravel, oldLane, travel, lateral)) struck = true;
 					// Foot positions are (lane, distance). These hits keep the player's speed and
 					// lane as the impact values.
-					for (int i = 0; i < race.Rivals.Length && !playerHit; i++)
+					for (int i = 0; i < race.Rivals.Length && !struck; i++)
 					{
 						var rival = race.Rivals[i];
 						var before = previousRivalFeet[i];
@@ -80,26 +80,26 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
 						if (rival.RecoveryState == RashRaceState.Recovery.Running &&
 							obstacle.Intersects(before.y, before.x, current.y, current.x))
 						{
-							playerHit = true;
+							struck = true;
 						}
 					}
 				}
-				if (!playerHit && police.Active && police.Rider.Down == 0f && !PoliceAirborne &&
+				if (!struck && police.Active && police.Rider.Down == 0f && !PoliceAirborne &&
 					police.Rider.Speed > 1f && !PoliceLeavingCover(obstacle) &&
 					obstacle.Intersects(previousPoliceDistance, previousPoliceLane, police.Rider.Distance, police.Rider.Lane))
 				{
-					playerHit = true; impactSpeed = police.Rider.Speed; impactLane = police.Rider.Lane;
+					struck = true; impactSpeed = police.Rider.Speed; impactLane = police.Rider.Lane;
 				}
-				for (int i = 0; i < race.Rivals.Length && !playerHit; i++)
+				for (int i = 0; i < race.Rivals.Length && !struck; i++)
 				{
 					var rival = race.Rivals[i];
 					if (rival.Down == 0 && !RivalAirborne(i) && rival.Speed > 1 &&
 						obstacle.Intersects(previousRivalDistances[i], previousRivalLanes[i], rival.Distance, rival.Lane))
 					{
-						playerHit = true; impactSpeed = rival.Speed; impactLane = rival.Lane;
+						struck = true; impactSpeed = rival.Speed; impactLane = rival.Lane;
 					}
 				}
-				if (playerHit)
+				if (struck)
 				{
 					// A positive side means the obstacle lies at a higher lane than the hitter, so
 					// it is pushed away from it.
@@ -272,7 +272,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
 			foreach (var car in crossTraffic.Cars)
 			{
 				// Cross cars sweep across lanes at a fixed distance, at 12 unless wrecked.
-				if (car.Active && roadActors.VehicleHit(actor, car.Distance, car.PreviousLane, car.Distance, car.Lane, 2.09f, car.Wrecked ? 0 : 12) && sound && Mathf.Abs(actor.Distance - travel) < 80) sound.Person(actor);
+				if (car.Active && roadActors.VehicleHit(actor, car.Distance, car.PreviousLane, car.Distance, car.Lane, 2.09f, car.Wrecked ? 0 : RashTraffic.CruiseSpeed) && sound && Mathf.Abs(actor.Distance - travel) < 80) sound.Person(actor);
 			}
 		}
 		UpdateActorVisuals();
@@ -377,11 +377,11 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
 			// equals Vector3.up; on a slope it tilts with the grade. A landed slick faces down
 			// into it with its up axis along the course. A can in flight yaws with the camera and
 			// rolls ±30° with a period of about 0.35 s (2π/18).
-			var side=Vector3.Cross(direction,Vector3.Cross(Vector3.up,direction)).normalized;
+			var roadUp=Vector3.Cross(direction,Vector3.Cross(Vector3.up,direction)).normalized;
 			// Spin on its cylinder axis in flight; on landing lie it flat on
 			// the road surface.
 			image.transform.rotation = can.Landed
-				? Quaternion.LookRotation(-side,direction)
+				? Quaternion.LookRotation(-roadUp,direction)
 				: Quaternion.Euler(0, roadCamera.transform.eulerAngles.y, Mathf.Sin(can.Age * 18) * 30);
 			// The slick is stretched 3.2 times along the course.
 			image.transform.localScale = can.Landed ? new Vector3(1,3.2f,1) : Vector3.one;
@@ -532,7 +532,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
 
 			policeVehicleFallback = new GameObject("Police vehicle fallback").transform;
 			policeVehicleFallback.SetParent(policeVehicleRoot, false);
-			Part(policeVehicleFallback, "Police body", PrimitiveType.Cube, new Vector3(0, 1, 0), new Vector3(4.18f,2,8.36f), Material(Color.white));
+			Part(policeVehicleFallback, "Police body", PrimitiveType.Cube, new Vector3(0, 1, 0), new Vector3(RashTraffic.VehicleWidth,2,RashTraffic.VehicleLength), Material(Color.white));
 			Part(policeVehicleFallback, "Police light bar", PrimitiveType.Cube, new Vector3(0, 2.2f, 0), new Vector3(2,0.4f,0.7f), Material(Color.blue));
 		}
 		policeVehicleRoot.gameObject.SetActive(policeVehicles.Active);

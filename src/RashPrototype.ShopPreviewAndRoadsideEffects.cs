@@ -115,7 +115,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 
         // drip stays 0 until 3 s, then eases to 1 at 4.6 s. Over that span the splat slides up to
         // 0.22 of the screen height and fades to transparent.
-        float drip = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(3f, 4.6f, splatAge));
+        float drip = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(SplatHold, SplatHold + SplatSmear, splatAge));
         float side = height * 0.27f;
         var target = new Rect(width * splatPosition.x - side * 0.5f,
             height * (splatPosition.y - drip * 0.22f) - side * 0.5f, side, side);
@@ -317,7 +317,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
         var pedestrians = new[] { "FemaleMobilityScooterTourist", "MaleAmericanTourist" };
         // One walker slot per 6 miles (1609.344 units each) of course, with at least one. For
         // example, a finish of 20000 gives ceil(19982 / 9656.064) = 3 slots.
-        int extraSlots = Mathf.Max(1, Mathf.CeilToInt((RashCourse.FinishDistance - 18f) / 9656.064f));
+        int extraSlots = Mathf.Max(1, Mathf.CeilToInt((RashCourse.FinishDistance - RashRaceState.StartDistance) / (6 * RashRaceState.UnitsPerMile)));
         for (int slot = 0; slot < extraSlots; slot++)
             for (int walker = 0; walker < pedestrians.Length; walker++) {
                 string walkerName = pedestrians[walker];
@@ -327,7 +327,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                 // The target sits 0.45 mile into each 6-mile slot, plus 0.16 mile for the second
                 // walker, and is kept 220 units short of the finish.
                 float target = Mathf.Min(RashCourse.FinishDistance - 220f,
-                    18f + (slot * 6 + 0.45f + walker * 0.16f) * 1609.344f);
+                    RashRaceState.StartDistance + (slot * 6 + 0.45f + walker * 0.16f) * RashRaceState.UnitsPerMile);
                 int bestIndex = -1;
                 float bestDistance = float.MaxValue;
                 Vector2 bestOrigin = Vector2.zero;

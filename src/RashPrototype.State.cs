@@ -40,8 +40,8 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
     /// <summary>
     /// gnatOffsets and gnats share length 42 and pair up by index.
     /// </summary>
-    private readonly Vector3[] gnatOffsets = new Vector3[42];
-    private readonly SpriteRenderer[] gnats = new SpriteRenderer[42];
+    private readonly Vector3[] gnatOffsets = new Vector3[GnatCount];
+    private readonly SpriteRenderer[] gnats = new SpriteRenderer[GnatCount];
     private readonly Sprite[] gnatFrames = new Sprite[2];
     private readonly BugMark[] bugMarks = new BugMark[6];
     private readonly Dictionary<RashCoastingBike, Vector2> coastingLast = new Dictionary<RashCoastingBike, Vector2>();
@@ -88,7 +88,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
     public bool CourseLoading => courseLoading;
     private readonly FrameTiming[] devTimings = new FrameTiming[1];
     private readonly RashRaceState.Rival vehicleHud = new RashRaceState.Rival();
-    private float travel = 18f;
+    private float travel = RashRaceState.StartDistance;
     private int selectedFrameRate = 60;
     private readonly RashArcadeHandling handling = new RashArcadeHandling();
     private readonly RashControllerInput controls = new RashControllerInput();
@@ -296,8 +296,8 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
     /// Per-rival arrays are sized for 14 rivals, like rivalJump, contactJumps, rivalCrests and
     /// rivalRamp.
     /// </summary>
-    private readonly float[] previousRivalAir = new float[14], previousRivalDistances = new float[14], previousRivalLanes = new float[14];
-    private readonly Vector2[] previousRivalFeet = new Vector2[14];
+    private readonly float[] previousRivalAir = new float[RashRaceState.RivalCount], previousRivalDistances = new float[RashRaceState.RivalCount], previousRivalLanes = new float[RashRaceState.RivalCount];
+    private readonly Vector2[] previousRivalFeet = new Vector2[RashRaceState.RivalCount];
     private readonly List<Transform> opponents = new List<Transform>();
     private readonly List<RashPlayerRecovery> rivalRecoveryVisuals = new List<RashPlayerRecovery>();
     private readonly RashTraffic traffic = new RashTraffic();
@@ -319,12 +319,12 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
     private readonly List<Transform> crossTrafficModels = new List<Transform>();
     private readonly RashRoadActors roadActors = new RashRoadActors();
     private readonly List<GameObject> actorModels = new List<GameObject>();
-    private readonly float[] rivalJump = new float[14];
-    private readonly float[] contactJumps = new float[14];
+    private readonly float[] rivalJump = new float[RashRaceState.RivalCount];
+    private readonly float[] contactJumps = new float[RashRaceState.RivalCount];
     private readonly RashCrestMotion playerCrest = new RashCrestMotion();
     private readonly RashCrestMotion policeCrest = new RashCrestMotion();
-    private readonly RashCrestMotion[] rivalCrests = RashCrestMotion.Create(14);
-    private readonly bool[] rivalRamp = new bool[14];
+    private readonly RashCrestMotion[] rivalCrests = RashCrestMotion.Create(RashRaceState.RivalCount);
+    private readonly bool[] rivalRamp = new bool[RashRaceState.RivalCount];
     private readonly RashNitro nitro = new RashNitro();
     private readonly RashPolice police = new RashPolice();
     private readonly RashPoliceVehicles policeVehicles = new RashPoliceVehicles();
@@ -341,7 +341,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
     private readonly List<Renderer> flybyPieces = new List<Renderer>();
     private static readonly string[] ClassicGlyphs = MakeClassicGlyphs();
     private static readonly Color ClassicGold = new Color(1f, 0.91f, 0.72f);
-    private static readonly Color ClassicBlue = new Color(0.75f, 0.68f, 0.63f);
+    private static readonly Color ClassicTan = new Color(0.75f, 0.68f, 0.63f);
     private static readonly Color KickCream = new Color(1f, 0.91f, 0.72f);
     private static readonly Color KickRed = new Color(0.91f, 0.075f, 0.025f);
     private static readonly Color KickPurple = new Color(0.72f, 0.035f, 0.72f);

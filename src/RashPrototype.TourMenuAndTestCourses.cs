@@ -124,10 +124,10 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 				// checked makes a huge index count throw instead of wrapping. A short read throws
 				// EndOfStreamException rather than leaving the tail of the index array
 				// zero-filled.
-				byte[] stream = model.ReadBytes(checked(indexCount * 4));
-				if (stream.Length != indexCount * 4)
+				byte[] indexBytes = model.ReadBytes(checked(indexCount * 4));
+				if (indexBytes.Length != indexCount * 4)
 					throw new EndOfStreamException();
-				Buffer.BlockCopy(stream, 0, indices, 0, stream.Length);
+				Buffer.BlockCopy(indexBytes, 0, indices, 0, indexBytes.Length);
 				mesh.subMeshCount = 1;
 				mesh.SetTriangles(indices, 0, false);
 				// Tangents, bounds and everything else that needs CPU-side data must come before
@@ -260,7 +260,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 			if (staged && previousMile >= 0.35f) {
 				frames.Add(Time.unscaledDeltaTime * 1000f);
 			}
-			float mile = (travel - 18f) / 1609.344f;
+			float mile = (travel - RashRaceState.StartDistance) / RashRaceState.UnitsPerMile;
 			if (Time.realtimeSinceStartupAsDouble > deadline) {
 				System.IO.File.WriteAllText(summary,
 					string.Format("Replay timed out at mile {0:F3}.\n", mile));
@@ -396,10 +396,10 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 	// height above sea level.
 	private void DrawGermanyHint() {
 		if (screen != GameScreen.Racing) return;
-		float along = Mathf.Max(0f, travel - 18f);
+		float along = Mathf.Max(0f, travel - RashRaceState.StartDistance);
 		string[] stretches = RashGermanyCourse.Segments;
 		string text = stretches[Mathf.Clamp(Mathf.FloorToInt(along / (7f * RashGermanyCourse.Mile)), 0, stretches.Length - 1)]
-			+ "  |  MILE " + (along / RashGermanyCourse.Mile).ToString("0.0") + " OF " + ((RashCourse.FinishDistance - 18f) / RashGermanyCourse.Mile).ToString("0")
+			+ "  |  MILE " + (along / RashGermanyCourse.Mile).ToString("0.0") + " OF " + ((RashCourse.FinishDistance - RashRaceState.StartDistance) / RashGermanyCourse.Mile).ToString("0")
 			+ "\n" + RashGermanyCourse.ElevationFeet(along).ToString("0") + " FT  |  TIER " + RashGermanyCourse.Tier;
 		GUIStyle hint = new GUIStyle(GUI.skin.box) {
 			fontSize = 15, alignment = TextAnchor.MiddleLeft,
@@ -521,21 +521,21 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 		bounds.Expand(new Vector3(650f, 0f, 650f));
 		int columns = Mathf.CeilToInt(bounds.size.x / 6f) + 1, rows = Mathf.CeilToInt(bounds.size.z / 6f) + 1;
 		Vector3[] vertices = new Vector3[rows * columns];
-		float[] heights = new float[vertices.Length];
+		float[] roadDistances = new float[vertices.Length];
 		List<int> triangles = new List<int>();
 		for (int row = 0; row < rows; row++)
 		for (int column = 0; column < columns; column++) {
 			int index = row * columns + column;
 			Vector2 point = new Vector2(bounds.min.x + column * 6f, bounds.min.z + row * 6f);
-			vertices[index] = new Vector3(point.x, SwitchbackGround(point, path, out heights[index]), point.y);
+			vertices[index] = new Vector3(point.x, SwitchbackGround(point, path, out roadDistances[index]), point.y);
 		}
 		for (int row = 0; row < rows - 1; row++)
 		for (int column = 0; column < columns - 1; column++) {
 			// p is the cell's corner in this row and n is the matching corner one row up. Each
 			// kept cell adds two triangles.
 			int p = row * columns + column, n = p + columns;
-			if (!((heights[p] + heights[p + 1] + heights[n] + heights[n + 1]) * .25f
-				< BackgroundFlightDuration))
+			if (!((roadDistances[p] + roadDistances[p + 1] + roadDistances[n] + roadDistances[n + 1]) * .25f
+				< 15f))
 			{
 				triangles.AddRange(new[] { p, n, p + 1, p + 1, n, n + 1 });
 			}
@@ -593,7 +593,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
 	string Kickstand.Menus.ITourMenuState.PlayerName { get { return playerProfile.name; } }
 	int Kickstand.Menus.ITourMenuState.Level { get { return level; } }
 	string Kickstand.Menus.ITourMenuState.FormattedCash { get { return "$" + garage.Cash.ToString("N0"); } }
-	string Kickstand.Menus.ITourMenuState.BikeBrand { get { string[] words = garage.Bike.name.Split(' '); return words[0].ToUpperInvariant(); } }
+	string Kickstand.Menus.ITourMenuState.BikeBrand { get { return garage.Bike.name.Split(' ')[0].ToUpperInvariant(); } }
 	/// <summary>
 	/// With no space in the name, IndexOf gives -1 and the model is the whole name.
 	/// </summary>

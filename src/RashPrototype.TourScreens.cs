@@ -109,7 +109,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
             else
             {
                 TourText(1090f, 285f, 768f, 100f, page == 0 ? "CHOOSE A CLASS" :
-                    page == 3 ? "PAINT AND RIDING GEAR" : "AVAILABLE UPGRADES", GnatCount, true);
+                    page == 3 ? "PAINT AND RIDING GEAR" : "AVAILABLE UPGRADES", 42, true);
                 if (page == 2 && shopMenu.Cursor < 4)
                     TourText(1090f, 390f, 768f, 95f, RashOptions.UpgradeDescriptions[shopMenu.Cursor], 30, false);
             }
@@ -293,9 +293,9 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
             case RashOptions.View.Name:
                 // Pad to ten characters so indexes 0 to 9 stay in range when the draft is shorter.
                 // Only the first ten characters get a button.
-                string disabled = optionsMenu.Draft.PadRight(10);
+                string padded = optionsMenu.Draft.PadRight(10);
                 for (int i = 0; i < 10; i++)
-                    if (TourButton(620 + 119 * i, 350f, 107f, 108f, disabled[i].ToString(), i == optionsMenu.Character, true))
+                    if (TourButton(620 + 119 * i, 350f, 107f, 108f, padded[i].ToString(), i == optionsMenu.Character, true))
                         optionsMenu.Character = i;
                 Stepper(535, "CHANGE CHARACTER", () => ProcessOptionsInput(0, 1, false, false),
                     () => ProcessOptionsInput(0, -1, false, false));

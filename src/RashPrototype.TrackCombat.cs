@@ -148,11 +148,11 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
 		if (trackPickupRig != null) trackPickupRig.ShowTrackPose(pickup || fallback);
 		Color raceLight = TrackRaceLight(rider.position);
 		if (showMount || pickup || fallback) trackView.Light(raceLight);
-		bool paring = showMount && race.State == RashRaceState.Phase.Running;
-		float barSangle = paring && trackView.Fleet ? PlayerBarAngle() : parking.Bars;
-		bool vicking = showMount && race.State == RashRaceState.Phase.Finished && race.Place <= 3;
-		trackView.SetVictory(vicking ? Mathf.SmoothStep(0, 1, finishDelay / 0.55f) : 0);
-		trackView.SetParkingPose(paring ? barSangle : 0, paring ? parking.Stand : 0, parking.Phase);
+		bool running = showMount && race.State == RashRaceState.Phase.Running;
+		float barAngle = running && trackView.Fleet ? PlayerBarAngle() : parking.Bars;
+		bool celebrating = showMount && race.State == RashRaceState.Phase.Finished && race.Place <= 3;
+		trackView.SetVictory(celebrating ? Mathf.SmoothStep(0, 1, finishDelay / 0.55f) : 0);
+		trackView.SetParkingPose(running ? barAngle : 0, running ? parking.Stand : 0, parking.Phase);
 		if (model && trackView.Fleet) {
 			trackView.Fleet.ContactDamage(race.PlayerLostAccessories, new(lateral, travel), speed, paused || pauseControls ? 0 : Time.deltaTime);
 			float fallSign = -trackView.Root.right.y;
@@ -220,11 +220,11 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
 			PlaceGroundedTrackBike(trackView, rider, new Vector2(lateral, travel), speed,
 				wheelie: wheelieAmount, airborne: PlayerAirborne,
 				impactTravel: playerJumpAudio.Travel, null, race.State == RashRaceState.Phase.Finished);
-			trackView.Spin(paring && parking.Backing ? -parking.ActualReverseSpeed : speed, Time.deltaTime,
+			trackView.Spin(running && parking.Backing ? -parking.ActualReverseSpeed : speed, Time.deltaTime,
 				!PlayerAirborne && wheelieAmount < .055f, !PlayerAirborne && playerWheelie.RearLiftAngle < 1,
 				trackBrake, true);
 			trackView.Recoil(TrackTorsoRecoil(race.PlayerReaction, .5f, race.PlayerHitSide, race.PlayerHitImpulse), false);
-			if (vicking || paring && parking.Backing) {
+			if (celebrating || running && parking.Backing) {
 				trackView.Carry(race.PlayerWeapon);
 				trackView.Sample(trackRiderAssets.MountedRestClip, 0, false);
 			} else PresentTrackWeapon(trackView, animation, race.PlayerWeapon);
@@ -351,7 +351,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
 		// factor; the result is in degrees with the side sign flipped.
 		float age = Mathf.Clamp01(1 - remaining / window),
 			radians = Mathf.Sin(age * Mathf.PI * 2.4f) * Mathf.Exp(-3 * age) * (1 - age);
-		float sample = impulse / 74.84274f;
+		float sample = impulse / RiderRagdoll.RiderMassKg;
 		return -side * radians * Mathf.Rad2Deg * sample / Strength;
 	}
 	private void PresentTrackWeapon(RiderView view, RashRiderAnimation animation, RashWeapon carried) {
@@ -367,7 +367,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
 			}
 			string handKind = animation.AttackKind == "kick" ? animation.AttackLeft ? "kick-left" : "kick-right" : animation.AttackKind;
 			// An attack kind with no clip shows the neutral pose.
-			if (!trackRiderAssets.Clips.TryGetValue(handKind, out var click)) {
+			if (!trackRiderAssets.Clips.TryGetValue(handKind, out var clip)) {
 				view.Sample(trackRiderAssets.Clips["normal"], 0, false);
 				return;
 			}
@@ -375,29 +375,29 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
 			float contact = handKind == "punch" ? .24f : handKind == "backhand" ? .2f : .5f,
 				punchTime = animation.AttackElapsed;
 			if (animation.AttackKind == "backhand") {
-				float releasePreparation = Mathf.Min(click.hold, animation.BackhandReleaseTime);
-				if (animation.PreparingWeapon) punchTime = Mathf.Min(animation.WeaponVisualClock, click.hold);
+				float releasePreparation = Mathf.Min(clip.hold, animation.BackhandReleaseTime);
+				if (animation.PreparingWeapon) punchTime = Mathf.Min(animation.WeaponVisualClock, clip.hold);
 				else if (punchTime < contact) {
 					// The shorter the path left from the release pose to hold, the shorter this
 					// blend; release at half the hold gives 0.05 s, and at full hold it is zero
 					// and the strike leg starts at once.
-					float adoptionWindow = .1f * (1 - releasePreparation / click.hold);
+					float adoptionWindow = .1f * (1 - releasePreparation / clip.hold);
 					punchTime = punchTime < adoptionWindow
-					? Mathf.Lerp(releasePreparation, click.hold, punchTime / adoptionWindow)
-					: Mathf.Lerp(click.hold, click.strike, Mathf.InverseLerp(adoptionWindow, contact, punchTime));
-				} else punchTime = Mathf.Lerp(click.strike, click.Duration, Mathf.InverseLerp(contact, animation.CurrentClipDuration, punchTime));
+					? Mathf.Lerp(releasePreparation, clip.hold, punchTime / adoptionWindow)
+					: Mathf.Lerp(clip.hold, clip.strike, Mathf.InverseLerp(adoptionWindow, contact, punchTime));
+				} else punchTime = Mathf.Lerp(clip.strike, clip.Duration, Mathf.InverseLerp(contact, animation.CurrentClipDuration, punchTime));
 			} else if (animation.AttackKind == "kick") {
 				// The first 66% of the lead-in covers only half the clip's path to strike, so the
 				// kick speeds up into contact.
 				float impactLead = contact * .66f;
-				punchTime = punchTime < impactLead ? Mathf.Lerp(0, click.strike * .5f, Mathf.InverseLerp(0, impactLead, punchTime))
-					: punchTime < contact ? Mathf.Lerp(click.strike * .5f, click.strike, Mathf.InverseLerp(impactLead, contact, punchTime))
-					: Mathf.Lerp(click.strike, click.Duration, Mathf.InverseLerp(contact, animation.CurrentClipDuration, punchTime));
+				punchTime = punchTime < impactLead ? Mathf.Lerp(0, clip.strike * .5f, Mathf.InverseLerp(0, impactLead, punchTime))
+					: punchTime < contact ? Mathf.Lerp(clip.strike * .5f, clip.strike, Mathf.InverseLerp(impactLead, contact, punchTime))
+					: Mathf.Lerp(clip.strike, clip.Duration, Mathf.InverseLerp(contact, animation.CurrentClipDuration, punchTime));
 			} else {
-				punchTime = TrackPunchTime(click, punchTime, contact, animation.CurrentClipDuration);
+				punchTime = TrackPunchTime(clip, punchTime, contact, animation.CurrentClipDuration);
 			}
 			// Mirrored when the clip was authored for the other side.
-			view.Sample(click, punchTime, click.left != animation.AttackLeft);
+			view.Sample(clip, punchTime, clip.left != animation.AttackLeft);
 			return;
 		}
 		var belt = trackRiderAssets.BeltClip(animation.AttackLeft);

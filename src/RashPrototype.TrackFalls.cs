@@ -24,12 +24,12 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         }
         // The player's body may start at any point in the thrown phase. Other riders start only
         // within its first 0.2 s, so a rider seen later is not launched mid-air.
-        bool startSingleBait = !motion.Dynamic && motion.Landing == null
+        bool startFlight = !motion.Dynamic && motion.Landing == null
             && phase == RashRaceState.Recovery.Thrown && (ReferenceEquals(view, trackView) || phaseTime < 0.2f);
-        if (!motion.Dynamic && !startSingleBait) return false;
+        if (!motion.Dynamic && !startFlight) return false;
         using (RashPerformanceAudit.Measure(RashPerformanceAudit.Area.CrashUpdate))
         {
-        if (startSingleBait)
+        if (startFlight)
         {
             rig?.Destroy();
             motion.FlightStarted = Time.time;
@@ -161,7 +161,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
                 or { HeadOnVault: true } or { BackwardTip: true };
             // Chain flights keep a wide range of at least 12 and get the long background duration.
             // They are not damped at all until they land.
-            if (chain) { range = Mathf.Max(12f, motion.LaunchForward + 2f); seconds = BackgroundFlightDuration; }
+            if (chain) { range = Mathf.Max(12f, motion.LaunchForward + 2f); seconds = 15f; }
             else if (flight is { RearStop: true })
             {
                 // The allowed range shrinks from 2.45 to 1.1 between 0.18 s and 0.85 s. A slow car
@@ -325,16 +325,16 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
             // Rows are 4 units apart and start 8 rows behind the impact. With row 8 the impact
             // row, row 0 lies 32 units back.
             float trackDistance = impact.y + (row - 8) * span;
-            RashCourse.CrossSection(trackDistance, out Vector3 center, out Vector3 normal);
+            RashCourse.CrossSection(trackDistance, out Vector3 center, out Vector3 right);
             float verge = includeVerge ? RashCourse.HalfWidth(trackDistance) : float.PositiveInfinity;
             for (int lane = 0; lane < lanes; lane++)
             {
-                float segment = impact.x + CrashGroundLanes[lane];
-                Vector3 point = center + normal * segment;
-                if (Mathf.Abs(segment) > verge)
-                    point = KickstandIsleSurface.VergePoint(trackDistance, segment, point);
-                if (!includeVerge && Mathf.Abs(segment) > 7.734375f)
-                    point = RashRoadGeometry.RidingSurface(trackDistance, segment);
+                float laneOffset = impact.x + CrashGroundLanes[lane];
+                Vector3 point = center + right * laneOffset;
+                if (Mathf.Abs(laneOffset) > verge)
+                    point = KickstandIsleSurface.VergePoint(trackDistance, laneOffset, point);
+                if (!includeVerge && Mathf.Abs(laneOffset) > RashRaceState.RoadWidth * .5f)
+                    point = RashRoadGeometry.RidingSurface(trackDistance, laneOffset);
                 // Vertices are stored relative to origin and the object is placed at origin, which
                 // keeps mesh coordinates small.
                 vertices[row * lanes + lane] = point - origin;

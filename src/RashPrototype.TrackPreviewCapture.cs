@@ -43,8 +43,8 @@ public partial class RashPrototype : ITourMenuState
 		// Keep the shadow on the rider's actual vertical support instead of
 		// moving it to a far-off hand.
 		var focusValid = animation.TryGetUpFocus(out var focus) && recovering;
-		var cameraFocus = focusValid ? focus : pelvis + Vector3.up;
-		PlaceTrackRiderShadow(motion, cameraFocus, foot, recovering);
+		var shadowFocus = focusValid ? focus : pelvis + Vector3.up;
+		PlaceTrackRiderShadow(motion, shadowFocus, foot, recovering);
 	}
 	void TrackPreviewInput(ref float gas, ref float brake, ref float turn)
 	{
@@ -280,8 +280,8 @@ public partial class RashPrototype : ITourMenuState
 		var local = middle * TrackPreviewScale;
 		// The offset moves down along the side axis toward the side touching the road.
 		var contact = bike.position + bike.rotation * local - .22f * TrackPreviewScale * Mathf.Sign(side.y) * side;
-		var mostRear = TrackCourseCoordinates(contact, at);
-		var road = RoadPoint(mostRear.y, mostRear.x) + Vector3.up * .06f;
+		var contactAt = TrackCourseCoordinates(contact, at);
+		var road = RoadPoint(contactAt.y, contactAt.x) + Vector3.up * .06f;
 		if ((road - roadCamera.transform.position).sqrMagnitude > 65f * 65f) return;
 		// This is an accumulator. At speed 10 and 1/24 s it adds 40/24 ≈ 1.67 sparks, and the
 		// fraction carries over. The time step is capped at .08 so a hitch cannot burst.
@@ -297,15 +297,15 @@ public partial class RashPrototype : ITourMenuState
 			var renderer = instance.GetComponent<ParticleSystemRenderer>(); renderer.renderMode = ParticleSystemRenderMode.Stretch; renderer.velocityScale = .035f; renderer.lengthScale = 1.4f; sparkMaterial = new Material(Shader.Find("Sprites/Default")); renderer.sharedMaterial = sparkMaterial;
 			var color = slideSparks.colorOverLifetime; color.enabled = true; var gradient = new Gradient(); gradient.SetKeys(new[] { new GradientColorKey(new Color(1, .91f, .56f), 0), new GradientColorKey(new Color(1, .31f, .04f), 1) }, new[] { new GradientAlphaKey(1, 0), new GradientAlphaKey(0, 1) }); color.color = gradient; slideSparks.Play();
 		}
-		var tangent = (RoadPoint(mostRear.y + 1, mostRear.x) - road).normalized; var across = Vector3.Cross(Vector3.up, tangent);
+		var tangent = (RoadPoint(contactAt.y + 1, contactAt.x) - road).normalized; var across = Vector3.Cross(Vector3.up, tangent);
 		for (int index = 0; index < count; index++)
 		{
 			// The offset of 2.4 per index spreads sparks emitted in the same frame.
-			var phase = index * 2.4f + Time.time * 83 + mostRear.x;
+			var phase = index * 2.4f + Time.time * 83 + contactAt.x;
 			var emit = new ParticleSystem.EmitParams
 			{
 				position = road,
-				velocity = -tangent * (1.4f + Mathf.Abs(Mathf.Sin(phase)) * 2.7f) + across * (SplatSmear * Mathf.Sin(phase)) + Vector3.up * (.5f + Mathf.Abs(Mathf.Cos(phase)) * 1.5f),
+				velocity = -tangent * (1.4f + Mathf.Abs(Mathf.Sin(phase)) * 2.7f) + across * (1.6f * Mathf.Sin(phase)) + Vector3.up * (.5f + Mathf.Abs(Mathf.Cos(phase)) * 1.5f),
 				startLifetime = .12f + .09f * Mathf.Abs(Mathf.Sin(phase)),
 				startSize = .034f,
 				startColor = Color.white
@@ -318,9 +318,9 @@ public partial class RashPrototype : ITourMenuState
 		airborne = false;
 		// A bike that is not dynamic, or not in a finish pileup, stays parked and not airborne.
 		if (!motion.Dynamic || flight is not { FinishPileup: true }) return parked;
-		var speed = Mathf.InverseLerp(5, 50, flight.ClosingSpeed);
+		var speedFactor = Mathf.InverseLerp(5, 50, flight.ClosingSpeed);
 		// Closing speeds from 5 to 50 map to 0–1, giving a flight from .18 s to .66 s.
-		var duration = Mathf.Lerp(.18f, .66f, speed);
+		var duration = Mathf.Lerp(.18f, .66f, speedFactor);
 		var progress = Mathf.Clamp01((Time.time - motion.FlightStarted) / duration);
 		if (progress >= 1) return parked;
 		airborne = true;
@@ -328,9 +328,9 @@ public partial class RashPrototype : ITourMenuState
 		// The pitch flip scales with speed and dies out by landing. The roll follows a sine arc
 		// whose side comes from the offset sign.
 		var pose = new Pose(Vector3.Lerp(motion.BikeAtRelease.position + drift, parked.position, progress),
-			Quaternion.Slerp(motion.BikeAtRelease.rotation, parked.rotation, progress) * Quaternion.Euler(-Mathf.SmoothStep(0, 360, progress) * speed * (1 - progress), 0, Mathf.Sign(flight.Offset.x) * 34 * speed * Mathf.Sin(Mathf.PI * progress)));
+			Quaternion.Slerp(motion.BikeAtRelease.rotation, parked.rotation, progress) * Quaternion.Euler(-Mathf.SmoothStep(0, 360, progress) * speedFactor * (1 - progress), 0, Mathf.Sign(flight.Offset.x) * 34 * speedFactor * Mathf.Sin(Mathf.PI * progress)));
 		// 4p(1 - p) peaks at 1 when p = .5, so the peak height is 1.35 m at full speed.
-		pose.position += Vector3.up * (4 * progress * (1 - progress) * speed * 1.35f);
+		pose.position += Vector3.up * (4 * progress * (1 - progress) * speedFactor * 1.35f);
 		return pose;
 	}
 	void PlaceTrackRiderShadow(TrackCrashMotion motion, Vector3 pelvis, Vector2 estimate, bool low, bool projected = false, float opacity = 1)
@@ -362,17 +362,17 @@ public partial class RashPrototype : ITourMenuState
 		}
 
 		// Higher riders cast a longer, fainter shadow.
-		var heightAboveWarp = Mathf.Max(0, pelvis.y - ground.y);
+		var heightAboveGround = Mathf.Max(0, pelvis.y - ground.y);
 		// Points 1 m on either side along the course set the shadow's heading.
 		var forward = RoadPoint(independent.y + 1f, independent.x) - RoadPoint(independent.y - 1f, independent.x);
 		var visual = motion.Shadow.transform;
 		visual.SetPositionAndRotation(ground + Vector3.up * .07f, Quaternion.LookRotation(forward, Vector3.up));
-		var lengthening = Mathf.Min(1.1f, heightAboveWarp * .18f);
+		var lengthening = Mathf.Min(1.1f, heightAboveGround * .18f);
 		// Recovering riders get the wider 2.05 × 2.65 blob. Lengthening reaches its 1.1 cap at
 		// about 6.1 m.
-		visual.localScale = new Vector3((low ? 2.05f : 1.25f) + lengthening, 1f, (low ? 2.65f : TrackPreviewPickupSeconds) + lengthening);
+		visual.localScale = new Vector3((low ? 2.05f : 1.25f) + lengthening, 1f, (low ? 2.65f : 1.65f) + lengthening);
 		// At height 0 the alpha is .58·opacity. At 2 m it is .58/2.5 ≈ .23.
-		trackRiderShadowProperties.SetColor("_Color", new Color(.015f, .018f, .022f, opacity * .58f / (1f + heightAboveWarp * .75f)));
+		trackRiderShadowProperties.SetColor("_Color", new Color(.015f, .018f, .022f, opacity * .58f / (1f + heightAboveGround * .75f)));
 		motion.Shadow.SetPropertyBlock(trackRiderShadowProperties);
 		motion.Shadow.enabled = true;
 	}

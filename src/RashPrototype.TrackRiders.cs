@@ -260,9 +260,9 @@ public partial class RashPrototype
                     rotation * Vector3.right) * rotation;
             }
         }
-        Vector3 head = rotation * (view.AxleLocal(1) * TrackPreviewScale);
+        Vector3 rearAxle = rotation * (view.AxleLocal(1) * TrackPreviewScale);
         // The rear axle is put horizontally over the anchor; height is solved below.
-        Vector3 position = anchor - Vector3.ProjectOnPlane(head, Vector3.up);
+        Vector3 position = anchor - Vector3.ProjectOnPlane(rearAxle, Vector3.up);
         if (!airborne)
         {
             Quaternion toCourse = Quaternion.Inverse(
@@ -273,7 +273,7 @@ public partial class RashPrototype
             for (int wheel = 0; wheel < trackRiderAssets.Data.wheels.Length; wheel++)
             {
                 Vector3 contact = rotation * (view.AxleLocal(wheel) * TrackPreviewScale) -
-                                  Vector3.ProjectOnPlane(head, Vector3.up) +
+                                  Vector3.ProjectOnPlane(rearAxle, Vector3.up) +
                                   TrackTireContact(view, wheel, axle, down) * TrackPreviewScale;
                 Vector3 center = toCourse * contact;
                 float floor = RashRoadGeometry.RidingSurface(
@@ -418,10 +418,10 @@ public partial class RashPrototype
             return anchor;
         }
         bool fall = race.PlayerDown > 0f;
-        float settle = Time.deltaTime;
+        float dt = Time.deltaTime;
         // The framing ramps fully in or out over a third of a second.
         trackRecoveryFraming = Mathf.MoveTowards(trackRecoveryFraming,
-            fall ? 1f : 0f, settle * 3f);
+            fall ? 1f : 0f, dt * 3f);
         Vector3 target = anchor;
         if (fall && race.PlayerRecovery == RashRaceState.Recovery.Pickup)
         {
@@ -442,11 +442,11 @@ public partial class RashPrototype
         else if (fall && trackPlayerFall.Dynamic && trackPickupRig != null)
         {
             Vector3 settled = trackPickupRig.Position;
-            float settle2 = Mathf.SmoothStep(0f, 1f,
+            float settleBlend = Mathf.SmoothStep(0f, 1f,
                 race.RecoveryTime / 0.32f);
             Vector2 coordinates = TrackCourseCoordinates(settled, race.BikePosition);
             target = Vector3.Lerp(anchor, RoadPoint(coordinates.y, coordinates.x),
-                settle2);
+                settleBlend);
         }
         // The anchor snaps on the first call or once the framing has fully released.
         if (!trackCameraReady || (!fall && trackRecoveryFraming <= 0f))
@@ -459,9 +459,9 @@ public partial class RashPrototype
             // second, with frame time clamped at 0.034 s, so one long frame moves it at most
             // 0.442. Once up, only the faster easing applies.
             Vector3 next = Vector3.Lerp(trackCameraAnchor, target,
-                1f - Mathf.Exp(-settle * (fall ? 9f : 15f)));
+                1f - Mathf.Exp(-dt * (fall ? 9f : 15f)));
             trackCameraAnchor = fall
-                ? Vector3.MoveTowards(trackCameraAnchor, next, Mathf.Min(settle, 0.034f) * 13f)
+                ? Vector3.MoveTowards(trackCameraAnchor, next, Mathf.Min(dt, 0.034f) * 13f)
                 : next;
         }
         trackCameraReady = true;
@@ -601,7 +601,7 @@ public partial class RashPrototype
         }
         // Police and waiting bikes use model 15.
         int bikeModel = state != null && actor != policeBike ? RivalBikeModel(garage.OwnedBike, index)
-            : 15;
+            : RiderAssets.PatrolBike;
         // A rider whose model no longer matches, as after a garage change, is rebuilt.
         if (pack != null && pack.View.BikeModel != bikeModel)
         {
@@ -621,9 +621,9 @@ public partial class RashPrototype
             view.Fleet?.SetView(roadCamera, rider);
             view.Root.SetParent(transform, false);
             view.Root.localScale = Vector3.one * TrackPreviewScale;
-            view.Dress(bikeModel == 15 ? -2 :
+            view.Dress(bikeModel == RiderAssets.PatrolBike ? -2 :
                 (index + 1) % RiderAssets.OutfitCount,
-                bikeModel == 15 ? -1 : index);
+                bikeModel == RiderAssets.PatrolBike ? -1 : index);
             pack = new TrackPackRider
             {
                 View = view,
@@ -738,13 +738,13 @@ public partial class RashPrototype
             pack.Fall.Reset();
             bool airborne = state != null && (index < opponents.Count
                 ? RivalAirborne(index) : PoliceAirborne);
-            Vector2 grade = state != null ? new Vector2(state.Lane, state.Distance)
+            Vector2 at = state != null ? new Vector2(state.Lane, state.Distance)
                 : TrackCourseCoordinates(actor.position, new Vector2(lateral, travel));
             Quaternion leanHeading = actor.rotation;
             if (state != null && race.State != RashRaceState.Phase.Countdown)
             {
                 Vector3 authored = leanHeading.eulerAngles;
-                leanHeading = pack.Steering.Step(grade, authored.y,
+                leanHeading = pack.Steering.Step(at, authored.y,
                     Mathf.DeltaAngle(0f, authored.z), state.Speed,
                     paused ? 0f : Time.deltaTime);
             }
@@ -752,7 +752,7 @@ public partial class RashPrototype
             {
                 pack.Steering = default(PackSteering);
             }
-            PlaceGroundedTrackBike(pack.View, actor, grade, state != null ? state.Speed : 0f,
+            PlaceGroundedTrackBike(pack.View, actor, at, state != null ? state.Speed : 0f,
                 state != null ? state.WheelieAmount : 0f, airborne,
                 index < opponents.Count ? rivalJumpAudio[index].Travel : policeJumpAudio.Travel,
                 leanHeading, state?.Finished ?? false);
@@ -770,7 +770,7 @@ public partial class RashPrototype
         // During the intro the brake lamp is lit fully; police lights run only within 48 units of
         // the camera.
         pack.View.Lamps(!recovering, race.State == RashRaceState.Phase.Countdown ? 1f : pack.BrakeLamp,
-            bikeModel == 15 &&
+            bikeModel == RiderAssets.PatrolBike &&
                 (actor.position - roadCamera.transform.position).sqrMagnitude < 48f * 48f);
     }
 }

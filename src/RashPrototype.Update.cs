@@ -171,7 +171,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
         roadCamera.transform.position = riderFocus - direction * (distance + arrestPull * 6)
             + Vector3.up * (floatHeight + arrestPull * 2);
         roadCamera.transform.LookAt(riderFocus + direction *
-            Mathf.Lerp(20, 6, arrestPull) + Vector3.up * SplatSmear);
+            Mathf.Lerp(20, 6, arrestPull) + Vector3.up * 1.6f);
         // This overwrites the position and rotation set above. Pitch is rebuilt from the same look
         // target, then the follower's offset is added.
         if (StabilizedCamera) {
@@ -194,7 +194,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
             roadCamera.transform.position = riderFocus - stabilizedDirection * (distance + arrestPull * 6)
                 + Vector3.up * (floatHeight + arrestPull * 2);
             float referencePitch = Quaternion.LookRotation(riderFocus + stabilizedDirection *
-                Mathf.Lerp(20, 6, arrestPull) + Vector3.up * SplatSmear -
+                Mathf.Lerp(20, 6, arrestPull) + Vector3.up * 1.6f -
                 roadCamera.transform.position).eulerAngles.x;
             roadCamera.transform.rotation = Quaternion.Euler(
                 referencePitch + stabilizedFollow.PitchOffset, yaw, 0);
@@ -297,13 +297,12 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
         if (!upright) {
             playerWheelie = default;
         } else {
-            bool practicing = trackPreviewPilot;
             // The preview pilot ignores the stunt stick; stick up is passed as a negative pitch
             // input.
-            Vector2 stuntStick = practicing ? Vector2.zero : controls.StuntStick;
-            bool reportRecovery = playerWheelie.Step(dt, speed, -stuntStick.y,
+            Vector2 stuntStick = trackPreviewPilot ? Vector2.zero : controls.StuntStick;
+            bool loopedOver = playerWheelie.Step(dt, speed, -stuntStick.y,
                 brake, PlayerAirborne, power, trackBrake, stuntStick.x);
-            if (reportRecovery && race.CrashPlayer(speed, travel, lateral,
+            if (loopedOver && race.CrashPlayer(speed, travel, lateral,
                 new RashCrashFlight { Offset=new Vector2(0,-Mathf.Clamp(speed*.16f,2,6)),
                     Height=1.4f, BackwardTip=true })) {
                 launchWheelie = false;

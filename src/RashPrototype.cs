@@ -175,7 +175,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
     const int CrashGroundRows = 33;
     Vector2 previousPlayerFoot;
     const float RoadWidth = 15.46875f;
-    const float LandscapeHalfWidth = 170f;
+    const float LandscapeHalfWidth = RashRoadGeometry.Landscape;
     const float Segment = 6f;
     Transform courseWorld;
     float previousPlayerAir;
@@ -568,7 +568,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
             // Multiplying lateral by side and this factor brings the course placement into the
             // same units as lane. Models with kind 0 or more, and models 78 and 84, get 5 units of
             // clearance. All others get 2.
-            if (Mathf.Abs(placement.side * placement.lateral * 0.030212402f - lane) <
+            if (Mathf.Abs(placement.side * placement.lateral * (RashRaceState.RoadWidth / 512) - lane) <
                 radius + (other.kind >= 0 || other.id == 78 || other.id == 84 ? 5 : 2)) {
                 return;
             }
@@ -688,7 +688,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
         classicStyle.fontStyle = classicShadow.fontStyle = selected ? FontStyle.BoldAndItalic : FontStyle.Bold;
         classicStyle.wordWrap = classicShadow.wordWrap = false;
         classicStyle.alignment = classicShadow.alignment = centered ? TextAnchor.MiddleCenter : TextAnchor.MiddleLeft;
-        classicStyle.normal.textColor = selected ? ClassicGold : ClassicBlue;
+        classicStyle.normal.textColor = selected ? ClassicGold : ClassicTan;
         classicShadow.normal.textColor = new Color(.075f, .025f, .03f);
         // The width assumes a fixed advance per character. The height is 10 units.
         Rect rect = ClassicRect(x, y, text.Length * advance + 2f, 10f);
@@ -784,12 +784,12 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
         for (int i = 0; i < 48; i++) {
             float t01 = i / 48f;
             // The wave is largest at the first column and fades almost to nothing at the last.
-            float desk = 1f - t01;
+            float falloff = 1f - t01;
             // unscaledTime keeps the flag waving while timeScale is 0.
             float phase = Time.unscaledTime * 2.8f + t01 * 8f;
             float x = 23f + t01 * 46f;
-            float y = 22f + Mathf.Sin(phase) * desk * 1.8f;
-            float top = pole + Mathf.Cos(phase) * desk * 1.8f;
+            float y = 22f + Mathf.Sin(phase) * falloff * 1.8f;
+            float height = pole + Mathf.Cos(phase) * falloff * 1.8f;
 
             // Brightness ranges from 0.76 to 1. Multiplying the colour also scales alpha, so the
             // next line sets alpha back to 1.
@@ -797,7 +797,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState {
             GUI.color = new Color(GUI.color.r, GUI.color.g, GUI.color.b, 1f);
             // Each column is widened by 0.08 so neighbours overlap and no gaps show. Each samples
             // its own 1/48 slice of the texture.
-            GUI.DrawTextureWithTexCoords(ClassicRect(x, y, 46f / 48f + .08f, top), flag, new Rect(t01, 0f, 1f / 48f, 1f), true);
+            GUI.DrawTextureWithTexCoords(ClassicRect(x, y, 46f / 48f + .08f, height), flag, new Rect(t01, 0f, 1f / 48f, 1f), true);
         }
         // Restoring GUI.color keeps later draws from being tinted.
         GUI.color = oldColor;

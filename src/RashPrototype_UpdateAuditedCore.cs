@@ -402,7 +402,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
                    garage.Stats.Slip * dt;
         // The limit is ±36 or the previous offset if that was already wider, so a bike beyond 36
         // is never pulled back in one step. For example, a previous offset of -40 allows ±40.
-        float limit = Mathf.Max(36f, Mathf.Abs(previousLateral));
+        float limit = Mathf.Max(RashRaceState.ShoulderLimit, Mathf.Abs(previousLateral));
         lateral = Mathf.Clamp(lateral, -limit, limit);
         ResolveGermanyRailContact(dt, previousLateral);
         if (RashTunnelWorld.Blocked(travel, lateral)) {
@@ -442,10 +442,10 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         previousPoliceFeet = police.Rider.ContactPosition;
         // If the pursuit starts during this step, the previous values are reset to the spawn
         // point. Otherwise the jump from the parked position would look like movement.
-        bool pursuitBeganInstantly = !police.Active;
+        bool policeWasInactive = !police.Active;
         police.Step(dt, race, speed, traffic.Cars,
                     policeVehicles.GroundVehicleActive ? policeVehicles.Car : null);
-        if (pursuitBeganInstantly && police.Active) {
+        if (policeWasInactive && police.Active) {
             previousPoliceDistance = police.Rider.Distance;
             previousPoliceLane = police.Rider.Lane;
             previousPoliceFeet = police.Rider.ContactPosition;
@@ -560,17 +560,17 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
         rider.position = RoadPoint(travel, lateral) + Vector3.up * PlayerAirHeight;
         // Roll is zero while down or stunned. A hit reaction either uses the track hit roll or a
         // fast sine wobble. Otherwise the roll follows lean, at 43 or 28 degrees for full lean.
-        float steerDirection = race.PlayerDown > 0f || race.PlayerStun > 0f ? 0f :
+        float roll = race.PlayerDown > 0f || race.PlayerStun > 0f ? 0f :
             race.PlayerReaction > 0f
                 ? (TrackCrashPhysics
                     ? TrackHitRoll(race.PlayerReaction, 0.5f, race.PlayerHitSide,
                         race.PlayerHitImpulse)
-                    : Mathf.Sin(elapsed * 25f) * BackgroundFlightDuration)
+                    : Mathf.Sin(elapsed * 25f) * 15f)
                 : -leanInput * (TrackCrashPhysics ? 43f : 28f);
         if (TrackCrashPhysics && !ModernHandling &&
                 trackView.Fleet && race.PlayerDown == 0f && race.PlayerStun <= 0f &&
                 race.PlayerReaction <= 0f) {
-            steerDirection = PlayerCornerRoll();
+            roll = PlayerCornerRoll();
         }
         float softTail = 0f;
         if (race.PlayerDown == 0f && TrackCrashPhysics && !ModernHandling) {
@@ -588,7 +588,7 @@ public partial class RashPrototype : MonoBehaviour, ITourMenuState
             RashCourse.Heading(travel) +
             (race.PlayerDown == 0f ? parking.Heading : 0f) +
             (ModernHandling && race.PlayerDown == 0f ? handling.Offset(RashCourse.Heading(travel)) : softTail),
-            steerDirection);
+            roll);
         originalArt.SetBikeHitFlash(rider, race.PlayerReaction > 0.25f && race.PlayerStun <= 0f ? 0.8f : 0f);
         originalArt.SetBikeDown(rider, race.PlayerDown > 0f, race.PlayerDown);
         originalArt.SetBikeLean(rider, race.PlayerDown > 0 ? 0 : leanInput);
