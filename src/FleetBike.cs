@@ -31,8 +31,8 @@ public sealed class FleetBike : MonoBehaviour {
                     // A stream without the expected tag is rejected before any count in it is
                     // used.
                     if (stream.ReadInt32() != 0x3246534B) throw new InvalidDataException(key);
-                    var runtime = new Surface[stream.ReadInt32()];
-                    for (int i = 0; i < runtime.Length; i++) {
+                    var surfaces = new Surface[stream.ReadInt32()];
+                    for (int i = 0; i < surfaces.Length; i++) {
                         var part = new Surface { node = stream.ReadInt32(), kind = stream.ReadInt32(), material = stream.ReadInt32() };
                         int vertices = stream.ReadInt32(), triangles = stream.ReadInt32();
                         // 16-bit indices cannot address more than 65535 vertices, so larger
@@ -45,8 +45,8 @@ public sealed class FleetBike : MonoBehaviour {
                         // ReadBytes returns fewer bytes at end of stream rather than throwing, so
                         // a short read is caught here.
                         if (bytes.Length != triangles * 4) throw new EndOfStreamException(key);
-                        var surface = new int[triangles]; Buffer.BlockCopy(bytes, 0, surface, 0, bytes.Length);
-                        mesh.SetTriangles(surface, 0, false);
+                        var indices = new int[triangles]; Buffer.BlockCopy(bytes, 0, indices, 0, bytes.Length);
+                        mesh.SetTriangles(indices, 0, false);
                         if (part.material >= 0 && !string.IsNullOrEmpty(rig.materials[part.material].normalMap)) mesh.RecalculateTangents();
                         if (part.kind == 1) {
                             var weights = new BoneWeight[vertices];
@@ -69,9 +69,9 @@ public sealed class FleetBike : MonoBehaviour {
                         }
                         // Passing true frees the CPU copy, so the mesh is no longer readable
                         // afterwards.
-                        mesh.UploadMeshData(true); part.mesh = mesh; runtime[i] = part;
+                        mesh.UploadMeshData(true); part.mesh = mesh; surfaces[i] = part;
                     }
-                    levels[l] = runtime;
+                    levels[l] = surfaces;
                 }
             }
         }

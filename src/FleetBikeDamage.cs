@@ -229,31 +229,31 @@ internal sealed class FleetBikeDamage
             // so they rotate with it.
             foreach (var foot in s.feet) c.feet.Add(transform.TransformPoint(foot * s.scale) - c.position);
         }
-        Vector3 slip = Road(at);
-        Vector3 forward = (Road(at + Vector2.up) - slip).normalized;
-        Vector3 side = (Road(at + Vector2.right) - slip).normalized;
-        Vector3 surface = Vector3.Cross(forward, side).normalized;
+        Vector3 origin = Road(at);
+        Vector3 forward = (Road(at + Vector2.up) - origin).normalized;
+        Vector3 side = (Road(at + Vector2.right) - origin).normalized;
+        Vector3 normal = Vector3.Cross(forward, side).normalized;
         // The cross product's sign depends on the sample order, so the normal is forced to point
         // up.
-        if (surface.y < 0) surface = -surface;
-        c.road = new Plane(surface, slip);
+        if (normal.y < 0) normal = -normal;
+        c.road = new Plane(normal, origin);
         // Golden-angle spread so pieces broken off in one impact take different
         // directions and spins; the engine gets its own fixed throw.
-        bool engine = id == 18;
+        bool engine = id == (int)Part.Engine;
         // Steps of the golden angle (about 2.4 rad) spread the pieces: id 0 gives 2.4 and id 1
         // gives 4.8.
-        float rank = engine ? .43f : (id + 1) * 2.39996f;
+        float angle = engine ? .43f : (id + 1) * 2.39996f;
         // Left mirrors and signals (ids 0, 3 and 4) fly to the negative side and the right ones to
         // the positive side.
-        float direction = id >= 6 ? Mathf.Cos(rank) : id is 0 or 3 or 4 ? -1 : 1;
+        float direction = id >= 6 ? Mathf.Cos(angle) : id is 0 or 3 or 4 ? -1 : 1;
         float lateral = engine ? 6.2f : 7.8f + 1.9f * Mathf.Cos(id);
         float lift = engine ? 6f : 6.7f + 2.4f * Mathf.Sin(id + 1);
         // Without a burst, the forward throw is 26% of road speed capped at 12: speed 30 gives
         // 7.8, and speed 50 gives 12.
         c.velocity = side * (direction * (burst ? lateral : 2.8f)) +
-            forward * (Mathf.Clamp(speed * .26f, 0, 12) + Mathf.Sin(rank) * (burst ? lateral : 1.5f)) +
-            surface * (burst ? lift : 2.1f);
-        c.axis = (side * Mathf.Cos(rank) + forward + surface * Mathf.Sin(rank)).normalized;
+            forward * (Mathf.Clamp(speed * .26f, 0, 12) + Mathf.Sin(angle) * (burst ? lateral : 1.5f)) +
+            normal * (burst ? lift : 2.1f);
+        c.axis = (side * Mathf.Cos(angle) + forward + normal * Mathf.Sin(angle)).normalized;
         // Extents of magnitude .5 give a radius of .16. The result is kept within .045 to .44.
         c.radius = Mathf.Clamp(bounds.extents.magnitude * .32f, .045f, .44f);
         // These speeds are in degrees per second, as AngleAxis expects.
@@ -270,12 +270,12 @@ internal sealed class FleetBikeDamage
         // The estimate is updated in place, so the chunk's course position follows it from call to
         // call.
         estimate = RashRecoveryNavigation.Course(new Vector2(world.x, world.z), estimate);
-        Vector3 slip = RashRoadGeometry.RidingSurface(estimate.y, estimate.x);
-        Vector3 forward = RashRoadGeometry.RidingSurface(estimate.y + .25f, estimate.x) - slip;
-        Vector3 side = RashRoadGeometry.RidingSurface(estimate.y, estimate.x + .25f) - slip;
+        Vector3 origin = RashRoadGeometry.RidingSurface(estimate.y, estimate.x);
+        Vector3 forward = RashRoadGeometry.RidingSurface(estimate.y + .25f, estimate.x) - origin;
+        Vector3 side = RashRoadGeometry.RidingSurface(estimate.y, estimate.x + .25f) - origin;
         Vector3 up = Vector3.Cross(forward, side).normalized;
         // A near-vertical or degenerate normal falls back to world up.
-        return new Plane(up.y > .1f ? up : Vector3.up, slip);
+        return new Plane(up.y > .1f ? up : Vector3.up, origin);
     }
 
     // Lowest support point along the road normal; without support points the

@@ -67,7 +67,7 @@ internal sealed class PatrolBikeLights
             spill.renderMode = head ? LightRenderMode.Auto : LightRenderMode.ForceVertex;
             if (head) spill.spotAngle = lamp.angle;
             // Range is about 34.6 for a spot and 6.7 for a point light.
-            spill.range = 1.9215f * (head ? 18.0f : 3.5f);
+            spill.range = RiderAssets.WorldUnitsPerMetre * (head ? 18.0f : 3.5f);
             spill.shadows = LightShadows.None;
             spill.enabled = false;
             Color exported = new Color(lamp.rgb[0], lamp.rgb[1], lamp.rgb[2]);
@@ -89,7 +89,7 @@ internal sealed class PatrolBikeLights
         // Frame wraps on lamps[0].watts length. At 30 fps and t = 2.5 s, it takes frame 75 modulo
         // that length.
         int frame = Mathf.FloorToInt(Time.time * clip.fps) % clip.lamps[0].watts.Length;
-        Vector4 first = Vector4.zero, second = Vector4.zero;
+        Vector4 flashPoints = Vector4.zero, flashColor = Vector4.zero;
         foreach (Bulb bulb in bulbs)
         {
             float level = powered ? bulb.source.watts[frame] : 0;
@@ -106,10 +106,10 @@ internal sealed class PatrolBikeLights
                 Vector3 target = bulb.spill.transform.position;
                 if (bulb.frontFlash)
                 {
-                    first.x = target.x; first.y = target.z;
-                    second = new Vector4(bulb.color.r, bulb.color.g, bulb.color.b, dark ? .32f : .1f);
+                    flashPoints.x = target.x; flashPoints.y = target.z;
+                    flashColor = new Vector4(bulb.color.r, bulb.color.g, bulb.color.b, dark ? .32f : .1f);
                 }
-                else { first.z = target.x; first.w = target.z; }
+                else { flashPoints.z = target.x; flashPoints.w = target.z; }
             }
             // Unchanged levels skip the light and property-block writes.
             if (level == bulb.lastLevel) continue;
@@ -123,8 +123,8 @@ internal sealed class PatrolBikeLights
             tint.SetVector(ColorId, new Vector4(glow.r, glow.g, glow.b, 1));
             bulb.lens.SetPropertyBlock(tint);
         }
-        RoadPoints = first;
-        RoadColor = second;
+        RoadPoints = flashPoints;
+        RoadColor = flashColor;
     }
 }
 

@@ -198,20 +198,20 @@ public sealed class RashApprovedRiderArt : IDisposable
         {
             if (sourceName.StartsWith("weapon_chain_") || sourceName.StartsWith("prep_chain_"))
             {
-                string base1 = anim.AttackLeft ? "LEFT" : "RIGHT";
+                string side = anim.AttackLeft ? "LEFT" : "RIGHT";
                 // While preparing, the loop runs 12 frames per clock unit over 8 cells, so a clock
                 // of 0.9 gives floor(10.8) % 8 = 2.
-                int preview = anim.PreparingWeapon
+                int frame = anim.PreparingWeapon
                     ? Mathf.FloorToInt(anim.WeaponVisualClock * 12f) % 8
                     : ChainWhipStage(anim.AttackElapsed);
-                entry = Find((anim.PreparingWeapon ? "26-CHAIN-LOOP-" : "27-CHAIN-WHIP-") + base1 + "-" + preview.ToString("00"));
+                entry = Find((anim.PreparingWeapon ? "26-CHAIN-LOOP-" : "27-CHAIN-WHIP-") + side + "-" + frame.ToString("00"));
             }
             else if (sourceName.StartsWith("weapon_nunchuks_"))
             {
-                string base1 = anim.AttackLeft ? "LEFT" : "RIGHT";
+                string side = anim.AttackLeft ? "LEFT" : "RIGHT";
                 if (!anim.WeaponBackhand)
-                    entry = Find("28-NUNCHUCKS-DOWN-" + base1 + "-" + WhipStage(anim.AttackElapsed).ToString("00"));
-                else entry = Find("24-NUNCHUKS-BACKHAND-" + base1 + "-" + Mathf.Min(5, Mathf.FloorToInt(anim.AttackElapsed / 0.14f)).ToString("00"));
+                    entry = Find("28-NUNCHUCKS-DOWN-" + side + "-" + WhipStage(anim.AttackElapsed).ToString("00"));
+                else entry = Find("24-NUNCHUKS-BACKHAND-" + side + "-" + Mathf.Min(5, Mathf.FloorToInt(anim.AttackElapsed / 0.14f)).ToString("00"));
             }
         }
 
@@ -226,11 +226,11 @@ public sealed class RashApprovedRiderArt : IDisposable
             // of its forward. A zero offset normalizes to zero and keeps the earlier pick.
             if (facing > 0.18f)
             {
-                float pitch = anim ? anim.PresentationLean : 0f;
+                float lean = anim ? anim.PresentationLean : 0f;
                 if (police)
                 {
-                    entry = Find(Mathf.Abs(pitch) > 0.2f
-                        ? (pitch < 0f ? "22-POLICE-FRONT-02" : "22-POLICE-FRONT-03")
+                    entry = Find(Mathf.Abs(lean) > 0.2f
+                        ? (lean < 0f ? "22-POLICE-FRONT-02" : "22-POLICE-FRONT-03")
                         : "22-POLICE-FRONT-01");
                 }
                 else

@@ -5,8 +5,8 @@ public sealed class RashDonnyVisual:MonoBehaviour{
  Sprite native,nativeHit;Material smokeMaterial;readonly SpriteRenderer[] puffs=new SpriteRenderer[6];public bool IsDown=>actor!=null&&actor.Down>0;
  public void Initialize(RashRoadActors.Actor value,RashPrototype race){actor=value;prototype=race;image=GetComponent<SpriteRenderer>();
   for(int f=0;f<5;f++){var tex=Resources.Load<Texture2D>("Remaster/Donny/donny_"+f);frames[f]=Sprite.Create(tex,new Rect(0,0,tex.width,tex.height),new Vector2(.5f,3f/32),125.86249f);}
-  var source=Resources.Load<Texture2D>("RoadRash3/Population/pedestrian_0_idle");native=Sprite.Create(source,new Rect(0,0,source.width,source.height),new Vector2(.5f,.05f),source.height/3.416427f);
-  var hit=Resources.Load<Texture2D>("RoadRash3/Population/pedestrian_0_hit");nativeHit=Sprite.Create(hit,new Rect(0,0,hit.width,hit.height),new Vector2(.5f,.05f),source.height/3.416427f);
+  var source=Resources.Load<Texture2D>("RoadRash3/Population/pedestrian_0_idle");native=Sprite.Create(source,new Rect(0,0,source.width,source.height),new Vector2(.5f,.05f),source.height/RashPedestrianClips.ReferenceHeight);
+  var hit=Resources.Load<Texture2D>("RoadRash3/Population/pedestrian_0_hit");nativeHit=Sprite.Create(hit,new Rect(0,0,hit.width,hit.height),new Vector2(.5f,.05f),source.height/RashPedestrianClips.ReferenceHeight);
   image.sprite=frames[0];
   var smokeTex=Resources.Load<Texture2D>("Remaster/Brazil/smoke");float size=smokeTex.width/4f;
   // Texture rects start at the bottom row, so 3-i/4 makes index 0 the top-left cell of the 4x4
@@ -29,8 +29,8 @@ void Prepare(Camera camera){if(!image||!prototype||actor==null)return;
  for(int i=0;i<puffs.Length;i++){var puff=puffs[i];float age=(cycle-2.9f-i*.12f)/1.25f;
   bool show=RashRemaster.Enabled&&!IsDown&&age>=0&&age<1;puff.enabled=show;if(!show)continue;
   puff.gameObject.layer=gameObject.layer;puff.sprite=smoke[Mathf.Min(15,Mathf.FloorToInt(age*16))];
-  puff.transform.position=transform.position+(Vector3.up*(3.57f+age*.3f)+camera.transform.right*(.1f+age*.85f))*.8541067f;puff.transform.rotation=transform.rotation;
-  puff.transform.localScale=Vector3.one*((.16f+age*.42f)*.8541067f);puff.color=new Color(.85f,.88f,.9f,(1-age)*.6f);}}
+  puff.transform.position=transform.position+(Vector3.up*(3.57f+age*.3f)+camera.transform.right*(.1f+age*.85f))*RashPedestrianClips.FigureScale;puff.transform.rotation=transform.rotation;
+  puff.transform.localScale=Vector3.one*((.16f+age*.42f)*RashPedestrianClips.FigureScale);puff.color=new Color(.85f,.88f,.9f,(1-age)*.6f);}}
  /// <summary>
  /// Sprites and the material created here are owned by this component. The loaded textures are not
  /// destroyed.

@@ -437,11 +437,11 @@ public sealed class RashFleet3D : MonoBehaviour {
         // This is the body length as a fraction of the frustum height at this distance. With a 60°
         // field of view, 50 units and a 4.5 length: 4.5 / (2·50·tan 30°) ≈ 0.078, so the body is
         // near. The floor of 1 keeps very close cameras from inflating it.
-        float projectedWidth = model.data.bodyLength / Mathf.Max(1f, cameraDistance * 2f * Mathf.Tan(camera.fieldOfView * .5f * Mathf.Deg2Rad));
+        float projectedLength = model.data.bodyLength / Mathf.Max(1f, cameraDistance * 2f * Mathf.Tan(camera.fieldOfView * .5f * Mathf.Deg2Rad));
         // Between 0.042 and 0.058 the wheels are drawn with both the near and far meshes and
         // cross-faded. Above that range only near meshes are used, and below it wheels use far
         // meshes.
-        float blend = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.042f, .058f, projectedWidth));
+        float blend = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.042f, .058f, projectedLength));
         bool blending = blend > 0 && blend < 1;
         bool near = blend >= 1;
         // Civilian traffic fades towards the camera's far or layer cull distance
@@ -540,20 +540,20 @@ public sealed class RashFleet3D : MonoBehaviour {
         if (glows != null) {
             for (int index = 0; index < glows.Length; index++) {
                 if (glows[index].gameObject.layer != gameObject.layer) glows[index].gameObject.layer = gameObject.layer;
-                bool beacon = index >= model.data.lamps.Length, headlight = index == model.data.lamps.Length;
+                bool beacon = index >= model.data.lamps.Length, firstBeacon = index == model.data.lamps.Length;
                 // Headlamp warnings light on the wig-wag side and taillamp warnings on the
                 // opposite side.
                 bool warningLamp = !beacon && emergency && Mathf.Sign(model.data.lamps[index].position[0]) == (index < 2 ? wigSide : -wigSide);
                 // The beacons alternate at 2.2 Hz, with the first (red) one in the second half of
                 // each cycle and the second (blue) one in the first half.
-                glows[index].enabled = beacon ? emergency && Mathf.Repeat(signalTime * 2.2f, 1) >= .5f == headlight
+                glows[index].enabled = beacon ? emergency && Mathf.Repeat(signalTime * 2.2f, 1) >= .5f == firstBeacon
                     : warningLamp || night && RashNightTrafficLighting.Enabled;
                 // Police lamps use the canonical red/blue aura colours. Normal
                 // lamps retain the restrained creamy headlamp and warm red taillight.
                 glowBlock.SetColor("_Color", index < 2 ? new Color(1, .94f, .8f, warningLamp ? .95f : .5f)
                     : new Color(1, .018f, .008f, warningLamp ? 1 : braking ? .9f : .5f));
                 glowBlock.SetFloat("_Omni", beacon ? 1 : 0);
-                Color auraColour = beacon ? headlight ? new Color(1, .04f, .018f, .87f) : new Color(.045f, .18f, 1, .87f) : glowBlock.GetColor("_Color");
+                Color auraColour = beacon ? firstBeacon ? new Color(1, .04f, .018f, .87f) : new Color(.045f, .18f, 1, .87f) : glowBlock.GetColor("_Color");
                 // Glow alpha follows the body's fade so halos vanish with it.
                 auraColour.a *= visibility; glowBlock.SetColor("_Color", auraColour);
                 glows[index].SetPropertyBlock(glowBlock);

@@ -130,12 +130,12 @@ public sealed class RashLaunchExhaust : MonoBehaviour
                 // and size scale from speed 5 to 35.
                 if (outlet == 0 && model.HasValue)
                 {
-                    float theirSpeed = Mathf.InverseLerp(5, 35, speed);
+                    float speedBlend = Mathf.InverseLerp(5, 35, speed);
                     float direction = wobble > .5f ? 1 : -1;
                     particle.position = model.Value.position + model.Value.rotation * (new Vector3(direction * .17f, .53f, .11f) * scale);
                     particle.velocity = model.Value.rotation * new Vector3(direction * .34f, 1.8f + wobble, speed * .85f);
-                    particle.startLifetime = Mathf.Lerp(.72f, 1.15f, theirSpeed);
-                    particle.startSize = (.25f + .22f * theirSpeed) * scale;
+                    particle.startLifetime = Mathf.Lerp(.72f, 1.15f, speedBlend);
+                    particle.startSize = (.25f + .22f * speedBlend) * scale;
                     particle.startColor = new Color(.105f, .100f, .095f, .7f);
                     damageSmoke.Emit(particle, 1);
                 }

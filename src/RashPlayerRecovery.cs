@@ -162,7 +162,7 @@ public sealed class RashPlayerRecovery : MonoBehaviour
             crashBikes[Mathf.Min(3, Mathf.FloorToInt(toss * 4))] ?? bikeSprite;
         if (tossing)
         {
-            int secondHalf = toss < .18f ? 0 : toss < .5f ? 1 : toss < .62f ? 2 :
+            int throwFrame = toss < .18f ? 0 : toss < .5f ? 1 : toss < .62f ? 2 :
                 toss < .76f ? 3 : toss < .88f ? 4 : 5;
             // The player's own throw only uses frames 0 to 2. Once the race has stopped running,
             // the second half of the throw holds the fallen pose instead of getting up.
@@ -174,7 +174,7 @@ public sealed class RashPlayerRecovery : MonoBehaviour
                 else
                     riderAnimation.ShowRecovery($"throw_0{(toss < .18f ? 0 : toss < .5f ? 1 : 2)}");
             else
-                riderAnimation.ShowRecovery($"throw_0{secondHalf}");
+                riderAnimation.ShowRecovery($"throw_0{throwFrame}");
         }
         else if (phase == RashRaceState.Recovery.Prone)
             riderAnimation.ShowRecovery("fallen_static");
@@ -205,10 +205,10 @@ public sealed class RashPlayerRecovery : MonoBehaviour
                 // SurfacePoint takes distance then lane, so y is distance and x is lane. The step
                 // is turned into world space so the chosen view follows the camera rather than the
                 // course.
-                Vector3 local = SurfacePoint(foot.y + walkInput.y, foot.x + walkInput.x) -
+                Vector3 step = SurfacePoint(foot.y + walkInput.y, foot.x + walkInput.x) -
                     SurfacePoint(foot.y, foot.x);
-                heading = Vector3.Dot(local, camera.transform.right);
-                north = Vector3.Dot(local, camera.transform.forward);
+                heading = Vector3.Dot(step, camera.transform.right);
+                north = Vector3.Dot(step, camera.transform.forward);
             }
             // The side view needs the sideways part to exceed 1.3 times the forward part. Heading
             // 1.4 against north 1 gives side, and heading 1.2 gives rear.

@@ -149,7 +149,7 @@ public sealed class RashRiderAnimation : MonoBehaviour
         if (current == null) { ShowLean(); return; }
         // Swings that are not preparing run 1.5 times faster, so the 0.7334 s fallback crowbar
         // clip ends in about 0.49 s.
-        elapsed += Mathf.Max(0f, dt) * ((playingWeapon != RashWeapon.None && !preparing) ? 1.5f : 1f);
+        elapsed += Mathf.Max(0f, dt) * ((playingWeapon != RashWeapon.None && !preparing) ? RashCombat.WeaponAnimationSpeed : 1f);
         if (preparing) readyClock += Mathf.Max(0f, dt);
         if (preparing)
         {
@@ -267,7 +267,7 @@ public sealed class RashRiderAnimation : MonoBehaviour
         // The clock runs up from a three-second stun; a longer remaining time holds it at 0. For
         // example, remaining 2.9 gives time 0.1: floor(1.2) is odd and floor(0.8) picks the first
         // entry, so the frame is "stun_02".
-        float time = Mathf.Clamp(3f - stunRemaining, 0f, 3f);
+        float time = Mathf.Clamp(RashCombat.StunDuration - stunRemaining, 0f, RashCombat.StunDuration);
         string frame = electricStun
             ? Mathf.FloorToInt(time * 12f) % 2 == 0 ? "stun_01" : ("stun_0" + (new[] { 2, 3, 5, 4 })[Mathf.FloorToInt(time * 8f) % 4])
             : Mathf.FloorToInt(time * 8f) % 2 == 0 ? "stun_02" : "stun_05";

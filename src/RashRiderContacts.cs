@@ -27,8 +27,8 @@ public static class RashRiderContacts
     internal static int SideLoss(float side, float ahead, float closing, float passing)
     {
         if (closing < 2.5f && (passing < 11f || closing < 0.4f)) return 0;
-        int z = side < 0f ? 0 : 2, x = ahead < -.25f ? (side < 0f ? 4 : 1) : (side < 0f ? 3 : 5);
-        return closing > 5.5f ? (1 << z) | (1 << x) : 1 << (Mathf.Abs(ahead) < .65f ? z : x);
+        int sideBit = side < 0f ? 0 : 2, depthBit = ahead < -.25f ? (side < 0f ? 4 : 1) : (side < 0f ? 3 : 5);
+        return closing > 5.5f ? (1 << sideBit) | (1 << depthBit) : 1 << (Mathf.Abs(ahead) < .65f ? sideBit : depthBit);
     }
 
     static void SideContact(RashRaceState race, RashRaceState.Rival a, RashRaceState.Rival b, int peer, float dx, float dz, float closing, float passing, float width, bool live)

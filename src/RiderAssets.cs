@@ -518,10 +518,10 @@ public sealed class RiderAssets
             using (var source = Open(resource))
                 foreach (var info in definitions)
                 {
-                    var vertices = source.ReadInt32(); var chassis = source.ReadInt32();
+                    var vertices = source.ReadInt32(); var submeshCount = source.ReadInt32();
                     // Parses as (flag != 0) != animated, so the stored animated flag must agree
                     // with the manifest and the submesh count must equal the material count.
-                    if (source.ReadInt32() != 0 != info.animated || chassis != info.materials.Length)
+                    if (source.ReadInt32() != 0 != info.animated || submeshCount != info.materials.Length)
                         throw new InvalidDataException(info.name);
                     // Deferred meshes must have no vertices, not be animated, have a stowed
                     // weapon, and have empty index lists. Their Mesh stays null until
@@ -531,7 +531,7 @@ public sealed class RiderAssets
                         // Loaded once on first use so launch memory is unchanged.
                         if (vertices != 0 || info.animated || string.IsNullOrEmpty(info.stowedWeapon))
                             throw new InvalidDataException(info.name);
-                        for (var i = 0; i < chassis; i++)
+                        for (var i = 0; i < submeshCount; i++)
                             if (source.ReadInt32() != 0) throw new InvalidDataException(info.name);
                         Models.Add(new Geometry { Info = info, BikeModel = bikeModel });
                         continue;
@@ -551,7 +551,7 @@ public sealed class RiderAssets
                         if (skipped > 0)
                         {
                             Skip(riding, checked(skipped * 20));
-                            for (var i = 0; i < chassis; i++) Skip(riding, checked(riding.ReadInt32() * 4));
+                            for (var i = 0; i < submeshCount; i++) Skip(riding, checked(riding.ReadInt32() * 4));
                         }
                         ridingMesh = ReadChassis(ModelResource(bikeModel), info, out chassisMaterials, scale);
                     }
@@ -573,10 +573,10 @@ public sealed class RiderAssets
                         var uv = new Vector2[vertices];
                         for (var i = 0; i < vertices; i++) uv[i] = new Vector2(source.ReadSingle(), source.ReadSingle());
                         mesh = new Mesh { name = info.name, indexFormat = vertices > ushort.MaxValue ? IndexFormat.UInt32 : IndexFormat.UInt16 };
-                        mesh.vertices = points; mesh.uv = uv; mesh.subMeshCount = chassis;
+                        mesh.vertices = points; mesh.uv = uv; mesh.subMeshCount = submeshCount;
                     }
                     var hasLamp = info.name == "Second bike - cleaned Meshy chassis";
-                    for (var submesh = 0; submesh < chassis; submesh++)
+                    for (var submesh = 0; submesh < submeshCount; submesh++)
                     {
                         var triangles = source.ReadInt32();
                         var lamp = Paints[info.materials[submesh]].GetFloat("_VisibleLamp");
@@ -613,8 +613,8 @@ public sealed class RiderAssets
                         var axle = Visual(bikeModel).Fit.wheels[axleIndex];
                         float width = 0;
                         foreach (var value in points) width = Mathf.Max(width, Mathf.Abs(value.x - axle.x));
-                        var profiles = Visual(bikeModel);
-                        var cross = profiles.TireProfiles; var radii = profiles.TireRadii;
+                        var bike = Visual(bikeModel);
+                        var cross = bike.TireProfiles; var radii = bike.TireRadii;
                         cross[axleIndex] = ReadTireProfile(points, axle, width);
                         foreach (var point in cross[axleIndex]) radii[axleIndex] = Mathf.Max(radii[axleIndex], point.y);
                         if (info.tire)
@@ -633,12 +633,12 @@ public sealed class RiderAssets
                     {
                         var axleIndex = info.wheel == "Front" ? 0 : 1;
                         var axle = Visual(bikeModel).Fit.wheels[axleIndex];
-                        var total = 0f;
+                        var radius = 0f;
                         // The rotor radius is the largest distance from the axle in the y/z plane;
                         // a vertex .12 up and .16 along gives .2.
-                        foreach (var point in points) total = Mathf.Max(total, new Vector2(point.y - axle.y, point.z - axle.z).magnitude);
+                        foreach (var point in points) radius = Mathf.Max(radius, new Vector2(point.y - axle.y, point.z - axle.z).magnitude);
                         var rotor = new Material(shader) { name = "Drilled brushed-steel " + info.name };
-                        rotor.SetFloat("_Rotor", 1f); rotor.SetVector("_RotorDimensions", new Vector4(axle.y, axle.z, total, 0));
+                        rotor.SetFloat("_Rotor", 1f); rotor.SetVector("_RotorDimensions", new Vector4(axle.y, axle.z, radius, 0));
                         rotor.SetTexture("_RotorTex", Resources.Load<Texture2D>(Directory + "PerroRotor"));
                         if (bikeModel >= 0) rotor.SetFloat("_BikeSurface", 1f);
                         Paints.Add(rotor.name, rotor); info.materials[0] = rotor.name;
@@ -676,7 +676,7 @@ public sealed class RiderAssets
         Buffer.BlockCopy(bytes, 0, values, 0, bytes.Length);
         var points = new Vector3[count]; var normals = new Vector3[count]; var uv = new Vector2[count];
         var colors = chassis ? new Color[count] : null;
-        var sediment = chassis ? new Vector2[count] : null;
+        var uv2 = chassis ? new Vector2[count] : null;
         var minimum = new Vector3(values[0], values[1], values[2]) * scale; var maximum = minimum;
         for (var i = 0; i < count; i++)
         {
@@ -689,13 +689,13 @@ public sealed class RiderAssets
             if (chassis)
             {
                 colors[i] = new Color(values[surface], values[surface + 1], values[surface + 2], values[surface + 3]);
-                sediment[i] = new Vector2(values[surface + 6], values[surface + 7]);
+                uv2[i] = new Vector2(values[surface + 6], values[surface + 7]);
                 surface += 4;
             }
             uv[i] = new Vector2(values[surface], values[surface + 1]);
         }
         mesh.vertices = points; mesh.normals = normals; mesh.uv = uv;
-        if (chassis) { mesh.colors = colors; mesh.uv2 = sediment; }
+        if (chassis) { mesh.colors = colors; mesh.uv2 = uv2; }
         // Bounds come from the scaled positions, which is why SetTriangles skips its own bounds
         // pass.
         var bounds = new Bounds(); bounds.SetMinMax(minimum, maximum); mesh.bounds = bounds;

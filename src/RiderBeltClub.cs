@@ -69,14 +69,14 @@ internal sealed class RiderBeltClub
                 samples.Add(i);
                 times.Add(moment);
             }
-            int take = checked(frames.Length * stride);
+            int deltaCount = checked(frames.Length * stride);
             using (BinaryReader reader = RiderAssets.Open(name))
             {
-                byte[] bytes = reader.ReadBytes(checked(take * 2));
+                byte[] bytes = reader.ReadBytes(checked(deltaCount * 2));
                 // The file must hold exactly frames × stride 16-bit deltas; a short file or any
                 // trailing byte throws.
-                if (bytes.Length != take * 2 || reader.BaseStream.ReadByte() != -1) throw new InvalidDataException(name);
-                short[] deltas = new short[take];
+                if (bytes.Length != deltaCount * 2 || reader.BaseStream.ReadByte() != -1) throw new InvalidDataException(name);
+                short[] deltas = new short[deltaCount];
                 // Copies the bytes in the platform's byte order.
                 Buffer.BlockCopy(bytes, 0, deltas, 0, bytes.Length);
                 this.samples = samples.ToArray();

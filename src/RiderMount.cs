@@ -288,18 +288,18 @@ internal sealed class RiderMount {
     mounted.z += Mathf.Max(held, lockWeight) * Mathf.Lerp(0.025f, 0.14f, longReach);
     if (held > 0f) {
       Vector3 normal = Mirror(road.normal, mirror);
-      Vector3 StepTarget(int botSide) {
+      Vector3 StepTarget(int limbSide) {
         // The right boot runs half a cycle behind the left. Over the first half z goes linearly
         // from 0 to 1; over the second it eases back while the boot lifts up to 4.5cm.
-        float phase = Mathf.Repeat(stride + (botSide == Right ^ mirror ? 0.5f:0f), 1f);
+        float phase = Mathf.Repeat(stride + (limbSide == Right ^ mirror ? 0.5f:0f), 1f);
         float swing = Mathf.Clamp01((phase - 0.5f) * 2f);
         float z = phase < 0.5f ? 2f * phase : 1f - Mathf.SmoothStep(0f,1f,swing);
         float sideReach = fit == null ? StepSide : Mathf.Max(StepSide,
-                                    Mathf.Abs(fit.pegs[botSide].x) + 0.055f);
-        var floor = new Vector3((botSide*2-1)*sideReach, 0,
+                                    Mathf.Abs(fit.pegs[limbSide].x) + 0.055f);
+        var floor = new Vector3((limbSide*2-1)*sideReach, 0,
                     mounted.z + Mathf.Lerp(-0.16f, 0.14f, z));
         float sole = float.PositiveInfinity;
-        foreach (var e in botSide == Left ? leftSole : rightSole)
+        foreach (var e in limbSide == Left ? leftSole : rightSole)
           sole = Mathf.Min(sole, Vector3.Dot(normal, e));
         floor.y = -(Vector3.Dot(normal, floor) + road.distance + sole) / normal.y +
                   0.045f * Mathf.Sin(swing * Mathf.PI);
@@ -311,10 +311,10 @@ internal sealed class RiderMount {
       float needed = 0.055f;
       // Let the pelvis touch one stepped boot exactly. The other leg is then
       // solved from that pelvis, so both isolated foot targets are reached.
-      for (int botSide = 0; botSide < 2; botSide++) {
-        int leg = botSide == Left ? 6 : 12;
+      for (int limbSide = 0; limbSide < 2; limbSide++) {
+        int leg = limbSide == Left ? 6 : 12;
         Vector3 boot = mounted + Head(leg) - hip -
-                       (botSide == Left ? stepLeft : stepRight);
+                       (limbSide == Left ? stepLeft : stepRight);
         float reach = (Length(leg) + Length(leg + 1)) * 0.99f;
         needed = Mathf.Min(needed, Mathf.Sqrt(Mathf.Max(0,
                            reach*reach - boot.x*boot.x - boot.z*boot.z)) - boot.y);
@@ -433,44 +433,44 @@ internal sealed class RiderMount {
     }
 
     weaponHand = clip != null && clip.left ? 5 : 11;
-    for (int botSide = 0; botSide < 2; botSide++) {
-      int upper = botSide == 0 ? 3 : 9, leg = upper + 3;
+    for (int limbSide = 0; limbSide < 2; limbSide++) {
+      int upper = limbSide == 0 ? 3 : 9, leg = upper + 3;
       Quaternion tangent;
-      Vector3 sweepTarget = Wrist(botSide, mirror, out tangent);
-      bool matched = clip != null && botSide == (clip.left ? Left : Right);
+      Vector3 sweepTarget = Wrist(limbSide, mirror, out tangent);
+      bool matched = clip != null && limbSide == (clip.left ? Left : Right);
       Matrix4x4? releasedParent = matched && clip.belt != null && fit != null
           ? Chest(Mathf.Lerp(lean, 0f, BeltClearanceBlend)) : null;
       if (Victory > 0f) {
         var raised = chest.MultiplyPoint3x4(Head(upper)) +
-          new Vector3((botSide * 2 - 1) * 0.13f,
+          new Vector3((limbSide * 2 - 1) * 0.13f,
                       Length(upper) + Length(upper + 1) - 0.045f, 0.045f);
         sweepTarget = Vector3.Lerp(sweepTarget, raised, Victory);
         tangent = Quaternion.Slerp(tangent,
-          Quaternion.AngleAxis((botSide * 2 - 1) * 12f, Vector3.forward) *
+          Quaternion.AngleAxis((limbSide * 2 - 1) * 12f, Vector3.forward) *
           Quaternion.Euler(-100f, 0f, 0f), Victory);
       }
       // The arm solves from the steered upper body; the legs below run from the hip.
       Solve(upper, chest, releasedParent?.rotation ?? chest.rotation,
             sweepTarget, tangent, matched && !kick, 0f, releasedParent);
-      int handSide = mirror ? 1 - botSide : botSide;
+      int handSide = mirror ? 1 - limbSide : limbSide;
       Vector3 grip = bones[leg + 2].head;
       if (fit != null)
         grip += Mirror(fit.pegs[handSide], mirror) -
-          new Vector3((botSide * 2 - 1) * 0.3f, 0.402f, -0.274f);
-      bool steps = footDown > 0f && botSide == side;
+          new Vector3((limbSide * 2 - 1) * 0.3f, 0.402f, -0.274f);
+      bool steps = footDown > 0f && limbSide == side;
       if (steps) {
         grip = Vector3.Lerp(grip, feetOffset, footDown);
         // 4·f·(1 - f) peaks at f = 0.5, swinging the boot out by GripLift there and by nothing at
         // either end.
         grip.x += roadSide * GripLift * 4 * footDown * (1 - footDown);
       }
-      if (held > 0f) grip = Vector3.Lerp(grip, botSide == Left ? stepLeft : stepRight, held);
+      if (held > 0f) grip = Vector3.Lerp(grip, limbSide == Left ? stepLeft : stepRight, held);
       Solve(leg, correction[0], footTilt, grip,
             steps ? Quaternion.Slerp(Quaternion.identity, idle, footDown) :
                     Quaternion.identity, matched && kick && !steps,
-            held > 0f ? (botSide * 2 - 1) * 0.45f * held :
+            held > 0f ? (limbSide * 2 - 1) * 0.45f * held :
             steps || kick || !(handSide == Right ? cornerKnee > 0f : cornerKnee < 0f) ? 0 :
-            (botSide * 2 - 1) * Mathf.Abs(cornerKnee));
+            (limbSide * 2 - 1) * Mathf.Abs(cornerKnee));
     }
   }
   internal Bounds SetRidingBones(Transform[] transforms, Bounds rest) {
@@ -572,17 +572,17 @@ internal sealed class RiderMount {
     // Law of cosines gives the elbow's distance along the axis. With first 0.3, second 0.25 and
     // reach 0.5: along 0.2775, elbow offset sqrt(0.09 - 0.077) ≈ 0.114.
     float along = (first*first - second*second + reach*reach) / (2 * reach);
-    var itsPole = root + axis * along + pole.normalized *
+    var joint = root + axis * along + pole.normalized *
                   Mathf.Sqrt(Mathf.Max(0, first*first - along*along));
-    var itsHand = root + axis * reach;
+    var end = root + axis * reach;
     correction[upper] = Map(upperHead, root, Quaternion.FromToRotation(lowerHead - upperHead,
-                                                                       itsPole - root));
-    correction[lower] = Map(lowerHead, itsPole, Quaternion.FromToRotation(handHead - lowerHead,
-                                                                          itsHand - itsPole));
+                                                                       joint - root));
+    correction[lower] = Map(lowerHead, joint, Quaternion.FromToRotation(handHead - lowerHead,
+                                                                          end - joint));
     // Contact is multiplied by the inverse of the hand's animated rotation so that the rendered
     // rotation, correction times motion, comes out as contact itself; release01 then blends toward
     // the released parent's rotation.
-    correction[hand] = Map(handHead, itsHand, Quaternion.Slerp(contact *
+    correction[hand] = Map(handHead, end, Quaternion.Slerp(contact *
       Quaternion.Inverse(motion[hand].rotation), releaseMatrix.rotation, release01));
   }
   internal Vector3 PosedPoint(int bone, Vector3 p) => correction[bone].MultiplyPoint3x4(

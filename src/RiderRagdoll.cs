@@ -52,10 +52,10 @@ internal sealed class RiderRagdoll
             {
                 // Local frame from triangle a, b, c: x along a→b, z normal to the triangle, y
                 // completing it. A collinear triangle leaves that vertex's offset at zero.
-                Vector3 normal = (points[item.b] - points[item.a]).normalized;
-                Vector3 side = Vector3.Cross(normal, points[item.c] - points[item.a]).normalized;
-                if (side != Vector3.zero)
-                    delta[item.vertex] = normal * item.local.x + Vector3.Cross(side, normal) * item.local.y + side * item.local.z;
+                Vector3 edge = (points[item.b] - points[item.a]).normalized;
+                Vector3 normal = Vector3.Cross(edge, points[item.c] - points[item.a]).normalized;
+                if (normal != Vector3.zero)
+                    delta[item.vertex] = edge * item.local.x + Vector3.Cross(normal, edge) * item.local.y + normal * item.local.z;
             }
             remountSuitShape = mesh.blendShapeCount;
             // Full frame weight is 100, so weights of 0..1 map onto 0..100.
@@ -545,10 +545,10 @@ internal sealed class RiderRagdoll
     {
         Vector3 a = points[backAnchors[0]], b = points[backAnchors[1]], c = points[backAnchors[2]];
         Vector3 origin = (a + b) * 0.5f;
-        Vector3 forward = origin - c;
+        Vector3 up = origin - c;
         // Frame from three back anchors: origin at the a–b midpoint, up from c toward it, and
         // facing along the a–b × up normal.
-        return new Pose(origin, Quaternion.LookRotation(Vector3.Cross(b - a, forward), forward));
+        return new Pose(origin, Quaternion.LookRotation(Vector3.Cross(b - a, up), up));
     }
 
     private void RestoreCarriedProp()

@@ -423,7 +423,7 @@ internal sealed class RiderRecovery
     void Lift(float dt, bool advance = true)
     {
         var crouch = Smooth(clock / 0.48f);
-        var brace = Smooth((clock - 0.18f) / Stance);
+        var brace = Smooth((clock - 0.18f) / 0.43f);
         var vertical = Smooth((clock - LiftStart) / (LiftEnd - LiftStart));
         var contact = Smooth((clock - LiftStart - 0.04f) / (LiftEnd - LiftStart - 0.04f));
         var sidestep = Mathf.InverseLerp(StepStart, LiftDuration, clock);
@@ -462,12 +462,12 @@ internal sealed class RiderRecovery
             torsoHeight -= Mathf.Max(ExcessHipHeight(6, leftBoot), ExcessHipHeight(12, rightBoot));
         }
         Build(torsoStart, facing, torsoHeight, leanAngle);
-        var removebackHand = mountFromRight ? 9 : 3;
-        var resetHand = mountFromRight ? 3 : 9;
-        var removebackTarget = rider.Seated[removebackHand + 2].position;
-        var resetTarget = new Vector3(side * 0.132f, 1.039f, 0.25f);
-        HoldBar(removebackHand, torsoStart, bikePosition, bikeAngle, removebackTarget, brace, facing);
-        HoldBar(resetHand, torsoStart, bikePosition, bikeAngle, resetTarget,
+        var nearHand = mountFromRight ? 9 : 3;
+        var farHand = mountFromRight ? 3 : 9;
+        var nearTarget = rider.Seated[nearHand + 2].position;
+        var farTarget = new Vector3(side * 0.132f, 1.039f, 0.25f);
+        HoldBar(nearHand, torsoStart, bikePosition, bikeAngle, nearTarget, brace, facing);
+        HoldBar(farHand, torsoStart, bikePosition, bikeAngle, farTarget,
             brace * (1f - Smooth(sidestep * 2f)), facing);
         Limb(6, leftBoot, facing * Vector3.forward, facing, leftBootTip);
         Limb(12, rightBoot, facing * Vector3.forward, facing, rightBootTip);
@@ -532,13 +532,13 @@ internal sealed class RiderRecovery
         return rotation * axle + tireRadius * down + Vector3.down * 0.048f;
     }
 
-    void HoldBar(int arm, Vector3 stance, Vector3 bikePosition, Quaternion rotation,
+    void HoldBar(int arm, Vector3 torso, Vector3 bikePosition, Quaternion rotation,
         Vector3 wristOffset, float grip, Quaternion heading)
     {
         var wrist = bikePosition + rotation * wristOffset;
         var holdPlane = rotation * new Vector3(0f, -0.12f, 1f);
-        var apronGrip = StandingHand(stance, heading, arm == 3 ? -1 : 1, 0f);
-        PointArm(arm, Vector3.Lerp(apronGrip, wrist, grip), heading, Vector3.Slerp(
+        var restHand = StandingHand(torso, heading, arm == 3 ? -1 : 1, 0f);
+        PointArm(arm, Vector3.Lerp(restHand, wrist, grip), heading, Vector3.Slerp(
             heading * new Vector3(0f, -1f, 0.24f), holdPlane, grip));
     }
 
@@ -552,7 +552,7 @@ internal sealed class RiderRecovery
         var side = mountFromRight ? 1f : -1f;
         var reach = Smooth((clock - 0.16f) / 0.4f);
         var wrap = Smooth((clock - 0.51f) / 0.5f);
-        var brace = Smooth((clock - 0.91f) / Stance);
+        var brace = Smooth((clock - 0.91f) / 0.43f);
         var sit = Smooth((clock - 1.06f) / 0.5f);
         var lean = reach * (1f - Smooth((clock - 0.73f) / 0.54f));
         var torsoHeading = bikeHeading * Quaternion.Euler(0f, -side * 32f * lean, 0f);
@@ -595,16 +595,16 @@ internal sealed class RiderRecovery
             away = Vector3.Lerp(Vector3.Lerp(hipStart, over, reach), bikeUpright + remountJoints[swingLeg + 2],
                 Smooth((clock - 1.0f) / 0.3f));
         }
-        Limb(swingLeg, away, torsoHeading * new Vector3(-side * Stance, 0f, 1f),
+        Limb(swingLeg, away, torsoHeading * new Vector3(-side * 0.43f, 0f, 1f),
             torsoHeading, new Vector3(side * 0.28f, -0.12f - 0.28f * brace, 1f));
         Limb(standLeg, behind, bikeHeading * Vector3.forward, bikeHeading, Vector3.forward);
-        var removeback = mountFromRight ? 9 : 3;
-        var reset = mountFromRight ? 3 : 9;
-        HoldBar(removeback, torso, bikeUpright, bikeHeading,
-            HasRemountTarget ? remountJoints[removeback + 2] : rider.Seated[removeback + 2].position,
+        var near = mountFromRight ? 9 : 3;
+        var far = mountFromRight ? 3 : 9;
+        HoldBar(near, torso, bikeUpright, bikeHeading,
+            HasRemountTarget ? remountJoints[near + 2] : rider.Seated[near + 2].position,
             1f, bikeHeading);
-        HoldBar(reset, torso, bikeUpright, bikeHeading,
-            HasRemountTarget ? remountJoints[reset + 2] : rider.Seated[reset + 2].position,
+        HoldBar(far, torso, bikeUpright, bikeHeading,
+            HasRemountTarget ? remountJoints[far + 2] : rider.Seated[far + 2].position,
             Smooth((clock - 0.45f) / 0.37f), bikeHeading);
         // With a remount target, the seated blend and the stage advance below are both skipped.
         if (HasRemountTarget) return;

@@ -90,7 +90,7 @@ internal sealed class RiderRecoveryTangents {
         basis = new Basis[vertices.Length];
         this.normals = new System.Collections.Generic.List<Vector3>(vertices.Length);
         output = new Vector4[vertices.Length];
-        var edge = new float[vertices.Length];
+        var bestConditioning = new float[vertices.Length];
         // Handedness is kept from the original tangents, so the mesh must have one tangent per
         // vertex.
         for (int i = 0; i < basis.Length; i++) basis[i].handedness = tangents[i].w;
@@ -110,11 +110,11 @@ internal sealed class RiderRecoveryTangents {
                 // The ratio is scale-free and peaks at 0.25 for equal, perpendicular edges (aa 1,
                 // dd 1, ad2 0 gives 1/4). The best-conditioned corner among all triangles sharing
                 // the vertex wins.
-                float severity = denominator / (baseline * baseline);
-                if (severity <= edge[i]) continue;
-                edge[i] = severity;
-                var fallback = (Vector3)tangents[i];
-                float ax = Vector3.Dot(ab, fallback), ay = Vector3.Dot(ad, fallback);
+                float conditioning = denominator / (baseline * baseline);
+                if (conditioning <= bestConditioning[i]) continue;
+                bestConditioning[i] = conditioning;
+                var tangent = (Vector3)tangents[i];
+                float ax = Vector3.Dot(ab, tangent), ay = Vector3.Dot(ad, tangent);
                 basis[i].b = b;
                 basis[i].c = d;
                 // These solve the 2x2 Gram system, so alongB*ab + alongC*ad is the original

@@ -17,7 +17,7 @@ internal sealed class RiderView
     readonly RiderAssets assets;
     readonly List<Part> parts, animated;
     static readonly Vector3 SwingarmPivot = new Vector3(0f, .48f, -.15f);
-    readonly Vector3 rearPivot = new Vector3(0, .48f, -.15f);
+    readonly Vector3 rearPivot = SwingarmPivot;
     readonly Part bodyPart;
     readonly SkinnedMeshRenderer mountedSkin;
     readonly Transform[] ridingBones;
@@ -548,13 +548,13 @@ internal sealed class RiderView
         foreach (var part in parts)
         {
             part.Renderer.GetPropertyBlock(paint);
-            var local = part.Geometry.Info;
-            bool carried = local.animated ||
-                           !string.IsNullOrEmpty(local.stowedWeapon);
+            var info = part.Geometry.Info;
+            bool carried = info.animated ||
+                           !string.IsNullOrEmpty(info.stowedWeapon);
             // Animated or carried parts, except the rider mesh, are shaded slightly darker. White
             // becomes (.86, .87, .88).
             paint.SetColor("_Shade",
-                local.name != "UDC rider mesh" && carried
+                info.name != "UDC rider mesh" && carried
                     ? new Color(shade.r * .86f, shade.g * .87f, shade.b * .88f, 1f)
                     : shade);
             part.Renderer.SetPropertyBlock(paint);
@@ -602,7 +602,7 @@ internal sealed class RiderView
         {
             // Catalog rows stop at 14. Model 15 uses a fixed 150 mph top speed.
             var bikeRow = RashBikeCatalog.Get(Mathf.Min(BikeModel, 14));
-            float maximumMph = BikeModel == 15
+            float maximumMph = BikeModel == RiderAssets.PatrolBike
                 ? 150f : bikeRow.mph;
             float engineRpm = playerSuit
                 ? RashEngineVoice.RpmNormalized
