@@ -69,12 +69,12 @@ public sealed class RashCategoryGain : MonoBehaviour
             foreach (var item in levels)
             {
                 if (item.name != clip.name) continue;
-                float all = Mathf.Abs(item.seconds - clip.length);
-                if (all > distance) continue;
+                float lengthGap = Mathf.Abs(item.seconds - clip.length);
+                if (lengthGap > distance) continue;
                 // On equal length distance, the entry whose replacement flag matches
                 // KickstandGermanyTestAudio.Active wins.
-                if (all == distance && item.replacement != KickstandGermanyTestAudio.Active) continue;
-                distance = all;
+                if (lengthGap == distance && item.replacement != KickstandGermanyTestAudio.Active) continue;
+                distance = lengthGap;
                 gain = item.gain;
             }
             gains[key] = gain;

@@ -111,8 +111,7 @@ public static class RashCombat
         // A kick is a fixed 44, not taken from the native table.
         if (strike == RashStrike.Kick) return 44;
         // A backhand always scores as a club, whatever is held.
-        RashWeapon damageWeapon = strike == RashStrike.Backhand ? RashWeapon.Club : weapon;
-        return Damage(damageWeapon);
+        return Damage(strike == RashStrike.Backhand ? RashWeapon.Club : weapon);
     }
 
     public static float Damage(RashWeapon weapon)

@@ -215,7 +215,7 @@ public sealed class RashControllerInput
         // and the keyboard is not in use.
         if (active != null && (!active.added || !active.enabled)) { Disconnected = previousConnected && !KeyboardActive; active = null; previousDirections = Vector2.zero; }
         foreach (InputDevice d in InputSystem.devices) if (Candidate(d)) {
-            Vector2Control m = FindMovement(d); bool intentional = Pressed(d) != null || (m != null && m.ReadValue().sqrMagnitude > 0.15f) || (d is Gamepad lt && (lt.leftTrigger.ReadValue() > 0.06f || lt.rightTrigger.ReadValue() > 0.06f));
+            Vector2Control m = FindMovement(d); bool intentional = Pressed(d) != null || (m != null && m.ReadValue().sqrMagnitude > 0.15f) || (d is Gamepad pad && (pad.leftTrigger.ReadValue() > 0.06f || pad.rightTrigger.ReadValue() > 0.06f));
             // The first candidate is adopted when nothing is active. After that, the last device
             // enumerated with deliberate input wins.
             if (active == null || intentional) active = d;

@@ -20,7 +20,7 @@ public static class RashCornering
         int bestType = 0;
         for (int i = 0; i < 15; i++)
         {
-            float candidate = Mathf.Abs(RashBikeCatalog.Get(i).engine[7 + RashBikeCatalog.Get(i).engine[0]] * 58f / 12100f + 4.761905f - speed);
+            float candidate = Mathf.Abs(RashBikeCatalog.Get(i).engine[7 + RashBikeCatalog.Get(i).engine[0]] * 58f / 12100f + RashBikeCatalog.TopSpeedBonus - speed);
             if (candidate < best) { best = candidate; bestType = i; }
         }
         RashBikeCatalog.Stats stats = RashBikeCatalog.Build(bestType, 0);
@@ -98,9 +98,9 @@ public static class RashCornering
         RashCurveLab.Bend bend = RashCurveLab.Active ? RashCurveLab.Section(distance) : null;
         // Bend positions carry the same 18-unit offset as RashCourse.Distance; before a lab bend
         // starts, the normal limit applies.
-        if (RashCurveLab.Active && (bend == null || distance < 18 + bend.start)) return normalSafe;
+        if (RashCurveLab.Active && (bend == null || distance < RashRaceState.StartDistance + bend.start)) return normalSafe;
         float core = Mathf.Clamp(6.934375f + Mathf.Sign(curvature) * lane, 0, 3);
-        float remaining = bend != null ? Mathf.Max(24, 18 + bend.end - distance) : RoadBendRemaining(distance);
+        float remaining = bend != null ? Mathf.Max(24, RashRaceState.StartDistance + bend.end - distance) : RoadBendRemaining(distance);
         if (remaining < 0) return normalSafe;
         float lateralTravel = core * 0.55f;
         float low = Mathf.Min(stats.MaxSpeed, normalSafe), high = Mathf.Min(stats.MaxSpeed, normalSafe * 1.18f);
@@ -132,7 +132,7 @@ public static class RashCornering
                 if (feature.radius > 0 && feature.length > 0) list.Add(feature);
             cachedBends = list.ToArray();
         }
-        float mile = (distance - 18) / 1609.344f;
+        float mile = (distance - RashRaceState.StartDistance) / RashRaceState.UnitsPerMile;
         // Binary search for the last bend starting at or before this milepost.
         int lo = 0, hi = cachedBends.Length - 1;
         while (lo <= hi)
@@ -141,7 +141,7 @@ public static class RashCornering
             if (cachedBends[mid].mile <= mile) lo = mid + 1; else hi = mid - 1;
         }
         if (hi < 0) return -1;
-        float end = 18 + cachedBends[hi].mile * 1609.344f + cachedBends[hi].length;
+        float end = RashRaceState.StartDistance + cachedBends[hi].mile * RashRaceState.UnitsPerMile + cachedBends[hi].length;
         if (end < distance) return -1;
         return Mathf.Max(24, end - distance);
     }

@@ -163,8 +163,7 @@ public sealed class RashHudGraphics
         string chars = timer ? "0123456789:" : WhiteChars;
         Color32[] source = timer ? green : white;
         int width = chars.Length * 8;
-        string upper = text.ToUpperInvariant();
-        foreach (char c in upper)
+        foreach (char c in text.ToUpperInvariant())
         {
             int index = chars.IndexOf(c);
             if (index >= 0) Blit(source, width, 8, index * 8, 0, 8, 8, x, y);

@@ -230,10 +230,10 @@ public sealed class RashOptions
         if (Page==View.Graphics)
         {
             if(back){Page=View.Root;return null;}
-            GraphicsCursor=(GraphicsCursor+v+7)%7;
+            GraphicsCursor=(GraphicsCursor+v+RashGraphicsSettings.ItemCount)%RashGraphicsSettings.ItemCount;
             if(select||h!=0)
             {
-                if(GraphicsCursor==6){Page=View.Root;return null;}
+                if(GraphicsCursor==RashGraphicsSettings.ItemCount-1){Page=View.Root;return null;}
                 // Row 6 is BACK. A select with no horizontal input counts as +1.
                 RashGraphicsSettings.Change(GraphicsCursor,h<0?-1:1);
                 return "graphics";

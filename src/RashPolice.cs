@@ -47,7 +47,7 @@ public sealed class RashPolice
         if (PatrolPoints.Length != 0 && !courseSchedule) return;
         courseSchedule = true;
         const float spacing = 4828.032f;
-        const float start = 18;
+        const float start = RashRaceState.StartDistance;
         // One slot always lands between 42% and 70% of the finish.
         var slots = new List<float> { Mathf.Lerp(finish * 0.42f, finish * 0.7f, Random.value) };
         // Each spacing-wide window from 18 to finish gets its midpoint unless a slot already falls
@@ -196,7 +196,7 @@ public sealed class RashPolice
             float native = RashCourse.UnitsPerNative > 0 ? RashCourse.UnitsPerNative : 4.836826f;
             // Converts course units to native units from an 18-unit start. Example: nativeStart 8,
             // player at 500, 4.836826 per native gives 8 + 482 / 4.836826 ≈ 107.65.
-            float nativeDistance = (RashCourse.Data != null ? RashCourse.Data.nativeStart : 8) + (race.PlayerDistance - 18) / native;
+            float nativeDistance = (RashCourse.Data != null ? RashCourse.Data.nativeStart : 8) + (race.PlayerDistance - RashRaceState.StartDistance) / native;
             bool speedTrigger = NativePursuitEnabled && !NativePursuitSpawned &&
                 NativeProgressTrigger(race.Elapsed, nativeDistance, StageLevel);
             bool straggler = NativePursuitEnabled && !StragglerPursuitSpawned && StragglerTrigger(race);
@@ -319,7 +319,7 @@ public sealed class RashPolice
         if (KickstandIsleOfMan.IsActive)
             lane = Mathf.Clamp(lane, -RashCourse.HalfWidth(Rider.Distance) + 0.8f, RashCourse.HalfWidth(Rider.Distance) - 0.8f);
         Rider.TargetLane = lane;
-        Rider.Lane = Mathf.Clamp(Rider.Lane + Rider.Hazards.Step(dt, Rider.Speed), -36, 36);
+        Rider.Lane = Mathf.Clamp(Rider.Lane + Rider.Hazards.Step(dt, Rider.Speed), -RashRaceState.ShoulderLimit, RashRaceState.ShoulderLimit);
         // Read before StepShove, so a shove that ends this step still blocks steering until the
         // next one.
         bool shoving = Mathf.Abs(Rider.Recoil) > 0.001f || Rider.ShoveRecovery > 0;
@@ -415,7 +415,7 @@ public sealed class RashPolice
         Rider.HitSide = Rider.Lane < race.PlayerLane ? -1 : 1;
         Rider.HitImpulse = RashRaceState.TrackStrikeImpulse(strike);
         if (strike == RashStrike.Kick) race.ApplyKickShove(Rider, Rider.HitSide);
-        if (RashCombat.Stuns(weapon)) { Rider.Stun = 3; Rider.StunWeapon = weapon; }
+        if (RashCombat.Stuns(weapon)) { Rider.Stun = RashCombat.StunDuration; Rider.StunWeapon = weapon; }
         if (Rider.Balance == 0) race.CrashAuxiliaryRider(Rider, null, true);
     }
 

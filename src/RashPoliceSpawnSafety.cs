@@ -11,7 +11,7 @@ public static class RashPoliceSpawnSafety {
         // The RashCurveLab variant has no obstacles, so every distance passes there.
         if (RashCourse.IsGermanyTest) return !KickstandMapRuntime.Covered(distance, EntranceClearance);
         // RashCurveLab repurposes the variant and carries no obstacles.
-        return !RashCourse.IsSwitchback || RashCurveLab.Active || (!(distance >= RashTunnelWorld.TunnelBegin - EntranceClearance && distance <= RashTunnelWorld.TunnelBegin + 500f + EntranceClearance) &&
-            !(distance >= RashTunnelWorld.GalleryBegin - EntranceClearance && distance <= RashTunnelWorld.GalleryBegin + 185f + EntranceClearance));
+        return !RashCourse.IsSwitchback || RashCurveLab.Active || (!(distance >= RashTunnelWorld.TunnelBegin - EntranceClearance && distance <= RashTunnelWorld.TunnelBegin + RashSwitchbackCourse.TunnelLength + EntranceClearance) &&
+            !(distance >= RashTunnelWorld.GalleryBegin - EntranceClearance && distance <= RashTunnelWorld.GalleryBegin + RashSwitchbackCourse.GalleryLength + EntranceClearance));
     }
 }

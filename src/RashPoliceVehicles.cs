@@ -57,7 +57,7 @@ public sealed partial class RashPoliceVehicleVisual : MonoBehaviour {
             string side = rear == 0 ? "rear" : "front";
             // Every lean of a side shares the scale taken from lean 0 frame 0. A 418-pixel car
             // texture gives 100 pixels per unit, so it is 4.18 units wide.
-            float car = Resources.Load<Texture2D>(pack + "_" + side + "_0_0").width / (Helicopter ? 5.5f : 4.18f);
+            float pixelsPerUnit = Resources.Load<Texture2D>(pack + "_" + side + "_0_0").width / (Helicopter ? 5.5f : RashTraffic.VehicleWidth);
             for (int lean = 0; lean < 4; lean++)
                 for (int frame = 0; frame < 2; frame++) {
                     // Sprites made with Sprite.Create are not freed with the component, so the old
@@ -66,7 +66,7 @@ public sealed partial class RashPoliceVehicleVisual : MonoBehaviour {
                     Texture2D raw = Resources.Load<Texture2D>(pack + "_" + side + "_" + lean + "_" + frame);
                     raw.filterMode = FilterMode.Point;
                     // Ground lean 3 is scaled from its own width to 8.36 units, not from lean 0.
-                    float ppu = !Helicopter && lean == 3 ? raw.width / 8.36f : car;
+                    float ppu = !Helicopter && lean == 3 ? raw.width / RashTraffic.VehicleLength : pixelsPerUnit;
                     // A bottom-centre pivot keeps the vehicle standing on the road.
                     views[rear, lean, frame] = Sprite.Create(raw, new Rect(0, 0, raw.width, raw.height),
                                                new Vector2(.5f, 0f), ppu, 0, SpriteMeshType.FullRect);
@@ -342,17 +342,17 @@ public sealed class RashPoliceVehicles {
             float carLane = Car.Lane;
             float topSpeed = Mathf.Max(47.933884f, playerTopSpeed * 1.08f);
             // Player 30 with gap 10 asks 30 + 15 * 1.2 = 48, capped by topSpeed.
-            float teamSpeed = race.PlayerDown > 0f || playerSpeed < 1.5f ? Mathf.Clamp(gap * 2f, 0f, topSpeed) :
+            float desiredSpeed = race.PlayerDown > 0f || playerSpeed < 1.5f ? Mathf.Clamp(gap * 2f, 0f, topSpeed) :
                 Mathf.Clamp(playerSpeed + (gap + 5f) * 1.2f, 0f, topSpeed);
             // Holds still within 7 of a downed or stopped rider.
-            if (Mathf.Abs(gap) < 7f && (race.PlayerDown > 0f || playerSpeed < 1.5f)) teamSpeed = 0f;
+            if (Mathf.Abs(gap) < 7f && (race.PlayerDown > 0f || playerSpeed < 1.5f)) desiredSpeed = 0f;
             // Clearing forces at least 12 so the car drives off the rider. A yield behind the
             // rider keeps 2 below its speed.
-            if (riderClearanceTime > 0f) teamSpeed = Mathf.Max(12f, teamSpeed);
-            else if (brushYieldTime > 0f && gap >= 0f) teamSpeed = Mathf.Min(teamSpeed, Mathf.Max(0f, playerSpeed - 2f));
+            if (riderClearanceTime > 0f) desiredSpeed = Mathf.Max(12f, desiredSpeed);
+            else if (brushYieldTime > 0f && gap >= 0f) desiredSpeed = Mathf.Min(desiredSpeed, Mathf.Max(0f, playerSpeed - 2f));
             brushYieldTime = Mathf.Max(0f, brushYieldTime - dt);
-            if (drivingPlan) teamSpeed = Mathf.Min(teamSpeed, drivingCap);
-            Car.Speed = Mathf.Max(0f, Mathf.MoveTowards(Car.Speed, teamSpeed, dt * 35f));
+            if (drivingPlan) desiredSpeed = Mathf.Min(desiredSpeed, drivingCap);
+            Car.Speed = Mathf.Max(0f, Mathf.MoveTowards(Car.Speed, desiredSpeed, dt * 35f));
             Car.Lane = Mathf.MoveTowards(Car.Lane,
                 Mathf.Clamp(drivingPlan ? drivingLane : targetLane, -5.394375f, 5.394375f),
                 dt * Mathf.Min(4.2f, Car.Speed * .18f));
@@ -385,17 +385,17 @@ public sealed class RashPoliceVehicles {
     /// </summary>
     public void PlanDriving(IList<RashTraffic.Car> traffic, RashCrossTraffic crossing, float playerLane) {
         drivingPlan = GroundVehicleActive && !DevPreview; if (!drivingPlan) return;
-        float centerLane = 5.294375f, bestScore = float.PositiveInfinity;
+        float sideLane = 5.294375f, bestScore = float.PositiveInfinity;
         drivingCap = 1000f;
         // While clearing, the target is the edge opposite the rider.
-        if (riderClearanceTime > 0f) playerLane = playerLane >= 0f ? -centerLane : centerLane;
+        if (riderClearanceTime > 0f) playerLane = playerLane >= 0f ? -sideLane : sideLane;
         else if (brushYieldTime > 0f)
-            playerLane = Car.Lane > playerLane ? centerLane : Car.Lane < playerLane ? -centerLane :
-                         playerLane >= 0f ? -centerLane : centerLane;
+            playerLane = Car.Lane > playerLane ? sideLane : Car.Lane < playerLane ? -sideLane :
+                         playerLane >= 0f ? -sideLane : sideLane;
         for (int choice = -1; choice <= 1; choice++) {
-            float candidate = choice * centerLane;
+            float candidate = choice * sideLane;
             // Rider closeness weighs .35 per unit and lane change .2 per unit.
-            float score = Mathf.Abs(candidate - Mathf.Clamp(playerLane, -centerLane, centerLane)) * .35f + Mathf.Abs(candidate - Car.Lane) * .2f;
+            float score = Mathf.Abs(candidate - Mathf.Clamp(playerLane, -sideLane, sideLane)) * .35f + Mathf.Abs(candidate - Car.Lane) * .2f;
             float allowed = 1000f; foreach (RashTraffic.Car civilian in traffic) {
                 if (civilian == Car) continue; float ahead = civilian.Distance - Car.Distance;
                 // Speed difference 20 gives an 80 look-ahead, clamped to 35..150.
@@ -405,7 +405,7 @@ public sealed class RashPoliceVehicles {
                 // Closer cars cost more: 35 at ahead 0, 11 at ahead 96.
                 score += 100f / (Mathf.Abs(ahead) + 4f) + 10f;
                 if (ahead > 0f) allowed = Mathf.Min(allowed,
-                    Mathf.Max(0f, civilian.Speed + (ahead - 8.36f - 4f) / 2.2f));
+                    Mathf.Max(0f, civilian.Speed + (ahead - RashTraffic.VehicleLength - 4f) / 2.2f));
             }
             foreach (RashCrossTraffic.Car intersectionCar in crossing.Cars) {
                 float ahead = intersectionCar.Distance - Car.Distance;
@@ -413,7 +413,7 @@ public sealed class RashPoliceVehicles {
                 float timeToIntersection = Mathf.Max(0f, ahead) / Mathf.Max(5f, Car.Speed);
                 // Wrecked crossing cars stay put. Moving ones travel 12 per second across.
                 float predictedLane = intersectionCar.Lane + intersectionCar.Direction *
-                    (intersectionCar.Wrecked ? 0f : 12f) * timeToIntersection;
+                    (intersectionCar.Wrecked ? 0f : RashTraffic.CruiseSpeed) * timeToIntersection;
                 if (Mathf.Abs(predictedLane - candidate) >= 11.36f) continue;
                 // A crossing car 52 ahead caps speed at 20. At 12 or less it caps at zero.
                 score += 25f; allowed = Mathf.Min(allowed, Mathf.Max(0f, (ahead - 12f) / 2f));

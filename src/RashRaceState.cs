@@ -207,7 +207,7 @@ public sealed class RashRaceState
     }
     public RashLifetimeStats LifetimeStats { get; set; }
     float playerHitCooldown;
-    float playerThrowHeight = PickupDuration;
+    float playerThrowHeight = 0.9f;
     public float PlayerThrowHeight { get { return playerThrowHeight; } private set { playerThrowHeight = value; } }
     public float MilesRemaining { get { return (FinishDistance - PlayerDistance) / UnitsPerMile; } }
     float obstacleGrace;
@@ -326,7 +326,7 @@ public sealed class RashRaceState
         PlayerStunWeapon = RashWeapon.None;
         HasBeenKnockedOut = knockoutFall = false;
         PlayerThrowOffset = ThrowOffset;
-        playerThrowHeight = PickupDuration;
+        playerThrowHeight = 0.9f;
         PlayerCrashFlight = null;
         bumpCooldown = 0f;
         BumpEventVersion = 0;
@@ -359,10 +359,10 @@ public sealed class RashRaceState
             r.Coast.Reset();
             // Grid rows of three, rival 0 in front: rival 0 starts at 66 in lane -3.15, rival 1 in
             // the middle lane 2 back at 64, and the last row (12, 13) at 26 with no pull-back.
-            int lateralGroup = 4 - i / 3;
+            int gridRow = 4 - i / 3;
             int lateralLane = i % 3 - 1;
-            float grouping = lateralGroup > 0 && lateralLane == 0 ? 2f : 0f;
-            r.Distance = StartDistance + 8f + lateralGroup * 10f - grouping;
+            float grouping = gridRow > 0 && lateralLane == 0 ? 2f : 0f;
+            r.Distance = StartDistance + 8f + gridRow * 10f - grouping;
             r.Lane = lateralLane * 2.8f * RoadScale;
             r.TargetLane = r.Lane;
             r.HitSide = 1f;
@@ -398,7 +398,7 @@ public sealed class RashRaceState
             r.FootPosition = r.BikePosition = new Vector2(r.Lane, r.Distance);
             r.ThrowOrigin = r.FootPosition;
             r.ThrowDisplacement = ThrowOffset;
-            r.ThrowHeight = PickupDuration;
+            r.ThrowHeight = 0.9f;
             r.CollisionDaze = false;
             r.RunOverCooldown = 0f;
             r.CrashFlight = null;
@@ -472,7 +472,7 @@ public sealed class RashRaceState
                 rival.RecoveryTime = rival.RecoveryPhaseTime = 0f;
                 rival.FootPosition = rival.ThrowOrigin = hit;
                 rival.ThrowDisplacement = ThrowOffset;
-                rival.ThrowHeight = PickupDuration;
+                rival.ThrowHeight = 0.9f;
                 rival.CollisionDaze = false;
                 rival.CrashFlight = null;
             }
@@ -500,7 +500,7 @@ public sealed class RashRaceState
         if (PlayerRecovery != Recovery.Exploding) PlayerRecovery = Recovery.Thrown;
         PlayerCrashFlight = flight;
         PlayerThrowOffset = flight != null ? flight.Offset : ThrowOffset;
-        playerThrowHeight = flight != null ? flight.Height : PickupDuration;
+        playerThrowHeight = flight != null ? flight.Height : 0.9f;
     }
 
     /// <summary>
@@ -532,7 +532,7 @@ public sealed class RashRaceState
         if (countWreck && LifetimeStats != null) ++LifetimeStats.wrecks;
         knockoutFall = staminaKnockout;
         PlayerThrowOffset = ThrowOffset;
-        PlayerThrowHeight = PickupDuration;
+        PlayerThrowHeight = 0.9f;
         PlayerCrashFlight = null;
         if (staminaKnockout) HasBeenKnockedOut = true;
         PlayerRecovery = Recovery.Thrown;
@@ -606,7 +606,7 @@ public sealed class RashRaceState
         rival.FootPosition = rival.BikePosition = new Vector2(rival.Lane, rival.Distance);
         rival.ThrowOrigin = rival.FootPosition;
         rival.ThrowDisplacement = ThrowOffset;
-        rival.ThrowHeight = PickupDuration;
+        rival.ThrowHeight = 0.9f;
         rival.CollisionDaze = false;
         rival.CrashFlight = null;
         if (coast) rival.Coast.Begin(rival.BikePosition, impactSpeed);
@@ -666,7 +666,7 @@ public sealed class RashRaceState
         rider.Hazards.Reset();
         rider.ThrowOrigin = rider.FootPosition;
         rider.ThrowDisplacement = ThrowOffset;
-        rider.ThrowHeight = PickupDuration;
+        rider.ThrowHeight = 0.9f;
         rider.CollisionDaze = false;
         rider.CrashFlight = null;
         rider.RecoveryState = Recovery.Thrown;
@@ -794,8 +794,7 @@ public sealed class RashRaceState
 
     void StrikePlayer(int index)
     {
-        Rival r = Rivals[index];
-        ReceiveStrike(r, index);
+        ReceiveStrike(Rivals[index], index);
     }
 
     public bool StrikePlayerFromPolice(Rival officer)
@@ -851,7 +850,7 @@ public sealed class RashRaceState
         rival.HitSide = side < 0f ? -1f : 1f;
         // Weighted kicks give recoil 5.5 with no lane jump; at 16 per second decay that slides
         // about 5.5² / 32 = .95.
-        rival.Recoil = rival.HitSide * TestRaceMiles;
+        rival.Recoil = rival.HitSide * 5.5f;
         rival.KickSlideTime = .45f;
     }
 
@@ -875,7 +874,7 @@ public sealed class RashRaceState
     {
         if (rival.Down > 0f || rival.KickSlideTime <= 0f) return 0f;
         float t = 1f - Mathf.Clamp01(rival.KickSlideTime);
-        return rival.HitSide * (ShoulderLimit * Mathf.Sin(Mathf.PI * t) -
+        return rival.HitSide * (36f * Mathf.Sin(Mathf.PI * t) -
             8f * Mathf.Sin(2f * Mathf.PI * t));
     }
 
@@ -1180,7 +1179,7 @@ public sealed class RashRaceState
         // Lane seeking at the player begins once the cooldown is under 2 s, within 24 (provoked),
         // 20 (opportunist) or 14 ahead, and up to 5 behind.
         bool challenge = WillChallengePlayer(rider) && rider.AttackCooldown < 2f &&
-            gap >= -5f && gap < (rider.ProvokedFor > 0f ? 24f : rider.Opportunist ? 20f : RivalCount);
+            gap >= -5f && gap < (rider.ProvokedFor > 0f ? 24f : rider.Opportunist ? 20f : 14f);
         float bestLane = rider.TargetLane;
         // A sampled lane replaces the current choice only when it scores strictly higher.
         float best = float.NegativeInfinity;
@@ -1548,7 +1547,7 @@ public sealed class RashRaceState
             r.AttackWindup = r.Weapon == RashWeapon.None ? .24f : .27777776f;
             // Cooldown for rival 3 at intensity 1 is (14 + 6) / 1 = 20 s, 40 s at .5; intensity at
             // or below 0 already made OtherRiderInReach return -1.
-            r.AttackCooldown = (RivalCount + i % 4 * 2) / Mathf.Max(.1f, AiCombatIntensity);
+            r.AttackCooldown = (14 + i % 4 * 2) / Mathf.Max(.1f, AiCombatIntensity);
             r.OilReleased = true;
         }
         // Kept for interpolating the finish time.
@@ -1641,7 +1640,7 @@ public sealed class RashRaceState
         public Vector2 ThrowOrigin;
         public Vector2 ThrowDisplacement;
         internal RashCrashFlight CrashFlight;
-        public float ThrowHeight = PickupDuration;
+        public float ThrowHeight = 0.9f;
         public bool CollisionDaze = false;
         public float RunOverCooldown;
         public bool LaunchWheelie;

@@ -265,7 +265,7 @@ public sealed class RashRoadActors {
         actor.ImpactFlight = Mathf.Clamp(
             2f * distance / launchSpeed * .72f, .25f, .55f);
         actor.ImpactHeight = Mathf.Lerp(
-            .25f, RashRoadActors.JumpDuration,
+            .25f, .9f,
             Mathf.InverseLerp(5f, 70f, Mathf.Abs(speed)))
             * (actor.Animal != null && actor.Animal.Style.id.StartsWith("Cow")
                 ? .45f : 1f);
@@ -289,16 +289,16 @@ public sealed class RashRoadActors {
     public bool Touches(
         RashRoadActors.Actor actor, float fromDistance, float fromLane, float distance, float lane) {
         if (!actor.Enabled || actor.NonCollidable) return false;
-        float animalRadius = actor.Type == Kind.Pedestrian ? .55f : actor.Type == Kind.LargeAnimal ? .65f
+        float bodyRadius = actor.Type == Kind.Pedestrian ? .55f : actor.Type == Kind.LargeAnimal ? .65f
             : actor.Type == Kind.SmallAnimal ? .4f : 0f;
-        float radius = actor.Radius + animalRadius + .45f;
+        float radius = actor.Radius + bodyRadius + .45f;
         // Cheap reject when the actor's distance span this frame and the mover's span do not
         // overlap.
         if (Mathf.Max(actor.PreviousDistance, actor.Distance) < Mathf.Min(fromDistance, distance) - radius
             || Mathf.Min(actor.PreviousDistance, actor.Distance) > Mathf.Max(fromDistance, distance) + radius)
             return false;
         RashRoadObstacle probe = new RashRoadObstacle {
-            Distance = actor.Distance, Lane = 0f, Radius = actor.Radius + animalRadius
+            Distance = actor.Distance, Lane = 0f, Radius = actor.Radius + bodyRadius
         };
         // The probe sits at the actor in lane 0 and the mover's path is shifted by the actor's own
         // motion, so the sweep tests relative movement.

@@ -87,9 +87,9 @@ public sealed class RashTrafficVisual:MonoBehaviour
   Vector3 pos=vehicle.position+flat*visualHalf;GroundClearance=0;
   if(RashRemaster.Enabled&&RashCourse.Data!=null)
   {
-   Vector3 lateral=Quaternion.Euler(0,RashCourse.Heading(GroundDistance),0)*Vector3.forward;
-   float distance=GroundDistance+Vector3.Dot(pos-vehicle.position,lateral);
-   float outward=Mathf.Abs(Vector3.Dot(camera.transform.right,lateral))*image.sprite.bounds.size.x*.5f;
+   Vector3 along=Quaternion.Euler(0,RashCourse.Heading(GroundDistance),0)*Vector3.forward;
+   float distance=GroundDistance+Vector3.Dot(pos-vehicle.position,along);
+   float outward=Mathf.Abs(Vector3.Dot(camera.transform.right,along))*image.sprite.bounds.size.x*.5f;
    // Takes the highest elevation under the sprite's centre and both edges, so neither edge sinks
    // into a rise.
    float ground=Mathf.Max(RashCourse.Elevation(distance),Mathf.Max(RashCourse.Elevation(distance-outward),RashCourse.Elevation(distance+outward)));

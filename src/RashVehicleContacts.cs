@@ -212,7 +212,7 @@ public static class RashVehicleContacts
            and let the source body's post-apex low section block the crossing. */
         if (!onFoot) { start.y += BikeCenter; end.y += BikeCenter; }
         // A walker is a 1.1 by 1.1 square.
-        Vector2 moving = onFoot ? Vector2.one * 0.55f : bikeHalf;
+        Vector2 riderHalf = onFoot ? Vector2.one * 0.55f : bikeHalf;
         Vector2 movement = end - start;
         foreach (Bounds part in sections[Family(type)]) {
             float sign = facing < 0 ? -1f : 1f;
@@ -220,7 +220,7 @@ public static class RashVehicleContacts
             // Extents are magnitudes, so they are rotated without the facing mirror and then made
             // positive.
             Vector2 half = Rotate(part.extents, crossing, 1f);
-            Vector2 expanded = new Vector2(Mathf.Abs(half.x), Mathf.Abs(half.y)) + moving;
+            Vector2 expanded = new Vector2(Mathf.Abs(half.x), Mathf.Abs(half.y)) + riderHalf;
             float enter = 0f, exit = 1f;
             if (Axis(start.x - center.x, movement.x, expanded.x, ref enter, ref exit)
                 && Axis(start.y - center.y, movement.y, expanded.y, ref enter, ref exit)
@@ -238,7 +238,7 @@ public static class RashVehicleContacts
                 // Closing speed is scaled by overlap on the other axis relative to the rider half
                 // width. With half width 0.69 and overlap 0.35, the factor is about 0.5, so
                 // glancing touches count softly.
-                float closing = -Vector2.Dot(movement, outward) * Mathf.Clamp01(penetration / moving.x);
+                float closing = -Vector2.Dot(movement, outward) * Mathf.Clamp01(penetration / riderHalf.x);
                 // Dropping onto the part's top from above counts the fall as closing.
                 if (oldHeight >= part.max.y && height <= part.max.y)
                     closing = Mathf.Max(closing, oldHeight - height);
@@ -409,9 +409,9 @@ public static class RashVehicleContacts
             /* When both vehicles still share this frame, keep one shared contact
                plane. Splitting that plane in opposite directions left each piece
                downstream of the car behind it, so the bodies drifted past each other. */
-            float wait = one.Wrecked ? 0f : two.Wrecked ? 1f : 0.5f;
-            one.Stop(one.origin - push * wait, d);
-            two.Stop(two.origin + push * (1f - wait), -d);
+            float oneShare = one.Wrecked ? 0f : two.Wrecked ? 1f : 0.5f;
+            one.Stop(one.origin - push * oneShare, d);
+            two.Stop(two.origin + push * (1f - oneShare), -d);
             // Body is a struct, so edited copies must be written back into the list.
             bodies[a] = one; bodies[b] = two; Vector2 middle = (one.origin + two.origin) * 0.5f;
             float range = Mathf.Abs(middle.y - playerDistance);
