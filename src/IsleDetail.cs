@@ -417,16 +417,16 @@ public sealed class KickstandIsleFoliage : MonoBehaviour
         Cell cell = pending[0]; pending.RemoveAt(0);
         if (loaded.ContainsKey(cell.id)) return;
         Mesh mesh = KickstandIsleRoad.DecodeAndUnload(Resources.Load<TextAsset>("Maps/IsleOfMan/foliage/" + cell.id));
-        var renderer = new GameObject("Manx textured foliage " + cell.id, typeof(MeshFilter), typeof(MeshRenderer));
-        renderer.transform.SetParent(transform, false);
-        renderer.GetComponent<MeshFilter>().sharedMesh = mesh;
-        var material = renderer.GetComponent<MeshRenderer>();
-        material.sharedMaterial = this.material;
-        material.shadowCastingMode = ShadowCastingMode.Off;
-        material.receiveShadows = false;
-        renderer.SetActive(EdgeDistanceSquared(cell, lastFocus) < DrawRadius * DrawRadius);
+        var rendererObject = new GameObject("Manx textured foliage " + cell.id, typeof(MeshFilter), typeof(MeshRenderer));
+        rendererObject.transform.SetParent(transform, false);
+        rendererObject.GetComponent<MeshFilter>().sharedMesh = mesh;
+        var meshRenderer = rendererObject.GetComponent<MeshRenderer>();
+        meshRenderer.sharedMaterial = this.material;
+        meshRenderer.shadowCastingMode = ShadowCastingMode.Off;
+        meshRenderer.receiveShadows = false;
+        rendererObject.SetActive(EdgeDistanceSquared(cell, lastFocus) < DrawRadius * DrawRadius);
         // The triangle count comes from the cell record, not from the mesh.
-        loaded.Add(cell.id, new Loaded { root = renderer, mesh = mesh, triangles = cell.triangles });
+        loaded.Add(cell.id, new Loaded { root = rendererObject, mesh = mesh, triangles = cell.triangles });
         ResidentTriangles += cell.triangles;
     }
 
@@ -529,7 +529,7 @@ public static class KickstandIsleOfMan
         Tier = Mathf.Clamp(tier, 1, 5);
         source.country = "Isle of Man";
         source.level = Tier;
-        source.miles = route.ends[Tier - 1] / 1609.344f;
+        source.miles = route.ends[Tier - 1] / RashRaceState.UnitsPerMile;
         source.nativeStart = 160;
         // With a 16093.44 m tier end and a 4 m step, the finish is 160 + 4023 = 4183.
         source.nativeFinish = source.nativeStart + Mathf.RoundToInt(route.ends[Tier - 1] / route.step);

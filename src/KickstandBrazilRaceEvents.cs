@@ -72,8 +72,8 @@ public sealed class KickstandBrazilRaceEvents : MonoBehaviour
                 }
                 // deckY runs from the ground at the post up to 8.7 above the course centre, so a
                 // box centred at half that height reaches the gantry.
-                float f2 = side * (half + 2), deckY = RashCourse.Point(anchor).y + 8.7f - P(anchor, f2).y;
-                Box(anchor, f2, deckY * .5f, .48f, deckY, .65f, Green);
+                float postLane = side * (half + 2), deckY = RashCourse.Point(anchor).y + 8.7f - P(anchor, postLane).y;
+                Box(anchor, postLane, deckY * .5f, .48f, deckY, .65f, Green);
                 if (finish)
                 {
                     for (int i = 0; i < 3; i++)
@@ -158,7 +158,7 @@ public sealed class KickstandBrazilRaceEvents : MonoBehaviour
     void Flag(float d, float lane, float up)
     {
         Vector3 origin = P(d, lane, up), across = Quaternion.Euler(0, RashCourse.Heading(d), 0) * Vector3.right, forward = Quaternion.Euler(0, RashCourse.Heading(d), 0) * Vector3.forward;
-        Mesh mesh = new Mesh { name = "Brazil event flag" }, flag = mesh;
+        Mesh flag = new Mesh { name = "Brazil event flag" };
         var fv = new Vector3[18]; var fu = new Vector2[18]; var ft = new List<int>();
         for (int i = 0; i <= 8; i++) for (int j = 0; j <= 1; j++)
             {

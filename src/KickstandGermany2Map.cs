@@ -117,7 +117,7 @@ public static class KickstandGermany2Map
         RashCourse.Course snapshot=JsonUtility.FromJson<RashCourse.Course>(JsonUtility.ToJson(course));
         // Race distance starts 18 units in, with 1609.344 units per mile. For example, 35 miles
         // gives a finish of 18 + 56327.04 = 56345.04.
-        float finish=18f+snapshot.miles*1609.344f;
+        float finish=RashRaceState.StartDistance+snapshot.miles*RashRaceState.UnitsPerMile;
         var sections=new List<KickstandMapDocument.SectionDefinition>();
         // Five fixed 7-mile sections cover miles 0–35. This needs at least five entries in
         // Segments.
@@ -127,7 +127,7 @@ public static class KickstandGermany2Map
             structures.Add(new KickstandMapDocument.StructureDefinition{kind=c.gallery?"avalanche-gallery":"tunnel",startDistance=c.Start,length=c.length,wallLane=9.6f,clearHeight=10.5f});
         var barriers=new List<KickstandMapDocument.BarrierDefinition>();
         foreach(RashGermanyCourse.Hairpin h in RashGermanyCourse.Hairpins)
-            barriers.Add(new KickstandMapDocument.BarrierDefinition{kind="hairpin-outside-rail",startDistance=18f+h.Start-35f,endDistance=18f+h.Start+h.Length+35f,lane=-h.sign*10.2f,riderLimit=9.55f,radius=h.radius,turnSign=h.sign});
+            barriers.Add(new KickstandMapDocument.BarrierDefinition{kind="hairpin-outside-rail",startDistance=RashRaceState.StartDistance+h.Start-35f,endDistance=RashRaceState.StartDistance+h.Start+h.Length+35f,lane=-h.sign*10.2f,riderLimit=9.55f,radius=h.radius,turnSign=h.sign});
         foreach(RashGermanyCourse.Cover c in RashGermanyCourse.Covers)
             if(c.gallery) barriers.Add(new KickstandMapDocument.BarrierDefinition{kind="gallery-open-side-rail",startDistance=c.Start,endDistance=c.Start+c.length,lane=9.35f,riderLimit=8.85f});
         var m=new KickstandMapDocument{
@@ -135,11 +135,11 @@ public static class KickstandGermany2Map
             revision="phase1-baseline",generatorVersion=GeneratorVersion,legacyCountryIndex=2,legacyVariant=2,
             selectedRaceTier=snapshot.level,
             road=new KickstandMapDocument.RoadEncoding{
-                unitsPerMile=1609.344f,
-                unitsPerNative=(finish-18f)/(snapshot.nativeFinish-snapshot.nativeStart),
-                degreesPerTurn=0.09f,gradePerHeight=0.002f,width=15.46875f
+                unitsPerMile=RashRaceState.UnitsPerMile,
+                unitsPerNative=(finish-RashRaceState.StartDistance)/(snapshot.nativeFinish-snapshot.nativeStart),
+                degreesPerTurn=0.09f,gradePerHeight=0.002f,width=RashRaceState.RoadWidth
             },
-            race=new KickstandMapDocument.RaceDefinition{raceId=MapId+".race"+snapshot.level,startDistance=18f,finishDistance=finish},
+            race=new KickstandMapDocument.RaceDefinition{raceId=MapId+".race"+snapshot.level,startDistance=RashRaceState.StartDistance,finishDistance=finish},
             sections=sections.ToArray(),course=snapshot,structures=structures.ToArray(),barriers=barriers.ToArray(),
             landmarks=new[]{
                 new KickstandMapDocument.LandmarkDefinition{assetKey="church",mile=33.25f,lane=-72f,height=29f,relativeYaw=135f,minimumTier=5},

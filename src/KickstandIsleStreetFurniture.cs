@@ -36,7 +36,7 @@ public sealed class KickstandIsleStreetFurniture : MonoBehaviour
         {
             // The +18 offset must match the one in ShelterBase. Sites within 130 m of the finish
             // are skipped.
-            float distance = site.distance + 18f; if (distance > RashCourse.FinishDistance - 130f) continue;
+            float distance = site.distance + RashRaceState.StartDistance; if (distance > RashCourse.FinishDistance - 130f) continue;
             // The shelter's local axes are turned 90 degrees from the road heading.
             Vector3 p = ShelterBase(site); Quaternion q = Quaternion.Euler(0f, RashCourse.Heading(distance) - 90f, 0f);
             GameObject shelter = Root("Manx full-height bus shelter", p, q); Geometry g = new Geometry();
@@ -59,7 +59,7 @@ public sealed class KickstandIsleStreetFurniture : MonoBehaviour
         foreach (KickstandIsleDetail.Crossing crossing in KickstandIsleDetail.Data.crossings)
         {
             // Crossings within the first 100 m or the last 130 m get no signs.
-            float distance = crossing.distance + 18f; if (distance < 100f || distance > RashCourse.FinishDistance - 130f) continue;
+            float distance = crossing.distance + RashRaceState.StartDistance; if (distance < 100f || distance > RashCourse.FinishDistance - 130f) continue;
             foreach (int side in new[] { -1, 1 }) {
                 float lane = side * (RashCourse.HalfWidth(distance) + 9f);
                 // The two sides are staggered 6.5 m in opposite directions along the course.
@@ -112,7 +112,7 @@ public sealed class KickstandIsleStreetFurniture : MonoBehaviour
     /// That keeps the whole slab above the terrain. If the centre sample is missing, the course
     /// height is the starting value.
     /// </summary>
-    public static Vector3 ShelterBase(Site s) { var p = new Vector3(s.x, 0, s.z); float h = KickstandIsleSurface.WorldHeight(p.x, p.z); if (float.IsNaN(h)) h = RashCourse.Point(s.distance + 18f, 0f).y; Quaternion q = Quaternion.Euler(0, RashCourse.Heading(s.distance + 18f) - 90f, 0); for (int i = -1; i <= 1; i++) for (int j = -1; j <= 1; j++) { var w = p + q * new Vector3(i * 3.7f, 0, j * 1.6f); float e = KickstandIsleSurface.WorldHeight(w.x, w.z); if (!float.IsNaN(e)) h = Mathf.Max(h, e); } p.y = h + .08f; return p; }
+    public static Vector3 ShelterBase(Site s) { var p = new Vector3(s.x, 0, s.z); float h = KickstandIsleSurface.WorldHeight(p.x, p.z); if (float.IsNaN(h)) h = RashCourse.Point(s.distance + RashRaceState.StartDistance, 0f).y; Quaternion q = Quaternion.Euler(0, RashCourse.Heading(s.distance + RashRaceState.StartDistance) - 90f, 0); for (int i = -1; i <= 1; i++) for (int j = -1; j <= 1; j++) { var w = p + q * new Vector3(i * 3.7f, 0, j * 1.6f); float e = KickstandIsleSurface.WorldHeight(w.x, w.z); if (!float.IsNaN(e)) h = Mathf.Max(h, e); } p.y = h + .08f; return p; }
     private RashPrototype owner; private Material paint, textPaint; private readonly List<Mesh> owned = new List<Mesh>(); private readonly List<GameObject> roots = new List<GameObject>();
     public sealed class Geometry
     {

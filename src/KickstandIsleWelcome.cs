@@ -51,20 +51,20 @@ public sealed class KickstandIsleWelcome : MonoBehaviour {
     public void Build(RashPrototype game,RashRoadActors actors,List<GameObject> actorModels,RashOriginalArt art,List<RashRoadObstacle> obstacles){
         // The arch stands at course distance 42. Each post's height is the arch top (centre height
         // plus 8.7 m) minus the ground height at the post, so both post tops meet the beam.
-        float half=RashCourse.HalfWidth(42), sign=42f;
+        float half=RashCourse.HalfWidth(42), archDistance=42f;
         // Arch posts on either side, and a barrier of posts and rails along the
         // first 120 m just off the road edge.
-        foreach(int side in new[]{-1,1}){float wall=side*(half+2);float top=RashCourse.Point(sign,0).y+8.7f;float h=top-P(sign,wall).y;Box(sign,wall,h*.5f,.45f,h,.6f,Red);for(float d=3;d<120;d+=4){Box(d,side*(half+2.2f),.95f,.13f,1.9f,.14f,Steel);Box(d,side*(half+2.2f),1.1f,.1f,.12f,3.9f,Cream);Box(d,side*(half+2.2f),.6f,.1f,.11f,3.9f,Red);}
+        foreach(int side in new[]{-1,1}){float wall=side*(half+2);float top=RashCourse.Point(archDistance,0).y+8.7f;float h=top-P(archDistance,wall).y;Box(archDistance,wall,h*.5f,.45f,h,.6f,Red);for(float d=3;d<120;d+=4){Box(d,side*(half+2.2f),.95f,.13f,1.9f,.14f,Steel);Box(d,side*(half+2.2f),1.1f,.1f,.12f,3.9f,Cream);Box(d,side*(half+2.2f),.6f,.1f,.11f,3.9f,Red);}
             // Flag posts behind the barrier wherever no building is in the way.
             for(int i=0;i<5;i++){float d=7+i*22, post=side*(half+4);if(Clear(d,post,.35f)){Box(d,post,3.8f,.1f,7.6f,.1f,Steel);Flag(d,post,6.3f,i==0||i==4?1:(new[]{0,2,3})[i-1]);}}}
         // The barrier blocks sit 1 m apart with a radius of 0.58 m, so neighbouring blocks overlap
         // and leave no gap.
         foreach(int side in new[]{-1,1})for(float d=3;d<120;d+=1) obstacles.Add(new RashRoadObstacle(){Distance=d,Lane=side*(half+2.2f),Radius=.58f,Name="EVENT BARRIER",Effect=RashRoadObstacle.EffectKind.Solid});
         // Dark arch beam across the road with a cream and dark chequer below it.
-        Box(sign,0,8.2f,half*2+4.5f,1.3f,.45f,Dark);
+        Box(archDistance,0,8.2f,half*2+4.5f,1.3f,.45f,Dark);
         // Two rows of 28 squares span the road plus 1.6 m on each side. The strip sits 0.28 m
         // nearer than the beam centre, just in front of the beam's face at 0.225 m.
-        for(int i=0;i<28;i++)for(int row=0;row<2;row++)Box(sign-.28f,-half-1.6f+i*(half*2+3.2f)/28f,7.76f+row*.28f,(half*2+3.2f)/28f,.28f,.04f,(i+row)%2==0?Cream:Dark);
+        for(int i=0;i<28;i++)for(int row=0;row<2;row++)Box(archDistance-.28f,-half-1.6f+i*(half*2+3.2f)/28f,7.76f+row*.28f,(half*2+3.2f)/28f,.28f,.04f,(i+row)%2==0?Cream:Dark);
 
         // 32-bit indices allow all boxes to share one mesh past 65535 vertices.
         var mesh=new Mesh{name="Isle start gathering",indexFormat=IndexFormat.UInt32};
@@ -76,8 +76,8 @@ public sealed class KickstandIsleWelcome : MonoBehaviour {
 
         // Banner text centred over the arch, scaled down to fit across the road.
         var text=new GameObject("ISLE OF MAN start banner",typeof(TextMesh));text.layer=26;text.transform.SetParent(transform,false);
-        text.transform.position=RashCourse.Point(sign,0)/*center lane*/+Vector3.up*8.45f;
-        text.transform.rotation=Quaternion.Euler(0,RashCourse.Heading(sign),0);
+        text.transform.position=RashCourse.Point(archDistance,0)/*center lane*/+Vector3.up*8.45f;
+        text.transform.rotation=Quaternion.Euler(0,RashCourse.Heading(archDistance),0);
         var t=text.GetComponent<TextMesh>();t.font=Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");t.fontSize=80;t.characterSize=.22f;t.anchor=TextAnchor.MiddleCenter;t.color=Cream;t.text="KICKSTAND  /  ISLE OF MAN";
         var tr=text.GetComponent<MeshRenderer>();var tm=new Material(t.font.material);materials.Add(tm);tr.sharedMaterial=tm;
         // Shrinks the text to the road width plus 2 m but never enlarges it. A zero width is

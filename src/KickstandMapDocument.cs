@@ -81,13 +81,13 @@ public sealed class KickstandMapDocument
         Require(d.road != null && d.race != null && d.road.units == "meters", "Missing road/race encoding.");
         // Compared with ==, so saved values must parse to exactly the same floats as these
         // literals.
-        Require(d.road.unitsPerMile == 1609.344f && d.road.degreesPerTurn == 0.09f && d.road.gradePerHeight == 0.002f && d.road.width == 15.46875f,
+        Require(d.road.unitsPerMile == 1609.344f && d.road.degreesPerTurn == 0.09f && d.road.gradePerHeight == 0.002f && d.road.width == RashRaceState.RoadWidth,
             "Incompatible road encoding.");
         // In format 3 the course always holds 35 miles and the race finish is 18 + tier*7 miles.
         // Tier 2 gives 18 + 14*1609.344 = 22548.816. Earlier formats need miles = tier*7, so tier
         // 3 gives 18 + 21*1609.344 = 33814.224.
-        bool distanceOk = Finite(c.miles) && Math.Abs(c.miles - (d.formatVersion == 3 ? 35f : d.selectedRaceTier * 7f)) < 0.00001f && d.race.startDistance == 18f
-            && Close(d.race.finishDistance, d.race.startDistance + (d.formatVersion == 3 ? d.selectedRaceTier * 7f : c.miles) * 1609.344f);
+        bool distanceOk = Finite(c.miles) && Math.Abs(c.miles - (d.formatVersion == 3 ? 35f : d.selectedRaceTier * 7f)) < 0.00001f && d.race.startDistance == RashRaceState.StartDistance
+            && Close(d.race.finishDistance, d.race.startDistance + (d.formatVersion == 3 ? d.selectedRaceTier * 7f : c.miles) * RashRaceState.UnitsPerMile);
         Require(distanceOk, "Race distance mismatch: miles=" + c.miles.ToString("R") + ", tier=" + d.selectedRaceTier + ", start="
             + d.race.startDistance.ToString("R") + ", finish=" + d.race.finishDistance.ToString("R") + ", expected="
             + (d.race.startDistance + c.miles * 1609.344f).ToString("R"));
@@ -125,7 +125,7 @@ public sealed class KickstandMapDocument
         Require(d.world.terrainRecipe == "existing-germany-world-v1" && d.world.presentationRecipe == "existing-germany-presentation-v1" && d.world.scenerySeed == 9102026 && d.world.forestSeed == 192861 && d.world.terrainTileSize == 256 && d.world.terrainSampleStep == 16 && d.world.buildingPadRadius == 45, "Legacy world inventory is read-only; edit settings instead");
         if (d.formatVersion == 3)
         {
-            Require(Close(d.worldFinishDistance, 18f + d.course.miles * 1609.344f) && d.worldRevision == "germany2-master-35-v1" && d.forestEdits != null, "Invalid master world definition");
+            Require(Close(d.worldFinishDistance, RashRaceState.StartDistance + d.course.miles * RashRaceState.UnitsPerMile) && d.worldRevision == "germany2-master-35-v1" && d.forestEdits != null, "Invalid master world definition");
             d.forestEdits.Validate(d);
         }
         HashSet<string> ids = new HashSet<string>(); foreach (AssetReference a in d.assets) Require(a != null && ids.Add(a.id), "Duplicate/missing asset ID");
@@ -171,7 +171,7 @@ public sealed class KickstandMapEvents : MonoBehaviour
             // s is the road distance in meters. Zones past the visible end are skipped, and zones
             // in the first tenth of a mile get no stalls or grandstand. Buffers are cleared so
             // each zone gets its own mesh.
-            float s=18f+z.mile*1609.344f;if(s>KickstandMapRuntime.VisibleEnd)continue;bool prelude=z.mile<.1f;vertices.Clear();triangles.Clear();colors.Clear();int side;
+            float s=RashRaceState.StartDistance+z.mile*RashRaceState.UnitsPerMile;if(s>KickstandMapRuntime.VisibleEnd)continue;bool prelude=z.mile<.1f;vertices.Clear();triangles.Clear();colors.Clear();int side;
             // Rails run from -0.7 to +0.3 of the zone length every 5 m on both sides. With length
             // 160 that is -112 to 43, 32 posts per side.
             for(side=-1;side<=1;side+=2){for(float x=-z.length*.7f;x<z.length*.3f;x+=5){Box(s+x,side*10.4f,.85f,.16f,.12f,4.9f,Steel);Box(s+x,side*10.4f,.45f,.12f,.09f,4.9f,Steel);Box(s+x,side*10.4f,.6f,.15f,1.2f,.15f,Steel);}

@@ -12,7 +12,7 @@ public static class KickstandMasterMap
         master.revision = "phase3-master-world";
         master.worldRevision = "germany2-master-35-v1";
         // 18 m start offset plus miles in metres. 35 miles gives 18 + 56327.04 = 56345.04.
-        master.worldFinishDistance = 18f + master.course.miles * 1609.344f;
+        master.worldFinishDistance = RashRaceState.StartDistance + master.course.miles * RashRaceState.UnitsPerMile;
         master.forestEdits = new KickstandForestEdits();
         master.representation = "one-master-world-with-five-race-finishes";
         master.limitations = new[]
@@ -34,7 +34,7 @@ public static class KickstandMasterMap
         race.race.raceId = race.mapId + ".race" + tier;
         // Each tier adds 7 miles. Tier 3 gives 18 + 21 × 1609.344 = 33814.224, and tier 5 matches
         // the master's world finish.
-        race.race.finishDistance = 18f + tier * 7f * 1609.344f;
+        race.race.finishDistance = RashRaceState.StartDistance + tier * 7f * RashRaceState.UnitsPerMile;
         KickstandMapDocument.Validate(race);
         return race;
     }

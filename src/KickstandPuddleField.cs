@@ -24,8 +24,8 @@ public sealed class KickstandPuddleField : MonoBehaviour
         {
             // Heading change over 110 m, in radians per metre. A 20° bend gives about .0032 and is
             // kept, while 30° gives about .0048 and is skipped.
-            float pitch = Mathf.Abs(Mathf.DeltaAngle(RashCourse.Heading(d - 55), RashCourse.Heading(d + 55))) * Mathf.Deg2Rad / 110;
-            if (pitch > .004f) continue;
+            float curvature = Mathf.Abs(Mathf.DeltaAngle(RashCourse.Heading(d - 55), RashCourse.Heading(d + 55))) * Mathf.Deg2Rad / 110;
+            if (curvature > .004f) continue;
             // Lane stays within 65% of the half width.
             float lane = ((float)random.NextDouble() * 2 - 1) * RashCourse.HalfWidth(d) * .65f;
             var puddle = new Puddle { distance = d, lane = lane, width = 1.1f + (float)random.NextDouble() * .7f, length = 2.4f + (float)random.NextDouble() * 1.8f };

@@ -102,7 +102,7 @@ public sealed class RashAuditRun : MonoBehaviour
     {
         // 1609.344 m per mile, offset 18 m. Mile 7.3 gives 18 + 11748.21 = 11766.21 m. The camera
         // sits 7.6 m behind and 5.4 m up, looking 20 m ahead.
-        if (!holding || !camera) return; float distance = 18f + mile * 1609.344f;
+        if (!holding || !camera) return; float distance = RashRaceState.StartDistance + mile * RashRaceState.UnitsPerMile;
         Vector3 h = Quaternion.Euler(0f, RashCourse.Heading(distance), 0f) * Vector3.forward;
         camera.transform.position = RashCourse.Point(distance, 0f) - h * 7.6f + Vector3.up * 5.4f;
         camera.transform.LookAt(RashCourse.Point(distance, 0f) + h * 20 + Vector3.up * 1.6f);

@@ -345,7 +345,7 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
                     // exist only in the detailed model.
                     for(int group=0;group<(id==12?2:1);group++)
                     {
-                        for(int color=0;color<45;color++)
+                        for(int strand=0;strand<45;strand++)
                         {
                             float x=Random.Range(-.61f,.61f),z=Random.Range(-.31f,.31f);
                             float yy=.44f+group*.42f;

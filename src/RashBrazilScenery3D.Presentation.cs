@@ -30,7 +30,7 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
                     Bounds local = scenery.BodyMesh().bounds;
                     // The height is the uniform model scale, matching modelRoot.localScale in
                     // Prepare.
-                    float height = scenery.Height, scale = height;
+                    float scale = scenery.Height;
                     Vector3 pivot = scenery.MeshOrigin(local);
                     Vector3 center = pivot + scenery.baseRotation * (local.center * scale);
                     box = new RashRecoveryNavigation.Box(
@@ -59,7 +59,7 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
             if (modelRoot) modelRoot.gameObject.SetActive(false);
             return;
         }
-        float rangeSquared = ((Vector3)camera.transform.position - origin).sqrMagnitude;
+        float rangeSquared = (camera.transform.position - origin).sqrMagnitude;
         // Compared squared: 1400² = 1,960,000.
         if (RashCourse.IsOriginalTest && rangeSquared > 1400f * 1400f)
         {
@@ -352,7 +352,7 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
             material.SetVector("_Rect", rect);
             foliageMaterials[CacheKey(definition.id)] = material;
             var verts = new List<Vector3>();
-            var ids = new List<Vector2>();
+            var uvs = new List<Vector2>();
             var tris = new List<int>();
             // Three planes 60° apart cross at the centre.
             for (int plane = 0; plane < 3; plane++)
@@ -363,12 +363,12 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
                 verts.Add(turn * new Vector3(horizontalSize * .5f, bottom, 0f));
                 verts.Add(turn * new Vector3(-horizontalSize * .5f, 1f, 0f));
                 verts.Add(turn * new Vector3(horizontalSize * .5f, 1f, 0f));
-                ids.AddRange(new[] { Vector2.zero, Vector2.right, Vector2.up, Vector2.one });
+                uvs.AddRange(new[] { Vector2.zero, Vector2.right, Vector2.up, Vector2.one });
                 tris.AddRange(new[] { b, b + 1, b + 2, b + 1, b + 3, b + 2 });
             }
             // The mesh is uploaded and its CPU copy released, so it can't be read or edited
             // afterwards.
-            var mesh = new Mesh { name = "Fixed intersecting painted foliage " + definition.id }; mesh.SetVertices(verts); mesh.SetUVs(0, ids); mesh.SetTriangles(tris, 0); mesh.RecalculateNormals(); mesh.RecalculateBounds(); mesh.UploadMeshData(true);
+            var mesh = new Mesh { name = "Fixed intersecting painted foliage " + definition.id }; mesh.SetVertices(verts); mesh.SetUVs(0, uvs); mesh.SetTriangles(tris, 0); mesh.RecalculateNormals(); mesh.RecalculateBounds(); mesh.UploadMeshData(true);
             foliageMeshes[CacheKey(definition.id)] = mesh;
         }
         var plants = new GameObject("Fixed layered foliage", typeof(MeshFilter), typeof(MeshRenderer));
@@ -402,14 +402,14 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
             material.SetFloat("_Shape", info?.shape ?? 2f);
             signs.Add(CacheKey(definition.id), material);
             // The face quad keeps the artwork's aspect ratio.
-            var planes = new Mesh { name = "Approved sign art " + definition.id };
-            planes.vertices = new[] { new Vector3(-width * .5f, bottom, .002f),
+            var faceMesh = new Mesh { name = "Approved sign art " + definition.id };
+            faceMesh.vertices = new[] { new Vector3(-width * .5f, bottom, .002f),
                 new Vector3(width * .5f, bottom, .002f), new Vector3(-width * .5f, top, .002f),
                 new Vector3(width * .5f, top, .002f) };
-            planes.uv = new[] { Vector2.zero, Vector2.right, Vector2.up, Vector2.one };
-            planes.triangles = new[] { 0, 2, 1, 1, 2, 3 };
-            planes.RecalculateBounds();
-            faces.Add(CacheKey(definition.id), planes);
+            faceMesh.uv = new[] { Vector2.zero, Vector2.right, Vector2.up, Vector2.one };
+            faceMesh.triangles = new[] { 0, 2, 1, 1, 2, 3 };
+            faceMesh.RecalculateBounds();
+            faces.Add(CacheKey(definition.id), faceMesh);
         }
         var faceObject = new GameObject("Fixed sign artwork", typeof(MeshFilter), typeof(MeshRenderer));
         faceObject.transform.SetParent(modelRoot, false);

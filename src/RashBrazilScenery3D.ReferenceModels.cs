@@ -134,7 +134,7 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
             // already returned.
             b.PreserveUnitHeight=true;
             bool conifer=id==99||id==109||id==114||(id>=308&&id<=311)||id==430,
-                 paucarina=id==100||id==268||id==275||id==350||id==351||id==352||id==314||id==315,
+                 casuarina=id==100||id==268||id==275||id==350||id==351||id==352||id==314||id==315,
                  crown=id==105||id==107||id==115||id==116||id==312||id==313||(id>=393&&id<=395),
                  conserved=id==389||id==390||id==391||id==392||(id>=473&&id<=482),
                  snow=RashCourse.CountryIndex==2||(id>=430&&id<=436),
@@ -142,7 +142,7 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
             float w=Mathf.Clamp(Width(s),.25f,2.2f);
             Color bark=new Color(.31f,.23f,.14f),foliage=snow?new Color(.64f,.68f,.61f):
                 RashCourse.CountryIndex==4||RashCourse.CountryIndex==6?new Color(.31f,.37f,.15f):new Color(.24f,.38f,.1f);
-            if(conifer||paucarina)
+            if(conifer||casuarina)
             {
                 b.Beam(Vector3.zero,Vector3.up*.96f,.02f,bark,2,low?6:10);
                 int n=low?5:9;

@@ -51,9 +51,9 @@ public sealed class RashBrazilSky : MonoBehaviour {
         bool world = Enabled && RashRemaster.Enabled;
         // Max(1) keeps the fade range above zero. With shadow distance 100, the fade runs from 60
         // to 97.
-        float drawDistance = Mathf.Max(1, QualitySettings.shadowDistance);
+        float shadowDistance = Mathf.Max(1, QualitySettings.shadowDistance);
         Shader.SetGlobalVector("_KickstandShadowFade",
-            new Vector4(drawDistance * .6f, drawDistance * .97f, 0f, 0f));
+            new Vector4(shadowDistance * .6f, shadowDistance * .97f, 0f, 0f));
         Light directional = RenderSettings.sun;
         if (directional) {
             bool castShadow = world && !RashHdGrade.NightStage;

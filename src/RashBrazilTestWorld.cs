@@ -58,7 +58,7 @@ public sealed class RashBrazilTestWorld : MonoBehaviour
             if (model == null) continue;
             float distance = RashCourse.Distance(placement.nativeDistance);
             // Uses the same lateral scale as BuildDriveways; change both together.
-            float lane = placement.side * placement.lateral * 0.030212402f;
+            float lane = placement.side * placement.lateral * (RashRaceState.RoadWidth / 512);
             // Flattening radius is 32 for buildings and 7 or 6 for everything else. Any new value
             // has to stay at or below the 48-unit cell size, or Relief's neighbour search misses
             // it.
@@ -84,7 +84,7 @@ public sealed class RashBrazilTestWorld : MonoBehaviour
         // Sections are 9656.064 of course distance counted from 18. Lerp clamps, so the noise
         // amplitude grows from 24 to 49 over sections 0 to 4 and then stays at 49. Example: z =
         // 20000 gives section 2 and amplitude 36.5.
-        float section = Mathf.Floor(Mathf.Max(0, z - 18) / 9656.064f);
+        float section = Mathf.Floor(Mathf.Max(0, z - 18) / RashOriginalBrazilCourse.BaseLength);
         float height = rise * (7 + Mathf.Lerp(24, 49, section / 4) *
             Mathf.PerlinNoise(z * 0.0024f + 15, lane * 0.004f + 44) +
             9 * Mathf.PerlinNoise(z * 0.009f, lane * 0.011f));
@@ -136,7 +136,7 @@ public sealed class RashBrazilTestWorld : MonoBehaviour
         // Level 2, ends[2] = ends[1] + 9000. With Level 0, ends[0] is 9000.
         for (int section = 0; section < 4; section++)
             ends[section] = section < RashCourse.Level ?
-                RashCourse.Point(18 + (section + 1) * 9656.064f, 0).z :
+                RashCourse.Point(18 + (section + 1) * RashOriginalBrazilCourse.BaseLength, 0).z :
                 section == 0 ? 9000 : ends[section - 1] + 9000;
         Shader.SetGlobalVector("_BrazilSectionEnds", new Vector4(ends[0], ends[1], ends[2], ends[3]));
         land = new Material(Resources.Load<Shader>("Remaster/BrazilTest/Terrain"))
@@ -640,7 +640,7 @@ public sealed class RashBrazilTestWorld : MonoBehaviour
             if (model.id == 40 || model.id == 260 || model.id == 262 ||
                 model.id == 381) continue;
             float distance = RashCourse.Distance(placement.nativeDistance);
-            float lane = placement.side * placement.lateral * 0.030212402f;
+            float lane = placement.side * placement.lateral * (RashRaceState.RoadWidth / 512);
             if (Mathf.Abs(lane) > 100 || RashOriginalBrazilCourse.NearBridge(distance, 100) ||
                 RashCourse.NearIntersection(distance, 55)) continue;
             if (stride++ % 3 == 0) continue;
@@ -1090,16 +1090,16 @@ public sealed class RashBrazilTestWorld : MonoBehaviour
                 // z only shrinks as distance grows, so once this breaks every remaining step
                 // breaks too.
                 if (z < 35) break;
-                bool atJunction = false;
+                bool blocked = false;
                 foreach (float intersection in RashCourse.Intersections)
-                    if (Mathf.Abs(intersection - z) < 38) atJunction = true;
-                if (atJunction) continue;
-                // atJunction is also set by any pad whose rectangle covers the spot: 20 along and
+                    if (Mathf.Abs(intersection - z) < 38) blocked = true;
+                if (blocked) continue;
+                // blocked is also set by any pad whose rectangle covers the spot: 20 along and
                 // 10 across, each plus the pad radius. This scans every pad.
                 foreach (List<Pad> cell in pads.Values) foreach (Pad placed in cell)
                     if (Mathf.Abs(placed.z - z) < 20 + placed.radius &&
-                        Mathf.Abs(placed.lane - lane) < 10 + placed.radius) atJunction = true;
-                if (atJunction) continue;
+                        Mathf.Abs(placed.lane - lane) < 10 + placed.radius) blocked = true;
+                if (blocked) continue;
                 Vector3 position = ground(z);
                 Vector3 tangent = ground(z + 14) - ground(z - 14);
                 // Rejects a 28-unit chord sloping more than about 0.12, or a midpoint more than

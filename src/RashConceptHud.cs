@@ -58,7 +58,7 @@ public static class RashConceptHud
     {
         // Must keep Draw's scale and anchor so rects from R line up with the live HUD. The rect is
         // in strip space, as R returns it.
-        const float canvasWidth=1672, canvasHeight=941;
+        const float canvasWidth=DesignWidth, canvasHeight=ArtTop+DesignHeight;
         const float drivingScale=.82f; // same contraction as the live HUD
         float s=Mathf.Min(width/canvasWidth,height/canvasHeight)*drivingScale;
         return new Rect((width-canvasWidth*s)*.5f+rect.x*s,height-DesignHeight*s-5+rect.y*s,rect.width*s,rect.height*s);
@@ -368,10 +368,10 @@ public static class RashConceptHud
         for(int y=0;y<48;y++)for(int x=0;x<48;x++)
         {
             Vector2 v=new Vector2((x-23.5f)/23,(y-23.5f)/23);float d=v.magnitude,sphere=Mathf.Clamp01(1-d*d);
-            float ellipse=Mathf.Exp(-((v.x+.25f)*(v.x+.25f)+(v.y-.3f)*(v.y-.3f))*32);
+            float glare=Mathf.Exp(-((v.x+.25f)*(v.x+.25f)+(v.y-.3f)*(v.y-.3f))*32);
             // red-orange cap with an independent dim red/black socket, not an illuminated red square
-            Color c=on?new Color(.30f+.65f*sphere,.015f+.070f*ellipse,.008f):new Color(.09f+.08f*sphere,.008f,.006f);
-            c+=new Color(.40f,.18f,.14f)*ellipse;c.a=Mathf.Clamp01((1-d)*12);p[y*48+x]=c;
+            Color c=on?new Color(.30f+.65f*sphere,.015f+.070f*glare,.008f):new Color(.09f+.08f*sphere,.008f,.006f);
+            c+=new Color(.40f,.18f,.14f)*glare;c.a=Mathf.Clamp01((1-d)*12);p[y*48+x]=c;
         }
         t.SetPixels(p);t.Apply();return t;
     }

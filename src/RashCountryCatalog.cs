@@ -29,7 +29,7 @@ public static class RashCountryCatalog
             countries[2].miles = new float[] { 7, 14, 21, 28, 35 };
             countries[2].name = "Alpine Assault";
             countries[1].name = "Isle of Man";
-            countries[1].miles = Array.ConvertAll(KickstandIsleOfMan.Data.ends, end => end / 1609.344f);
+            countries[1].miles = Array.ConvertAll(KickstandIsleOfMan.Data.ends, end => end / RashRaceState.UnitsPerMile);
         }
         if (index < 0 || index >= countries.Length) throw new ArgumentOutOfRangeException("index");
         return countries[index];

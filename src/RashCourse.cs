@@ -21,7 +21,7 @@ public static class RashCourse
     public static bool IsSwitchback { get; private set; }
     public static bool IsGermanyTest { get; private set; }
     public static bool GeographicRoute => IsSwitchback || KickstandIsleOfMan.IsActive;
-    public static float HalfWidth(float distance) { return KickstandIsleOfMan.IsActive ? KickstandIsleOfMan.HalfWidth(distance) : 7.734375f; }
+    public static float HalfWidth(float distance) { return KickstandIsleOfMan.IsActive ? KickstandIsleOfMan.HalfWidth(distance) : RashRaceState.RoadWidth * .5f; }
     public static string AssetRoot => string.IsNullOrEmpty(Data.assetRoot) ? "Course" : Data.assetRoot;
     /// <summary>
     /// Isle of Man end distances come first, then a format-3 document's own finish, else the
@@ -31,9 +31,9 @@ public static class RashCourse
     {
         get
         {
-            if (KickstandIsleOfMan.IsActive) return 18 + KickstandIsleOfMan.Data.ends[Level - 1];
+            if (KickstandIsleOfMan.IsActive) return RashRaceState.StartDistance + KickstandIsleOfMan.Data.ends[Level - 1];
             if (KickstandGermany2Map.ActiveDocument?.formatVersion == 3) return KickstandGermany2Map.ActiveDocument.race.finishDistance;
-            return 18 + (IsOriginalTest || IsSwitchback ? Data.miles : RashCountryCatalog.Get(CountryIndex).miles[Level - 1]) * 1609.344f;
+            return RashRaceState.StartDistance + (IsOriginalTest || IsSwitchback ? Data.miles : RashCountryCatalog.Get(CountryIndex).miles[Level - 1]) * RashRaceState.UnitsPerMile;
         }
     }
     public static void Initialize() { if (Data == null) Select(0, 1); }
@@ -107,7 +107,7 @@ public static class RashCourse
         // FinishDistance reads CountryIndex and Level, so this must follow their assignment. Six
         // miles over 2000 native steps gives about 4.83 units per step. The Master branch needs an
         // active document.
-        UnitsPerNative = isle ? KickstandIsleOfMan.Data.step : (KickstandMapRuntime.Master ? KickstandGermany2Map.ActiveDocument.road.unitsPerNative : (FinishDistance - 18) / (Data.nativeFinish - Data.nativeStart));
+        UnitsPerNative = isle ? KickstandIsleOfMan.Data.step : (KickstandMapRuntime.Master ? KickstandGermany2Map.ActiveDocument.road.unitsPerNative : (FinishDistance - RashRaceState.StartDistance) / (Data.nativeFinish - Data.nativeStart));
 
         centers = new Vector3[Data.turn.Length];
         angles = new float[centers.Length];
@@ -140,8 +140,8 @@ public static class RashCourse
     /// <summary>
     /// Native nativeStart maps to distance 18; Index is the inverse.
     /// </summary>
-    public static float Distance(float native) { return 18 + (native - Data.nativeStart) * UnitsPerNative; }
-    static float Index(float distance) { return Data.nativeStart + (distance - 18) / UnitsPerNative; }
+    public static float Distance(float native) { return RashRaceState.StartDistance + (native - Data.nativeStart) * UnitsPerNative; }
+    static float Index(float distance) { return Data.nativeStart + (distance - RashRaceState.StartDistance) / UnitsPerNative; }
     public static Model FindModel(int id) { return Array.Find(Data.models, m => m.id == id); }
     public static float Heading(float distance)
     {

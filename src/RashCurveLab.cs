@@ -30,7 +30,7 @@ public static class RashCurveLab
         // Lab distances start 18 behind course distance. This returns the first bend whose end is
         // past the position, so bends must be ordered by end; beyond the last bend it returns
         // null.
-        float labDistance = distance - 18f;
+        float labDistance = distance - RashRaceState.StartDistance;
         foreach (Bend bend in Data.bends) if (labDistance < bend.end) return bend;
         return null;
     }
@@ -139,8 +139,8 @@ public sealed class RashCurveLabWorld : MonoBehaviour
                 // The .001 floor avoids dividing by zero when two samples coincide.
                 float t = Mathf.Clamp01(Vector2.Dot(p - new Vector2(a.x, a.z), ab) / Mathf.Max(.001f, ab.sqrMagnitude));
                 Vector3 best = Vector3.Lerp(a, b, t);
-                float penetration = (p - new Vector2(best.x, best.z)).sqrMagnitude;
-                if (penetration < close) { close = penetration; ground = best.y; }
+                float distanceSq = (p - new Vector2(best.x, best.z)).sqrMagnitude;
+                if (distanceSq < close) { close = distanceSq; ground = best.y; }
             }
             float radial = Mathf.Sqrt(close);
             distances[index] = radial;

@@ -116,7 +116,7 @@ public static class RashGermanyCourse
             // 35 m of a cover.
             if(s<0||s>length+100||System.Array.Find(c.models,m=>m.id==id)==null||Covered(s+18f,35f))return;
             placements.Add(new RashCourse.Placement{model=id,nativeDistance=start+Mathf.RoundToInt(s/(length/(finish-start))),
-                side=lane<0?-1:1,lateral=Mathf.RoundToInt(Mathf.Abs(lane)*512/15.46875f),scale=scale,flip=flip});
+                side=lane<0?-1:1,lateral=Mathf.RoundToInt(Mathf.Abs(lane)*512/RashRaceState.RoadWidth),scale=scale,flip=flip});
         };
         // A fixed seed keeps every build identical. Adding or reordering rng calls shifts
         // everything placed after them.

@@ -209,7 +209,7 @@ public sealed class RashGermanyRoad : MonoBehaviour
             float d = start + i * 4;
             // This half width equals innerEdge below, so the road edge meets the inner junction
             // lanes.
-            float half = 15.46875f * 0.5f;
+            float half = RashRaceState.RoadWidth * 0.5f;
             for (int s = 0; s < 2; s++) {
                 float x = (s == 0 ? -1 : 1) * half;
                 // The road sits 0.025 up, above the junction arms at 0.018 and below ice at 0.045.
@@ -231,7 +231,7 @@ public sealed class RashGermanyRoad : MonoBehaviour
             List<Vector2> uv = new List<Vector2>(), mask = new List<Vector2>();
             List<int> triangles = new List<int>();
             float[] rows = RashRoadGeometry.Rows(distance - RashRoadGeometry.HalfJunction - .75f, distance + RashRoadGeometry.HalfJunction + .75f);
-            float innerEdge = 7.734375f;
+            float innerEdge = RashRaceState.RoadWidth * 0.5f;
             float[] lanes = { -170f, -innerEdge-2.8f, -innerEdge, innerEdge, innerEdge+2.8f, 170f };
             for (int row = 0; row < rows.Length; row++) for (int lane = 0; lane < 6; lane++) {
                 // This assumes the junction mesh stores six vertices per row, row-major, matching
@@ -257,7 +257,7 @@ public sealed class RashGermanyRoad : MonoBehaviour
             if (prop.type < 11 || prop.type > 13) continue;
             float d = RashCourse.Distance(prop.nativeDistance);
             // Patch center, measured in the course's lateral road metres.
-            float x = prop.lateral * 15.46875f / 512f;
+            float x = prop.lateral * RashRaceState.RoadWidth / 512f;
             if (RashGermanyCourse.Variant == 2 && KickstandMapRuntime.Covered(d, 25)) continue;
 
             Material ice = new Material(Resources.Load<Shader>(KickstandMapRuntime.World.surface.iceShader));

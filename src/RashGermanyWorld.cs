@@ -43,7 +43,7 @@ public sealed class RashGermanyWorld : MonoBehaviour {
 			// (radius+padMargin).
 			float radius=landmark.radius+Mathf.Max(w.terrain.padBlend,w.forest.padMargin);
 			var lo=PadCell(XZ(landmark.p)-Vector2.one*radius);var hi=PadCell(XZ(landmark.p)+Vector2.one*radius);
-			for(int z=lo.x;z<=hi.x;z++)for(int x=lo.y;x<=hi.y;x++){var k=new Vector2Int(z,x);if(!padCells.TryGetValue(k,out var cell))padCells[k]=cell=new List<Pad>();cell.Add(landmark);}
+			for(int x=lo.x;x<=hi.x;x++)for(int z=lo.y;z<=hi.y;z++){var k=new Vector2Int(x,z);if(!padCells.TryGetValue(k,out var cell))padCells[k]=cell=new List<Pad>();cell.Add(landmark);}
 		}
 	}
 	List<Pad> PadCandidates(Vector2 point){return padCells.TryGetValue(PadCell(point),out var cell)?cell:noPads;}
@@ -67,7 +67,7 @@ public sealed class RashGermanyWorld : MonoBehaviour {
 			if(s<=KickstandMapRuntime.VisibleEnd+w.terrain.afterFinish)for(int i=-w.terrain.tileRadius;i<=w.terrain.tileRadius;i++)for(int j=-w.terrain.tileRadius;j<=w.terrain.tileRadius;j++)tiles.Add(c+new Vector2Int(j,i));
 		}
 		foreach(var p in RashCourse.Data.placements)
-			if (RashCourse.FindModel(p.model).category=="building")pads.Add(new Pad{p=RashCourse.Point(RashCourse.Distance(p.nativeDistance),p.side*p.lateral*15.46875f/512),radius=w.terrain.buildingPadRadius});
+			if (RashCourse.FindModel(p.model).category=="building")pads.Add(new Pad{p=RashCourse.Point(RashCourse.Distance(p.nativeDistance),p.side*p.lateral*RashRaceState.RoadWidth/512),radius=w.terrain.buildingPadRadius});
 		// Document landmarks are filtered by tier except under Master. Without settings, only tier
 		// 5 gets the fixed church and castle.
 		if(KickstandGermany2Map.Settings!=null)foreach(var l in KickstandGermany2Map.ActiveDocument.landmarks){if(l.deleted||!(KickstandMapRuntime.Master||RashGermanyCourse.Tier>=l.minimumTier))continue;PlaceLandmark(l.assetKey,l.mile,l.lane,l.height,l.lift,l.relativeYaw,l.revealMile);}
@@ -113,8 +113,8 @@ public sealed class RashGermanyWorld : MonoBehaviour {
 		if(KickstandMapRuntime.Covered(s,200))nearest.y=RashCourse.Point(s,0).y;
 		float h=nearest.y+w.terrain.surfaceOffset+edge*shape;
 		if(hasCastleHill){
-			float hilltop=Vector2.Distance(p,XZ(castleHill));
-			float mass=1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(w.terrain.castleInner,w.terrain.castleOuter,hilltop));
+			float hillDistance=Vector2.Distance(p,XZ(castleHill));
+			float mass=1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(w.terrain.castleInner,w.terrain.castleOuter,hillDistance));
 			float nearRoad=Mathf.SmoothStep(0,1,Mathf.InverseLerp(w.terrain.castleRoadNear,w.terrain.castleRoadFar,d));
 			// Max means the hill only ever raises terrain. nearRoad keeps it at road level close
 			// to the road.
@@ -122,14 +122,13 @@ public sealed class RashGermanyWorld : MonoBehaviour {
 		}
 		float sumY=0,sumW=0,vicinity=0;
 		foreach(var landmark in PadCandidates(p)){
-			var landmarkPad=landmark;
-			float padDistance=Vector2.Distance(p,XZ(landmarkPad.p));
-			if(padDistance>=landmarkPad.radius+w.terrain.padBlend)continue;
-			float mass=1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(landmarkPad.radius,landmarkPad.radius+w.terrain.padBlend,padDistance));
+			float padDistance=Vector2.Distance(p,XZ(landmark.p));
+			if(padDistance>=landmark.radius+w.terrain.padBlend)continue;
+			float mass=1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(landmark.radius,landmark.radius+w.terrain.padBlend,padDistance));
 			// The +25 keeps the weight finite at a pad's center, and the cube favors the nearest
 			// pad strongly.
 			float weight=mass*mass*mass/(padDistance*padDistance+25);
-			sumY+=(landmarkPad.p.y-.08f)*weight;sumW+=weight;vicinity=Mathf.Max(vicinity,mass);
+			sumY+=(landmark.p.y-.08f)*weight;sumW+=weight;vicinity=Mathf.Max(vicinity,mass);
 		}
 		if(sumW>0)h=Mathf.Lerp(h,sumY/sumW,vicinity);
 		// cover ramps from 0 to 1 between Start-coverBlend and Start+coverInner, and back to 0
@@ -192,7 +191,7 @@ public sealed class RashGermanyWorld : MonoBehaviour {
 		for(int tree=0;tree<w.forest.attemptsPerTile;tree++){
 			Vector2 p=new Vector2(tile.x*256+(float)random.NextDouble()*256,tile.y*256+(float)random.NextDouble()*256),g=Ground(p);
 			if(g.y<w.forest.nearRoad||g.y>w.forest.farRoad)continue;bool nearHouse=false;
-			foreach(var landmark in PadCandidates(p)){Pad pad=landmark;if(Vector2.Distance(p,XZ(pad.p))<pad.radius+w.forest.padMargin){nearHouse=true;break;}}
+			foreach(var landmark in PadCandidates(p)){if(Vector2.Distance(p,XZ(landmark.p))<landmark.radius+w.forest.padMargin){nearHouse=true;break;}}
 			if(nearHouse)continue;Nearest(p,out var n,out _,out float tileRoadS);
 			if(KickstandMapRuntime.Covered(tileRoadS,65))continue;
 			if(RashCourse.NearIntersection(tileRoadS,50)&&Vector2.Distance(p,XZ(n))<185)continue;
@@ -207,11 +206,11 @@ public sealed class RashGermanyWorld : MonoBehaviour {
 			else {
 				// Under Master, edits may move, resize or delete the generated tree. Every
 				// candidate that passes the filters, deleted or not, goes into ForestCatalog.
-				var unchanged=forestEdits.Resolve($"forest/{tile.x}/{tile.y}/{tree}",new Vector3(p.x,g.x,p.y),height,Ground,w.forest);
-				ForestCatalog.Add(unchanged);
-				if(unchanged.conflict)ForestConflicts.Add(unchanged.id+": source changed or target violates forest roadside clearance");
-				if(unchanged.deleted)continue;
-				Tree(v,t,colors,unchanged.position,unchanged.height);
+				var resolved=forestEdits.Resolve($"forest/{tile.x}/{tile.y}/{tree}",new Vector3(p.x,g.x,p.y),height,Ground,w.forest);
+				ForestCatalog.Add(resolved);
+				if(resolved.conflict)ForestConflicts.Add(resolved.id+": source changed or target violates forest roadside clearance");
+				if(resolved.deleted)continue;
+				Tree(v,t,colors,resolved.position,resolved.height);
 				ForestTrees++;
 			}
 		}

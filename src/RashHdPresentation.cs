@@ -197,8 +197,8 @@ public sealed class RashHdPresentation : MonoBehaviour
 			var visible = VisibleSize(Replacement(actor.StandingSprite)).y * image.transform.lossyScale.y;
 			// Model 86 targets 4.7 × 0.8541067 ≈ 4.014, and every other pedestrian 3.416. The
 			// result is divided by the visible world height.
-			var sourceModelWidth = (actor.NativeModel == 86 ? 4.7f : 4f) * 0.8541067f;
-			return Vector3.one * (sourceModelWidth / Mathf.Max(0.1f, visible));
+			var targetHeight = (actor.NativeModel == 86 ? 4.7f : 4f) * RashPedestrianClips.FigureScale;
+			return Vector3.one * (targetHeight / Mathf.Max(0.1f, visible));
 		}
 		// The two reaction sheets are drawn at 60 %.
 		return replacement.name.Contains("REACTIONS-08") || replacement.name.Contains("REACTIONS-09") ? Vector3.one * 0.6f : Vector3.one;

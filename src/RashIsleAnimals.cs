@@ -40,11 +40,10 @@ public static class RashIsleAnimals
     { get { if (library == null) { var asset = Resources.Load<TextAsset>("Remaster/Animals/IsleOfMan/library"); library = JsonUtility.FromJson<Library>(asset.text); Resources.UnloadAsset(asset); } return library.styles; } }
     public static Style Find(string name)
     {
-        Style found = Array.Find(Styles, s => s.id == name);
         // Libraries are searched in a fixed order: Isle of Man, Brazil, Alpine, then Campaign. The
         // first matching id wins, and the result is null if none match. Each library loads the
         // first time it is searched.
-        return found ?? Array.Find(BrazilStyles, s => s.id == name)
+        return Array.Find(Styles, s => s.id == name) ?? Array.Find(BrazilStyles, s => s.id == name)
             ?? Array.Find(AlpineStyles, s => s.id == name)
             ?? Array.Find(CampaignStyles, s => s.id == name);
     }

@@ -152,14 +152,14 @@ public sealed class RashOriginalArt : MonoBehaviour
     {
         // Every third 12-unit slot along z uses "tree_brazil". SceneryHalfWidth repeats this
         // choice and must stay identical to it.
-        bool palm = !hut && Mathf.RoundToInt(position.z / 12f) % 3 == 0;
+        bool bush = !hut && Mathf.RoundToInt(position.z / 12f) % 3 == 0;
         Texture2D texture = Texture(hut ? BuildingName(position.z) :
-            (palm ? "tree_brazil" : "palm"));
+            (bush ? "tree_brazil" : "palm"));
         if (!texture)
             return;
         originalScenery.Add(original);
         GameObject sprite = SpriteObject(hut ? "Original roadside hut" :
-            (palm ? "Original Brazil bush" : "Original palm"), texture, height, position, true);
+            (bush ? "Original Brazil bush" : "Original palm"), texture, height, position, true);
         sprite.transform.SetParent(courseRoot ? courseRoot : transform, true);
         spriteScenery.Add(sprite);
     }
@@ -375,12 +375,12 @@ public sealed class RashOriginalArt : MonoBehaviour
         // inside it. Far 200 gives 176. Every layout number is authored for 280.
         float distance = Mathf.Min(280f, camera.farClipPlane * 0.88f);
         // Scale the strips with the camera's field of view relative to 65 degrees.
-        float editedFieldScale = Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad) /
+        float fieldOfViewScale = Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad) /
                                  Mathf.Tan(Mathf.PI * 65f / 360f);
         sky.Horizon = BackdropStrip(sky.Root.transform, layer, distance, "Horizon",
             Texture("PacingSkies/horizon_brazil"),
-            42f * editedFieldScale, 106.25f * editedFieldScale);
-        float cloudHeight = 210.9375f * editedFieldScale;
+            42f * fieldOfViewScale, 106.25f * fieldOfViewScale);
+        float cloudHeight = 210.9375f * fieldOfViewScale;
         // At 280 units, 280 * tan(half FOV) is the half view height. Clouds sit 8% above that,
         // lowered by 35% of their height: at 65 degrees, about 192.6 - 73.8 = 118.8.
         float cloudY = 280f * Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad) * 1.08f - cloudHeight * 0.35f;
@@ -682,7 +682,7 @@ public sealed class RashOriginalArt : MonoBehaviour
 
     void LateUpdate()
     {
-        using (RashPerformanceAudit.Scope performanceAuditScope = RashPerformanceAudit.Measure(
+        using (RashPerformanceAudit.Measure(
             RashPerformanceAudit.Area.Billboards))
         {
             LateUpdateAuditedCore();

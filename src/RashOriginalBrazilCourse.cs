@@ -37,7 +37,7 @@ public static class RashOriginalBrazilCourse
         /// Distance is kept 18 m ahead of course distance, so callers add 18 to s or subtract 18
         /// from distance before comparing. Rio Verde: 18 + 15.35 * 1609.344 = 24721.4.
         /// </summary>
-        public Bridge(float miles, float span, string title) { distance = 18 + miles * 1609.344f; length = span; name = title; } }
+        public Bridge(float miles, float span, string title) { distance = 18 + miles * RashRaceState.UnitsPerMile; length = span; name = title; } }
     public static readonly Bridge[] RiverBridges =
     {
         new Bridge(3.45f, 34, "Riacho Creek"),

@@ -10,7 +10,7 @@ public sealed class RashSceneShade : MonoBehaviour
     private struct Canopy { public Vector2 center; public Vector2 axis; public float length, width; }
     private readonly Dictionary<Vector2Int, List<Canopy>> cells = new Dictionary<Vector2Int, List<Canopy>>();
     private readonly List<Canopy> nearby = new List<Canopy>();
-    private readonly Vector4[] shadowCenters = new Vector4[24], shadowAxes = new Vector4[24];
+    private readonly Vector4[] shadowCenters = new Vector4[TrackSamples], shadowAxes = new Vector4[TrackSamples];
     private Vector2 publishedAt, shadowDirection = new Vector2(.86f, -.5f).normalized;
     private float nextPublish;
     private const float Cell = 24f;

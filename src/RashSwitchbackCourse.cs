@@ -82,7 +82,7 @@ public static class RashSwitchbackCourse
         {
             country = "SWITCHBACK BRAKE TEST", countryIndex = 2, level = 1,
             assetRoot = source.assetRoot, models = source.models, musicSequence = source.musicSequence,
-            skyColor = source.skyColor, miles = Length / 1609.344f,
+            skyColor = source.skyColor, miles = Length / RashRaceState.UnitsPerMile,
             nativeStart = 64, nativeFinish = content, romSha256 = "kickstand-switchback-tunnel-lab-v2"
         };
         int rows = content + 320; course.turn = new int[rows]; course.rawTurn = new int[rows]; course.height = new int[rows];

@@ -49,8 +49,7 @@ public sealed class RashTunnelWorld : MonoBehaviour
 
     public static float CoverAt(Vector3 point)
     {
-        float pool;
-        return SampleLight(point, out pool);
+        return SampleLight(point, out _);
     }
 
     public static float SampleLight(Vector3 point, out float pool)
@@ -82,18 +81,18 @@ public sealed class RashTunnelWorld : MonoBehaviour
             if (point.y >= roof) continue;
             // Coverage fades over 2 m around the side wall and over 8 m beyond each end, so it
             // eases in before a portal and out after one.
-            float lane = (1f - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(volume.x - 1f, volume.x + 1f, across))) *
+            float coverage = (1f - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(volume.x - 1f, volume.x + 1f, across))) *
                 Mathf.SmoothStep(0, 1, Mathf.InverseLerp(-8f, 0f, along)) *
                 (1f - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(length, length + 8f, along)));
             // Scaled by cover, which is 1 in tunnels and 0.4 in galleries.
-            lane *= volume.y;
-            n = Mathf.Max(n, lane);
+            coverage *= volume.y;
+            n = Mathf.Max(n, coverage);
             // Lamps sit 10 m into each section and then every 20 m; volume.z turns along into
             // section distance, so k is the signed distance to the nearest lamp, in [-10, 10).
             float k = Mathf.Repeat(along + volume.z, 20f) - 10f;
             // This is a Gaussian pool around each lamp: at k = 4 on the centre line it is
             // exp(-0.5), about 0.61 of the coverage.
-            pool = Mathf.Max(pool, lane * Mathf.Exp(-(k * k) / 32f - (across * across) / 180f));
+            pool = Mathf.Max(pool, coverage * Mathf.Exp(-(k * k) / 32f - (across * across) / 180f));
         }
         return n;
     }
@@ -347,9 +346,9 @@ public sealed class RashTunnelWorld : MonoBehaviour
         }
         // Slots fill from the front, so counting up to the first empty one gives the number in
         // use.
-        int nearest = 0;
-        while (nearest < 8 && visibleInfo[nearest].x > 0) nearest++;
-        Shader.SetGlobalInt("_RashTunnelCount", nearest);
+        int used = 0;
+        while (used < 8 && visibleInfo[used].x > 0) used++;
+        Shader.SetGlobalInt("_RashTunnelCount", used);
         Shader.SetGlobalVectorArray("_RashTunnelA", visibleA);
         Shader.SetGlobalVectorArray("_RashTunnelB", visibleB);
         Shader.SetGlobalVectorArray("_RashTunnelInfo", visibleInfo);
