@@ -7,10 +7,9 @@ public sealed class RashAudio : MonoBehaviour
     {
         get
         {
-            var track = CurrentMusicTrack;
             // Null unless the playlist is playing and the current clip has a title in the
             // manifest.
-            return playlistPlaying && musicTitles.TryGetValue(track, out var title) ? title : null;
+            return playlistPlaying && musicTitles.TryGetValue(CurrentMusicTrack, out var title) ? title : null;
         }
     }
     public string CurrentMusicTrack
@@ -21,12 +20,12 @@ public sealed class RashAudio : MonoBehaviour
     }
     public int BrazilPlaylistCount
     {
-        get { return brazilTracks.Count; }
+        get { return playlistTracks.Count; }
     }
     private readonly Dictionary<string, string> musicTitles = new Dictionary<string, string>();
-    private readonly List<AudioClip> brazilTracks = new List<AudioClip>();
+    private readonly List<AudioClip> playlistTracks = new List<AudioClip>();
     private string loadedPlaylist;
-    private RashMusicShuffle brazilOrder;
+    private RashMusicShuffle playlistOrder;
     private AudioSource playlistCurrent;
     private AudioSource playlistNext;
     private bool playlistPlaying;
@@ -38,7 +37,7 @@ public sealed class RashAudio : MonoBehaviour
     private float copChaseTime;
     private float copVoiceWait = 3f;
     private int countryIndex;
-    private void LoadBrazilPlaylist()
+    private void LoadCountryPlaylist()
     {
         // Catalog keys germany and uk map to fixed folder names. Other countries use their display
         // name with "U.K." replaced by "UK".
@@ -51,7 +50,7 @@ public sealed class RashAudio : MonoBehaviour
         // reuses them and only resets the shuffle.
         if (loadedPlaylist == playlist) return;
         loadedPlaylist = playlist;
-        brazilTracks.Clear();
+        playlistTracks.Clear();
         musicTitles.Clear();
         var manifest = Resources.Load<TextAsset>("Remaster/Music/" + playlist + "/titles");
         // Without a titles manifest the list stays empty, StartBrazilPlaylist returns false, and
@@ -63,13 +62,13 @@ public sealed class RashAudio : MonoBehaviour
             // nonzero length and a title.
             if (clip && clip.samples > 0)
             {
-                brazilTracks.Add(clip);
+                playlistTracks.Add(clip);
                 // Titles are keyed by clip name, so entries sharing a clip name get the later
                 // title.
                 musicTitles[clip.name] = track.title;
             }
         }
-        brazilOrder = new RashMusicShuffle(brazilTracks.Count);
+        playlistOrder = new RashMusicShuffle(playlistTracks.Count);
     }
     /// <summary>
     /// Length in seconds from the sample count. Clips with zero samples never enter the playlist,
@@ -78,20 +77,20 @@ public sealed class RashAudio : MonoBehaviour
     private static double Duration(AudioClip clip) { return clip.samples / (double)clip.frequency; }
     private bool StartBrazilPlaylist()
     {
-        LoadBrazilPlaylist();
-        if (brazilTracks.Count == 0) return false;
+        LoadCountryPlaylist();
+        if (playlistTracks.Count == 0) return false;
         intro.Stop();
         loop.Stop();
         // Looping is cleared on both decks; otherwise a finished track would repeat over the one
         // scheduled after it.
         intro.loop = loop.loop = false;
-        brazilOrder.Reset();
+        playlistOrder.Reset();
         // The loop and intro sources act as two alternating decks. One plays while the other holds
         // the next shuffled track, already scheduled.
         playlistCurrent = loop;
         playlistNext = intro;
-        playlistCurrent.clip = brazilTracks[brazilOrder.Next()];
-        playlistNext.clip = brazilTracks[brazilOrder.Next()];
+        playlistCurrent.clip = playlistTracks[playlistOrder.Next()];
+        playlistNext.clip = playlistTracks[playlistOrder.Next()];
         var start = AudioSettings.dspTime + 0.15;
         // Example: a 2,646,000-sample clip at 44,100 Hz lasts 60 s, so the second deck starts
         // 60.15 s after now.
@@ -123,7 +122,7 @@ public sealed class RashAudio : MonoBehaviour
         // The finished source becomes the spare deck. It is stopped before its clip changes, so
         // the next track is scheduled from its start.
         playlistNext.Stop();
-        playlistNext.clip = brazilTracks[brazilOrder.Next()];
+        playlistNext.clip = playlistTracks[playlistOrder.Next()];
         playlistNext.PlayScheduled(playlistNextStart);
     }
     public int CopVoiceCount { get; private set; }

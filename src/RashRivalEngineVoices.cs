@@ -28,8 +28,8 @@ public sealed class RashRivalEngineVoices : MonoBehaviour
     /// 0.093.
     /// </summary>
     public static float DistanceGain(float metres)
-    { var travelled = Mathf.Clamp01((metres - 4) / 96); var distance = 1 - travelled;
-        return distance * distance / (1 + Mathf.Max(0, metres - 4) * .035f); }
+    { var falloff = Mathf.Clamp01((metres - 4) / 96); var closeness = 1 - falloff;
+        return closeness * closeness / (1 + Mathf.Max(0, metres - 4) * .035f); }
     /// <summary>
     /// 343 m/s is the speed of sound. A positive radial velocity means moving apart, which lowers
     /// pitch. At -50 the ratio 1.17 is clamped to 1.12.
@@ -130,12 +130,12 @@ public sealed class RashRivalEngineVoices : MonoBehaviour
             if (active && voice.rider >= 0)
             {
                 int rider = voice.rider; var delta = positions[rider] - playerPosition;
-                var metres = delta.magnitude; var distance = DistanceGain(metres);
+                var metres = delta.magnitude; var gain = DistanceGain(metres);
                 var radial = metres > 1 ? Vector3.Dot(velocities[rider] - playerVelocity, delta / metres) : 0;
                 if (bank)
                 {
                     int bike = rider >= race.Rivals.Length
-                        ? 15 : RashPrototype.RivalBikeModel(playerBike, rider);
+                        ? RiderAssets.PatrolBike : RashPrototype.RivalBikeModel(playerBike, rider);
                     var loop = bank.BikeLoop(bike);
                     if (voice.source.clip != loop)
                     {
@@ -143,19 +143,19 @@ public sealed class RashRivalEngineVoices : MonoBehaviour
                         voice.source.clip = loop;
                     }
                 }
-                var typed = race.State == RashRaceState.Phase.Countdown
+                var rpm = race.State == RashRaceState.Phase.Countdown
                     ? CountdownRpm(Time.unscaledTime, rider)
                     : EngineRpm(riders[rider].Speed, RashCurveLab.Active ? top : RashCampaignRules.Top(riders[rider].NativePerformanceClass, false));
                 wantedPitch = (bank
-                    ? bank.BikePitch(voice.source.clip, typed, 10000)
-                    : RashEngineVoice.PlaybackPitch(typed))
+                    ? bank.BikePitch(voice.source.clip, rpm, 10000)
+                    : RashEngineVoice.PlaybackPitch(rpm))
                     * Doppler(radial) * (1 + (rider % 5 - 2) * .008f);
-                wantedGain = .0525f * distance;
+                wantedGain = .0525f * gain;
                 // Dividing by at least 8 m keeps close riders from panning hard; the pan is capped
                 // at ±0.75.
                 voice.source.panStereo = Mathf.Clamp(Vector3.Dot(delta, right) / Mathf.Max(8, metres), -.75f, .75f);
                 voice.source.transform.position = positions[rider];
-                voice.filter.cutoffFrequency = Mathf.Lerp(1800, 10000, distance);
+                voice.filter.cutoffFrequency = Mathf.Lerp(1800, 10000, gain);
             }
             // Pitch slews by 2 per second and volume by 0.18 per second, so a full 0.0525 fades in
             // about 0.3 s.

@@ -132,8 +132,8 @@ public sealed class RashTrafficEngineVoices : MonoBehaviour
                     bool taken = false;
                     for (int index = 0; index < voice; index++) if (wanted[index] == candidate) taken = true;
                     if (taken) continue;
-                    float distance = (candidates[candidate].position - listener).sqrMagnitude;
-                    if (distance < best) { best = distance; wanted[voice] = candidate; }
+                    float sqrDistance = (candidates[candidate].position - listener).sqrMagnitude;
+                    if (sqrDistance < best) { best = sqrDistance; wanted[voice] = candidate; }
                 }
         }
         for (int index = 0; index < VoiceLimit; index++)
