@@ -227,12 +227,11 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
                 RashAudioSettings.Load();body="";
                 for(int i=0;i<4;i++)
                 {
-                    int row=i;
                     if(ModernButton(new Rect(100,165+i*88,770,70),RashAudioSettings.Label(i),optionsMenu.SoundCursor==i))optionsMenu.SoundCursor=i;
                     // The minus and plus buttons target their own row, then step that value by one
                     // through horizontal input. They never draw as selected.
-                    if(ModernButton(new Rect(890,165+i*88,90,70),"-",false)){optionsMenu.SoundCursor=row;ProcessOptionsInput(-1,0,false,false);}
-                    if(ModernButton(new Rect(1000,165+i*88,90,70),"+",false)){optionsMenu.SoundCursor=row;ProcessOptionsInput(1,0,false,false);}
+                    if(ModernButton(new Rect(890,165+i*88,90,70),"-",false)){optionsMenu.SoundCursor=i;ProcessOptionsInput(-1,0,false,false);}
+                    if(ModernButton(new Rect(1000,165+i*88,90,70),"+",false)){optionsMenu.SoundCursor=i;ProcessOptionsInput(1,0,false,false);}
                 }
             }
             else if(page==RashOptions.View.Stats)
