@@ -760,22 +760,7 @@ public partial class RashPrototype : MonoBehaviour, Kickstand.Menus.ITourMenuSta
     void StartBrazilSceneryTest()
     {
         KickstandIsleOfMan.Active = false;
-        // Return state is captured only on first entry, so restarting the test from inside it
-        // never overwrites the saved campaign state.
-        if (!brazilTestLevel)
-        {
-            brazilReturnCountry = trackIndex;
-            brazilReturnLevel = level;
-            brazilReturnProfile = playerProfile;
-            brazilReturnWeapon = inventory.HeldWeapon;
-            brazilReturnUses = inventory.RemainingUses;
-            brazilReturnRemaster = RashRemaster.Enabled;
-            brazilReturnScenery = RashBrazilScenery3D.Enabled;
-            testReturnAutoPolice = RashDevTools.AutoPolice;
-            // The JSON round trip gives the test its own copy of the profile, so test changes
-            // never reach the campaign profile. Only fields JsonUtility serializes are copied.
-            playerProfile = JsonUtility.FromJson<RashPlayerProfile>(JsonUtility.ToJson(playerProfile));
-        }
+        CaptureTestReturn();
         if (devFreeCamera) SetDevFreeCamera(false);
         // Leaving the switchback course restores its saved AutoPolice before that course is
         // switched off.
