@@ -386,8 +386,8 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
 
         static void Door(Builder b,float x,float y,float z,float w,float h)
         {
-            // Doors draw only at z ≤ 0; a positive z draws nothing.
-            if(z>0){return;}
+            // Doors face +z, so only a front wall (z ≥ 0) gets one; a negative z draws nothing.
+            if(z<0){return;}
             b.Box(new Vector3(x,y+h*.5f,z),new Vector3(w+.04f,h+.035f,.035f),wall*.72f);
             b.Box(new Vector3(x,y+h*.5f,z+.023f),new Vector3(w,h,.025f),trim,2);
             // Three grooves split the panel into four equal boards. Each layer sits a little
@@ -398,8 +398,8 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
 
         static void Window(Builder b,float x,float y,float z,float w=.19f,float h=.21f)
         {
-            // Windows follow the same rule: a positive z draws nothing.
-            if(z>0){return;}
+            // Windows follow the same rule: a negative z draws nothing.
+            if(z<0){return;}
             b.Box(new Vector3(x,y,z),new Vector3(w+.035f,h+.04f,.025f),wall*.85f);
             b.Box(new Vector3(x,y,z+.017f),new Vector3(w,h,.026f),new Color(.095f,.15f,.15f),5);
             b.Box(new Vector3(x,y,z+.033f),new Vector3(.012f,h,.009f),trim);

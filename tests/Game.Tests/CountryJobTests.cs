@@ -90,6 +90,22 @@ public class CountryJobTests
     }
 
     [Fact]
+    public void BrazilsHousesAreBuiltWithTheirFrontDoorsAndWindows()
+    {
+        RashBrazilScenery3D.BakeReadable = true;
+        try
+        {
+            StartRace();
+            var house = UnityEngine.Object.FindObjectsByType<RashBrazilScenery3D>(FindObjectsSortMode.None).First(s => s.ModelId == 41 && s.ModelRoot);
+            var colors = house.ModelRoot.GetComponentInChildren<MeshFilter>().sharedMesh.colors;
+            Color wall = new Color(.72f, .67f, .48f);
+            Assert.Contains(wall * .72f, colors);
+            Assert.Contains(new Color(.095f, .15f, .15f), colors);
+        }
+        finally { RashBrazilScenery3D.BakeReadable = false; }
+    }
+
+    [Fact]
     public void TheIsleHintNamesTheLastPlacePassedAndTheMilesToGo()
     {
         Race(1).AdvanceCountdown(10f); Frames(1);
