@@ -82,7 +82,7 @@ public sealed partial class RashBrazilScenery3D : MonoBehaviour
             if(indian){HouseRef(b,id,w,.72f,id==297?2:1,false,false,low);
                 if(!low)for(int i=-1;i<=1;i++){
                     b.Box(new Vector3(i*w*.3f,.69f,.2f),new Vector3(w*.3f,.22f,.45f),wall);
-                    RefRoof(b,w*.3f+.03f,.5f,.8f,.18f,roof,false);RefWindow(b,i*w*.3f,.7f,.435f,.12f,.14f,false,false);}return;}
+                    int first=b.Count;RefRoof(b,w*.3f+.03f,.5f,.8f,.18f,roof,false);b.Move(first,new Vector3(i*w*.3f,0,.2f));RefWindow(b,i*w*.3f,.7f,.435f,.12f,.14f,false,false);}return;}
             // Every id not matched above falls through to a plain house.
             HouseRef(b,id,w,id==387||id==507?1.05f:.74f,id==298||id==337?3:(id==302||id==338||id==339||id==340||id==502?2:1),id==301||id==302||id==338||id==339,id==303||id==305||(id>=385&&id<=387)||id==507,low);
             if(id==500||id==506) // patio with posts and a shade cloth
