@@ -95,8 +95,8 @@ public sealed class RashCockpitUnderlay : MonoBehaviour
                 antiAliasing = antiAliasing,
             };
             texture.Create();
-            image.texture = texture;
         }
+        image.texture = texture;
         extension.CopyFrom(source);
         extension.targetTexture = texture;
         // Slightly lower depth makes this camera render before the source each frame.
